@@ -1,0 +1,94 @@
+using System;
+using System.IO;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
+using GarteRio.App.Services;
+
+namespace GarteRio.App.Services;
+
+/// <summary>Keeps GeoIP/GeoSite assets outside Program Files.</summary>
+public sealed class GeoAssetsRuntimeService
+{
+    /// <summary>
+    /// One shared client for all downloads; the ten-minute timeout covers large geo files over slow
+    /// links.
+    /// </summary>
+    private static readonly HttpClient Api = new() { Timeout = TimeSpan.FromMinutes(10) };
+    private static readonly string PackageGeoDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "GarteRio", "runtime", "components", "geo");
+    private readonly string _userGeoDir;
+
+    public GeoAssetsRuntimeService()
+    {
+        _userGeoDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "GarteRio", "runtime", "geo");
+        Directory.CreateDirectory(_userGeoDir);
+    }
+
+    public string GeoDirectory => _userGeoDir;
+
+    /// <summary>
+    /// Sources are tried in order: bundled seed, install folder, then download. Existing user files
+    /// are never overwritten by the seed, so an earlier download survives.
+    /// </summary>
+    public async Task EnsureReadyAsync(IProgress<string>? progress, CancellationToken cancellationToken)
+    {
+        string dat = Path.Combine(_userGeoDir, "geoip.dat");
+        string db = Path.Combine(_userGeoDir, "geosite.db");
+
+        string? bundled = BundledRuntimeSeed.GetComponentBundlePath("geo");
+        if (bundled != null)
+        {
+            try
+            {
+                if (!File.Exists(dat) && File.Exists(Path.Combine(bundled, "geoip.dat"))) File.Copy(Path.Combine(bundled, "geoip.dat"), dat);
+                if (!File.Exists(db) && File.Exists(Path.Combine(bundled, "geosite.db"))) File.Copy(Path.Combine(bundled, "geosite.db"), db);
+            }
+            catch { /* seed copia; segue com fallback */ }
+        }
+
+        // Both files must exist to skip the fallbacks; one missing file sends both through the
+        // next source.
+        if (File.Exists(dat) && File.Exists(db)) return;
+
+        if (CopyFromInstallDir(dat, db))
+        {
+            progress?.Report("Base de sites/países local pronta.");
+            return;
+        }
+
+        progress?.Report("Baixando base de sites/países…");
+        await DownloadAsync("https://github.com/Loyalsoldier/v2ray-rules-dat/releases/latest/download/geoip.dat", dat, cancellationToken);
+        await DownloadAsync("https://github.com/Loyalsoldier/geoip/releases/latest/download/Country.mmdb", db, cancellationToken);
+    }
+
+    private static bool CopyFromInstallDir(string destinationDat, string destinationDb)
+    {
+        try
+        {
+            string sourceDat = Path.Combine(PackageGeoDir, "geoip.dat");
+            string sourceDb = Path.Combine(PackageGeoDir, "geosite.db");
+            // Copies only when both source files exist, so the user folder never gets half of a
+            // pair from here.
+            if (!File.Exists(sourceDat) || !File.Exists(sourceDb)) return false;
+            // Overwrite is allowed because a file from an earlier step may already be present.
+            File.Copy(sourceDat, destinationDat, true);
+            File.Copy(sourceDb, destinationDb, true);
+            return true;
+        }
+        catch
+        {
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// Failures and cancellation propagate to the caller; a partly written file may stay at the
+    /// destination.
+    /// </summary>
+    private static async Task DownloadAsync(string url, string destination, CancellationToken cancellationToken)
+    {
+        await using Stream source = await Api.GetStreamAsync(url, cancellationToken);
+        await using FileStream output = File.Create(destination);
+        await source.CopyToAsync(output, cancellationToken);
+    }
+}

@@ -1,0 +1,37 @@
+namespace GarteRio.App.Services;
+
+public static class ProxyUriValidator
+{
+    /// <summary>
+    /// Both "hy2" and "hysteria2" are accepted here. The parser maps hy2 onto hysteria2, so both
+    /// must stay in step.
+    /// </summary>
+    public static readonly string[] SupportedSchemes =
+    [
+        "vless",
+        "vmess",
+        "ss",
+        "hysteria2",
+        "trojan",
+        "hy2"
+    ];
+
+    public static bool IsSupportedShareLink(string? uri)
+    {
+        if (string.IsNullOrWhiteSpace(uri))
+            return false;
+
+        // The input is trimmed before parsing, so surrounding whitespace does not reject a link.
+        if (!Uri.TryCreate(uri.Trim(), UriKind.Absolute, out var parsed))
+            return false;
+
+        return SupportedSchemes.Contains(parsed.Scheme, StringComparer.OrdinalIgnoreCase);
+    }
+
+    public static bool IsValidProxyInput(string? input) =>
+        IsSupportedShareLink(input) || VlessSubscriptionService.IsSubscriptionUrl(input);
+
+    public static bool BodyContainsProxyLinks(string? body) =>
+        SupportedSchemes.Any(scheme =>
+            body?.Contains(scheme + "://", StringComparison.OrdinalIgnoreCase) == true);
+}

@@ -1,0 +1,78 @@
+using GarteRio.App.Models;
+
+namespace GarteRio.App.Services
+{
+    /// <summary>
+    /// Maps a share link to its protocol by URI scheme and delegates to that protocol's parser;
+    /// unknown schemes yield false.
+    /// </summary>
+    public static class ShareLinkParser
+    {
+        public static bool TryParse(string shareLink, out ProxyLinkType type, out object parsed)
+        {
+            // Outs must be assigned before any early return, so failures still report Vless with
+            // an empty link; callers must check the result.
+            type = ProxyLinkType.Vless;
+            parsed = new VlessParsedLink();
+
+            if (string.IsNullOrWhiteSpace(shareLink))
+            {
+                return false;
+            }
+
+            // Only a trimmed absolute URI has a scheme to switch on; the untrimmed original is
+            // what the protocol parser receives.
+            if (!Uri.TryCreate(shareLink.Trim(), UriKind.Absolute, out var uri))
+            {
+                return false;
+            }
+
+            switch (uri.Scheme.ToLowerInvariant())
+            {
+                case "vless":
+                    if (VlessShareLinkParser.TryParse(shareLink, out var vless))
+                    {
+                        return Yield(ProxyLinkType.Vless, vless, out type, out parsed);
+                    }
+                    break;
+                case "hysteria2":
+                // "hy2" is accepted as a short scheme for Hysteria2.
+                case "hy2":
+                    if (Hysteria2ShareLinkParser.TryParse(shareLink, out var h2))
+                    {
+                        return Yield(ProxyLinkType.Hysteria2, h2, out type, out parsed);
+                    }
+                    break;
+                case "hysteria":
+                    if (HysteriaShareLinkParser.TryParse(shareLink, out var hy))
+                    {
+                        return Yield(ProxyLinkType.Hysteria, hy, out type, out parsed);
+                    }
+                    break;
+                case "vmess":
+                    if (VmessShareLinkParser.TryParse(shareLink, out var vm))
+                    {
+                        return Yield(ProxyLinkType.Vmess, vm, out type, out parsed);
+                    }
+                    break;
+                case "trojan":
+                    if (TrojanShareLinkParser.TryParse(shareLink, out var tr))
+                    {
+                        return Yield(ProxyLinkType.Trojan, tr, out type, out parsed);
+                    }
+                    break;
+            }
+
+            return false;
+        }
+
+        private static bool Yield<T>(ProxyLinkType t, T p, out ProxyLinkType type, out object parsed)
+        {
+            type = t;
+            // The generic parameter lets each parser's concrete result be stored as object without
+            // a cast at every call site.
+            parsed = p!;
+            return true;
+        }
+    }
+}

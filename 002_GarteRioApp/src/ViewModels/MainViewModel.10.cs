@@ -1,0 +1,272 @@
+using System;
+using System.Diagnostics;
+using System.Threading;
+using System.Threading.Tasks;
+using GarteRio.App.Models;
+using GarteRio.App.Services;
+using GarteRio.Text;
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace GarteRio.App.ViewModels;
+
+public partial class MainViewModel : ObservableObject
+{
+    private async Task ConnectProxyAsync(bool force)
+    {
+        // Without force this path only turns the tunnel off and, if still connected with the
+        // bridge on, reruns the benchmark, then returns early.
+        if (!force)
+        {
+            var ss = Stopwatch.StartNew();
+            ProxyStatusText = StringTable.jvh();
+            await SetTunnelEnabledAsync(false);
+            AppSessionLog.Instance.Info(StringTable.jit(), $"{StringTable.jvi()}{ss.ElapsedMilliseconds}{StringTable.jsu()}");
+
+            if (ConnectionState == ConnectionState.Connected && TgWsProxyEnabled)
+            {
+                // The benchmark runs under the semaphore; its failure is logged and kept as the
+                // hint, not thrown, so the status refresh still runs.
+                await dpiSemaphore.WaitAsync();
+                try
+                {
+                    await RunDpiBenchmarkAsync(new Progress<string>(_ => { }), CancellationToken.None);
+                    cachedCabinetHint = null;
+                }
+                catch (Exception ex)
+                {
+                    cachedCabinetHint = ExplainError(ex);
+                    AppSessionLog.Instance.Error(StringTable.hbx(), cachedCabinetHint);
+                }
+                finally
+                {
+                    dpiSemaphore.Release();
+                }
+            }
+
+            RefreshStatusTexts();
+            return;
+        }
+
+        // Only the connected state goes on; an elevation request that returns true ends this call,
+        // so setup is left to the elevated path.
+        if (ConnectionState != ConnectionState.Connected || await TryElevateAsync())
+        {
+            return;
+        }
+
+        // The same semaphore guards the bridge restart and the benchmark, so proxy start or stop
+        // never overlaps a bridge change.
+        await dpiSemaphore.WaitAsync();
+        try
+        {
+            if (VpnMode == VpnMode.Routed)
+            {
+                await StartDpiBypassAsync(false);
+            }
+
+            // A running proxy is stopped and the system proxy restored before a new start, so the
+            // old profile's settings never stay behind.
+            if (vpnProxy.IsRunning)
+            {
+                await vpnProxy.StopAsync();
+                await WindowsSystemProxyService.RestoreAsync();
+            }
+
+            try
+            {
+                if (SelectedProxy is null || string.IsNullOrWhiteSpace(SelectedProxy.Uri))
+                {
+                    throw new InvalidOperationException(StringTable.jvj());
+                }
+
+                AppSessionLog.Instance.Info(StringTable.jit(), StringTable.jvk());
+                var ss = $"{StringTable.jvl()}{SelectedProxy.Name}{StringTable.gtu()}";
+                cachedNickname = ss;
+                ProxyStatusText = ss;
+                StatusText = ss;
+
+                var (_, mode) = await StartVpnWithProgressAsync(SelectedProxy.Uri, CreateProgressReporter(null), CancellationToken.None);
+                cachedNickname = null;
+                cachedEmailPassword = null;
+
+                // The local mixed proxy is only registered when the start reports system-proxy
+                // mode; routed mode needs no system proxy.
+                if (mode == VpnMode.SystemProxy)
+                {
+                    // Port 10808 is fixed here and must match the port the started proxy listens
+                    // on.
+                    WindowsSystemProxyService.EnableMixedProxy(StringTable.hay(), 10808);
+                }
+
+                if (TgWsProxyEnabled)
+                {
+                    try
+                    {
+                        await RunDpiBenchmarkAsync(new Progress<string>(_ => { }), CancellationToken.None);
+                        cachedCabinetHint = null;
+                    }
+                    catch (Exception ex)
+                    {
+                        cachedCabinetHint = ExplainError(ex);
+                        AppSessionLog.Instance.Error(StringTable.hbx(), cachedCabinetHint);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                // On failure the error text is kept in cachedEmailPassword and shown as the hint,
+                // so the status refresh can show why the connect failed.
+                cachedNickname = null;
+                cachedEmailPassword = ExplainError(ex);
+                ProxyHint = cachedEmailPassword;
+                AppSessionLog.Instance.Error(StringTable.jit(), cachedEmailPassword);
+                Toast.Show(StringTable.ily() + cachedEmailPassword, AppToastKind.Error);
+            }
+        }
+        finally
+        {
+            // The release and status refresh run on every path, including the early throw for a
+            // missing profile, so the semaphore is never left held.
+            cachedNickname = null;
+            dpiSemaphore.Release();
+            RefreshStatusTexts();
+        }
+    }
+
+    /// <summary>
+    /// The busy flag drops repeated toggles while one is running; enabling needs a live connection,
+    /// disabling does not.
+    /// </summary>
+    private async Task ApplyTelegramAsync(bool enable)
+    {
+        if (IsVpnToggleBusy)
+            return;
+        if (enable && ConnectionState != ConnectionState.Connected)
+            return;
+
+        IsVpnToggleBusy = true;
+        try
+        {
+            await StopTelegramProxyAsync(enable).ConfigureAwait(true);
+        }
+        finally
+        {
+            IsVpnToggleBusy = false;
+        }
+    }
+
+    private async Task RestartTelegramBridgeAsync(bool startProxy)
+    {
+        if (ConnectionState != ConnectionState.Connected)
+            return;
+
+        await dpiSemaphore.WaitAsync();
+        try
+        {
+            if (startProxy)
+            {
+                // A bridge that is already running is left as it is; the finally block still
+                // releases the semaphore.
+                if (telegramBridge.IsRunning)
+                    return;
+
+                try
+                {
+                    AppSessionLog.Instance.Info(StringTable.hbx(), StringTable.jvm());
+                    await RunDpiBenchmarkAsync(new Progress<string>(_ => { }), CancellationToken.None);
+                    cachedCabinetHint = null;
+                }
+                catch (Exception ex)
+                {
+                    cachedCabinetHint = ExplainError(ex);
+                    AppSessionLog.Instance.Error(StringTable.hbx(), cachedCabinetHint);
+                }
+            }
+            else
+            {
+                AppSessionLog.Instance.Info(StringTable.hbx(), StringTable.jvn());
+                await telegramBridge.StopAsync();
+                cachedCabinetHint = null;
+            }
+        }
+        finally
+        {
+            dpiSemaphore.Release();
+            RefreshStatusTexts();
+        }
+    }
+
+    /// <summary>
+    /// Toggling is refused when not connected or while a previous toggle is still busy.
+    /// </summary>
+    private async Task ToggleTelegramProxyAsync(bool enable)
+    {
+        if (ConnectionState != ConnectionState.Connected || IsTgToggleBusy)
+            return;
+
+        IsTgToggleBusy = true;
+        try
+        {
+            await RestartProxyAsync(enable).ConfigureAwait(true);
+        }
+        finally
+        {
+            IsTgToggleBusy = false;
+        }
+    }
+
+    private async Task ChangeAccountEmailAsync()
+    {
+        var newEmail = string.Empty;
+        var newPassword = string.Empty;
+        if (authSession is null)
+        {
+            AccountCabinetHint = StringTable.jvo();
+            Toast.Show(AccountCabinetHint, AppToastKind.Warning);
+            return;
+        }
+
+        // The e-mail is trimmed but the password is not, so a password made only of spaces counts
+        // as given.
+        newEmail = AccountNewEmail.Trim();
+        newPassword = AccountEmailPassword;
+        if (newEmail.Length == 0 || newPassword.Length == 0)
+        {
+            AccountCabinetHint = StringTable.jvp();
+            Toast.Show(AccountCabinetHint, AppToastKind.Warning);
+            return;
+        }
+
+        IsAccountCabinetBusy = true;
+        try
+        {
+            var client = CreateApiClient();
+            // The change request gets the access token from the sync helper, which handles the
+            // session before the call.
+            await SyncAccountWithLogAsync(client,
+                accessToken => client.ChangeEmailAsync(accessToken, newEmail, newPassword),
+                CancellationToken.None);
+            AccountCabinetHint = StringTable.jvq();
+            AccountNewEmail = StringTable.guh();
+            AccountEmailPassword = StringTable.guh();
+            Toast.Show(AccountCabinetHint, AppToastKind.Success);
+        }
+        catch (Exception ex)
+        {
+            AccountCabinetHint = AppUserErrors.FromException(ex, StringTable.jvr());
+            Toast.Show(AccountCabinetHint, AppToastKind.Error);
+        }
+        finally
+        {
+            IsAccountCabinetBusy = false;
+        }
+    }
+
+    private async Task CheckAllUpdatesAsync()
+    {
+        // Tool updates are checked first and the app update check waits for them; an exception in
+        // the first skips the second.
+        await CheckDpiUpdatesAsync();
+        await PerformAppUpdateCheckAsync(false);
+    }
+}

@@ -1,0 +1,183 @@
+using System;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using GarteRio.App.Models;
+using GarteRio.App.Services;
+using GarteRio.Text;
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace GarteRio.App.ViewModels;
+
+public partial class MainViewModel : ObservableObject
+{
+    private async Task DismissDpiFirstRunHintAsync()
+    {
+        // The flag is saved before the bindings are told it changed.
+        settings.DpiFirstRunHintDismissed = true;
+        await appSettingsStore.SaveAsync(settings, default);
+        OnPropertyChanged(StringTable.hmo());
+        OnPropertyChanged(StringTable.jwv());
+        OnPropertyChanged(StringTable.hmp());
+    }
+
+    private async Task DpiHeaderActionAsync()
+    {
+        if (ShowDpiUpdateAvailable)
+        {
+            await ApplyChangesAsync();
+        }
+        else
+        {
+            await CheckDpiUpdatesAsync();
+        }
+    }
+
+    private async Task EnsureSimpleProxySelectedAsync()
+    {
+        var allProfiles = ProxyProfiles.ToList();
+        if (allProfiles.Count == 0)
+        {
+            // An empty profile list triggers one refresh. If it is still empty afterwards, no
+            // proxy is picked and the country list is left as it is.
+            await RefreshAllAsync(true, false, false);
+            allProfiles = ProxyProfiles.ToList();
+            if (allProfiles.Count == 0)
+                return;
+        }
+
+        var proxyProfiles = IsSimpleAuto ? allProfiles : allProfiles.Where(MatchesSimpleCountry).ToList();
+        // A country filter that matches nothing falls back to every profile, so some proxy can
+        // still be chosen.
+        if (proxyProfiles.Count == 0)
+            proxyProfiles = allProfiles;
+
+        // Pings only when no candidate has a ping yet, so the best-proxy pick has latencies to
+        // compare.
+        if (proxyProfiles.All(HasNoPing))
+            await PingProxiesAsync();
+
+        var best = PickBestProxy(proxyProfiles);
+        // Compares by reference and then by Id, so a rebuilt profile with the same Id does not
+        // replace the current selection.
+        if (best is not null && !ReferenceEquals(best, SelectedProxy) && best.Id != SelectedProxy?.Id)
+            SelectedProxy = best;
+
+        BuildSimpleCountries();
+        NotifySimpleProperties();
+    }
+
+    /// <summary>
+    /// Does nothing unless a linked account is required and none is linked yet. If the first close
+    /// confirmation returns true, it stops there; otherwise it logs and asks once more.
+    /// </summary>
+    private async Task CheckAccountLinkAsync(bool requireLinkedAccount)
+    {
+        if (!requireLinkedAccount || IsAccountLinked)
+            return;
+
+        if (await ConfirmShellCloseAsync())
+            return;
+
+        AppSessionLog.Instance.Info(StringTable.juw(), StringTable.jww());
+        await ConfirmShellCloseAsync();
+    }
+
+    private async Task RunBackgroundTaskAsync(bool skipRun)
+    {
+        if (skipRun)
+            return;
+
+        CancelProxySubscriptionRefresh();
+        await Task.Run(StopServicesAsync).ConfigureAwait(true);
+    }
+
+    private async Task SyncAccountWithLogAsync(
+        AlsatroApiClient api,
+        Func<string, Task> request,
+        CancellationToken ct)
+    {
+        await SyncAccountWithLogAsync<object>(api, async token =>
+        {
+            await request(token);
+            // The untyped overload wraps the generic one, and its result is thrown away.
+            return null!;
+        }, ct);
+    }
+
+    private async Task ToggleExpertModuleAsync()
+    {
+        if (ExpertModuleBusy)
+            return;
+
+        var page = ExpertPage;
+        if (page == StringTable.gxq())
+        {
+            await ConnectAsync2();
+        }
+        else if (page == StringTable.gyr())
+        {
+            await StopProxyAsync();
+        }
+        else if (page == StringTable.hdu())
+        {
+            TgWsProxyEnabled = !IsTgRunning;
+        }
+
+        NotifySimpleProperties();
+        NotifyPropertyNames();
+    }
+
+    private async Task ToggleConnectionAsync()
+    {
+        if (IsProxyRunning)
+        {
+            // While the bypass module or the Telegram proxy runs, only the proxy flag is cleared
+            // and nothing is disconnected, which leaves those modules running.
+            if (IsDpiRunning || IsTgRunning)
+            {
+                ProxyEnabled = false;
+                return;
+            }
+
+            await DisconnectCommand.ExecuteAsync(null);
+            return;
+        }
+
+        if (IsSimpleVpnLocked || (!EntitlementVpn && EntitlementsEnforced))
+        {
+            await ShowRenewalCommand.ExecuteAsync(null);
+            return;
+        }
+
+        if (IsConnectedNow)
+        {
+            ProxyEnabled = true;
+            return;
+        }
+
+        // Turns the bypass off before a fresh connect.
+        DpiBypassEnabled = false;
+        ProxyEnabled = true;
+        if (ConnectCommand.CanExecute(null))
+            await ConnectCommand.ExecuteAsync(null);
+    }
+
+    private async Task<AlsatroMeDto?> SyncAccountAsync(AlsatroApiClient api, CancellationToken ct)
+    {
+        if (authSession is null)
+            return null;
+
+        try
+        {
+            return await api.GetMeAsync(authSession.AccessToken, ct);
+        }
+        catch (AlsatroApiException ex) when (ex.StatusCode == 401)
+        {
+            var retry = await CheckEmailVerifiedAsync(api, ct);
+            if (!retry)
+                return null;
+            return await api.GetMeAsync(authSession.AccessToken, ct);
+        }
+    }
+}

@@ -1,0 +1,401 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using System.Threading.Tasks;
+using GarteRio.App.Models;
+using GarteRio.App.Services;
+using GarteRio.Text;
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace GarteRio.App.ViewModels;
+
+public partial class MainViewModel : ObservableObject
+{
+	private sealed class ProfileMatchClosure
+	{
+		public string? TargetFileName;
+
+		internal bool MatchesFileName(ZapretConfigRankItem item)
+		{
+			return item.FileName == TargetFileName;
+		}
+	}
+
+	private sealed class BenchmarkRefreshClosure
+	{
+		public MainViewModel Owner = null!;
+
+		public bool forceReload;
+
+		internal void Run()
+		{
+			DpiVariantListHelper.PopulateFromEngine(Owner.pendingStatusText, Owner.ProfileRanks, forceReload);
+			Owner.OnPropertyChanged(StringTable.hmd());
+			Owner.OnPropertyChanged(StringTable.hmp());
+			Owner.OnPropertyChanged(StringTable.hmo());
+			Owner.SyncDpiSelection();
+		}
+	}
+
+	private sealed class ProfileRanksReplacer
+	{
+		public MainViewModel ViewModel = null!;
+
+		public IReadOnlyList<ZapretConfigRankItem> NewRanks = null!;
+
+		internal void Apply()
+		{
+			// The list is cleared and then refilled in place, so bindings keep the same collection
+			// instance.
+			ViewModel.ProfileRanks.Clear();
+			foreach (ZapretConfigRankItem item in NewRanks)
+			{
+				ViewModel.ProfileRanks.Add(item);
+			}
+			ViewModel.OnPropertyChanged(StringTable.hmd());
+			ViewModel.OnPropertyChanged(StringTable.hme());
+			ViewModel.SyncDpiSelection();
+		}
+	}
+
+	private sealed class ErrorToastContext
+	{
+		public string? Text;
+
+		public MainViewModel ViewModel = null!;
+
+		internal void Apply()
+		{
+			ViewModel.TestProgress = Text;
+		}
+	}
+
+	private sealed class ProbeContext
+	{
+		public string? TargetFileName;
+
+		internal bool Matches(ZapretConfigRankItem item)
+		{
+			return item.FileName == TargetFileName;
+		}
+	}
+
+	private sealed class ProxyProfileContext
+	{
+		public ProxyProfileItem Profile = null!;
+
+		internal bool Matches(VlessProfile profile)
+		{
+			return profile.Id == Profile.Id;
+		}
+	}
+
+	private sealed class ProfileSwitchGate
+	{
+		public SemaphoreSlim Gate = null!;
+
+		internal async Task ApplyProfileAsync(ProxyProfileItem profile)
+		{
+			// Only one ping measurement runs at a time. Because the continuation does not return
+			// to the captured context, the ping code runs off the UI thread.
+			await Gate.WaitAsync().ConfigureAwait(continueOnCapturedContext: false);
+			try
+			{
+				await MeasureProxyPingAsync(profile).ConfigureAwait(continueOnCapturedContext: false);
+			}
+			finally
+			{
+				// Release sits in finally so a failed ping cannot leave the gate held and block
+				// every later measurement.
+				Gate.Release();
+			}
+		}
+	}
+
+	private sealed class PingDisplayUpdater
+	{
+		public ProxyProfileItem Profile = null!;
+
+		public string? displayText;
+
+		internal void SetPlaceholder()
+		{
+			Profile.PingDisplay = StringTable.gws();
+		}
+
+		internal void SetText()
+		{
+			Profile.PingDisplay = displayText;
+		}
+	}
+
+	private sealed class ProgressForwarder
+	{
+		public MainViewModel ViewModel = null!;
+
+		public IProgress<string>? Progress;
+
+		internal void Report2(string text)
+		{
+			// Reports are forwarded only while cachedNickname is non-null, that is, only during
+			// the proxy start window in ConnectProxyAsync. Reports that arrive after it is cleared
+			// are dropped.
+			if (ViewModel.cachedNickname == null)
+			{
+				return;
+			}
+			ViewModel.cachedNickname = text;
+			ViewModel.ProxyStatusText = text;
+			ViewModel.StatusText = text;
+			Progress?.Report(text);
+		}
+	}
+
+	private sealed class ConnectDiagnostics
+	{
+		public MainViewModel ViewModel = null!;
+
+		public IProgress<string> Progress = null!;
+
+		internal void ReportStatus(string text)
+		{
+			ViewModel.TestProgress = text;
+			ViewModel.StatusText = text;
+			AppSessionLog.Instance.Info(StringTable.jux(), text);
+		}
+
+		/// <summary>
+		/// Each Connect method returns null when its feature is off or succeeded. Otherwise it
+		/// returns a prefixed explanation and also stores the explanation in its cached field.
+		/// </summary>
+		internal async Task<string?> ConnectTelegramAsync()
+		{
+			if (!ViewModel.TgWsProxyEnabled)
+			{
+				// A disabled feature clears its last error so no stale failure stays on screen.
+				ViewModel.cachedCabinetHint = null;
+				return null;
+			}
+			try
+			{
+				Progress.Report(StringTable.hbf());
+				ViewModel.TelegramStatusText = StringTable.hbf();
+				await ViewModel.RunDpiBenchmarkAsync(Progress, CancellationToken.None).ConfigureAwait(continueOnCapturedContext: true);
+				return null;
+			}
+			catch (Exception ex)
+			{
+				ViewModel.cachedCabinetHint = ExplainError(ex);
+				AppSessionLog.Instance.Error(StringTable.hbx(), ViewModel.cachedCabinetHint);
+				return StringTable.hcp() + ViewModel.cachedCabinetHint;
+			}
+		}
+
+		internal async Task<string?> ConnectDpiAsync()
+		{
+			if (!ViewModel.DpiBypassEnabled)
+			{
+				ViewModel.cachedEmail = null;
+				return null;
+			}
+			try
+			{
+				try
+				{
+					string text = await ViewModel.dpiEngine.EnsureReadyAsync(Progress, CancellationToken.None).ConfigureAwait(continueOnCapturedContext: true);
+					ViewModel.pendingStatusText = text;
+				}
+				catch (Exception ex) when (ViewModel.dpiEngine.DiscoverProfiles().Count > 0)
+				{
+					// A failed setup is tolerated only when profiles are already discovered. In
+					// that case the existing runtime root is used and the error is reported as
+					// progress rather than thrown.
+					ViewModel.pendingStatusText = ViewModel.dpiEngine.RuntimeRoot;
+					Progress.Report(ExplainError(ex));
+				}
+				ViewModel.EngineVersion = ViewModel.ReadInstalledEngineVersion() ?? ViewModel.EngineVersion;
+				ViewModel.InitializeRuntimeRoot();
+				string text2 = ViewModel.GetEffectiveDpiProfile();
+				if (string.IsNullOrEmpty(text2))
+				{
+					// This exception is raised inside the outer try, so it ends up in the catch
+					// below and is returned as text rather than propagated.
+					throw new InvalidOperationException(StringTable.GetCachedString2729());
+				}
+				// The effective profile is written to settings only when the user has no saved
+				// choice, so an explicit selection is never overwritten.
+				if (!string.IsNullOrEmpty(text2) && string.IsNullOrEmpty(ViewModel.settings.SelectedDpiProfileFileName))
+				{
+					ViewModel.settings.SelectedDpiProfileFileName = text2;
+					await ViewModel.appSettingsStore.SaveAsync(ViewModel.settings).ConfigureAwait(continueOnCapturedContext: true);
+					ViewModel.SyncDpiSelection();
+				}
+				DpiEnvironmentPreparer.EnsureReady(ViewModel.pendingStatusText);
+				DpiGameFilterService.Apply(ViewModel.pendingStatusText, ViewModel.DpiGameFilterEnabled);
+				Progress.Report(StringTable.GetCachedString2730() + ViewModel.BestProfileSummary + StringTable.kmq());
+				ViewModel.DpiStatusText = StringTable.hbc();
+				using CancellationTokenSource shutdown = new CancellationTokenSource(TimeSpan.FromSeconds(90.0));
+				// Preparation, start and the running check share one 90-second budget, not 90
+				// seconds each.
+				await ViewModel.dpiEngine.PrepareLaunchAsync(shutdown.Token).ConfigureAwait(continueOnCapturedContext: true);
+				await ViewModel.dpiEngine.StartProfileAsync(ViewModel.pendingStatusText, text2, shutdown.Token).ConfigureAwait(continueOnCapturedContext: true);
+				await ViewModel.dpiEngine.WaitUntilRunningAsync(shutdown.Token).ConfigureAwait(continueOnCapturedContext: true);
+				ViewModel.cachedEmail = null;
+				AppSessionLog.Instance.Info(StringTable.hbv(), StringTable.GetCachedString2731() + text2);
+				return null;
+			}
+			catch (Exception ex2)
+			{
+				ViewModel.cachedEmail = ExplainError(ex2);
+				AppSessionLog.Instance.Error(StringTable.hbv(), ViewModel.cachedEmail);
+				return StringTable.hcn() + ViewModel.cachedEmail;
+			}
+		}
+
+		internal async Task<string?> ConnectProxyAsync()
+		{
+			if (!ViewModel.ProxyEnabled)
+			{
+				ViewModel.cachedEmailPassword = null;
+				ViewModel.CancelProxySubscriptionRefresh();
+				// Turning the proxy off also stops subscription refresh and disables the tunnel,
+				// so nothing from an earlier session keeps running.
+				await ViewModel.SetTunnelEnabledAsync(false).ConfigureAwait(continueOnCapturedContext: true);
+				return null;
+			}
+			try
+			{
+				if (ViewModel.SelectedProxy == null || string.IsNullOrWhiteSpace(ViewModel.SelectedProxy.Uri))
+				{
+					throw new InvalidOperationException(StringTable.jvj());
+				}
+				Progress.Report(StringTable.ily() + ViewModel.SelectedProxy.Name + StringTable.gtu());
+				ViewModel.ProxyStatusText = StringTable.GetCachedString2732();
+				using CancellationTokenSource startupCts = new CancellationTokenSource(TimeSpan.FromSeconds(75.0));
+				// Setting this field before the start turns on forwarding in ProgressForwarder.
+				// Clearing it right after the start turns forwarding off.
+				ViewModel.cachedNickname = StringTable.jvl() + ViewModel.SelectedProxy.Name + StringTable.gtu();
+				(bool, VpnMode) tuple = await ViewModel.StartVpnWithProgressAsync(ViewModel.SelectedProxy.Uri, ViewModel.CreateProgressReporter(Progress), startupCts.Token).ConfigureAwait(continueOnCapturedContext: true);
+				var (item, vpnMode) = tuple;
+				ViewModel.cachedNickname = null;
+				// Success requires both the returned flag and a running proxy. Either one false
+				// counts as a failed start and goes through the cleanup below.
+				if (!item || !ViewModel.vpnProxy.IsRunning)
+				{
+					throw new InvalidOperationException(StringTable.GetCachedString2733());
+				}
+				ViewModel.cachedEmailPassword = null;
+				if (vpnMode == VpnMode.SystemProxy)
+				{
+					// The port here must match the one written to the log message below.
+					WindowsSystemProxyService.EnableMixedProxy(StringTable.hay(), 10808);
+					ViewModel.ProxyHint = ((ViewModel.VpnMode == VpnMode.SystemProxy && vpnMode == VpnMode.SystemProxy) ? StringTable.GetCachedString2735() : StringTable.GetCachedString2734());
+				}
+				else
+				{
+					ViewModel.ProxyHint = StringTable.GetCachedString2736();
+				}
+				AppSessionLog instance = AppSessionLog.Instance;
+				string component = StringTable.jit();
+				string message;
+				if (vpnMode != VpnMode.SystemProxy)
+				{
+					message = StringTable.GetCachedString2737() + ViewModel.vpnProxy.EngineTag;
+				}
+				else
+				{
+					DefaultInterpolatedStringHandler defaultInterpolatedStringHandler = new DefaultInterpolatedStringHandler(35, 2);
+					defaultInterpolatedStringHandler.AppendLiteral(StringTable.GetCachedString2738());
+					defaultInterpolatedStringHandler.AppendFormatted(10808);
+					defaultInterpolatedStringHandler.AppendLiteral(StringTable.GetCachedString2739());
+					defaultInterpolatedStringHandler.AppendFormatted(ViewModel.vpnProxy.EngineTag);
+					message = defaultInterpolatedStringHandler.ToStringAndClear();
+				}
+				instance.Info(component, message);
+				ViewModel.StartProxySubscriptionRefresh();
+				return null;
+			}
+			catch (Exception ex)
+			{
+				Exception ex2 = ex;
+				ViewModel.cachedNickname = null;
+				// On any failure the refresh is cancelled, the proxy is stopped and the system
+				// proxy is restored. This keeps the machine from pointing at a proxy that is not
+				// running.
+				ViewModel.CancelProxySubscriptionRefresh();
+				await ViewModel.vpnProxy.StopAsync().ConfigureAwait(continueOnCapturedContext: true);
+				WindowsSystemProxyService.Restore();
+				ViewModel.cachedEmailPassword = ExplainError(ex2);
+				ViewModel.ProxyHint = ViewModel.cachedEmailPassword;
+				AppSessionLog.Instance.Error(StringTable.jit(), ViewModel.cachedEmailPassword);
+				// Switches the main view to tab 1 so the proxy error hint is shown to the user.
+				ViewModel.MainTabIndex = 1;
+				return StringTable.hco() + ViewModel.cachedEmailPassword;
+			}
+		}
+	}
+
+	private sealed class DispatcherCallback
+	{
+		public TelegramConnectionInfo Info = null!;
+
+		public ConnectDiagnostics Workflow = null!;
+
+		internal void Invoke2()
+		{
+			Workflow.ViewModel.ShowTelegramSetup(Info);
+		}
+	}
+
+	private sealed class AuthSessionHandler
+	{
+		public MainViewModel ViewModel = null!;
+
+		public TaskCompletionSource<bool> Completion = null!;
+
+		internal void Complete(AuthSessionResult result)
+		{
+			ViewModel.CompleteAuthSessionAsync(Completion, result);
+		}
+	}
+
+	private async Task AnimateDpiUpdateCheckProgressAsync(CancellationToken cancellationToken)
+	{
+		// Steps through 12, 19, 26 and so on up to 82; the next value, 89, exceeds 88 and ends the
+		// loop. The bar pauses there until the real check finishes, and cancellation ends it
+		// silently.
+		int targetProgress = 12;
+		try
+		{
+			while (targetProgress <= 88)
+			{
+				cancellationToken.ThrowIfCancellationRequested();
+				// Progress only ever moves forward, so a value already set higher elsewhere is
+				// never pulled back.
+				if (DpiUpdateCheckProgress < targetProgress)
+				{
+					DpiUpdateCheckProgress = targetProgress;
+				}
+				if (targetProgress < 40)
+				{
+					DpiUpdateCheckStatusText = StringTable.juy();
+				}
+				else if (targetProgress < 75)
+				{
+					DpiUpdateCheckStatusText = StringTable.juz();
+				}
+				else
+				{
+					DpiUpdateCheckStatusText = StringTable.jva();
+				}
+				// Each step takes 160 ms, so the eleven steps cover roughly 1.8 seconds.
+				await Task.Delay(160, cancellationToken).ConfigureAwait(continueOnCapturedContext: true);
+				targetProgress += 7;
+			}
+		}
+		catch (OperationCanceledException)
+		{
+		}
+	}
+}

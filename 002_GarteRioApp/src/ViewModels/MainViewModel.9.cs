@@ -1,0 +1,168 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Threading;
+using GarteRio.App.Models;
+using GarteRio.App.Services;
+using GarteRio.Text;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Wpf.Ui.Appearance;
+
+#pragma warning disable CA1416
+
+namespace GarteRio.App.ViewModels;
+
+public partial class MainViewModel : ObservableObject
+{
+    private async Task HandleConnectAsync(bool forceCheck)
+    {
+        if (ConnectionState != ConnectionState.Connected)
+            return;
+
+        // Serializes engine start and stop; the finally block releases it on every path, including
+        // the early returns.
+        await dpiSemaphore.WaitAsync().ConfigureAwait(true);
+        try
+        {
+            // A false forceCheck means stop: the engine is stopped and any stored error text is
+            // cleared.
+            if (!forceCheck)
+            {
+                AppSessionLog.Instance.Info(StringTable.hbv(), StringTable.jvd());
+                await dpiEngine.StopAsync().ConfigureAwait(true);
+                cachedEmail = null;
+                return;
+            }
+
+            // An engine that is already running is left alone; the finally block still refreshes
+            // the status texts.
+            if (dpiEngine.IsRunning())
+                return;
+
+            try
+            {
+                AppSessionLog.Instance.Info(StringTable.hbv(), StringTable.jvb());
+                pendingStatusText = await dpiEngine.EnsureReadyAsync(null, CancellationToken.None).ConfigureAwait(true);
+                InitializeRuntimeRoot();
+                DpiEnvironmentPreparer.EnsureReady(pendingStatusText);
+                DpiGameFilterService.Apply(pendingStatusText, DpiGameFilterEnabled);
+
+                string? profilePath = GetEffectiveDpiProfile();
+                if (string.IsNullOrEmpty(profilePath))
+                    throw new InvalidOperationException(StringTable.jvc());
+
+                await dpiEngine.PrepareLaunchAsync(CancellationToken.None).ConfigureAwait(true);
+
+                // One 90-second budget covers both the profile start and the wait for the running
+                // state, so a slow start leaves less time for the wait.
+                using var startCts = new CancellationTokenSource(TimeSpan.FromSeconds(90));
+                await dpiEngine.StartProfileAsync(pendingStatusText, profilePath, startCts.Token).ConfigureAwait(true);
+                await dpiEngine.WaitUntilRunningAsync(startCts.Token).ConfigureAwait(true);
+                cachedEmail = null;
+            }
+            catch (Exception ex)
+            {
+                // Failures are not rethrown. The explained text is kept in cachedEmail and shown
+                // through RefreshStatusTexts.
+                cachedEmail = ExplainError(ex);
+                AppSessionLog.Instance.Error(StringTable.hbv(), cachedEmail);
+            }
+        }
+        finally
+        {
+            dpiSemaphore.Release();
+            // Runs after Release so the status refresh does not happen while the lock is held.
+            RefreshStatusTexts();
+        }
+    }
+
+    private async Task HandleDpiToggleAsync(bool elevated)
+    {
+        if (ConnectionState != ConnectionState.Connected || IsDpiToggleBusy)
+            return;
+
+        // A successful elevation ends the toggle here, and the toggle itself is not run.
+        if (elevated && await TryElevateAsync())
+            return;
+
+        if (elevated && IsElevationBlocked)
+        {
+            Toast.Show(StringTable.jve(), AppToastKind.Warning);
+            return;
+        }
+
+        // Stops a second toggle at the busy check until this one finishes. The finally block
+        // clears it even when StartVpnAsync throws.
+        IsDpiToggleBusy = true;
+        try
+        {
+            await StartVpnAsync(elevated).ConfigureAwait(true);
+        }
+        finally
+        {
+            IsDpiToggleBusy = false;
+        }
+    }
+
+    private async Task ApplyProxyStateAsync(bool vpnEnabled)
+    {
+        // DPI bypass is stopped before the VPN mode is applied, but only when turning VPN on from
+        // Off.
+        if (vpnEnabled && VpnMode == VpnMode.Off)
+            await StopDpiBypassAsync(ConnectionState == ConnectionState.Connected).ConfigureAwait(true);
+        await ApplyVpnModeAsync(vpnEnabled).ConfigureAwait(true);
+    }
+
+    private async Task HandleProxyToggleAsync()
+    {
+        enforceEntitlements = true;
+        AlsatroEntitlements? gate = accountProfile?.Entitlements;
+
+        if (gate is null)
+        {
+            // Set only while the switches are assigned; the finally block resets it even if an
+            // assignment throws.
+            isServiceAvailable = true;
+            try { DpiBypassEnabled = false; TgWsProxyEnabled = false; ProxyEnabled = false; }
+            finally { isServiceAvailable = false; }
+            await RefreshVpnServersAsync();
+            ProxyHint = StringTable.jvf();
+            RefreshStatusTexts();
+            return;
+        }
+
+        isServiceAvailable = true;
+        try
+        {
+            if (!gate.Dpi) DpiBypassEnabled = false;
+            if (!gate.Telegram) TgWsProxyEnabled = false;
+            // The proxy stays on when either gate.Vpn or HasVpnEntitlement() allows it.
+            if (!gate.Vpn && !HasVpnEntitlement()) ProxyEnabled = false;
+        }
+        finally { isServiceAvailable = false; }
+
+        if (HasVpnEntitlement())
+        {
+            await RefreshAllAsync(!HasVpnServers, false, false);
+        }
+        else
+        {
+            CancelProxySubscriptionRefresh();
+            await RefreshVpnServersAsync();
+            ProxyHint = IsAccountLinked ? StringTable.jvg() : StringTable.jvf();
+        }
+
+        // Running services are stopped only while connected. Otherwise only the switches above
+        // change.
+        if (ConnectionState == ConnectionState.Connected)
+        {
+            if (!gate.Dpi) await ApplyVpnModeAsync(false);
+            if (!gate.Telegram) await StopProxyAsync(false);
+            if (!HasVpnEntitlement()) await StopTelegramProxyAsync(false);
+        }
+
+        RefreshStatusTexts();
+    }
+}
