@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace GarteRio.Installer;
+
+public partial class App : Application
+{
+}
