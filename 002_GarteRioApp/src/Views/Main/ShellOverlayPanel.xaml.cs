@@ -159,6 +159,22 @@ public partial class ShellOverlayPanel : UserControl
         transform.BeginAnimation(System.Windows.Media.TranslateTransform.YProperty, slide);
     }
 
+    /// <summary>
+    /// PasswordBox.Password cannot be data-bound, so the two password boxes of the overlay push
+    /// their text to the view model on every change.
+    /// </summary>
+    private void OnAuthPasswordChanged(object sender, RoutedEventArgs e)
+    {
+        if (AuthView.DataContext is AuthViewModel auth)
+            auth.Password = ((PasswordBox)sender).Password;
+    }
+
+    private void OnAccountEmailPasswordChanged(object sender, RoutedEventArgs e)
+    {
+        if (_vm != null)
+            _vm.AccountEmailPassword = ((PasswordBox)sender).Password;
+    }
+
     private void HideAllShells()
     {
         // Every view listed in the switch in ApplyShellView must also be collapsed here, or it
