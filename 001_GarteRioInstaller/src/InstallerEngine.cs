@@ -18,6 +18,16 @@ public sealed class InstallerEngine
     private const string UninstallRoot = @"Software\Microsoft\Windows\CurrentVersion\Uninstall";
     private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
 
+    // Папки в %APPDATA%\GarteRio, где компоненты из пакета ищут службы приложения (их RuntimeRoot).
+    private static readonly Dictionary<string, string> RuntimeFolders = new(StringComparer.OrdinalIgnoreCase)
+    {
+        ["zapret-discord-youtube"] = Path.Combine("runtime", "zapret"),
+        ["vless-engine"] = Path.Combine("runtime", "vless-engine"),
+        ["xray"] = Path.Combine("engines", "xray"),
+        ["tg-ws-proxy-rs"] = Path.Combine("runtimes", "tg-ws-proxy-rs"),
+        ["tun2socks"] = Path.Combine("Tools", "tun2socks")
+    };
+
     private static string DesktopShortcut => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "GarteRio.lnk");
 
@@ -199,7 +209,7 @@ public sealed class InstallerEngine
 
         try
         {
-            if (EventWaitHandle.TryOpenExisting("GarteRio-main-quit", out EventWaitHandle? quitEvent))
+            if (EventWaitHandle.TryOpenExisting("GarteRio-main.quitnow", out EventWaitHandle? quitEvent))
             {
                 using (quitEvent)
                 {
@@ -607,10 +617,10 @@ public sealed class InstallerEngine
             return;
         }
 
-        string dataRoot = Path.Combine(
+        string productData = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-            ProductName,
-            "runtime");
+            ProductName);
+        string dataRoot = Path.Combine(productData, "runtime");
         Directory.CreateDirectory(dataRoot);
 
         foreach (string dir in Directory.GetDirectories(bundled))
@@ -623,7 +633,9 @@ public sealed class InstallerEngine
                 continue; // общие компоненты раскладываются отдельным блоком ниже
             }
 
-            string target = Path.Combine(dataRoot, name);
+            string target = RuntimeFolders.TryGetValue(name, out string? folder)
+                ? Path.Combine(productData, folder)
+                : Path.Combine(dataRoot, name);
             // A bundle is copied only into a missing or empty folder, so components already
             // present in the data folder are never overwritten.
             if (!Directory.Exists(target) || !Directory.EnumerateFileSystemEntries(target).Any())
@@ -647,9 +659,9 @@ public sealed class InstallerEngine
         {
             // wintun.dll is placed only into runtime folders that already exist, and an existing
             // copy is never replaced.
-            foreach (string runtimeDir in new[] { "vless-engine", "hev-tunnel" })
+            foreach (string runtimeDir in new[] { RuntimeFolders["vless-engine"], RuntimeFolders["tun2socks"] })
             {
-                string target = Path.Combine(dataRoot, runtimeDir);
+                string target = Path.Combine(productData, runtimeDir);
                 if (Directory.Exists(target))
                 {
                     CopyFileIfMissing(bundledWin, Path.Combine(target, "wintun.dll"));
@@ -716,8 +728,8 @@ public sealed class InstallerEngine
     {
         string[] candidates =
         {
-            Path.Combine(installDir, "Assets", "app-icon.ico"),
-            Path.Combine(installDir, "app-icon.ico")
+            Path.Combine(installDir, "Assets", "AppIcon.ico"),
+            Path.Combine(installDir, "AppIcon.ico")
         };
         foreach (string candidate in candidates)
         {

@@ -23,8 +23,8 @@ public static class AppShortcutService
     {
         string[] iconCandidates =
         [
-            Path.Combine(installDir, "assets", "GarteRio-app.ico"),
-            Path.Combine(installDir, "GarteRio-app.ico")
+            Path.Combine(installDir, "Assets", "AppIcon.ico"),
+            Path.Combine(installDir, "AppIcon.ico")
         ];
 
         foreach (var candidate in iconCandidates)
@@ -63,7 +63,7 @@ public static class AppShortcutService
 
         var startMenuShortcutPath = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.StartMenu),
-            @"Programs\GarteRio",
+            "Programs",
             $"{AppDisplayName}.lnk");
         // The Start menu shortcut is always written, creating it if absent.
         CreateOrUpdateShortcut(startMenuShortcutPath, executablePath, installDir);
