@@ -7,11 +7,27 @@ using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using GarteRio.App.Services;
 
 namespace GarteRio.App.Helpers;
 
 public static class AppBranding
 {
+    /// <summary>Run value name of the autostart entry and the app's process name.</summary>
+    public const string AutostartValueName = ProductBranding.ProductName;
+    /// <summary>The app's name before the rename; old autostart entries and processes carry it.</summary>
+    public const string LegacyAutostartAlias = "IncyTunnel";
+    public const string MainExeName = AutostartValueName + ".exe";
+    public const string AutostartKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
+    /// <summary>Publisher the installer registers.</summary>
+    public const string CompanyName = ProductBranding.ProductName;
+    public const string InstallerProductSlug = ProductBranding.ProductName;
+    public const string LauncherLogTag = "Launcher";
+    /// <summary>Session log category of the TUN tunnel (hev-socks5-tunnel).</summary>
+    public const string LegacyLogTag = "Tunnel";
+    /// <summary>Working folder of the tunnel under its runtime folder.</summary>
+    public const string DpiRuntimeFolderName = "session";
+
     private static readonly HashSet<Window> s_subscribedWindows = [];
 
     private static ImageSource? s_logo;

@@ -9,62 +9,62 @@ namespace GarteRio.App.Models
         /// Данные. <para>Пароль(аутентификация) для подключения</para>
         /// <para>Authentication</para>
         /// </summary>
-        required public string Auth { init; get; } = string.Empty;
+        public string Auth { init; get; } = string.Empty;
 
 
         /// <summary>
         /// Данные. <para>Публичный IP-адрес или доменный адрес</para>
         /// <para>Servers</para>
         /// </summary>
-        public required string Host { init; get; } = string.Empty;
+        public string Host { init; get; } = string.Empty;
 
 
         /// <summary>
         /// Данные. <para>Порт сервера</para>
         /// <para>Servers</para>
         /// </summary>
-        public required int Port { init; get; } = 443;
+        public int Port { init; get; } = 443;
 
 
         /// <summary>
         /// Данные. Имя подключения
         /// </summary>
-        public required string Name { init; get; } = string.Empty;
+        public string Name { init; get; } = string.Empty;
 
 
         /// <summary>
         /// Данные. Транспортный протокол
         /// </summary>
-        public required string Protocol { init; get; } = string.Empty;
+        public string Protocol { init; get; } = string.Empty;
 
 
         /// <summary>
         /// Данные. Тип обфускации
         /// </summary>
-        public required string Obfs { init; get; } = string.Empty;
+        public string Obfs { init; get; } = string.Empty;
 
 
         /// <summary>
         /// Данные. SNI для TLS
         /// </summary>
-        public required string Sni { init; get; } = string.Empty;
+        public string Sni { init; get; } = string.Empty;
 
 
         /// <summary>
         /// Данные. Отключить проверку сертификата
         /// </summary>
-        public required bool Insecure { init; get; }
+        public bool Insecure { init; get; }
 
 
         /// <summary>
         /// Данные. Ограничение upload bandwidth (Mbps)
         /// </summary>
-        public required string UpMbps { init; get; }
+        public string UpMbps { init; get; }
 
 
         /// <summary>
         /// Данные. Ограничение download bandwidth (Mbps)
         /// </summary>
-        public required string DownMbps { init; get; }
+        public string DownMbps { init; get; }
     }
 }

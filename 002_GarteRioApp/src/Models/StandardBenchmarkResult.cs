@@ -8,39 +8,39 @@ namespace GarteRio.App.Models
         /// <summary>
         /// Данные. Успешные ответы пользовательских целей
         /// </summary>
-        required public int HttpOk { set; get; }
+        public int HttpOk { set; get; }
 
         /// <summary>
         /// Данные. Ошибки пользовательских целей
         /// </summary>
-        required public int HttpError { set; get; }
+        public int HttpError { set; get; }
 
         /// <summary>
         /// Данные. Неподдержанные пользовательские цели
         /// </summary>
-        required public int HttpUnsup { set; get; }
+        public int HttpUnsup { set; get; }
         /// <summary>
         /// Ping counters. PingOk is also used as TieBreakerPing, which separates results that have
         /// an equal Score.
         /// </summary>
-        required public int PingOk { set; get; }
-        required public int PingFail { set; get; }
+        public int PingOk { set; get; }
+        public int PingFail { set; get; }
         /// <summary>
         /// Critical counters, stored independently of CriticalTargetsPassed.
         /// </summary>
-        required public int CriticalOk { set; get; }
-        required public int CriticalFail { set; get; }
+        public int CriticalOk { set; get; }
+        public int CriticalFail { set; get; }
         /// <summary>
         /// If this is zero, AllCriticalPassed is false even when nothing failed. For example, 0 of
         /// 0 does not count as passing, but 3 of 3 does.
         /// </summary>
-        required public int CriticalTargetsTotal { set; get; }
+        public int CriticalTargetsTotal { set; get; }
 
 
         /// <summary>
         /// Данные. Количество пройденных критических целей
         /// </summary>
-        public required int CriticalTargetsPassed { set; get; }
+        public int CriticalTargetsPassed { set; get; }
 
 
         /// <summary>
@@ -50,8 +50,8 @@ namespace GarteRio.App.Models
         /// <summary>
         /// Totals for user targets. Score uses HttpOk, not these values.
         /// </summary>
-        required public int UserTargetsTotal { set; get; }
-        required public int UserTargetsPassed { set; get; }
+        public int UserTargetsTotal { set; get; }
+        public int UserTargetsPassed { set; get; }
 
 
         /// <summary>

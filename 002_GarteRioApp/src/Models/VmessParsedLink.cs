@@ -25,9 +25,9 @@ public sealed class ZapretTarget
 {
     public required string Name { get; init; }
 
-    public string Url { get; init; } = "";
+    public string? Url { get; init; }
 
-    public string PingHost { get; init; } = "";
+    public string? PingHost { get; init; }
 }
 
 public sealed class VmessParsedLink

@@ -4,7 +4,6 @@ using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
 using GarteRio.App.Models;
-using GarteRio.App.Payments;
 using JsonSourceGeneration;
 
 namespace GarteRio.App.Services;

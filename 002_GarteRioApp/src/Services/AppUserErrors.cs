@@ -1,6 +1,4 @@
 using System.Text.Json;
-using GarteRio.App.Layers;
-using GarteRio.Shared.Models;
 using GarteRio.Text;
 
 namespace GarteRio.App.Services;

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO;
+using GarteRio.App.Helpers;
 using JsonSourceGeneration;
 
 namespace GarteRio.App.Services;

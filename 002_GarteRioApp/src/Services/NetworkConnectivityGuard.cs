@@ -1,5 +1,4 @@
 using System.Net.Http;
-using GarteRio.App.Diagnostics;
 
 namespace GarteRio.App.Services;
 

@@ -5,7 +5,7 @@ namespace GarteRio.App.Services;
 public static class TelegramProxyConfigService
 {
     public const int DefaultMtprotoPort = 1443;
-    public const string DefaultHost = "127.0.0.1";
+    public const string DefaultHost = LocalConfiguration.NetworkLocalIpAddress;
     public const string BuiltInVersion = "MTProto + WebSocket";
 
     public static TelegramConnectionInfo ResolveConnectionInfo(AppSettings settings)
