@@ -68,4 +68,54 @@ public class SharedPiecesTests
         Assert.False(loaded.ProxyEnabled);
         Assert.Equal(VpnMode.SystemProxy, loaded.VpnMode);
     }
+
+    /// <summary>
+    /// A component bundled the way the installer lays it out, &lt;install&gt;\Assets\runtime\&lt;component&gt;,
+    /// the install folder being the program's own folder; deleted again on dispose.
+    /// </summary>
+    private sealed class BundledComponent : IDisposable
+    {
+        public string Name { get; } = "test-" + Guid.NewGuid().ToString("N");
+        public string Folder => Path.Combine(AppContext.BaseDirectory, "Assets", "runtime", Name);
+
+        public BundledComponent(string tag)
+        {
+            Directory.CreateDirectory(Path.Combine(Folder, "bin"));
+            File.WriteAllText(Path.Combine(Folder, "bin", "engine.exe"), "bundled");
+            File.WriteAllText(Path.Combine(Folder, "tag.txt"), tag + "\n");
+        }
+
+        public void Dispose() => Directory.Delete(Folder, recursive: true);
+    }
+
+    [Fact]
+    public void BundledComponentIsSeededOnceWithItsTag()
+    {
+        using var bundle = new BundledComponent("v1.2.3");
+        var target = Directory.CreateTempSubdirectory().FullName;
+        var exe = Path.Combine(target, "bin", "engine.exe");
+        bool IsComplete() => File.Exists(exe);
+
+        Assert.True(BundledRuntimeSeed.TrySeed(bundle.Name, target, IsComplete, false));
+        Assert.Equal("bundled", File.ReadAllText(exe));
+        Assert.Equal("v1.2.3", BundledRuntimeSeed.GetBundledTag(bundle.Name));
+
+        // A complete target is left alone: an update of the target survives the next seed.
+        File.WriteAllText(exe, "updated");
+        Assert.True(BundledRuntimeSeed.TrySeed(bundle.Name, target, IsComplete, false));
+        Assert.Equal("updated", File.ReadAllText(exe));
+    }
+
+    [Fact]
+    public void SeedingIntoAnExistingFolderKeepsItsFiles()
+    {
+        using var bundle = new BundledComponent("v1");
+        File.WriteAllText(Path.Combine(bundle.Folder, "list.txt"), "bundled list");
+        var target = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(Path.Combine(target, "list.txt"), "user list");
+
+        Assert.True(BundledRuntimeSeed.TrySeed(bundle.Name, target, () => File.Exists(Path.Combine(target, "bin", "engine.exe")), true));
+
+        Assert.Equal("user list", File.ReadAllText(Path.Combine(target, "list.txt")));
+    }
 }
