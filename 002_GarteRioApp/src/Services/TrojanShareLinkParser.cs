@@ -26,26 +26,29 @@ public static class TrojanShareLinkParser
         }
 
         var query = QueryStringHelper.ParseQuery(uri.Query);
-        // The user-info is the password, percent-decoded, so encoded characters such as %40 become
-        // "@".
-        parsed.Password = Uri.UnescapeDataString(uri.UserInfo);
-        parsed.Host = uri.Host;
-        // A URI with no explicit port for this scheme reports -1, so the port defaults to 443.
-        parsed.Port = uri.Port > 0 ? uri.Port : 443;
-        parsed.Name = Uri.UnescapeDataString(uri.Fragment.TrimStart('#'));
-        // Either key is accepted for each setting, and the first one found wins.
-        parsed.Sni = QueryStringHelper.GetFirstValue(
-            query,
-            new[] { StringTable.iss(), StringTable.ist() });
-        parsed.Insecure = QueryStringHelper.IsTrueValue(
-            query,
-            new[] { StringTable.isv(), StringTable.isu() });
-        parsed.Alpn = QueryStringHelper.GetFirstValue(
-            query,
-            new[] { StringTable.jgy() });
-        parsed.Fingerprint = QueryStringHelper.GetFirstValue(
-            query,
-            new[] { StringTable.jil() });
+        parsed = new TrojanParsedLink
+        {
+            // The user-info is the password, percent-decoded, so encoded characters such as %40 become
+            // "@".
+            Password = Uri.UnescapeDataString(uri.UserInfo),
+            Host = uri.Host,
+            // A URI with no explicit port for this scheme reports -1, so the port defaults to 443.
+            Port = uri.Port > 0 ? uri.Port : 443,
+            Name = Uri.UnescapeDataString(uri.Fragment.TrimStart('#')),
+            // Either key is accepted for each setting, and the first one found wins.
+            Sni = QueryStringHelper.GetFirstValue(
+                query,
+                new[] { StringTable.iss(), StringTable.ist() }),
+            Insecure = QueryStringHelper.IsTrueValue(
+                query,
+                new[] { StringTable.isv(), StringTable.isu() }),
+            Alpn = QueryStringHelper.GetFirstValue(
+                query,
+                new[] { StringTable.jgy() }),
+            Fingerprint = QueryStringHelper.GetFirstValue(
+                query,
+                new[] { StringTable.jil() }),
+        };
         return true;
     }
 }

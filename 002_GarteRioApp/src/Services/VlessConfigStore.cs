@@ -2,6 +2,7 @@ using System.IO;
 using System.Text;
 using System.Text.Json;
 using GarteRio.App.Models;
+using JsonSourceGeneration;
 
 namespace GarteRio.App.Services;
 
@@ -69,7 +70,7 @@ public sealed class VlessConfigStore
         // single time.
         var json = JsonSerializer.Serialize(profiles.ToList(), JsonOptions);
         var plain = Encoding.UTF8.GetBytes(json);
-        var protectedBytes = AppHost.ProtectionHelper.Protect(plain);
+        var protectedBytes = ProtectionHelper.Protect(plain);
         await File.WriteAllBytesAsync(_filePath, protectedBytes, cancellationToken);
     }
 
@@ -77,15 +78,15 @@ public sealed class VlessConfigStore
     {
         // A plain JSON file is re-encrypted in place and its bytes returned as they are, so the
         // next load takes the decrypt path.
-        if (AppHost.ProtectionHelper.LooksLikeJson(raw))
+        if (ProtectionHelper.LooksLikeJson(raw))
         {
-            await File.WriteAllBytesAsync(_filePath, AppHost.ProtectionHelper.Protect(raw), cancellationToken);
+            await File.WriteAllBytesAsync(_filePath, ProtectionHelper.Protect(raw), cancellationToken);
             return raw;
         }
 
         try
         {
-            return AppHost.ProtectionHelper.Unprotect(raw);
+            return ProtectionHelper.Unprotect(raw);
         }
         catch
         {

@@ -252,7 +252,7 @@ public partial class MainViewModel : ObservableObject
     {
         if (telegramBridge.IsRunning && !string.IsNullOrWhiteSpace(telegramBridge.Secret))
         {
-            var host = TelegramProxyConfigService.RuntimeHost;
+            var host = TelegramProxyConfigService.DefaultHost;
             var port = telegramBridge.Port;
             var secret = telegramBridge.Secret;
             return new TelegramConnectionInfo

@@ -284,7 +284,7 @@ namespace GarteRio.App.ViewModels
                     // earlier URLs. Failures here do not stop the connect step that follows.
                     string? link = await _vlessSubscription.TryLoadSubscriptionFromApiAsync(apiClient, CancellationToken.None)
                         .ConfigureAwait(false);
-                    if (VlessSubscriptionService.LooksLikeProxyShare(link))
+                    if (ProxyUriValidator.IsSupportedShareLink(link))
                     {
                         settings.ProxyServerLinks = new List<string> { link!.Trim() };
                         settings.ProxySubscriptionUrls = new List<string>();
