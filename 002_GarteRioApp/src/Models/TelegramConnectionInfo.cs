@@ -9,7 +9,7 @@ namespace GarteRio.App.Models
     public sealed class TelegramConnectionInfo
     {
         /// <summary>
-        /// Данные. Протокол: SOCKS5 или HTTP
+        /// Данные. Протокол: SOCKS5 или MTProto
         /// </summary>
         required public TelegramProxyProtocol Protocol { init; get; }
 
@@ -42,6 +42,6 @@ namespace GarteRio.App.Models
         /// <summary>
         /// Данные. Название текущего протокола
         /// </summary>
-        public string ProtocolLabel => Protocol == TelegramProxyProtocol.HTTP ? "HTTP (без обфускации)" : "SOCKS5 (с обфускацией)";
+        public string ProtocolLabel => Protocol == TelegramProxyProtocol.MtProto ? "MTProto (с обфускацией)" : "SOCKS5 (без обфускации)";
     }
 }
