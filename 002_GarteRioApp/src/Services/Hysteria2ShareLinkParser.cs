@@ -19,7 +19,7 @@ public static class Hysteria2ShareLinkParser
         }
 
         var scheme = uri.Scheme.ToLowerInvariant();
-        if (scheme is not ("hysteria2" or "hysteria"))
+        if (scheme is not ("hysteria2" or "hy2"))
         {
             return false;
         }
