@@ -622,7 +622,7 @@ public static class SingBoxConfigBuilder
 
         var transport = new JsonObject
         {
-            ["type"] = n == "httpupgrade" ? "http" : n,
+            ["type"] = n == "websocket" ? "ws" : n,
         };
 
         if (!string.IsNullOrWhiteSpace(path))
