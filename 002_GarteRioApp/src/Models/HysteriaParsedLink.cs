@@ -39,7 +39,7 @@ namespace GarteRio.App.Models
 
 
         /// <summary>
-        /// Данные. Тип обфускации
+        /// Данные. Пароль обфускации (obfsParam)
         /// </summary>
         public required string Obfs { init; get; } = string.Empty;
 

@@ -32,7 +32,8 @@ public static class HysteriaShareLinkParser
             Port = uri.Port > 0 ? uri.Port : 443,
             Name = Uri.UnescapeDataString(uri.Fragment.TrimStart('#')),
             Protocol = QueryStringHelper.GetFirstValue(query, "protocol"),
-            Obfs = QueryStringHelper.GetFirstValue(query, "obfs"),
+            // obfs names the mode (xplus); the password the engine needs is obfsParam.
+            Obfs = QueryStringHelper.GetFirstValue(query, "obfsParam"),
             Sni = QueryStringHelper.GetFirstValue(query, "peer", "sni"),
             Insecure = QueryStringHelper.IsTrueValue(query, "insecure", "allow_insecure"),
             UpMbps = QueryStringHelper.GetFirstValue(query, "upmbps", "up"),

@@ -499,24 +499,24 @@ public static class SingBoxConfigBuilder
             return;
         }
 
-        // A range such as "10-30" gives min 10s and max 30s. If the range is invalid, for example
+        // A range such as "10-30" gives hop_interval 10s and hop_interval_max 30s. If the range is invalid, for example
         // "30-10" or "0-5", int.TryParse on the whole string fails, so no interval is set.
         if (hopInterval.Contains('-', StringComparison.Ordinal))
         {
             var parts = hopInterval.Split('-', 2, StringSplitOptions.TrimEntries);
             if (parts.Length == 2 && int.TryParse(parts[0], out var min) && int.TryParse(parts[1], out var max) && min > 0 && max >= min)
             {
-                outbound["hop_interval_min"] = $"{min}s";
+                outbound["hop_interval"] = $"{min}s";
                 outbound["hop_interval_max"] = $"{max}s";
                 return;
             }
         }
 
-        // A single value such as "15" sets only the minimum, "15s". Zero, negative or unparsable
+        // A single value such as "15" sets the interval, "15s". Zero, negative or unparsable
         // values leave the interval unset.
         if (int.TryParse(hopInterval, out var seconds) && seconds > 0)
         {
-            outbound["hop_interval_min"] = $"{seconds}s";
+            outbound["hop_interval"] = $"{seconds}s";
         }
     }
 
@@ -559,14 +559,8 @@ public static class SingBoxConfigBuilder
             o["obfs"] = h.Obfs;
         }
 
-        var proto = h.Protocol?.ToLowerInvariant();
-        // Only these three protocol values are passed on. Anything else is left out, and the core
-        // default applies.
-        if (proto is "udp" or "wechat-video" or "faketcp")
-        {
-            o["protocol"] = proto;
-        }
-
+        // The link's protocol (udp, faketcp, wechat-video) has no sing-box field: sing-box speaks
+        // hysteria over UDP only and refuses unknown keys.
         o["tls"] = BuildTlsObject(h.Sni ?? h.Host, null, null, "tls", null, null, h.Insecure);
         return o;
     }
