@@ -19,8 +19,10 @@ public static class ProxyUriParser
         };
 
         // A link that is not an absolute URI feeds only the stored profile name into the display.
-        // Protocol, host, port and tags keep their defaults.
-        if (!Uri.TryCreate(profile.Uri, UriKind.Absolute, out var uri))
+        // Protocol, host, port and tags keep their defaults. A padded vmess link is no valid URI
+        // either, but the vmess case reads the link itself, so its bare scheme stands in.
+        if (!Uri.TryCreate(profile.Uri, UriKind.Absolute, out var uri)
+            && !(VmessShareLinkParser.TryParse(profile.Uri, out _) && Uri.TryCreate("vmess:", UriKind.Absolute, out uri)))
         {
             var (code, name) = ProfileDisplayNameHelper.Normalize(profile.Name);
             item.CountryCode = code ?? "";

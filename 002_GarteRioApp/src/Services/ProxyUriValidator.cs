@@ -12,6 +12,7 @@ public static class ProxyUriValidator
         "vmess",
         "ss",
         "hysteria2",
+        "hysteria",
         "trojan",
         "hy2"
     ];
@@ -22,8 +23,9 @@ public static class ProxyUriValidator
             return false;
 
         // The input is trimmed before parsing, so surrounding whitespace does not reject a link.
+        // A padded vmess link ("==" in its base64) is no valid URI; its own parser reads it.
         if (!Uri.TryCreate(uri.Trim(), UriKind.Absolute, out var parsed))
-            return false;
+            return VmessShareLinkParser.TryParse(uri, out _);
 
         return SupportedSchemes.Contains(parsed.Scheme, StringComparer.OrdinalIgnoreCase);
     }

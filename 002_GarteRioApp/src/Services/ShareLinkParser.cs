@@ -20,14 +20,15 @@ namespace GarteRio.App.Services
                 return false;
             }
 
-            // Only a trimmed absolute URI has a scheme to switch on; the untrimmed original is
-            // what the protocol parser receives.
-            if (!Uri.TryCreate(shareLink.Trim(), UriKind.Absolute, out var uri))
+            // The scheme is the trimmed text before "://"; it is not read through Uri, which refuses
+            // a padded vmess link. The untrimmed original is what the protocol parser receives.
+            var schemeEnd = shareLink.Trim().IndexOf("://", StringComparison.Ordinal);
+            if (schemeEnd <= 0)
             {
                 return false;
             }
 
-            switch (uri.Scheme.ToLowerInvariant())
+            switch (shareLink.Trim()[..schemeEnd].ToLowerInvariant())
             {
                 case "vless":
                     if (VlessShareLinkParser.TryParse(shareLink, out var vless))
