@@ -41,9 +41,9 @@ public static class SubscriptionCuration
         if (scheme is "ss" or "ssr" or "tuic") return -1;
         if (scheme != "vless") return 3;                             // never ours to drop
         var q = ParseQuery(uri);
-        // A link with no security key is read as "none".
+        // A link with no security key is read as "none", and one with no type as "tcp".
         string security = q.GetValueOrDefault("security", "none").ToLowerInvariant();
-        string transport = q.GetValueOrDefault("type", "").ToLowerInvariant();
+        string transport = q.GetValueOrDefault("type", "tcp").ToLowerInvariant();
         string flow = q.GetValueOrDefault("flow", "").ToLowerInvariant();
         if (security is "none" or "tls")
             return transport == "tcp" ? 0 : 3;
