@@ -70,9 +70,9 @@ public static class ProfileDisplayNameHelper
         if (string.IsNullOrWhiteSpace(name))
             name = AppLocalization.T("profile_default_name");
 
-        // The ID is appended with no separator.
+        // The ID is appended after a " · " separator.
         if (!string.IsNullOrWhiteSpace(providerId))
-            name += providerId;
+            name += " · " + providerId;
 
         return (country, name);
     }
@@ -86,8 +86,9 @@ public static class ProfileDisplayNameHelper
         return match.Groups[1].Value.Trim();
     }
 
+    /// <summary>The separator left before the ID ("Germany 1 | id=…") goes with it.</summary>
     private static string StripProviderId(string value)
-        => ProviderIdRegex.Replace(value, " ").Trim();
+        => ProviderIdRegex.Replace(value, " ").Trim().TrimEnd('|', '-').Trim();
 
     private static readonly Regex VkEncodingRegex = new(
         @"\s*VK\s+ENCODING\s*-*\s*",
