@@ -154,13 +154,13 @@ public sealed class VpnProxyService : IAsyncDisposable
             // xray.exe is passed to the builder, so Xray's own traffic is not captured by the
             // adapter it feeds.
             var singBoxConfig = SingBoxConfigBuilder.BuildTunClientConfigViaLocalSocks(
-                "172.19.0.1/30", XraySocksPort, 9000, routingProfile, appFilter,
+                "127.0.0.1", XraySocksPort, 9000, routingProfile, appFilter,
                 ["xray.exe"]);
             await _singBoxTun.StartAsync(singBoxConfig, progress, cancellationToken);
             return;
         }
 
-        var tunnelConfig = HevSocks5TunnelConfigBuilder.Build(XraySocksPort, "172.19.0.1/30", 9000);
+        var tunnelConfig = HevSocks5TunnelConfigBuilder.Build(XraySocksPort, "127.0.0.1", 9000);
         await _tunnel.StartAsync(tunnelConfig, progress, cancellationToken);
         // Routes are applied only after the tunnel is up; the server host is passed in.
         await _tunRoutes.ApplyAsync(parsed.Host, progress, cancellationToken);
