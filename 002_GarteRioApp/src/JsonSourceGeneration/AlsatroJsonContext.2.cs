@@ -347,7 +347,7 @@ namespace JsonSourceGeneration
                 {
                     ObjectCreator = () => new global::GarteRio.App.Models.AlsatroNotificationDto(),
                     ObjectWithParameterizedConstructorCreator = null,
-                    PropertyMetadataInitializer = _ => AlsatroJsonContext.CreateMeDtoPropertyInfos(options),
+                    PropertyMetadataInitializer = _ => AlsatroJsonContext.CreateNotificationDtoPropertyInfos(options),
                     ConstructorParameterMetadataInitializer = null,
                     SerializeHandler = this.WriteNotificationDto
                 };

@@ -180,3 +180,55 @@ public sealed class AlsatroTariffDto
 
     public string PriceLabel { get; set; } = string.Empty;
 }
+
+public sealed class AlsatroEntitlements
+{
+    public bool Dpi { get; set; }
+
+    public bool Telegram { get; set; }
+
+    public bool Vpn { get; set; }
+}
+
+public sealed class AlsatroDeviceInfo
+{
+    public string Os { get; set; } = string.Empty;
+
+    public int OsMajor { get; set; }
+
+    public string Model { get; set; } = string.Empty;
+}
+
+public sealed class AlsatroLinkStartRequest
+{
+    public string Code { get; set; } = string.Empty;
+
+    public string Hwid { get; set; } = string.Empty;
+
+    public AlsatroDeviceInfo Device { get; set; } = new();
+}
+
+/// <summary>
+/// Answer to both link-start and login: a token pair plus the account it opens.
+/// </summary>
+public sealed class AlsatroLinkStartResponse
+{
+    public string AccessToken { get; set; } = string.Empty;
+
+    public string RefreshToken { get; set; } = string.Empty;
+
+    public AlsatroMeDto? Me { get; set; }
+}
+
+public sealed class AlsatroCheckoutResponse
+{
+    public Guid OrderId { get; set; }
+
+    public string ConfirmationUrl { get; set; } = string.Empty;
+
+    public int AmountRub { get; set; }
+
+    public string Tariff { get; set; } = string.Empty;
+
+    public string TariffDisplay { get; set; } = string.Empty;
+}

@@ -3,8 +3,8 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization.Metadata;
 using GarteRio.App.Models;
-using GarteRio.App.Payments;
 using JsonSourceGeneration;
 
 namespace GarteRio.App.Services;
@@ -94,6 +94,37 @@ public sealed partial class AlsatroApiClient
         AddAuthorization(request, accessToken);
         AddDeviceIdentity(request);
         return await SendJsonAsync(request, Json.AlsatroMeDto, ct);
+    }
+
+    /// <summary>
+    /// On a 401 the refresh token is spent once for a new pair and the call is retried once with
+    /// it; the new pair is returned so the caller can save it. A second 401 reaches the caller.
+    /// </summary>
+    public async Task<(AlsatroMeDto Me, (string Access, string Refresh)? Refreshed)> GetMeAsync(
+        string accessToken,
+        string refreshToken,
+        CancellationToken ct)
+    {
+        try
+        {
+            return (await GetMeAsync(accessToken, ct), null);
+        }
+        catch (AlsatroApiException ex) when (ex.StatusCode == (int)HttpStatusCode.Unauthorized)
+        {
+            var refreshed = await RefreshAsync(refreshToken, ct);
+            return (await GetMeAsync(refreshed.AccessToken, ct), refreshed);
+        }
+    }
+
+    /// <summary>
+    /// Ends the session on the server; both tokens of the pair stop working.
+    /// </summary>
+    public async Task LogoutAsync(string accessToken, CancellationToken ct = default)
+    {
+        using var request = new HttpRequestMessage(HttpMethod.Post, "hub/logout");
+        AddAuthorization(request, accessToken);
+        AddDeviceIdentity(request);
+        await SendCheckedAsync(request, ct);
     }
 
     public async Task<IReadOnlyList<AlsatroTariffDto>> GetTariffsAsync(CancellationToken ct)
@@ -341,6 +372,15 @@ public sealed partial class AlsatroApiClient
         }
 
         return body;
+    }
+
+    /// <summary>
+    /// A JSON "null" body comes back as null, which the list calls turn into an empty list.
+    /// </summary>
+    private async Task<T> SendJsonAsync<T>(HttpRequestMessage request, JsonTypeInfo<T> typeInfo, CancellationToken ct)
+    {
+        var body = await SendForStringAsync(request, ct);
+        return JsonSerializer.Deserialize(body, typeInfo)!;
     }
 
     private static readonly AlsatroJsonContext Json = AlsatroJsonContext.Default;

@@ -25,7 +25,7 @@ public sealed class AuthSessionService
 
         // The whole request runs inside the connectivity guard, so the delegate may run more than
         // once; it builds its own client each time and uses the guard's token.
-        return await NetworkConnectivityGuard.ExecuteWithRepairAsync(
+        return await NetworkConnectivityGuard.ExecuteWithNetworkRepairAsync(
             async token =>
             {
                 var api = new AlsatroApiClient(baseUrl);
@@ -62,7 +62,7 @@ public sealed class AuthSessionService
     {
         var baseUrl = await GetApiBaseUrlAsync(ct).ConfigureAwait(false);
 
-        return await NetworkConnectivityGuard.ExecuteWithRepairAsync(
+        return await NetworkConnectivityGuard.ExecuteWithNetworkRepairAsync(
             async token =>
             {
                 var api = new AlsatroApiClient(baseUrl);
@@ -79,7 +79,7 @@ public sealed class AuthSessionService
     {
         var baseUrl = await GetApiBaseUrlAsync(ct).ConfigureAwait(false);
 
-        return await NetworkConnectivityGuard.ExecuteWithRepairAsync(
+        return await NetworkConnectivityGuard.ExecuteWithNetworkRepairAsync(
             async token =>
             {
                 var api = new AlsatroApiClient(baseUrl);
