@@ -32,7 +32,7 @@ public static class ApiDefaults
 
 public static class AlsatroEndpoints
 {
-    public const string ConfigFileDescription = "настройках приложения (AlsatroApiBaseUrl)";
+    public const string ConfigFileDescription = "settings.json (AlsatroApiBaseUrl)";
 }
 
 public static class AlsatroAudit
