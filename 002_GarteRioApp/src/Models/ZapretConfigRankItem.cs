@@ -1,10 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using GarteRio.Text;
-using MediaBrush = System.Windows.Media.Brush;
-using MediaColor = System.Windows.Media.Color;
-using MediaColors = System.Windows.Media.Colors;
-using MediaColorConverter = System.Windows.Media.ColorConverter;
-using MediaSolidColorBrush = System.Windows.Media.SolidColorBrush;
 
 namespace GarteRio.App.Models;
 
