@@ -1,11 +1,12 @@
 namespace GarteRio.App.Services;
 
 /// <summary>
-/// Дополняет список движка доменами Roblox из встроенного ассета.
+/// Дополняет список движка доменами Roblox из встроенного ассета. Патч игр исключает этот список
+/// из обработки (Phrases.RobloxExcludeFragment).
 /// </summary>
 public static class DpiRobloxListEnhancer
 {
-    private const string BuiltinDomainsFileName = "dpi-roblox-domains.txt";
+    private const string BuiltinDomainsFileName = "list-roblox.txt";
 
     public static void EnsureRobloxDomains(string engineRoot) =>
         DpiUserListMerger.MergeFromAsset(
