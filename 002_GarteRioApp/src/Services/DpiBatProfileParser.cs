@@ -22,7 +22,7 @@ public static class DpiBatProfileParser
     /// winws.exe is captured as arguments.
     /// </summary>
     private static readonly Regex WinwsInvokeRegex = new(
-        @"start\s+""zapret:\s*""[^""]*""\s+/min\s+""[^""]*winws\.exe""\s+(?<args>.+)",
+        @"start\s+""zapret:[^""]*""\s+/min\s+""[^""]*winws\.exe""\s+(?<args>.+)",
         RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.Singleline);
 
     public static IReadOnlyList<string> ParseWinwsArgs(string engineRoot, string batFileName)
