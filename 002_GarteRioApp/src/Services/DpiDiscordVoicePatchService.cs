@@ -56,7 +56,7 @@ public static class DpiDiscordVoicePatchService
         result = result.Replace(FixedWwwGoogleBin, FixedDbankcloudBin, StringComparison.Ordinal);
         result = DiscordVoiceDirectoryPhaseRegex.Replace(
             result,
-            m => m.Groups["indent"].Value + DirectoryPhase);
+            m => m.Groups["indent"].Value + DirectoryPhase + " --new");
         return result;
     }
 
