@@ -12,7 +12,7 @@ public static class DpiGamesPatchService
     private const string GamesIpsetBackup = "ipset-all.txt.backup";
 
     private static readonly Regex ArgsLineRegex = new(
-        @"^(?<indent>\s*(?:set\s+)?ARGS=)(?<body>.+?)(?<suffix>\s*\^?\s*)$",
+        @"^(?<indent>\s*(?:set\s+)?ARGS=)(?<body>.+?)(?<suffix>\s*)$",
         RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Compiled);
 
     private static readonly Regex StreamLineRegex = new(
