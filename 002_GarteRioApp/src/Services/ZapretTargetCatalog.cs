@@ -54,7 +54,7 @@ public static class ZapretTargetCatalog
             return new ZapretTarget { Name = name, PingHost = hostOnly };
         }
 
-        var normalized = raw.Replace("https://www", "", StringComparison.OrdinalIgnoreCase)
+        var normalized = raw.Replace("http://", "", StringComparison.OrdinalIgnoreCase)
             .Replace("https://", "", StringComparison.OrdinalIgnoreCase);
         var pathIndex = normalized.IndexOf('/');
         if (pathIndex >= 0)
