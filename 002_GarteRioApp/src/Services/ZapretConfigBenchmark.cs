@@ -73,11 +73,11 @@ public sealed class ZapretConfigBenchmark
             quickStack.Add((file, i, result));
         }
 
-        // The comparer passes its arguments swapped, and the result is descending. Finalists are
-        // the first FinalistLimit entries in that order, or all of them when there are fewer
-        // configs.
+        // The comparer passes its arguments swapped, so ascending order puts the best first.
+        // Finalists are the first FinalistLimit entries in that order, or all of them when there
+        // are fewer configs.
         var finalists = quickStack
-            .OrderByDescending(s => s.Result, Comparer<StandardBenchmarkResult>.Create((a, b) =>
+            .OrderBy(s => s.Result, Comparer<StandardBenchmarkResult>.Create((a, b) =>
                 BenchmarkScoring.Compare(b, a)))
             .Take(Math.Min(FinalistLimit, quickStack.Count))
             .Select(s => (s.File, s.VariantIndex))
