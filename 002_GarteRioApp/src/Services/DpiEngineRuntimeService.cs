@@ -142,7 +142,7 @@ public sealed class DpiEngineRuntimeService
                 throw new InvalidOperationException("Engine install finished but runtime layout is incomplete.");
             }
 
-            throw new InvalidOperationException("Engine install finished but runtime layout is incomplete.");
+            return runtimeRoot;
         }
 
         SaveMeta(new InstalledState { Tag = release.Tag, InstalledUtc = DateTime.UtcNow });
