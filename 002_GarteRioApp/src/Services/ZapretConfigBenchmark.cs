@@ -64,8 +64,8 @@ public sealed class ZapretConfigBenchmark
 
             progress.Report($"{StringTable.LabVariantRunning}{variantName}{StringTable.CounterOpen}{i + 1}{StringTable.CounterOf}{totalConfigs}{StringTable.LabVariantPingStart}");
 
-            // The quick pass uses a subset of targets, a shorter settle time and 4 attempts. The
-            // lab pass uses all targets, a longer settle time and 3 attempts.
+            // The quick pass uses a subset of targets, a shorter settle time and 4 targets probed at
+            // once. The lab pass uses all targets, a longer settle time and 3 at once.
             var result = await RunOneSessionAsync(
                 engineRoot, file, quickTargets, QuickTimeoutMs, 4, progress,
                 cancellationToken).ConfigureAwait(false);
@@ -171,7 +171,7 @@ public sealed class ZapretConfigBenchmark
         string file,
         IReadOnlyList<ZapretTarget> targets,
         int timeoutMs,
-        int attempts,
+        int maxParallel,
         IProgress<string> progress,
         CancellationToken cancellationToken)
     {
@@ -190,7 +190,7 @@ public sealed class ZapretConfigBenchmark
 
             var result = await _tester.RunStandardBenchmarkAsync(
                 targets, progress, cancellationToken,
-                attempts).ConfigureAwait(false);
+                maxParallel).ConfigureAwait(false);
 
             return result;
         }
