@@ -15,7 +15,7 @@ public sealed class DpiEngineService
 
     public string RuntimeRoot => _runtime.RuntimeRoot;
 
-    public string GetInstalledTag() => _runtime.GetInstalledTag();
+    public string? GetInstalledTag() => _runtime.GetInstalledTag();
 
     public Task<DpiUpdateCheckResult> CheckForUpdateAsync(CancellationToken cancellationToken = default) =>
         _runtime.CheckForUpdateAsync(cancellationToken);
@@ -23,7 +23,7 @@ public sealed class DpiEngineService
     /// <summary>
     /// Returns the engine root that the profile, start and stop calls take as their argument.
     /// </summary>
-    public Task<string> EnsureReadyAsync(IProgress<string> progress, CancellationToken cancellationToken) =>
+    public Task<string> EnsureReadyAsync(IProgress<string>? progress, CancellationToken cancellationToken) =>
         _runtime.EnsureReadyAsync(progress, cancellationToken);
 
     public IReadOnlyList<string> DiscoverProfiles() => _runtime.DiscoverProfiles();
