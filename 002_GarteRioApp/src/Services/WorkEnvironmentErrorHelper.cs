@@ -103,15 +103,6 @@ public static class WorkEnvironmentErrorHelper
 
         // Checks run in order and the first match wins. Put more specific patterns before broad
         // ones such as "drivers".
-        if (raw.Contains("WinDivert", StringComparison.OrdinalIgnoreCase)
-            || raw.Contains("WinDivert64", StringComparison.OrdinalIgnoreCase)
-            || raw.Contains("windivert.dll", StringComparison.OrdinalIgnoreCase)
-            || raw.Contains("drivers", StringComparison.OrdinalIgnoreCase))
-            return ErrorCatalog.Log(
-                "Falha ao iniciar o bypass DPI",
-                ErrorCatalog.DpiDriverProblem,
-                raw);
-
         if (raw.Contains("Error 577", StringComparison.OrdinalIgnoreCase)
             || raw.Contains("31/hash/windivert64", StringComparison.OrdinalIgnoreCase)
             || raw.Contains("577", StringComparison.OrdinalIgnoreCase))
@@ -130,6 +121,15 @@ public static class WorkEnvironmentErrorHelper
             return ErrorCatalog.Log(
                 "Falha ao iniciar o bypass DPI",
                 ErrorCatalog.DpiServiceBlocked,
+                raw);
+
+        if (raw.Contains("WinDivert", StringComparison.OrdinalIgnoreCase)
+            || raw.Contains("WinDivert64", StringComparison.OrdinalIgnoreCase)
+            || raw.Contains("windivert.dll", StringComparison.OrdinalIgnoreCase)
+            || raw.Contains("drivers", StringComparison.OrdinalIgnoreCase))
+            return ErrorCatalog.Log(
+                "Falha ao iniciar o bypass DPI",
+                ErrorCatalog.DpiDriverProblem,
                 raw);
 
         if (raw.Contains("0x80070005", StringComparison.OrdinalIgnoreCase)
