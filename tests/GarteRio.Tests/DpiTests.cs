@@ -80,6 +80,22 @@ public sealed class DpiTests : IDisposable
     }
 
     [Fact]
+    public void VariantList_ShowsTheProfilesInNumberOrder_AndKeepsRowsOfTheSameProfiles()
+    {
+        foreach (var name in new[] { "general.bat", "general (ALT10).bat", "general (ALT2).bat", "service.bat" })
+            WriteProfile(name, Profile);
+        var ranks = new ObservableCollection<ZapretConfigRankItem>();
+
+        DpiVariantListHelper.PopulateFromEngine(_root, ranks, forceReload: true);
+        ranks[0].HttpOk = 5;
+        DpiVariantListHelper.PopulateFromEngine(_root, ranks, forceReload: false);
+
+        Assert.Equal(["general (ALT2).bat", "general (ALT10).bat", "general.bat"], ranks.Select(r => r.FileName));
+        Assert.Equal(DpiVariantListHelper.FormatVariantLabel("general (ALT10).bat", 1), ranks[1].DisplayName);
+        Assert.Equal(5, ranks[0].HttpOk);
+    }
+
+    [Fact]
     public async Task StartedProfile_RunsWinwsWithItsArguments_UntilStopped()
     {
         WriteProfile("general.bat", Profile);
