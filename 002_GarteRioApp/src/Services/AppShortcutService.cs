@@ -35,13 +35,13 @@ public static class AppShortcutService
             }
         }
 
-        var executablePath = Path.Combine(installDir, "GarteRio.App.exe");
+        var executablePath = Path.Combine(installDir, "GarteRio.exe");
         return File.Exists(executablePath) ? executablePath : installDir;
     }
 
     public static void RefreshAllShortcuts(string installDir)
     {
-        var executablePath = Path.Combine(installDir, "GarteRio.App.exe");
+        var executablePath = Path.Combine(installDir, "GarteRio.exe");
 
         // Without the executable there is nothing to point a shortcut at, so no shortcut is
         // touched and the shell is not notified.
@@ -63,7 +63,7 @@ public static class AppShortcutService
 
         var startMenuShortcutPath = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.StartMenu),
-            @"Programs\GarteRio",
+            "Programs",
             $"{AppDisplayName}.lnk");
         // The Start menu shortcut is always written, creating it if absent.
         CreateOrUpdateShortcut(startMenuShortcutPath, executablePath, installDir);

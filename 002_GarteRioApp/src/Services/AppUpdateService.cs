@@ -269,11 +269,11 @@ public sealed class AppUpdateService {
         // Each run extracts into a fresh GUID folder, so overwriteFiles only matters for duplicate
         // entries inside the archive.
         ZipFile.ExtractToDirectory(zipPath, extractDir, overwriteFiles: true);
-        // The script restarts GarteRio.App.exe from the install folder, so a package without it is
+        // The script restarts GarteRio.exe from the install folder, so a package without it is
         // rejected before anything is copied.
-        if (!File.Exists(Path.Combine(extractDir, "GarteRio.App.exe"))) {
+        if (!File.Exists(Path.Combine(extractDir, "GarteRio.exe"))) {
             throw new InvalidOperationException(
-                 "Update package does not contain required executable GarteRio.App.exe.");
+                 "Update package does not contain required executable GarteRio.exe.");
         }
 
         // The update script lives in the writable temp directory instead of next to the executable.
@@ -314,7 +314,7 @@ if "!APP_DIR_NORM:~-1!" neq "\" set "APP_DIR_NORM=!APP_DIR_NORM!\"
 if "!UPDATE_DIR_NORM:~-1!" neq "\" set "UPDATE_DIR_NORM=!UPDATE_DIR_NORM!\"
 timeout /t 2 /nobreak >nul
 xcopy /e /y /q /i "!UPDATE_DIR_NORM!*" "!APP_DIR_NORM!" >nul 2>&1
-start "" "!APP_DIR_NORM!GarteRio.App.exe"
+start "" "!APP_DIR_NORM!GarteRio.exe"
 rmdir /s /q "!UPDATE_DIR_NORM!"
 del "%~f0"
 endlocal
@@ -413,13 +413,13 @@ endlocal
     }
 
     private async Task<(string filename, string sha256)> ReadAndVerifyMetadataAsync(string downloadUrl, CancellationToken ct) {
-        int separatorIndex = downloadUrl.IndexOf("/", StringComparison.OrdinalIgnoreCase);
+        int separatorIndex = downloadUrl.LastIndexOf('/');
         if (separatorIndex < 0) {
             throw new InvalidOperationException(
                 "Cannot derive metadata URL (missing / in downloadUrl).");
         }
 
-        // The metadata URL is built from everything before the first '/' in downloadUrl, so the
+        // The metadata URL is built from everything before the last '/' in downloadUrl, so the
         // manifest read here is the one the signature covers; the filename it returns replaces the
         // one in downloadUrl.
         string metadataUrl = $"{downloadUrl[..separatorIndex]}/latest.json";

@@ -21,6 +21,19 @@ public sealed record ErrorEntry(string Code, string Area, string Title, string C
 /// </summary>
 public static class ErrorCatalog
 {
+    public const string VpnTunBlocked = "VPN_TUN_BLOCKED";
+    public const string VpnLockedFiles = "VPN_LOCKED_FILES";
+    public const string ServicesConflict = "VPN_SERVICES_CONFLICT";
+    public const string RestartRecommended = "VPN_RESTART_RECOMMENDED";
+    public const string VpnServerUnreachable = "VPN_SERVER_UNREACHABLE";
+    public const string DpiDriverProblem = "DPI_DRIVER_PROBLEM";
+    public const string DpiSignatureInvalid = "DPI_SIGNATURE_INVALID";
+    public const string DpiServiceBlocked = "DPI_SERVICE_BLOCKED";
+    public const string DpiAccessDenied = "DPI_ACCESS_DENIED";
+
+    /// <summary>Shown as is for a cancelled operation, which is not an error.</summary>
+    public const string OperationCancelled = "The operation was cancelled.";
+
     /// <summary>
     /// Order matters only for duplicates: Find returns the first entry with a matching code, so a
     /// repeated code shadows later ones.
@@ -46,6 +59,15 @@ public static class ErrorCatalog
         new ErrorEntry("CORE_PORT_CONFLICT", "Core", "Core port conflict", "A required local port is occupied.", ["Change port.", "Close conflicting process."], "Inspect core-log.txt"),
         new ErrorEntry("CORE_NO_OUTBOUND", "Core", "No outbound selected", "No active outbound is selected.", ["Open the detailed log for this area.", "Select a node."], "Inspect core-log.txt"),
         new ErrorEntry("CONFIG_RENDER_FAILED", "Configuration", "Config render failed", "The GarteRio configuration could not be generated.", ["Close proxy apps."], "Inspect core-log.txt"),
+        new ErrorEntry(VpnTunBlocked, "VPN", "TUN adapter blocked", "Windows or an antivirus refused the WinTun driver, or the session is read-only.", ["Allow GarteRio in the antivirus or pause its protection.", "Run GarteRio as administrator.", "Retry in proxy mode."], "Inspect core-log.txt"),
+        new ErrorEntry(VpnLockedFiles, "VPN", "Engine files in use", "An engine file is held by another process, often a previous run or an update in progress.", ["Close other VPN and DPI apps.", "Restart GarteRio.", "Restart Windows and retry."], "Inspect core-log.txt"),
+        new ErrorEntry(ServicesConflict, "VPN", "Conflicting VPN or DPI software", "Another VPN, proxy or DPI tool is running and holds the network.", ["Close the programs listed in the log.", "Retry the connection."], "Inspect connection-log.txt"),
+        new ErrorEntry(RestartRecommended, "VPN", "Windows restart recommended", "The network adapter registry state is stale.", ["Restart Windows.", "Retry the connection."], "Inspect core-log.txt"),
+        new ErrorEntry(VpnServerUnreachable, "VPN", "Server unreachable", "The server did not answer or the connection was dropped.", ["Check the internet connection.", "Try another node.", "Retry later."], "Inspect connection-log.txt"),
+        new ErrorEntry(DpiDriverProblem, "DPI", "WinDivert driver problem", "The WinDivert packet driver could not be loaded or is missing.", ["Run GarteRio as administrator.", "Close other DPI tools that use WinDivert.", "Update the DPI components."], "Inspect connection-log.txt"),
+        new ErrorEntry(DpiSignatureInvalid, "DPI", "Driver signature rejected", "Windows rejected the WinDivert driver signature (error 577).", ["Install the latest Windows updates.", "Turn off test-signing or driver blocking tools.", "Restart Windows and retry."], "Inspect connection-log.txt"),
+        new ErrorEntry(DpiServiceBlocked, "DPI", "DPI service blocked", "An antivirus or a read-only session blocked the DPI service.", ["Allow GarteRio in the antivirus or pause its protection.", "Run GarteRio as administrator."], "Inspect connection-log.txt"),
+        new ErrorEntry(DpiAccessDenied, "DPI", "Access denied", "GarteRio lacks the rights to start the DPI driver or write its files.", ["Run GarteRio as administrator.", "Check the antivirus quarantine."], "Inspect error-log.txt"),
     ];
 
     /// <summary>

@@ -128,7 +128,7 @@ public static class InstallGuard
             // current path, so a disabled autostart is not turned back on.
             if (current is not null && !current.Contains(CurrentExe, StringComparison.OrdinalIgnoreCase))
             {
-                key!.SetValue(AppBranding.AutostartValueName, $"\"{CurrentExe}\"");
+                key!.SetValue(AppBranding.AutostartValueName, $"\"{CurrentExe}\" {AutostartLaunchHelper.AutostartArgument}");
                 AppSessionLog.Instance.Info(AppBranding.LauncherLogTag, "Автозапуск синхронизирован с текущей установкой.");
             }
 
@@ -174,8 +174,8 @@ public static class InstallGuard
     {
         try
         {
-            using var key = Registry.CurrentUser.OpenSubKey($@"Software\{AppBranding.CompanyName}\{AppBranding.InstallerProductSlug}");
-            if (key?.GetValue("InstallPath") is string dir && !string.IsNullOrWhiteSpace(dir))
+            using var key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + AppId);
+            if (key?.GetValue("InstallLocation") is string dir && !string.IsNullOrWhiteSpace(dir))
             {
                 var candidate = Path.Combine(dir, AppBranding.MainExeName);
                 if (File.Exists(candidate))
