@@ -9,6 +9,7 @@ using System.Text;
 using System.Text.Json;
 using GarteRio.App.Models;
 using GarteRio.App.Services;
+using GarteRio.Text;
 using Xunit;
 
 namespace GarteRio.Tests;
@@ -107,6 +108,46 @@ public class SystemServicesTests
         third.ConfigurePersistence(path);
         Assert.False(third.TryRestoreUnread());
         Directory.Delete(dir, true);
+    }
+
+    [Fact]
+    public void ApiErrorsReadAsUserTexts()
+    {
+        Assert.Equal(StringTable.MessageA2(), AppUserErrors.FromException(new AlsatroApiException("unauthorized", 401)));
+        Assert.Equal(StringTable.MessageA1(), AppUserErrors.FromException(new AlsatroApiException("rejected", 400, StringTable.ApiCode1())));
+        Assert.Equal(StringTable.MessageN1(), AppUserErrors.FromException(new HttpRequestException("connection refused")));
+    }
+
+    [Fact]
+    public void EnvironmentErrorsReadAsCatalogueEntries()
+    {
+        var tun = WorkEnvironmentErrorHelper.ExplainVpn(new UnauthorizedAccessException("Access is denied."));
+        Assert.Contains(ErrorCatalog.Find(ErrorCatalog.VpnTunBlocked)!.Title, tun);
+        var dpi = WorkEnvironmentErrorHelper.ExplainDpi(new IOException("Failed to open the WinDivert device"));
+        Assert.Contains(ErrorCatalog.Find(ErrorCatalog.DpiDriverProblem)!.Title, dpi);
+        var server = WorkEnvironmentErrorHelper.ExplainGeneric(new HttpRequestException("No route to host"));
+        Assert.Contains(ErrorCatalog.Find(ErrorCatalog.VpnServerUnreachable)!.Title, server);
+        Assert.Equal(ErrorCatalog.OperationCancelled, WorkEnvironmentErrorHelper.ExplainGeneric(new TaskCanceledException()));
+    }
+
+    [Fact]
+    public void VpnFailureNamesARunningConflictingProgram()
+    {
+        var dir = Directory.CreateTempSubdirectory("garterio-conflict-").FullName;
+        var fake = Path.Combine(dir, "goodbyedpi");
+        File.CreateSymbolicLink(fake, "/bin/sleep");
+        using var process = Process.Start(fake, "30");
+        try
+        {
+            var text = WorkEnvironmentErrorHelper.ExplainVpn(new IOException("sing-box exited with code 1"));
+            Assert.Equal(ErrorCatalog.Message(ErrorCatalog.ServicesConflict), text);
+        }
+        finally
+        {
+            process.Kill();
+            process.WaitForExit();
+            Directory.Delete(dir, true);
+        }
     }
 
     /// <summary>latest.json (with an ETag) and the package, served on loopback as the update server would.</summary>
