@@ -131,6 +131,15 @@ public class SystemServicesTests
     }
 
     [Fact]
+    public void DpiSignatureAndBlockedServiceErrorsAreNotShadowedByTheBroadDriverCheck()
+    {
+        var signature = WorkEnvironmentErrorHelper.ExplainDpi(new IOException(@"C:\Windows\System32\CodeIntegrity 31/hash/windivert64.sys"));
+        Assert.Contains(ErrorCatalog.Find(ErrorCatalog.DpiSignatureInvalid)!.Title, signature);
+        var blocked = WorkEnvironmentErrorHelper.ExplainDpi(new IOException("WinDivert: Access is denied (kaspersky)"));
+        Assert.Contains(ErrorCatalog.Find(ErrorCatalog.DpiServiceBlocked)!.Title, blocked);
+    }
+
+    [Fact]
     public void VpnFailureNamesARunningConflictingProgram()
     {
         var dir = Directory.CreateTempSubdirectory("garterio-conflict-").FullName;
