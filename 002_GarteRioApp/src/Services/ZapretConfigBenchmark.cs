@@ -64,8 +64,8 @@ public sealed class ZapretConfigBenchmark
 
             progress.Report($"{StringTable.LabVariantRunning}{variantName}{StringTable.CounterOpen}{i + 1}{StringTable.CounterOf}{totalConfigs}{StringTable.LabVariantPingStart}");
 
-            // The quick pass uses a subset of targets, a shorter settle time and 4 attempts. The
-            // lab pass uses all targets, a longer settle time and 3 attempts.
+            // The quick pass uses a subset of targets, a shorter settle time and 4 targets probed at
+            // once. The lab pass uses all targets, a longer settle time and 3 at once.
             var result = await RunOneSessionAsync(
                 engineRoot, file, quickTargets, QuickTimeoutMs, 4, progress,
                 cancellationToken).ConfigureAwait(false);
@@ -73,11 +73,11 @@ public sealed class ZapretConfigBenchmark
             quickStack.Add((file, i, result));
         }
 
-        // The comparer passes its arguments swapped, and the result is descending. Finalists are
-        // the first FinalistLimit entries in that order, or all of them when there are fewer
-        // configs.
+        // The comparer passes its arguments swapped, so ascending order puts the best first.
+        // Finalists are the first FinalistLimit entries in that order, or all of them when there
+        // are fewer configs.
         var finalists = quickStack
-            .OrderByDescending(s => s.Result, Comparer<StandardBenchmarkResult>.Create((a, b) =>
+            .OrderBy(s => s.Result, Comparer<StandardBenchmarkResult>.Create((a, b) =>
                 BenchmarkScoring.Compare(b, a)))
             .Take(Math.Min(FinalistLimit, quickStack.Count))
             .Select(s => (s.File, s.VariantIndex))
@@ -171,7 +171,7 @@ public sealed class ZapretConfigBenchmark
         string file,
         IReadOnlyList<ZapretTarget> targets,
         int timeoutMs,
-        int attempts,
+        int maxParallel,
         IProgress<string> progress,
         CancellationToken cancellationToken)
     {
@@ -190,7 +190,7 @@ public sealed class ZapretConfigBenchmark
 
             var result = await _tester.RunStandardBenchmarkAsync(
                 targets, progress, cancellationToken,
-                attempts).ConfigureAwait(false);
+                maxParallel).ConfigureAwait(false);
 
             return result;
         }
