@@ -77,20 +77,15 @@ public partial class App : Application
     }
 
     /// <summary>
-    /// A Windows-start launch stays in the tray, and so does every start once the loaded settings
-    /// ask for it (StartMinimizedToTray); otherwise the window is shown.
+    /// A Windows-start launch stays in the tray, and so does every start the saved settings ask to
+    /// (StartMinimizedToTray); they are read before the window would show, so it never flashes.
     /// </summary>
     private static async Task StartAsync(MainWindow window, MainViewModel vm)
     {
-        var hidden = AutostartLaunchHelper.IsAutostartLaunch();
-        if (!hidden)
+        var settings = await new AppSettingsStore().LoadAsync();
+        if (!AutostartLaunchHelper.IsAutostartLaunch() && !settings.StartMinimizedToTray)
             window.Show();
         await vm.StartAsync();
-        if (!hidden && vm.StartMinimizedToTray)
-        {
-            window.Hide();
-            window.ShowInTaskbar = false;
-        }
     }
 
     /// <summary>
