@@ -17,7 +17,7 @@ namespace GarteRio.App.ViewModels;
 
 public partial class MainViewModel
 {
-    [RelayCommand(CanExecute = nameof(CanExecuteConnect))]
+    [RelayCommand(CanExecute = nameof(CanConnect))]
     private async Task ConnectAsync()
     {
         // Collects progress and per-mode errors for this attempt only; a new instance is made on

@@ -163,7 +163,7 @@ public partial class MainViewModel : ObservableObject
             await ConnectCommand.ExecuteAsync(null);
     }
 
-    private async Task<AlsatroMeDto?> SyncAccountAsync(AlsatroApiClient api, CancellationToken ct)
+    private async Task<AlsatroMeDto?> TryGetMeWithSessionAsync(AlsatroApiClient api, CancellationToken ct)
     {
         if (authSession is null)
             return null;

@@ -13,6 +13,8 @@ namespace GarteRio.App.ViewModels;
 
 public partial class MainViewModel : ObservableObject
 {
+    private bool CanCheckSupportUpdates() => !IsBusy;
+
     [RelayCommand(CanExecute = nameof(CanCheckSupportUpdates))]
     private async Task OpenSupportShellAsync()
     {

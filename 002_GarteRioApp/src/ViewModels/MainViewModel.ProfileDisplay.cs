@@ -617,76 +617,7 @@ namespace GarteRio.App.ViewModels
         /// CanCheckAppUpdate.
         /// </summary>
         [RelayCommand(CanExecute = nameof(CanCheckAppUpdate))]
-        private Task CheckAppUpdateManuallyAsync() => PerformAppUpdateCheckAsync(forceRefresh: false);
-
-        /// <summary>
-        /// The busy and checking state is set first so the command is disabled before the network
-        /// call. On failure the UI is reset on the dispatcher and an AppUpdateStateException is
-        /// then thrown to the caller.
-        /// </summary>
-        private async Task PerformAppUpdateCheckAsync(bool forceRefresh)
-        {
-            AppReleaseInfo release;
-            IsAppUpdateBusy = true;
-            AppUpdateStatusKind = AppUpdateStatusKind.Checking;
-            NotifyTariffCommandsCanExecuteChanged();
-            try
-            {
-                release = await _appUpdateService.CheckForUpdateAsync().ConfigureAwait(false);
-            }
-            catch (Exception ex)
-            {
-                await Application.Current.Dispatcher.InvokeAsync(() =>
-                {
-                    AppUpdateHint = "Не удалось проверить обновления: " + ex.Message;
-                    LatestAppVersion = string.Empty;
-                    ShowAppUpdateBanner = false;
-                    SetAppUpdateUiState(AppUpdateState.CheckFailed);
-                    AppUpdateStatusKind = AppUpdateStatusKind.CheckFailed;
-                    IsAppUpdateBusy = false;
-                    NotifyTariffCommandsCanExecuteChanged();
-                    Toast.Show("Не удалось проверить обновления: " + ex.Message, AppToastKind.Error);
-                });
-                throw new AppUpdateStateException(AppUpdateState.CheckFailed, "Не удалось проверить обновления: " + ex.Message, ex);
-            }
-
-            // This runs on the UI thread. The check time is saved before any download, so a failed
-            // download still counts as a completed check for IsAppUpdateCheckDue. An available
-            // update is downloaded and installed at once.
-            await Application.Current.Dispatcher.InvokeAsync(async () =>
-            {
-                ApplyAppUpdateResult(release, forceRefresh);
-                settings.LastAppUpdateCheckUtc = DateTime.UtcNow;
-                PersistSettings();
-                IsAppUpdateBusy = false;
-                NotifyTariffCommandsCanExecuteChanged();
-                if (release.IsUpdateAvailable)
-                {
-                    try
-                    {
-                        ReleaseAssetInfo selectedAsset = await EnsureSelectedReleaseAssetAsync(release, CancellationToken.None).ConfigureAwait(false);
-                        await DownloadAndInstallAppUpdateAsync(release, selectedAsset).ConfigureAwait(false);
-                        SetAppUpdateUiState(AppUpdateState.RestartRequired);
-                    }
-                    catch (AppUpdateStateException ex)
-                    {
-                        AppUpdateHint = ex.Message;
-                        SetAppUpdateUiState(ex.State);
-                        Toast.Show(ex.Message, AppToastKind.Error);
-                    }
-                    catch (Exception ex)
-                    {
-                        AppUpdateHint = "Не удалось скачать обновление: " + ex.Message;
-                        SetAppUpdateUiState(AppUpdateState.DownloadFailed);
-                        Toast.Show(AppUpdateHint, AppToastKind.Error);
-                    }
-                }
-                else
-                {
-                    SetAppUpdateUiState(AppUpdateState.Idle);
-                }
-            });
-        }
+        private Task CheckAppUpdateManuallyAsync() => PerformAppUpdateCheckAsync(false);
 
         /// <summary>
         /// The banner is suppressed after a dismissal. The toast is shown at most once per

@@ -399,10 +399,8 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty]
     private string onboardingText = StringTable.gxm();
 
-    [ObservableProperty]
     private string proxyStatusText = StringTable.guh();
 
-    [ObservableProperty]
     private string telegramStatusText = StringTable.gws();
 
     [ObservableProperty]
@@ -471,6 +469,84 @@ public partial class MainViewModel : ObservableObject
     private readonly ObservableCollection<SimpleCountryItem> countryItems = new();
     private readonly ObservableCollection<string> extraItems = new();
     private readonly ObservableCollection<string> logLines = new();
+
+    // Account session, confirmation and session-log plumbing.
+    private AlsatroMeDto? accountProfile;
+    private AlsatroAuthSession? authSession;
+    private TaskCompletionSource<bool>? confirmCompletion;
+    private readonly UiDispatcherThrottle sessionLogThrottle;
+    private TaskCompletionSource<bool>? shellCloseCompletion;
+    private Action? exitForElevationRequested;
+
+    // Loops: auth polling, proxy subscription refresh, VPN pings, pending payment poll.
+    private CancellationTokenSource? proxyCancellation;
+    private CancellationTokenSource? proxySubscriptionCts;
+    private CancellationTokenSource? refreshVpnPingsCts;
+    private CancellationTokenSource? dnsCancellation;
+    private CancellationTokenSource? appUpdateLoopCts;
+
+    // Re-entrancy guards and small state (see the field notes in shared/gaps/mainvm.md).
+    private bool elevationPending;
+    private bool enforceEntitlements;
+    private bool isServiceAvailable;
+    private bool isDpiRunning;
+    private bool isAccountLoaded;
+    private bool isSyncing;
+    private bool isClosing;
+    private bool appUpdateBannerDismissed;
+    private bool appUpdateToastShown;
+    private string? cachedEmail;
+    private string? cachedEmailPassword;
+    private string? cachedCabinetHint;
+    private string? cachedNickname;
+    private string? apiBaseUrl;
+    private string? cachedMobileVpnUrl;
+    private string? pendingCode;
+    private IAsyncRelayCommand? refreshAccountCommand;
+    private IAsyncRelayCommand? saveAccountCommand;
+    private IAsyncRelayCommand? loginCommand;
+    private IAsyncRelayCommand? logoutCommand;
+    private IAsyncRelayCommand? linkDeviceCommand;
+
+    // Backing fields of the hand-written properties in MainViewModel.5.cs and .6.cs.
+    private bool isPingRunning;
+    private bool isFavorite;
+    private bool isSupportOpen;
+    private bool isLinkDeviceOpen;
+    private DpiUpdateStatus dpiUpdateStatus;
+    private bool isDpiUpdateCheckActive;
+    private double downloadProgress;
+    private bool isPaymentPending;
+    private bool isOfferVisible;
+    private bool isNewsVisible;
+    private bool isDnsEnabled;
+    private bool isTunnelActive;
+    private bool isRouteBusy;
+    private bool isTelemetryOn;
+    private bool isLogsVisible;
+    private bool isSettingsOpen;
+    private bool isSimpleMode;
+    private bool isAboutOpen;
+    private bool isSaveBusy;
+    private bool isRestartPending;
+    private AppUpdateStatusKind appUpdateStatus;
+    private double appUpdateProgress;
+    private bool isAppUpdating;
+    private bool isCheckBusy;
+    private bool isPublicIpShown;
+    private bool isViewReady;
+    private int activeTabIndex;
+    private AppShellView shellView;
+    private SupportViewModel? supportVm;
+    private ServiceLinksViewModel? serviceLinksVm;
+    private AuthViewModel? authVm;
+    private LoginViewModel? loginVm;
+    private LinkDeviceViewModel? linkDeviceVm;
+    private TelegramConnectionInfo? telegramInfo;
+    private bool isTelegramConnected;
+    private bool isLoginBusy;
+    private SimpleMode simpleMode;
+    private bool isSimpleModeChanging;
 
     public MainViewModel()
     {
