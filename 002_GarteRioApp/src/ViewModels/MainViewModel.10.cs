@@ -6,6 +6,7 @@ using GarteRio.App.Models;
 using GarteRio.App.Services;
 using GarteRio.Text;
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 
 namespace GarteRio.App.ViewModels;
 
@@ -19,7 +20,7 @@ public partial class MainViewModel : ObservableObject
         {
             var ss = Stopwatch.StartNew();
             ProxyStatusText = StringTable.jvh();
-            await SetTunnelEnabledAsync(false);
+            await RunBackgroundTaskAsync(false);
             AppSessionLog.Instance.Info(StringTable.jit(), $"{StringTable.jvi()}{ss.ElapsedMilliseconds}{StringTable.jsu()}");
 
             if (ConnectionState == ConnectionState.Connected && TgWsProxyEnabled)
@@ -29,7 +30,7 @@ public partial class MainViewModel : ObservableObject
                 await dpiSemaphore.WaitAsync();
                 try
                 {
-                    await RunDpiBenchmarkAsync(new Progress<string>(_ => { }), CancellationToken.None);
+                    await StartTelegramBridgeAsync(new Progress<string>(_ => { }), CancellationToken.None);
                     cachedCabinetHint = null;
                 }
                 catch (Exception ex)
@@ -49,7 +50,7 @@ public partial class MainViewModel : ObservableObject
 
         // Only the connected state goes on; an elevation request that returns true ends this call,
         // so setup is left to the elevated path.
-        if (ConnectionState != ConnectionState.Connected || await TryElevateAsync())
+        if (ConnectionState != ConnectionState.Connected || await EnsureAdminRightsAsync())
         {
             return;
         }
@@ -59,7 +60,7 @@ public partial class MainViewModel : ObservableObject
         await dpiSemaphore.WaitAsync();
         try
         {
-            if (VpnMode == VpnMode.Routed)
+            if (VpnMode == VpnMode.SystemProxy)
             {
                 await StartDpiBypassAsync(false);
             }
@@ -102,7 +103,7 @@ public partial class MainViewModel : ObservableObject
                 {
                     try
                     {
-                        await RunDpiBenchmarkAsync(new Progress<string>(_ => { }), CancellationToken.None);
+                        await StartTelegramBridgeAsync(new Progress<string>(_ => { }), CancellationToken.None);
                         cachedCabinetHint = null;
                     }
                     catch (Exception ex)
@@ -147,7 +148,7 @@ public partial class MainViewModel : ObservableObject
         IsVpnToggleBusy = true;
         try
         {
-            await StopTelegramProxyAsync(enable).ConfigureAwait(true);
+            await ConnectProxyAsync(enable).ConfigureAwait(true);
         }
         finally
         {
@@ -173,7 +174,7 @@ public partial class MainViewModel : ObservableObject
                 try
                 {
                     AppSessionLog.Instance.Info(StringTable.hbx(), StringTable.jvm());
-                    await RunDpiBenchmarkAsync(new Progress<string>(_ => { }), CancellationToken.None);
+                    await StartTelegramBridgeAsync(new Progress<string>(_ => { }), CancellationToken.None);
                     cachedCabinetHint = null;
                 }
                 catch (Exception ex)
@@ -207,7 +208,7 @@ public partial class MainViewModel : ObservableObject
         IsTgToggleBusy = true;
         try
         {
-            await RestartProxyAsync(enable).ConfigureAwait(true);
+            await RestartTelegramBridgeAsync(enable).ConfigureAwait(true);
         }
         finally
         {
@@ -244,7 +245,7 @@ public partial class MainViewModel : ObservableObject
             // The change request gets the access token from the sync helper, which handles the
             // session before the call.
             await SyncAccountWithLogAsync(client,
-                accessToken => client.ChangeEmailAsync(accessToken, newEmail, newPassword),
+                accessToken => client.ChangeEmailAsync(accessToken, newEmail, newPassword, CancellationToken.None),
                 CancellationToken.None);
             AccountCabinetHint = StringTable.jvq();
             AccountNewEmail = StringTable.guh();
@@ -262,6 +263,48 @@ public partial class MainViewModel : ObservableObject
         }
     }
 
+    private async Task SaveNicknameAsync()
+    {
+        if (authSession is null)
+        {
+            AccountCabinetHint = StringTable.jvo();
+            Toast.Show(AccountCabinetHint, AppToastKind.Warning);
+            return;
+        }
+
+        var nickname = AccountNickname.Trim();
+        if (nickname.Length == 0)
+        {
+            AccountCabinetHint = "Введите имя";
+            Toast.Show(AccountCabinetHint, AppToastKind.Warning);
+            return;
+        }
+
+        IsAccountCabinetBusy = true;
+        try
+        {
+            var client = CreateApiClient();
+            await SyncAccountWithLogAsync(client,
+                accessToken => client.UpdateNicknameAsync(accessToken, nickname, CancellationToken.None),
+                CancellationToken.None);
+            AccountCabinetHint = "Имя сохранено";
+            Toast.Show(AccountCabinetHint, AppToastKind.Success);
+            await ReloadAccountAsync(true, default);
+            OnPropertyChanged(nameof(AccountDisplayName));
+            OnPropertyChanged(nameof(AccountInitial));
+        }
+        catch (Exception ex)
+        {
+            AccountCabinetHint = AppUserErrors.FromException(ex, "Не удалось сохранить имя");
+            Toast.Show(AccountCabinetHint, AppToastKind.Error);
+        }
+        finally
+        {
+            IsAccountCabinetBusy = false;
+        }
+    }
+
+    [RelayCommand(CanExecute = nameof(CanStartAppUpdate))]
     private async Task CheckAllUpdatesAsync()
     {
         // Tool updates are checked first and the app update check waits for them; an exception in

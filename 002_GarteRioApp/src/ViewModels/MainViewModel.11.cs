@@ -2,6 +2,7 @@ using GarteRio.App.Models;
 using GarteRio.App.Services;
 using GarteRio.Text;
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 
 namespace GarteRio.App.ViewModels;
 
@@ -129,10 +130,11 @@ public partial class MainViewModel : ObservableObject
         }
     }
 
+    [RelayCommand(CanExecute = nameof(CanRunDpiUpdateCheck))]
     private async Task CheckDpiUpdatesAsync()
     {
         using var cancelSource = new CancellationTokenSource();
-        var progressTask = AwaitCancellationAsync(cancelSource.Token);
+        var progressTask = AnimateDpiUpdateCheckProgressAsync(cancelSource.Token);
         try
         {
             try
@@ -220,6 +222,7 @@ public partial class MainViewModel : ObservableObject
         }
     }
 
+    [RelayCommand]
     private async Task LinkDeviceByCodeAsync()
     {
         if (LinkDeviceShellVm == null)
@@ -269,7 +272,20 @@ public partial class MainViewModel : ObservableObject
         }
     }
 
-    private async Task LoginWithPasswordAsync()
+    /// <summary>
+    /// The login shell pushes its PasswordBox text here, since a PasswordBox cannot be bound.
+    /// </summary>
+    public void SetLoginShellPassword(string password)
+    {
+        pendingCode = password;
+        ConfirmLoginShellCommand.NotifyCanExecuteChanged();
+    }
+
+    private bool CanConfirmLoginShell() =>
+        !IsBusy && !string.IsNullOrWhiteSpace(LoginShellVm?.Login) && !string.IsNullOrEmpty(pendingCode);
+
+    [RelayCommand(CanExecute = nameof(CanConfirmLoginShell))]
+    private async Task ConfirmLoginShellAsync()
     {
         if (LoginShellVm == null)
         {

@@ -50,7 +50,7 @@ public partial class MainViewModel
 
         // When elevation is requested, this run stops here and the elevated path takes over the
         // connect.
-        if (await TryElevateAsync())
+        if (await EnsureAdminRightsAsync())
         {
             return;
         }
@@ -139,7 +139,7 @@ public partial class MainViewModel
             // current state and the joined error message is written last.
             if (!anyRunning)
             {
-                await RefreshStatusAsync().ConfigureAwait(true);
+                await StopAllAsync().ConfigureAwait(true);
                 ConnectionState = ConnectionState.Error;
                 RefreshStatusTexts();
                 // Shows every collected error in the status line, but only the first one in the
@@ -169,13 +169,13 @@ public partial class MainViewModel
             if (TgWsProxyEnabled && telegramBridge.IsRunning && !settings.TelegramSetupDialogDismissed)
             {
                 var proxy = BuildTelegramConnection();
-                await Application.Current.Dispatcher.InvokeAsync(() => new TelegramProxyDialogWindow(proxy).ShowDialog());
+                await Application.Current.Dispatcher.InvokeAsync(() => ShowTelegramSetup(proxy));
             }
         }
         catch (Exception ex)
         {
             AppSessionLog.Instance.Exception(StringTable.SessionLogSource(), ex);
-            await RefreshStatusAsync().ConfigureAwait(true);
+            await StopAllAsync().ConfigureAwait(true);
             ConnectionState = ConnectionState.Error;
             StatusText = ExplainError(ex);
             Toast.Show(StatusText, GarteRio.App.Models.AppToastKind.Error);
@@ -208,8 +208,7 @@ public partial class MainViewModel
         if (!await ConfirmAsync(
                 StringTable.CrmLogoutTitle(),
                 StringTable.CrmLogoutMessage(),
-                StringTable.CrmLogoutConfirm(),
-                showCancel: true))
+                StringTable.CrmLogoutConfirm()))
         {
             return;
         }
@@ -286,6 +285,24 @@ public partial class MainViewModel
         }
     }
 
+    /// <summary>
+    /// Switches DPI bypass on beside a VPN in system-proxy mode: the proxy carries only the chosen
+    /// sites, so the bypass serves the rest (see ConnectAsync). In TUN mode all traffic goes
+    /// through the tunnel and this is not called. Skipped when the account has no DPI right; the
+    /// DpiBypassEnabled handler saves the switch and starts the engine on a live connection. With
+    /// showHint the user is told why the bypass came on.
+    /// </summary>
+    private Task StartDpiBypassAsync(bool showHint = false)
+    {
+        if (DpiBypassEnabled || (EntitlementsEnforced && !EntitlementDpi))
+            return Task.CompletedTask;
+
+        DpiBypassEnabled = true;
+        if (showHint)
+            ProxyHint = "Обход DPI включён: через ВПН идут только выбранные сайты.";
+        return Task.CompletedTask;
+    }
+
     private async Task StopProxyAsync(bool showHint = false)
     {
         if (!ProxyEnabled && !vpnProxy.IsRunning)
@@ -305,7 +322,7 @@ public partial class MainViewModel
             settings.ProxyEnabled = false;
             _ = appSettingsStore.SaveAsync(settings);
             // The toggle and saved setting are cleared before the tunnel is torn down.
-            await SetTunnelEnabledAsync(false).ConfigureAwait(true);
+            await RunBackgroundTaskAsync(false).ConfigureAwait(true);
             cachedEmailPassword = null;
             if (showHint)
             {
@@ -321,6 +338,7 @@ public partial class MainViewModel
         }
     }
 
+    [RelayCommand(CanExecute = nameof(CanDisconnect))]
     private async Task DisconnectAsync()
     {
         IsBusy = true;
@@ -330,7 +348,7 @@ public partial class MainViewModel
         RefreshStatusTexts();
         try
         {
-            await RefreshStatusAsync().ConfigureAwait(true);
+            await StopAllAsync().ConfigureAwait(true);
         }
         finally
         {

@@ -6,6 +6,7 @@ using GarteRio.App.Models;
 using GarteRio.App.Services;
 using GarteRio.Text;
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 
 namespace GarteRio.App.ViewModels;
 
@@ -21,11 +22,12 @@ public partial class MainViewModel : ObservableObject
         OnPropertyChanged(StringTable.hmp());
     }
 
+    [RelayCommand(CanExecute = nameof(CanRunDpiHeaderAction))]
     private async Task DpiHeaderActionAsync()
     {
         if (ShowDpiUpdateAvailable)
         {
-            await ApplyChangesAsync();
+            await UpdateDpiEngineAsync();
         }
         else
         {
@@ -40,7 +42,7 @@ public partial class MainViewModel : ObservableObject
         {
             // An empty profile list triggers one refresh. If it is still empty afterwards, no
             // proxy is picked and the country list is left as it is.
-            await RefreshAllAsync(true, false, false);
+            await RefreshVpnFromAccountAsync(true, false);
             allProfiles = ProxyProfiles.ToList();
             if (allProfiles.Count == 0)
                 return;
@@ -55,7 +57,7 @@ public partial class MainViewModel : ObservableObject
         // Pings only when no candidate has a ping yet, so the best-proxy pick has latencies to
         // compare.
         if (proxyProfiles.All(HasNoPing))
-            await PingProxiesAsync();
+            await LoadPingsAsync();
 
         var best = PickBestProxy(proxyProfiles);
         // Compares by reference and then by Id, so a rebuilt profile with the same Id does not
@@ -76,11 +78,11 @@ public partial class MainViewModel : ObservableObject
         if (!requireLinkedAccount || IsAccountLinked)
             return;
 
-        if (await ConfirmShellCloseAsync())
+        if (await RequestAuthenticationAsync())
             return;
 
         AppSessionLog.Instance.Info(StringTable.juw(), StringTable.jww());
-        await ConfirmShellCloseAsync();
+        await RequestAuthenticationAsync();
     }
 
     private async Task RunBackgroundTaskAsync(bool skipRun)
@@ -105,6 +107,62 @@ public partial class MainViewModel : ObservableObject
         }, ct);
     }
 
+    /// <summary>
+    /// Runs an account request with the stored access token. A 401 refreshes the session once and
+    /// repeats the request with the new token; failures are logged and rethrown.
+    /// </summary>
+    private async Task<T> SyncAccountWithLogAsync<T>(
+        AlsatroApiClient api,
+        Func<string, Task<T>> request,
+        CancellationToken ct)
+    {
+        try
+        {
+            if (authSession is null)
+                throw new InvalidOperationException(StringTable.jxb());
+            try
+            {
+                return await request(authSession.AccessToken);
+            }
+            catch (AlsatroApiException ex) when (ex.StatusCode == 401)
+            {
+                if (!await CheckEmailVerifiedAsync(api, ct))
+                    throw;
+                return await request(authSession.AccessToken);
+            }
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            AppSessionLog.Instance.Exception(nameof(SyncAccountWithLogAsync), ex);
+            throw;
+        }
+    }
+
+    /// <summary>
+    /// Despite its name this is the session refresh its callers retry after: the refresh token buys
+    /// a new token pair, which is stored. False when there is nothing to refresh or the server
+    /// refuses.
+    /// </summary>
+    private async Task<bool> CheckEmailVerifiedAsync(AlsatroApiClient api, CancellationToken ct)
+    {
+        if (authSession is null || string.IsNullOrWhiteSpace(authSession.RefreshToken))
+            return false;
+        try
+        {
+            var (accessToken, refreshToken) = await api.RefreshAsync(authSession.RefreshToken, ct);
+            authSession.AccessToken = accessToken;
+            authSession.RefreshToken = refreshToken;
+            authSession.SavedAtUtc = DateTime.UtcNow;
+            await alsatroAuthStore.SaveAsync(authSession, ct);
+            return true;
+        }
+        catch (AlsatroApiException ex)
+        {
+            AppSessionLog.Instance.Exception(nameof(CheckEmailVerifiedAsync), ex);
+            return false;
+        }
+    }
+
     private async Task ToggleExpertModuleAsync()
     {
         if (ExpertModuleBusy)
@@ -113,7 +171,7 @@ public partial class MainViewModel : ObservableObject
         var page = ExpertPage;
         if (page == StringTable.gxq())
         {
-            await ConnectAsync2();
+            await ToggleSimpleAccelAsync();
         }
         else if (page == StringTable.gyr())
         {
@@ -150,7 +208,7 @@ public partial class MainViewModel : ObservableObject
             return;
         }
 
-        if (IsConnectedNow)
+        if (IsConnected)
         {
             ProxyEnabled = true;
             return;

@@ -8,6 +8,7 @@ using GarteRio.App.Models;
 using GarteRio.App.Services;
 using GarteRio.Text;
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 
 namespace GarteRio.App.ViewModels;
 
@@ -39,7 +40,7 @@ public partial class MainViewModel : ObservableObject
         // An empty array clears every stored profile, and the view state is then resynced from the
         // store.
         await vlessConfigStore.SaveAsync(Array.Empty<VlessProfile>());
-        await SyncStateAsync();
+        await ReloadProxyItemsAsync();
     }
 
     private async Task ApplySettingsOnStartupAsync(bool forceRefresh)
@@ -53,7 +54,7 @@ public partial class MainViewModel : ObservableObject
         WindowsSystemProxyService.RestoreOnStartup();
         // The tunnel follows the saved ProxyEnabled value here, before the ProxyEnabled property
         // is assigned below.
-        await SetTunnelEnabledAsync(settings.ProxyEnabled);
+        await RunBackgroundTaskAsync(settings.ProxyEnabled);
 
         // Boot-mirror: повторно зеркалим системный прокси в окружение процесса (HTTP_PROXY и т. п.).
         EnvironmentProxyService.StartSystemProxyMirror();
@@ -111,7 +112,7 @@ public partial class MainViewModel : ObservableObject
         await RefreshAccountInternalAsync();
         StartAuthPolling();
         // This call is not awaited, so the update check runs alongside the rest of startup.
-        AutoCheckAppUpdateAsync();
+        _ = RunDeferredStartupChecksAsync();
 
         try
         {
@@ -135,15 +136,16 @@ public partial class MainViewModel : ObservableObject
             ? StringTable.jxg()
             : StringTable.jxf();
 
-        await SyncStateAsync();
+        await ReloadProxyItemsAsync();
 
         StartSelectedTest();
         StatusText = StringTable.hcm();
         RefreshStatusTexts();
-        RefreshModulesAsync(forceRefresh);
+        _ = InitializeAsync(forceRefresh);
     }
 
-    private async Task CheckAppUpdateAsync()
+    [RelayCommand(CanExecute = nameof(CanApplyAppUpdate))]
+    private async Task InstallAppUpdateAsync()
     {
         if (IsAppUpdateBusy)
             return;
@@ -157,13 +159,44 @@ public partial class MainViewModel : ObservableObject
                 return;
         }
 
-        await SaveSettingsAsync();
+        await InstallAppUpdateFromPromptAsync(null);
     }
 
     private async Task CloseWindowAndSyncEntitlementsAsync(Window? ownerWindow)
     {
         ownerWindow?.Close();
-        await SyncEntitlementsAsync();
+        await HandleProxyToggleAsync();
+    }
+
+    /// <summary>
+    /// Restores the stored account session. Without one the entitlement gates close at once; with
+    /// one the profile is fetched, which applies the gates from the account.
+    /// </summary>
+    private async Task RefreshAccountInternalAsync()
+    {
+        authSession = await alsatroAuthStore.LoadAsync();
+        IsAccountLinked = authSession != null;
+        if (authSession is null)
+        {
+            ApplyEntitlementGates();
+            return;
+        }
+
+        await ReloadAccountAsync(false, default);
+    }
+
+    /// <summary>
+    /// Restores the interface mode, the simple mode and its server country saved with the settings
+    /// (the elevated relaunch saves them too). The backing fields are written so nothing is saved
+    /// back; the caller raises the mode notifications.
+    /// </summary>
+    private void ApplyEnvironmentSettings()
+    {
+        isLoginBusy = settings.UiExpertMode;
+        simpleMode = settings.SimpleMode;
+        accountEmailText = settings.SimpleServerCountry;
+        OnPropertyChanged(nameof(SimpleServerCountry));
+        NotifySimpleProperties();
     }
 
     private async Task InstallUpdateFromPromptAndCloseAsync()

@@ -81,7 +81,7 @@ public partial class MainViewModel : ObservableObject
                 // config recorded.
                 if (AutoSelectBestProfile && string.IsNullOrEmpty(settings.BestZapretConfigFileName) && settings.LastBenchmarkUtc.HasValue)
                 {
-                    await CheckConnectivityAsync(progress);
+                    await RunDpiBenchmarkAsync(progress);
                 }
 
                 if (EntitlementVpn || settings.ProxyEnabled)
@@ -110,9 +110,18 @@ public partial class MainViewModel : ObservableObject
             // settings enable it.
             if (settings.AutostartDpiEnabled && settings.DpiBypassEnabled && Environment.GetEnvironmentVariable(StringTable.AutostartSkipVariable()) != StringTable.AutostartSkipValue())
             {
-                await ApplyDpiAsync(forceStart);
+                await ResumeConnectionAsync(forceStart);
             }
         }
+    }
+
+    /// <summary>
+    /// Shows the account and its entitlements, then applies the gates to the three switches.
+    /// </summary>
+    private void ApplyEntitlementGates()
+    {
+        ApplyAccountState(ResolveTariffKey(), IsAccountLinked && accountProfile != null);
+        _ = HandleProxyToggleAsync();
     }
 
     private async Task LoadAccountAsync(CancellationToken cancellationToken)
@@ -175,7 +184,7 @@ public partial class MainViewModel : ObservableObject
 
                     IsAccountLinked = false;
                     ApplyEntitlementGates();
-                    await PollPaymentStatusAsync();
+                    RestartSubscriptionRefresh();
                     return;
                 }
 
@@ -183,7 +192,7 @@ public partial class MainViewModel : ObservableObject
                 ApplyEntitlementGates();
                 ShowEmailVerifyBanner = accountProfile != null && !accountProfile.EmailVerified;
                 await LoadPingsAsync();
-                await PollPaymentStatusAsync();
+                RestartSubscriptionRefresh();
                 // Not awaited, so the unread count may update after this method returns.
                 _ = LoadAccountAsync(cancellationToken);
                 string tariff = NormalizeTariff(accountProfile.Tariff);
@@ -262,15 +271,15 @@ public partial class MainViewModel : ObservableObject
 
             // The returned value is used as the subscription address; empty or blank stops the
             // import.
-            string subscriptionUrl = await FetchLatestVersionAsync(reportErrors);
+            string subscriptionUrl = await ResolvePreferredSubscriptionDownloadUrlAsync(reportErrors);
             if (string.IsNullOrWhiteSpace(subscriptionUrl))
             {
                 SetProxyHint(StringTable.MainProxyLogSubUrlMissing(), reportErrors);
                 return false;
             }
 
-            var links = await LoadLinesAsync(subscriptionUrl, cancellationToken);
-            int imported = await ImportSubscriptionsAsync(links, true);
+            var links = await VlessSubscriptionService.FetchVlessUrisAsync(subscriptionUrl, cancellationToken);
+            int imported = await ImportShareLinksAsync(links, true);
             SetProxyHint(
                 imported <= 0
                     ? StringTable.MainProxyLogSubNoServers()

@@ -50,10 +50,10 @@ public partial class MainViewModel : ObservableObject
             await vlessConfigStore.SaveAsync(profiles);
 
         OnPropertyChanged(L.Prop_HasProxyProfileRows());
-        RefreshVpnPingsCommand.NotifyCanExecuteChanged();
+        RefreshProxyPingsCommand.NotifyCanExecuteChanged();
         // The returned task is not awaited, so the pings run on while the rest of the reload
         // carries on.
-        PingProxiesAsync();
+        _ = LoadPingsAsync();
 
         // The first active profile wins; with no active profile the first row is taken, and with
         // an empty list the selection becomes null.
@@ -186,12 +186,19 @@ public partial class MainViewModel : ObservableObject
         return null;
     }
 
+    /// <summary>
+    /// The subscription address in the form the subscription service fetches, or null when it is
+    /// not one.
+    /// </summary>
+    private static Task<string?> ResolveSubscriptionUrlAsync(string url) =>
+        Task.FromResult(VlessSubscriptionService.NormalizeSubscriptionUrl(url));
+
     private async Task ReapplyVpnModeAsync()
     {
         // Switching the mode off and then on again applies it afresh; ConfigureAwait(true) keeps
         // both steps and the code after them on the calling context.
-        await ApplyVpnModeAsync(false).ConfigureAwait(true);
-        await ApplyVpnModeAsync(true).ConfigureAwait(true);
+        await HandleConnectAsync(false).ConfigureAwait(true);
+        await HandleConnectAsync(true).ConfigureAwait(true);
     }
 
     private async Task ResumeConnectAfterRelaunchAsync()

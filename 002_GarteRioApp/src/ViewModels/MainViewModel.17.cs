@@ -3,6 +3,7 @@ using GarteRio.App.Models;
 using GarteRio.App.Services;
 using GarteRio.Text;
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 
 namespace GarteRio.App.ViewModels;
 
@@ -85,12 +86,40 @@ public partial class MainViewModel : ObservableObject
         }
     }
 
+    private bool CanRunDpiBenchmark() => !IsBusy && !IsDpiBenchmarkActive;
+
+    [RelayCommand(CanExecute = nameof(CanRunDpiBenchmark))]
+    private Task RunDpiBenchmark() => RunDpiBenchmarkAsync(new Progress<string>(ReportTestProgress));
+
+    [RelayCommand(CanExecute = nameof(CanRunTests))]
+    private async Task RunServiceTestsAsync()
+    {
+        IsBusy = true;
+        try
+        {
+            var progress = new Progress<string>(ReportTestProgress);
+            if (SelectedTestMode == ServiceTestMode.Standard)
+                await this.serviceTester.RunStandardAsync(ServiceChecks, progress, CancellationToken.None, MergedTargets);
+            else
+                await this.serviceTester.RunDpiCheckersAsync(ServiceChecks, progress, CancellationToken.None);
+            ClearTestProgress();
+        }
+        catch (Exception ex)
+        {
+            TestProgress = ExplainError(ex);
+        }
+        finally
+        {
+            IsBusy = false;
+        }
+    }
+
     /// <summary>Выбор страны сервера в простом режиме и проверка авторизации.</summary>
     private async Task SelectSimpleServerCountryAsync(string? country)
     {
         this.SimpleServerCountry = country ?? StringTable.guh();
         this.IsSimpleServerPickerOpen = false;
-        await this.EnsureAuthenticatedAsync();
+        await this.CheckAccountLinkAsync(true);
     }
 
     /// <summary>Делает профиль прокси активным; если он уже активен — ничего не меняет.</summary>
@@ -107,7 +136,7 @@ public partial class MainViewModel : ObservableObject
             item.IsActive = item.Id == profile.Id;
 
         await this.vlessConfigStore.SaveAsync(profiles);
-        await this.SyncStateAsync();
+        await this.ReloadProxyItemsAsync();
         return true;
     }
 
@@ -117,7 +146,7 @@ public partial class MainViewModel : ObservableObject
         if (!this.IsAccountLinked)
         {
             this.IsAccountDropdownOpen = false;
-            await this.RefreshSubscriptionsAsync();
+            await this.RefreshAccountInternalAsync();
             return;
         }
 
@@ -154,7 +183,7 @@ public partial class MainViewModel : ObservableObject
     {
         var notifications = await this.SyncAccountWithLogAsync<IReadOnlyList<AlsatroNotificationDto>>(
             apiClient,
-            accessToken => apiClient.GetNotificationsAsync(accessToken, cancellationToken),
+            accessToken => apiClient.ListNotificationsAsync(accessToken, cancellationToken),
             cancellationToken);
 
         foreach (var n in notifications.Where(x => x.IsMandatory))
@@ -169,7 +198,7 @@ public partial class MainViewModel : ObservableObject
             {
                 await this.SyncAccountWithLogAsync(
                     apiClient,
-                    accessToken => apiClient.DismissNotificationAsync(n.Id, accessToken, cancellationToken),
+                    accessToken => apiClient.DismissNotificationAsync(accessToken, n.Id, cancellationToken),
                     cancellationToken);
             }
             catch
@@ -178,7 +207,8 @@ public partial class MainViewModel : ObservableObject
         }
     }
 
-    private async Task OpenRenewalAsync()
+    [RelayCommand]
+    private async Task ShowRenewalAsync()
     {
         this.IsAccountDropdownOpen = false;
         await this.ReloadAccountAsync(false, default);

@@ -16,7 +16,7 @@ public partial class MainViewModel : ObservableObject
     private bool CanCheckSupportUpdates() => !IsBusy;
 
     [RelayCommand(CanExecute = nameof(CanCheckSupportUpdates))]
-    private async Task OpenSupportShellAsync()
+    private async Task ShowSupportAsync()
     {
         try
         {
@@ -34,7 +34,7 @@ public partial class MainViewModel : ObservableObject
                     return;
             }
 
-            var api = new SupportApiService(settings.AlsatroApiBaseUrl, GetDeviceIdAsync);
+            var api = new SupportApiService(settings.AlsatroApiBaseUrl, RequireAccessTokenAsync);
             SupportShellVm = new SupportViewModel(api, () => AlsatroProductAttributions.ActiveBrand);
             OpenShell(AppShellView.Support);
         }
@@ -75,7 +75,7 @@ public partial class MainViewModel : ObservableObject
         }
 
         isClosing = true;
-        if (IsConnectedNow)
+        if (IsConnected)
         {
             // While connected, a running proxy with the default VPN mode leaves the state
             // unchanged. Otherwise bypass is enabled on the live connection.
@@ -101,9 +101,9 @@ public partial class MainViewModel : ObservableObject
             return;
 
         if (IsSimpleVpn)
-            await DisconnectAsync2();
+            await ToggleSimpleVpnAsync();
         else
-            await ConnectAsync2();
+            await ToggleSimpleAccelAsync();
 
         NotifySimpleProperties();
     }
@@ -138,8 +138,8 @@ public partial class MainViewModel : ObservableObject
             return;
         }
 
-        await EnsureAuthenticatedAsync();
-        if (IsConnectedNow)
+        await CheckAccountLinkAsync(true);
+        if (IsConnected)
         {
             // Keeps the close flag set when bypass is already running alongside the new proxy.
             isClosing |= IsDpiRunning;
@@ -160,6 +160,23 @@ public partial class MainViewModel : ObservableObject
         _ = Task.Run(ProbeUpstreamsThenRefreshAsync);
     }
 
+    /// <summary>
+    /// Starts the VPN core for the share link in the mode that applies now (system proxy while
+    /// elevation is pending), with the routing profile and the per-app filter from the settings.
+    /// </summary>
+    private async Task<(bool Started, VpnMode Mode)> StartVpnWithProgressAsync(string uri, IProgress<string> progress, CancellationToken cancellationToken)
+    {
+        var mode = EffectiveVpnMode;
+        var filterMode = settings.VpnAppFilterMode switch
+        {
+            "include" => VpnAppFilterMode.OnlySelected,
+            "exclude" => VpnAppFilterMode.ExceptSelected,
+            _ => VpnAppFilterMode.All,
+        };
+        await vpnProxy.StartAsync(uri, mode, VpnRoutingProfile, progress, cancellationToken, new VpnAppFilter(filterMode, VpnApps.ToList()));
+        return (vpnProxy.IsRunning, mode);
+    }
+
     private async Task StopAllAsync()
     {
         AppSessionLog.Instance.Info(StringTable.StopAllLogArea(), StringTable.StopAllStarting());
@@ -167,7 +184,7 @@ public partial class MainViewModel : ObservableObject
         // All three stops start before any is awaited, so they run concurrently. The logged time
         // covers the slowest of them.
         var dpiStop = dpiEngine.StopAsync();
-        var tunnelStop = SetTunnelEnabledAsync(false);
+        var tunnelStop = RunBackgroundTaskAsync(false);
         var telegramStop = telegramBridge.StopAsync();
         await Task.WhenAll(dpiStop, tunnelStop, telegramStop).ConfigureAwait(true);
         ClearErrorDetails();
@@ -180,12 +197,12 @@ public partial class MainViewModel : ObservableObject
     {
         // The proxy is restarted only when the check passes and a proxy connection is currently
         // live.
-        if (await CheckProxyAsync(profile) && ConnectionState == ConnectionState.Connected && ProxyEnabled)
+        if (await ActivateProxyProfileAsync(profile) && ConnectionState == ConnectionState.Connected && ProxyEnabled)
         {
             AppSessionLog.Instance.Info(
                 StringTable.ProxyLogArea(),
                 StringTable.ProxyRestartPrefix() + SelectedProxy?.Name + StringTable.ProxyRestartSuffix());
-            await StopTelegramProxyAsync(true);
+            await ConnectProxyAsync(true);
         }
     }
 
@@ -253,7 +270,7 @@ public partial class MainViewModel : ObservableObject
         }
 
         await vlessConfigStore.SaveAsync(profiles);
-        await SyncStateAsync();
+        await ReloadProxyItemsAsync();
         // Returns the total stored profile count, not the number of links added.
         return profiles.Count;
     }

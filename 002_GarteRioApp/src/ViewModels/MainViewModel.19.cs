@@ -26,7 +26,7 @@ public partial class MainViewModel : ObservableObject {
         }
 
         BuildSimpleCountries();
-        await PingProxiesAsync();
+        await LoadPingsAsync();
         BuildSimpleCountries();
     }
 
@@ -67,7 +67,7 @@ public partial class MainViewModel : ObservableObject {
         lastUpdateUtc = DateTime.UtcNow;
         // A zero timeout makes this a non-blocking try-lock: a refresh already running causes this
         // call to return instead of queueing behind it.
-        if (!await vpnRefreshGate.WaitAsync(0))
+        if (!await operationSemaphore.WaitAsync(0))
         {
             return;
         }
@@ -78,7 +78,7 @@ public partial class MainViewModel : ObservableObject {
         }
         finally
         {
-            vpnRefreshGate.Release();
+            operationSemaphore.Release();
         }
     }
 
@@ -215,11 +215,11 @@ public partial class MainViewModel : ObservableObject {
             try
             {
                 var client = CreateApiClient();
-                var order = await CreatePaymentOrderAsync(client, pendingOrderId.Value, cancellationToken);
+                var order = await SyncAccountWithLogAsync(client, token => client.GetOrderStatusAsync(token, pendingOrderId.Value, cancellationToken), cancellationToken);
                 if (string.Equals(order.Status, StringTable.kaa(), StringComparison.OrdinalIgnoreCase))
                 {
                     authSession.PendingOrderId = null;
-                    await authSessionStore.SaveAsync(authSession, default);
+                    await alsatroAuthStore.SaveAsync(authSession, default);
                     HasPendingPayment = false;
                     await ReloadAccountAsync(false, default);
                     Toast.Show(StringTable.kab(), AppToastKind.Success, 0);

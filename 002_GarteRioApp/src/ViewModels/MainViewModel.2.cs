@@ -239,7 +239,7 @@ public partial class MainViewModel : ObservableObject
     // ── Status queries ──────────────────────────────────────────
 
     [RelayCommand]
-    private void CopyTelegramLink()
+    private void ShowTelegramProxySetup()
     {
         ShowTelegramSetup(BuildTelegramConnection());
     }
@@ -252,7 +252,7 @@ public partial class MainViewModel : ObservableObject
     {
         if (telegramBridge.IsRunning && !string.IsNullOrWhiteSpace(telegramBridge.Secret))
         {
-            var host = TelegramProxyConfigService.RuntimeHost;
+            var host = TelegramProxyConfigService.DefaultHost;
             var port = telegramBridge.Port;
             var secret = telegramBridge.Secret;
             return new TelegramConnectionInfo
@@ -293,7 +293,7 @@ public partial class MainViewModel : ObservableObject
                 // The proxy is switched off, but an owned process is still running, so the tunnel
                 // is stopped in the background. The task is not awaited.
                 if (!ProxyEnabled && VpnRuntimeCleanup.IsOwnedProcessRunning())
-                    _ = SetTunnelEnabledAsync(false);
+                    _ = RunBackgroundTaskAsync(false);
                 break;
 
             case ConnectionState.Connecting:
@@ -358,6 +358,21 @@ public partial class MainViewModel : ObservableObject
         OnPropertyChanged(nameof(ShellStatusDotKey));
         UpdateTray();
     }
+
+    public string SubscriptionAccessText => IsAccountLinked ? SubscriptionStatusText : "Войдите в аккаунт";
+    public string TunVpnSubscriptionHint => EntitlementVpn ? StringTable.guh() : "ВПН доступен в тарифе с ВПН";
+    public string DpiSubscriptionHint => EntitlementDpi ? StringTable.guh() : "Ускорение доступно в платном тарифе";
+    public string TelegramSubscriptionHint => EntitlementTelegram ? StringTable.guh() : "Прокси для Telegram доступен в платном тарифе";
+    public string ProfilesSubscriptionHint => EntitlementVpn ? StringTable.guh() : "Серверы ВПН появятся после оформления тарифа";
+
+    /// <summary>Resource key of the status dot's brush: green, amber, red or grey.</summary>
+    public string ShellStatusDotKey => ConnectionState switch
+    {
+        ConnectionState.Connected => StringTable.DpiPillUpToDateKey(),
+        ConnectionState.Connecting => StringTable.DpiPillUpdateAvailableKey(),
+        ConnectionState.Error => StringTable.DpiPillNoLinkKey(),
+        _ => StringTable.DpiPillUnknownKey()
+    };
 
     private void UpdateTray()
     {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
@@ -72,7 +73,7 @@ public partial class MainViewModel : ObservableObject
         if (changed && !IsDpiBenchmarkActive && ConnectionState == ConnectionState.Connected && DpiBypassEnabled)
         {
             Toast.Show("Пересборка с " + item.DisplayName + "…", AppToastKind.Info);
-            SyncEntitlementsAsync2();
+            _ = ReapplyVpnModeAsync();
         }
     }
 
@@ -101,10 +102,10 @@ public partial class MainViewModel : ObservableObject
     public bool CanRefreshProxyPings => ProxyProfiles.Count > 0 && !IsVpnServersLoading;
 
     [RelayCommand(CanExecute = nameof(CanRefreshVpnServers))]
-    private Task RefreshVpnServers() => RefreshAllAsync(true, false, true);
+    private Task RefreshVpnServers() => RefreshVpnFromAccountAsync(true, true);
 
     [RelayCommand(CanExecute = nameof(CanRefreshProxyPings))]
-    private Task RefreshProxyPings() => PingProxiesAsync();
+    private Task RefreshProxyPings() => LoadPingsAsync();
 
     /// <summary>
     /// Precedence: the URI fragment (unescaped and normalized) is the display name. Failing that,
@@ -155,7 +156,7 @@ public partial class MainViewModel : ObservableObject
             return;
         }
 
-        _ = RunDpiTestsAsync();
+        _ = FillDpiPlaceholdersAsync();
     }
 
     private void NotifyStateChanged()
@@ -176,7 +177,7 @@ public partial class MainViewModel : ObservableObject
     /// Connecting is allowed again from Error, not only from Idle.
     /// </summary>
     private bool CanConnect() =>
-        CanToggleConnection && (ConnectionState is ConnectionState.Idle or ConnectionState.Error);
+        CanToggleConnection && (ConnectionState is ConnectionState.Disconnected or ConnectionState.Error);
 
     private bool CanDisconnect() => CanToggleConnection && ConnectionState == ConnectionState.Connected;
 
@@ -409,6 +410,100 @@ public partial class MainViewModel : ObservableObject
             if (!string.IsNullOrEmpty(name) && name != "—")
                 return name;
             return IsSimpleAuto ? "Авто · лучший сервер" : SimpleServerCountry;
+        }
+    }
+
+    public bool IsSimpleAuto => string.IsNullOrEmpty(SimpleServerCountry);
+    public bool IsSimpleVpn => SimpleMode == SimpleMode.Vpn;
+    public bool IsSimpleVpnOn => IsProxyRunning;
+    /// <summary>
+    /// On while the bypass runs, or while it is wanted beside a running VPN (isClosing).
+    /// </summary>
+    public bool IsSimpleAccelOn => IsDpiRunning || (isClosing && IsProxyRunning);
+    public bool IsSimpleVpnLocked => IsAccountLinked && !EntitlementVpn;
+
+    /// <summary>
+    /// "on", the busy state B or the error state C; a design override wins.
+    /// </summary>
+    public string SimpleVisualState =>
+        DesignStateOverride
+        ?? (IsConnecting || IsAnyModuleBusy ? StringTable.SimpleVisualStateB()
+            : ConnectionState == ConnectionState.Error ? StringTable.SimpleVisualStateC()
+            : (IsSimpleVpn ? IsSimpleVpnOn : IsSimpleAccelOn) ? "on" : "off");
+
+    public string DpiProfileLabel => SelectedDpiProfile?.DisplayName ?? BestProfileSummary;
+
+    public bool IsOnboardingPhoneStep =>
+        OnboardingStep >= 0 && OnboardingStep < OnboardingPages.Count && OnboardingPages[OnboardingStep].IsPhone;
+
+    public bool ShowMobileVpnSection => !string.IsNullOrWhiteSpace(AccountMobileVpnUrl) || AccountMobileVpnQr is not null;
+
+    public void SetDesignStateOverride(string? state)
+    {
+        DesignStateOverride = state;
+        NotifySimpleProperties();
+    }
+
+    private static readonly string[] simplePropertyNames =
+    [
+        nameof(IsSimpleAuto), nameof(IsSimpleVpn), nameof(IsSimpleVpnOn), nameof(IsSimpleAccelOn),
+        nameof(IsSimpleVpnLocked), nameof(SimpleVisualState), nameof(SimpleDot), nameof(SimpleFlag),
+        nameof(SimpleCountryName), nameof(SimpleCountrySub), nameof(SimplePingText), nameof(SimplePingQuality),
+        nameof(SimpleTgSub), nameof(TgStateText), nameof(DpiDot), nameof(VpnDot), nameof(TgDot),
+        nameof(ModulesWorking), nameof(AnyModuleWorking), nameof(ModulesWorkingText), nameof(AccelBannerKind),
+        nameof(AccelBannerTitle), nameof(AccelBannerText), nameof(VpnServerName), nameof(IsExpertMode), nameof(SimpleMode)
+    ];
+
+    private static readonly string[] expertPagePropertyNames =
+    [
+        nameof(IsPageAccel), nameof(IsPageVpn), nameof(IsPageTelegram), nameof(IsPageDiag), nameof(IsPageLog),
+        nameof(ExpertTitle), nameof(ExpertSubtitle), nameof(IsExpertModulePage), nameof(ExpertModuleOn), nameof(ExpertModuleBusy)
+    ];
+
+    /// <summary>
+    /// The simple-mode texts are computed, so they are raised together. base.OnPropertyChanged is
+    /// used so the override below does not re-run its rules for each of them.
+    /// </summary>
+    private void NotifySimpleProperties()
+    {
+        foreach (var name in simplePropertyNames)
+            base.OnPropertyChanged(new PropertyChangedEventArgs(name));
+    }
+
+    private void NotifyPropertyNames()
+    {
+        foreach (var name in expertPagePropertyNames)
+            base.OnPropertyChanged(new PropertyChangedEventArgs(name));
+    }
+
+    private static string GetProfileCountry(ProxyProfileItem profile) => profile.CountryName;
+
+    private static bool HasNoPing(ProxyProfileItem profile) => profile.PingMs is null or <= 0;
+
+    /// <summary>
+    /// The lowest measured ping wins; with no measurement the first profile is taken.
+    /// </summary>
+    private static ProxyProfileItem? PickBestProxy(IReadOnlyList<ProxyProfileItem> profiles) =>
+        profiles.Where(p => !HasNoPing(p)).OrderBy(p => p.PingMs).FirstOrDefault() ?? profiles.FirstOrDefault();
+
+    /// <summary>
+    /// One entry per country in the server list, showing its best server's flag and ping.
+    /// </summary>
+    private void BuildSimpleCountries()
+    {
+        SimpleCountries.Clear();
+        foreach (var group in ProxyProfiles.Where(p => !string.IsNullOrWhiteSpace(p.CountryName))
+                     .GroupBy(GetProfileCountry, StringComparer.OrdinalIgnoreCase))
+        {
+            var best = PickBestProxy(group.ToList())!;
+            SimpleCountries.Add(new SimpleCountryItem
+            {
+                Name = group.Key,
+                FlagImage = best.FlagImage,
+                FlagEmoji = best.FlagEmoji,
+                PingText = best.PingText,
+                IsSelected = string.Equals(group.Key, SimpleServerCountry, StringComparison.OrdinalIgnoreCase),
+            });
         }
     }
 

@@ -10,6 +10,7 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 using GarteRio.App.Models;
 using GarteRio.App.Services;
+using GarteRio.Text;
 using System.IO;
 using System.Net.Http;
 using System.Security.Cryptography;
@@ -44,6 +45,28 @@ public partial class MainViewModel : ObservableObject
         settings.VpnAppFilterMode = mode;
         SaveVpnApps();
     }
+
+    /// <summary>
+    /// Allow mode sends only the listed apps through the VPN, block mode all but them
+    /// (settings "include" / "exclude"); the list modes say the filter is in force, which takes at
+    /// least one app.
+    /// </summary>
+    public bool IsVpnAllowMode
+    {
+        get => settings.VpnAppFilterMode == "include";
+        set { if (value) SetVpnAppFilterMode("include"); }
+    }
+
+    public bool IsVpnBlockMode
+    {
+        get => settings.VpnAppFilterMode == "exclude";
+        set { if (value) SetVpnAppFilterMode("exclude"); }
+    }
+
+    public bool IsVpnAllowListMode => IsVpnAllowMode && VpnApps.Count > 0;
+    public bool IsVpnBlockListMode => IsVpnBlockMode && VpnApps.Count > 0;
+    public string VpnAllowedProcessesText => IsVpnAllowMode ? string.Join(", ", VpnApps) : StringTable.guh();
+    public string VpnBlockedProcessesText => IsVpnBlockMode ? string.Join(", ", VpnApps) : StringTable.guh();
 
     private void SaveVpnApps()
     {
@@ -93,7 +116,7 @@ public partial class MainViewModel : ObservableObject
     {
         var dialog = new OpenFileDialog
         {
-            Title = Lang("SelectAppProcess"),
+            Title = AppText.Get("SelectAppProcess", "Выберите программу"),
             Filter = "EXE (*.exe)|*.exe",
             CheckFileExists = true
         };

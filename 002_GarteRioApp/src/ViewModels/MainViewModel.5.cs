@@ -104,6 +104,25 @@ public partial class MainViewModel : ObservableObject
         }
     }
 
+    /// <summary>
+    /// Written by hand because its handler name, OnProxyEnabledChanged, is taken by the IsBusy
+    /// handler in MainViewModel.6.cs.
+    /// </summary>
+    public bool ProxyEnabled
+    {
+        get => proxyEnabled;
+        set
+        {
+            if (!EqualityComparer<bool>.Default.Equals(proxyEnabled, value))
+            {
+                OnPropertyChanging(nameof(ProxyEnabled));
+                proxyEnabled = value;
+                ApplyProxyEnabled(value);
+                OnPropertyChanged(nameof(ProxyEnabled));
+            }
+        }
+    }
+
     public string TelegramStatusText
     {
         get => vpnLoadingText;

@@ -41,6 +41,61 @@ public partial class MainViewModel : ObservableObject
         OnPropertyChanged(nameof(ShowDpiSettingsCards));
         OnPropertyChanged(nameof(ShowTgWsProxySettingsCards));
         OnPropertyChanged(nameof(ShowGlobalSettingsCards));
+        OnPropertyChanged(nameof(IsShellOverlayOpen));
+    }
+
+    public bool IsShellOverlayOpen => ActiveShellView != AppShellView.None;
+
+    public bool CanCloseShell => !IsBusy;
+
+    public bool ShowDpiSettingsCards => ActiveShellView == AppShellView.Settings && MainTabIndex == 0;
+    public bool ShowTgWsProxySettingsCards => ShowDpiSettingsCards;
+    public bool ShowVpnSettingsCards => ActiveShellView == AppShellView.Settings && MainTabIndex == 1;
+    public bool ShowGlobalSettingsCards => ActiveShellView == AppShellView.Settings;
+
+    public void OpenShell(AppShellView view) => ActiveShellView = view;
+
+    /// <summary>
+    /// Closes the overlay, drops the shell view models (the support one stops its refresh) and
+    /// releases whoever waits for the close.
+    /// </summary>
+    [RelayCommand(CanExecute = nameof(CanRunShellClose))]
+    private void CloseShell()
+    {
+        ActiveShellView = AppShellView.None;
+        SupportShellVm?.Dispose();
+        SupportShellVm = null;
+        ServiceLinksShellVm = null;
+        AuthShellVm = null;
+        LoginShellVm = null;
+        LinkDeviceShellVm = null;
+        var waiter = shellCloseCompletion;
+        shellCloseCompletion = null;
+        waiter?.TrySetResult(true);
+    }
+
+    /// <summary>
+    /// Completes when the shell open now is closed. Callers open the shell first, then await this.
+    /// </summary>
+    private Task CreateShellCloseWaiter()
+    {
+        shellCloseCompletion ??= new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        return shellCloseCompletion.Task;
+    }
+
+    [RelayCommand]
+    private void ShowHelp() => OpenShell(AppShellView.Help);
+
+    [RelayCommand]
+    private async Task DismissTelegramSetupShell(bool dontShowAgain)
+    {
+        if (dontShowAgain)
+        {
+            settings.TelegramSetupDialogDismissed = true;
+            await appSettingsStore.SaveAsync(settings);
+        }
+
+        CloseShell();
     }
 
     public SupportViewModel? SupportShellVm
@@ -245,7 +300,7 @@ public partial class MainViewModel : ObservableObject
         OnPropertyChanged(StringTable.gwd());
     }
 
-    private void OnMainTabIndexChanged(int value)
+    partial void OnMainTabIndexChanged(int value)
     {
         OnPropertyChanged(StringTable.hiz());
     }
@@ -255,7 +310,7 @@ public partial class MainViewModel : ObservableObject
     /// the new state. The command refreshes re-evaluate whether connect, disconnect and service
     /// tests may run.
     /// </summary>
-    private void OnConnectionStateChanged(ConnectionState value)
+    partial void OnConnectionStateChanged(ConnectionState value)
     {
         RefreshStatusTexts();
         OnPropertyChanged(StringTable.hja());
@@ -330,22 +385,22 @@ public partial class MainViewModel : ObservableObject
         if (value)
         {
             ClearProxyHintIfError();
-            if (VpnMode == VpnMode.Proxy)
-                StartDpiBypassAsync(ConnectionState != ConnectionState.Connected);
+            if (VpnMode == VpnMode.SystemProxy)
+                _ = StartDpiBypassAsync(ConnectionState != ConnectionState.Connected);
         }
         // Enabling with no proxy profiles either refreshes from the account, if it holds the VPN
         // entitlement, or shows a hint. Either way it switches to tab 1.
         if (value && ProxyProfiles.Count == 0)
         {
             if (EntitlementVpn)
-                RefreshAllAsync(true, false, false);
+                _ = RefreshVpnFromAccountAsync(true, false);
             else
                 ProxyHint = StringTable.hjf();
             MainTabIndex = 1;
         }
         RefreshStatusTexts();
         NotifyStatusChanged();
-        ApplyTelegramProxyAsync(value);
+        _ = ApplyTelegramAsync(value);
     }
 
     /// <summary>
@@ -366,7 +421,7 @@ public partial class MainViewModel : ObservableObject
             ClearProxyHintIfError();
         RefreshStatusTexts();
         NotifyStatusChanged();
-        ApplyProxyAsync(value);
+        _ = HandleDpiToggleAsync(value);
     }
 
     /// <summary>
@@ -394,14 +449,14 @@ public partial class MainViewModel : ObservableObject
     {
         settings.VpnMode = value;
         _ = appSettingsStore.SaveAsync(settings);
-        if (value == VpnMode.Proxy)
+        if (value == VpnMode.SystemProxy)
             elevationPending = false;
-        if (value == VpnMode.Proxy && ProxyEnabled)
-            StartDpiBypassAsync(true);
+        if (value == VpnMode.SystemProxy && ProxyEnabled)
+            _ = StartDpiBypassAsync(true);
         RefreshStatusTexts();
         // While connected with the proxy on, a mode change calls StopTelegramProxyAsync(true).
         if (ConnectionState == ConnectionState.Connected && ProxyEnabled)
-            StopTelegramProxyAsync(true);
+            _ = ConnectProxyAsync(true);
         OnPropertyChanged(StringTable.hjg());
         OnPropertyChanged(StringTable.hjh());
     }
@@ -413,7 +468,7 @@ public partial class MainViewModel : ObservableObject
         OnPropertyChanged(StringTable.hji());
         OnPropertyChanged(StringTable.hjj());
         if (ConnectionState == ConnectionState.Connected && ProxyEnabled)
-            StopTelegramProxyAsync(true);
+            _ = ConnectProxyAsync(true);
     }
 
     private void OnVpnHintChanged(string value)
@@ -455,7 +510,7 @@ public partial class MainViewModel : ObservableObject
         if (!string.IsNullOrEmpty(pendingStatusText) && Directory.Exists(pendingStatusText))
             DpiGameFilterService.Apply(pendingStatusText, value);
         if (ConnectionState == ConnectionState.Connected && DpiBypassEnabled)
-            SyncEntitlementsAsync2();
+            _ = ReapplyVpnModeAsync();
     }
 
     /// <summary>
@@ -479,15 +534,15 @@ public partial class MainViewModel : ObservableObject
         // On step 1, an account refresh starts only when one is possible and no VPN servers are
         // loaded yet.
         if (value == 1 && CanRefreshVpnFromAccount && !HasVpnServers)
-            RefreshAllAsync(true, false, false);
+            _ = RefreshVpnFromAccountAsync(true, false);
     }
 
     private void OnVpnRefreshStateChanged(bool value)
     {
         OnPropertyChanged(StringTable.hac());
         OnPropertyChanged(StringTable.hag());
-        RefreshSubscriptionsCommand.NotifyCanExecuteChanged();
-        RefreshVpnPingsCommand.NotifyCanExecuteChanged();
+        RefreshVpnServersCommand.NotifyCanExecuteChanged();
+        RefreshProxyPingsCommand.NotifyCanExecuteChanged();
     }
 
     /// <summary>
@@ -499,7 +554,7 @@ public partial class MainViewModel : ObservableObject
         if (isSyncing || value is null)
             return;
         RefreshStatusTexts();
-        BenchmarkProxyAsync(value);
+        _ = CheckProxyAndRestartAsync(value);
     }
 
     /// <summary>
@@ -656,7 +711,7 @@ public partial class MainViewModel : ObservableObject
         OnPropertyChanged(StringTable.hkk());
         OnPropertyChanged(StringTable.hkl());
         if (value == StringTable.gyr() && CanRefreshVpnFromAccount)
-            RefreshAllAsync(false, false, false);
+            _ = RefreshVpnFromAccountAsync(false, false);
     }
 
     /// <summary>
@@ -672,24 +727,24 @@ public partial class MainViewModel : ObservableObject
         OnPropertyChanged(StringTable.hko());
         OnPropertyChanged(StringTable.hkp());
         if (IsOnboardingPhoneStep && !ShowMobileVpnSection)
-            RefreshServicesAsync(default);
+            _ = LoadMobileVpnSubscriptionAsync(default);
     }
 
     /// <summary>
     /// The command is created lazily and cached, so bindings always receive the same instance.
     /// </summary>
     public IAsyncRelayCommand OpenAccountCabinetCommand =>
-        refreshAccountCommand ??= new AsyncRelayCommand(RefreshConnectionAsync);
+        refreshAccountCommand ??= new AsyncRelayCommand(OpenAccountCabinetAsync);
 
     public IAsyncRelayCommand SaveNicknameCommand =>
-        saveAccountCommand ??= new AsyncRelayCommand(RunHealthCheckAsync);
+        saveAccountCommand ??= new AsyncRelayCommand(SaveNicknameAsync);
 
     public IAsyncRelayCommand RequestPasswordResetCommand =>
-        loginCommand ??= new AsyncRelayCommand(ApplyRankAsync);
+        loginCommand ??= new AsyncRelayCommand(SendPasswordResetAsync);
 
     public IAsyncRelayCommand ChangeEmailCommand =>
-        logoutCommand ??= new AsyncRelayCommand(CheckDpiUpdateAsync);
+        logoutCommand ??= new AsyncRelayCommand(ChangeAccountEmailAsync);
 
     public IAsyncRelayCommand ResendEmailVerificationCommand =>
-        linkDeviceCommand ??= new AsyncRelayCommand(CheckAppUpdateAsync);
+        linkDeviceCommand ??= new AsyncRelayCommand(InstallAppUpdateAsync);
 }

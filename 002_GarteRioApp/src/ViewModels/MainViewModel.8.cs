@@ -181,7 +181,7 @@ public partial class MainViewModel : ObservableObject
 			{
 				Progress.Report(StringTable.hbf());
 				ViewModel.TelegramStatusText = StringTable.hbf();
-				await ViewModel.RunDpiBenchmarkAsync(Progress, CancellationToken.None).ConfigureAwait(continueOnCapturedContext: true);
+				await ViewModel.StartTelegramBridgeAsync(Progress, CancellationToken.None).ConfigureAwait(continueOnCapturedContext: true);
 				return null;
 			}
 			catch (Exception ex)
@@ -261,7 +261,7 @@ public partial class MainViewModel : ObservableObject
 				ViewModel.CancelProxySubscriptionRefresh();
 				// Turning the proxy off also stops subscription refresh and disables the tunnel,
 				// so nothing from an earlier session keeps running.
-				await ViewModel.SetTunnelEnabledAsync(false).ConfigureAwait(continueOnCapturedContext: true);
+				await ViewModel.RunBackgroundTaskAsync(false).ConfigureAwait(continueOnCapturedContext: true);
 				return null;
 			}
 			try
@@ -346,6 +346,28 @@ public partial class MainViewModel : ObservableObject
 		{
 			Workflow.ViewModel.ShowTelegramSetup(Info);
 		}
+	}
+
+	private sealed class SupportRequestContext
+	{
+		public CancellationToken CancelToken;
+
+		public AlsatroApiClient SupportApiClient = null!;
+
+		internal Task<int> FetchSupportUnreadCount(string token)
+		{
+			return SupportApiClient.GetSupportUnreadCountAsync(token, CancelToken);
+		}
+	}
+
+	private void ApplyProfileRanks(IReadOnlyList<ZapretConfigRankItem> ranks)
+	{
+		WpfUi.Invoke(new ProfileRanksReplacer { ViewModel = this, NewRanks = ranks }.Apply);
+	}
+
+	private void RefreshProfileRanks(bool forceReload)
+	{
+		WpfUi.Invoke(new BenchmarkRefreshClosure { Owner = this, forceReload = forceReload }.Run);
 	}
 
 	private sealed class AuthSessionHandler

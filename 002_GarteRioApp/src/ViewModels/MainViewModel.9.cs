@@ -84,7 +84,7 @@ public partial class MainViewModel : ObservableObject
             return;
 
         // A successful elevation ends the toggle here, and the toggle itself is not run.
-        if (elevated && await TryElevateAsync())
+        if (elevated && await EnsureAdminRightsAsync())
             return;
 
         if (elevated && IsElevationBlocked)
@@ -98,7 +98,7 @@ public partial class MainViewModel : ObservableObject
         IsDpiToggleBusy = true;
         try
         {
-            await StartVpnAsync(elevated).ConfigureAwait(true);
+            await HandleConnectAsync(elevated).ConfigureAwait(true);
         }
         finally
         {
@@ -110,9 +110,9 @@ public partial class MainViewModel : ObservableObject
     {
         // DPI bypass is stopped before the VPN mode is applied, but only when turning VPN on from
         // Off.
-        if (vpnEnabled && VpnMode == VpnMode.Off)
+        if (vpnEnabled && VpnMode == VpnMode.Tun)
             await StopDpiBypassAsync(ConnectionState == ConnectionState.Connected).ConfigureAwait(true);
-        await ApplyVpnModeAsync(vpnEnabled).ConfigureAwait(true);
+        await HandleConnectAsync(vpnEnabled).ConfigureAwait(true);
     }
 
     private async Task HandleProxyToggleAsync()
@@ -127,7 +127,7 @@ public partial class MainViewModel : ObservableObject
             isServiceAvailable = true;
             try { DpiBypassEnabled = false; TgWsProxyEnabled = false; ProxyEnabled = false; }
             finally { isServiceAvailable = false; }
-            await RefreshVpnServersAsync();
+            await ClearVlessProfilesAsync();
             ProxyHint = StringTable.jvf();
             RefreshStatusTexts();
             return;
@@ -145,12 +145,12 @@ public partial class MainViewModel : ObservableObject
 
         if (HasVpnEntitlement())
         {
-            await RefreshAllAsync(!HasVpnServers, false, false);
+            await RefreshVpnFromAccountAsync(!HasVpnServers, false);
         }
         else
         {
             CancelProxySubscriptionRefresh();
-            await RefreshVpnServersAsync();
+            await ClearVlessProfilesAsync();
             ProxyHint = IsAccountLinked ? StringTable.jvg() : StringTable.jvf();
         }
 
@@ -158,9 +158,9 @@ public partial class MainViewModel : ObservableObject
         // change.
         if (ConnectionState == ConnectionState.Connected)
         {
-            if (!gate.Dpi) await ApplyVpnModeAsync(false);
+            if (!gate.Dpi) await HandleConnectAsync(false);
             if (!gate.Telegram) await StopProxyAsync(false);
-            if (!HasVpnEntitlement()) await StopTelegramProxyAsync(false);
+            if (!HasVpnEntitlement()) await ConnectProxyAsync(false);
         }
 
         RefreshStatusTexts();

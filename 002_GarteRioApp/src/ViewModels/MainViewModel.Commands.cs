@@ -20,7 +20,7 @@ public partial class MainViewModel
     }
 
     [RelayCommand]
-    private async Task navigateTerminalAsync()
+    private async Task ManageServiceLinksAsync()
     {
         var body = new ServiceLinksViewModel(appSettingsStore);
         await body.LoadAsync();
@@ -33,14 +33,13 @@ public partial class MainViewModel
         StartSelectedTest();
     }
 
-    [RelayCommand]
-    private async Task toggleAccountMenuAsync()
+    private async Task OpenAccountCabinetAsync()
     {
         IsAccountDropdownOpen = false;
 
         if (!IsAccountLinked)
         {
-            await RefreshSubscriptionsAsync();
+            await RefreshAccountInternalAsync();
             // Linking is checked again after the refresh, because a refresh can link the account;
             // the panel opens only if it did.
             if (!IsAccountLinked)
@@ -49,15 +48,25 @@ public partial class MainViewModel
 
         // The account is refreshed without its flag before the panel opens, and again with it
         // after the panel closes.
-        await ReloadAccountAsync(false);
-        await LoadAccountAsync();
+        await ReloadAccountAsync(false, default);
+        await LoadAccountAsync(default);
         LoadAccountFields();
-        await RefreshServicesAsync();
+        await LoadMobileVpnSubscriptionAsync(default);
 
         OpenShell(AppShellView.Account);
         await CreateShellCloseWaiter();
 
-        await ReloadAccountAsync(true);
+        await ReloadAccountAsync(true, default);
+    }
+
+    /// <summary>
+    /// Fills the cabinet's edit fields from the account; the e-mail change fields start empty.
+    /// </summary>
+    private void LoadAccountFields()
+    {
+        AccountNickname = accountProfile?.Nickname ?? StringTable.guh();
+        AccountNewEmail = StringTable.guh();
+        AccountEmailPassword = StringTable.guh();
     }
 
     [RelayCommand]
@@ -74,7 +83,7 @@ public partial class MainViewModel
         if (IsAccountDropdownOpen)
             return;
 
-        await ReloadAccountAsync(true);
+        await ReloadAccountAsync(true, default);
         IsAccountDropdownOpen = true;
     }
 
@@ -85,11 +94,11 @@ public partial class MainViewModel
 
         if (!IsAccountLinked)
         {
-            await RefreshSubscriptionsAsync();
+            await RefreshAccountInternalAsync();
             return;
         }
 
-        await ReloadAccountAsync(false);
+        await ReloadAccountAsync(false, default);
     }
 
     [RelayCommand]
@@ -122,7 +131,7 @@ public partial class MainViewModel
             // The order id is saved before the payment link opens, so the pending payment is still
             // known if the browser step fails.
             authSession.PendingOrderId = inv.OrderId;
-            await _accountStore.SaveAsync(authSession);
+            await alsatroAuthStore.SaveAsync(authSession);
             HasPendingPayment = true;
 
             // Only a link that passes the payment URL check is opened; anything else throws and
@@ -144,19 +153,19 @@ public partial class MainViewModel
         }
     }
 
-    private static async Task ensureOpenProxyDropdownAsync(ProxyProfileItem profile)
+    private static async Task MeasureProxyPingAsync(ProxyProfileItem profile)
     {
         // A profile with no host or a port of zero or less has its ping display cleared and is not
         // pinged.
         if (string.IsNullOrEmpty(profile.Host) || profile.Port <= 0)
         {
-            await InvokeOnUiThreadAsync(profile.ClearProxyDisplayPing);
+            await InvokeOnUiThreadAsync(new PingDisplayUpdater { Profile = profile }.SetPlaceholder);
             return;
         }
 
         var isTcp = profile.TransportTag.Equals(StringTable.iws(), StringComparison.OrdinalIgnoreCase);
         var ms = await TcpPingService.PingDisplayAsync(profile.Host, profile.Port, quicChoosesTlsAlpn: isTcp);
 
-        await InvokeOnUiThreadAsync(() => profile.SetProxyDisplayPing(ms));
+        await InvokeOnUiThreadAsync(new PingDisplayUpdater { Profile = profile, displayText = ms }.SetText);
     }
 }

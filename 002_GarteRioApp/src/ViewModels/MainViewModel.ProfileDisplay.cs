@@ -9,6 +9,7 @@ using System.Windows;
 using CommunityToolkit.Mvvm.Input;
 using GarteRio.App.Models;
 using GarteRio.App.Services;
+using GarteRio.Text;
 using Application = System.Windows.Application;
 
 namespace GarteRio.App.ViewModels
@@ -18,6 +19,27 @@ namespace GarteRio.App.ViewModels
     /// </summary>
     public partial class MainViewModel
     {
+        // Tariff keys in the form NormalizeTariff gives them. The free tag is also the "no
+        // subscription" value that the account reload compares the previous tariff with.
+        private static readonly string GarteRioFreeTierTag = StringTable.TariffNoSubscription();
+        private const string GarteRioTierTokenBasic = "basic";
+        private const string GarteRioTierTokenStandard = "standard";
+        private const string GarteRioTierTokenTooling = "tooling";
+        private const string GarteRioTierTokenVpn = "vpn";
+
+        private static class GarteRioDateTimeDisplayFormats
+        {
+            public const string Primary = "dd.MM.yyyy";
+            public const string Short = "dd.MM.yy";
+            public const string RuCultureName = "ru-RU";
+        }
+
+        private static class GarteRioWebConstants
+        {
+            public static string HubTariffCatalogHttpUrl() => "https://hub.example/tariffs";
+            public static string AccountProfileHttpUrl() => "https://hub.example/account";
+        }
+
         /// <summary>
         /// Empty, null or whitespace-only input collapses to the free tier tag, so callers can
         /// compare against that one value. Any other input is trimmed and lower-cased with the
@@ -186,132 +208,45 @@ namespace GarteRio.App.ViewModels
         }
 
         /// <summary>
-        /// On success the profile is applied on the UI thread before the support unread count is
-        /// refreshed. Returns null on any failure.
+        /// GET me with the stored session (refreshed once on 401). Returns null when the session is no
+        /// longer accepted; other failures reach the caller.
         /// </summary>
         private async Task<AlsatroMeDto?> FetchMeAsync(AlsatroApiClient api, CancellationToken cancellationToken)
         {
             try
             {
-                AlsatroMeDto me = await api.GetMeAsync(cancellationToken).ConfigureAwait(false);
-                await Application.Current.Dispatcher.InvokeAsync(() => ApplyAccountMe(me));
-                await RefreshSupportUnreadFromApiAsync(cancellationToken).ConfigureAwait(false);
+                AlsatroMeDto? me = await TryGetMeWithSessionAsync(api, cancellationToken).ConfigureAwait(true);
+                accountProfile = me;
                 return me;
             }
-            catch (HttpRequestException ex) when (ex.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+            catch (AlsatroApiException ex) when (ex.StatusCode == 401)
             {
                 accountProfile = null;
-                settings.AlsatroAccessCode = string.Empty;
-                settings.AlsatroSessionToken = string.Empty;
-                _alsatroAccessCode = string.Empty;
-                _alsatroSessionToken = string.Empty;
-                await Application.Current.Dispatcher.InvokeAsync(() =>
-                {
-                    ApplyAccountState(string.Empty, false);
-                    ApplySupportUnreadFromApi(0);
-                    PersistSettings();
-                });
-
-                return null;
-            }
-            catch (Exception ex)
-            {
-                _ = ex;
                 return null;
             }
         }
 
         /// <summary>
-        /// Completes sign-in after a link-start response. The account state is shown first, even
-        /// when linking is not finished yet. Persisting, loading the profile, importing the proxy
-        /// subscription and connecting then run only when the status is "linked" and an account is
-        /// present.
+        /// Completes sign-in after a login, link or auth-shell response: the tokens are stored (an
+        /// order still pending from before is kept), the profile is shown with its entitlement gates,
+        /// polling starts and the VPN server list is fetched from the account.
         /// </summary>
         private async Task StartLinkingAsync(AlsatroLinkStartResponse start)
         {
-            ApplyAccountState(NormalizeTariff(start.Account?.Tariff), true);
-            if (start.Status != "linked" || start.Account == null)
+            AlsatroAuthSession? existing = await alsatroAuthStore.LoadAsync().ConfigureAwait(true);
+            authSession = new AlsatroAuthSession
             {
-                return;
-            }
-
-            _alsatroSessionToken = start.SessionToken?.Trim() ?? string.Empty;
-            settings.AlsatroAccessCode = _alsatroAccessCode;
-            settings.AlsatroSessionToken = _alsatroSessionToken;
-            // Ties the invite-opens flag to the profile name current at link time.
-            settings.InviteOpensShownForProfileName = ProfileName;
-
-            // Tariffs from the start response are preferred. The later profile call only fills
-            // them in when this list is empty.
-            IReadOnlyList<AlsatroTariffDto> tariffsFromStart = start.Tariffs ?? Array.Empty<AlsatroTariffDto>();
-            string plan = NormalizeTariff(start.Account.Tariff);
-            bool isSubscriber = plan != GarteRioFreeTierTag;
-            PersistSettings();
-
-            await using VlessProxyClient? proxyClient = NewProxyClientFromSettings();
-            AlsatroApiClient? apiClient = await ConfigureAlsatroApiAsync(proxyClient).ConfigureAwait(false);
-            if (apiClient == null)
-            {
-                // Without an API client a pending payment is still processed, passing true as if
-                // tariffs were available.
-                GarteRioSubscriptionPurchaseBus.TryProcessPendingPayment(true);
-                return;
-            }
-
-            AlsatroMeDto? me = await TryGetMeWithSessionAsync(apiClient, CancellationToken.None).ConfigureAwait(false);
-            if (me != null)
-            {
-                if (tariffsFromStart.Count == 0 && me.Tariffs is { Count: > 0 })
-                {
-                    tariffsFromStart = me.Tariffs;
-                }
-
-                // The fresher profile from the server overrides the subscriber decision taken from
-                // the start response.
-                plan = NormalizeTariff(me.Tariff);
-                isSubscriber = plan != GarteRioFreeTierTag;
-                await Application.Current.Dispatcher.InvokeAsync(() => ApplyAccountMe(me));
-                await RefreshSupportUnreadFromApiAsync(CancellationToken.None).ConfigureAwait(false);
-            }
-
-            ConfigureProxyClientFromSettings(proxyClient);
-            if (isSubscriber)
-            {
-                try
-                {
-                    // Only subscribers try to import a share link. A valid link replaces the whole
-                    // server list and clears the subscription URLs, so a single link wins over any
-                    // earlier URLs. Failures here do not stop the connect step that follows.
-                    string? link = await _vlessSubscription.TryLoadSubscriptionFromApiAsync(apiClient, CancellationToken.None)
-                        .ConfigureAwait(false);
-                    if (VlessSubscriptionService.LooksLikeProxyShare(link))
-                    {
-                        settings.ProxyServerLinks = new List<string> { link!.Trim() };
-                        settings.ProxySubscriptionUrls = new List<string>();
-                        PersistSettings();
-                    }
-                }
-                catch (Exception ex)
-                {
-                    _ = ex;
-                }
-            }
-
-            if (proxyClient != null)
-            {
-                // Connects to the first saved server when one exists. With no servers it passes
-                // null and leaves the choice to the connect call.
-                string? connectLink = HasVpnServers ? settings.ProxyServerLinks[0] : null;
-                await _proxyClient.ConnectAsync(proxyClient, connectLink, LogJournalRawLine, CancellationToken.None).ConfigureAwait(false);
-            }
-
-            // When the pending-payment handler takes over the page, the post-auth view is not
-            // reconciled, so the two navigations do not compete.
-            bool ownsPage = GarteRioSubscriptionPurchaseBus.TryProcessPendingPayment(tariffsFromStart.Count > 0);
-            if (!ownsPage)
-            {
-                await Application.Current.Dispatcher.InvokeAsync(() => ReconcilePostAuthView(apiClient));
-            }
+                AccessToken = start.AccessToken,
+                RefreshToken = start.RefreshToken,
+                PendingOrderId = existing?.PendingOrderId,
+                SavedAtUtc = DateTime.UtcNow,
+            };
+            await alsatroAuthStore.SaveAsync(authSession).ConfigureAwait(true);
+            accountProfile = start.Me;
+            IsAccountLinked = true;
+            ApplyEntitlementGates();
+            StartAuthPolling();
+            await RefreshVpnFromAccountAsync(true, false).ConfigureAwait(true);
         }
 
         /// <summary>
@@ -445,87 +380,20 @@ namespace GarteRio.App.ViewModels
 
         /// <summary>
         /// Cancels and disposes the previous loop before starting a new one, so at most one loop
-        /// owns dnsCancellation. The task is discarded, so its errors surface only through its own
-        /// catch blocks.
+        /// owns dnsCancellation. The loop polls the pending payment order until it is paid.
         /// </summary>
         private void RestartSubscriptionRefresh()
         {
             dnsCancellation?.Cancel();
             dnsCancellation?.Dispose();
             dnsCancellation = new CancellationTokenSource();
-            _ = LoadSubscriptionsAsync(dnsCancellation.Token);
-        }
-
-        /// <summary>
-        /// Every 32 seconds this refreshes support messages and marks them read, but only while the
-        /// support view is open. In other views it just keeps waiting. A failure on one pass does
-        /// not end the loop; cancellation does.
-        /// </summary>
-        private async Task LoadSubscriptionsAsync(CancellationToken cancellationToken)
-        {
-            try
-            {
-                while (!cancellationToken.IsCancellationRequested)
-                {
-                    await Task.Delay(TimeSpan.FromSeconds(32), cancellationToken).ConfigureAwait(false);
-                    if (cancellationToken.IsCancellationRequested || ActiveShellView != AppShellView.Support)
-                    {
-                        continue;
-                    }
-
-                    try
-                    {
-                        var (api, err) = await CreateApiClientAsync(recreatePipeline: false);
-                        if (api == null || err != null)
-                        {
-                            continue;
-                        }
-
-                        await RefreshSupportMessagesFromApiAsync(true, cancellationToken).ConfigureAwait(false);
-                        await MarkSupportReadIfNeededAsync(cancellationToken).ConfigureAwait(false);
-                    }
-                    catch (OperationCanceledException)
-                    {
-                        return;
-                    }
-                    catch (Exception ex)
-                    {
-                        _ = ex;
-                    }
-                }
-            }
-            catch (OperationCanceledException)
-            {
-            }
-        }
-
-        /// <summary>
-        /// Only one pending payment is allowed at a time. A second request shows a toast and
-        /// returns null without calling the API.
-        /// </summary>
-        private async Task<AlsatroPaymentOrderDto?> CreatePaymentOrderAsync(AlsatroApiClient api, Guid tierId, CancellationToken cancellationToken)
-        {
-            if (_paymentLifecycle.HasPendingPayment)
-            {
-                Toast.Show(
-                    "У вас уже есть незавершённый платёж. Завершите его или дождитесь перехода на страницу возврата "
-                    + GarteRioWebConstants.BrowserPaymentReturnUrl(),
-                    AppToastKind.Info);
-                return null;
-            }
-
-            AlsatroPaymentOrderDto order = await api.CreatePaymentOrderAsync(tierId, cancellationToken).ConfigureAwait(false);
-            // The order is remembered right after creation, so a later attempt is blocked by the
-            // check above.
-            RememberPendingPayment(order);
-            return order;
+            _ = PollPendingPaymentAsync(dnsCancellation.Token);
         }
 
         private async Task<AlsatroCheckoutResponse?> CreateCheckoutAsync(AlsatroApiClient api, string planKey, CancellationToken cancellationToken)
         {
-            AlsatroCheckoutResponse checkout = await api.CreateCheckoutAsync(planKey, cancellationToken).ConfigureAwait(false);
-            RememberPendingPayment(checkout);
-            return checkout;
+            return await SyncAccountWithLogAsync(api, token => api.CreateCheckoutAsync(token, planKey, cancellationToken), cancellationToken)
+                .ConfigureAwait(true);
         }
 
         [RelayCommand]
@@ -555,7 +423,7 @@ namespace GarteRio.App.ViewModels
             if (!IsAccountDropdownOpen)
             {
                 IsAccountDropdownOpen = true;
-                await RefreshAccountAvatarUiAsync().ConfigureAwait(true);
+                await ReloadAccountAsync(false, default).ConfigureAwait(true);
                 return;
             }
 
@@ -566,7 +434,7 @@ namespace GarteRio.App.ViewModels
         private void CloseAccountDropdown() => IsAccountDropdownOpen = false;
 
         [RelayCommand]
-        private void ToggleSettingsShell()
+        private void ShowSettings()
         {
             if (ActiveShellView == AppShellView.Settings)
             {
@@ -587,7 +455,7 @@ namespace GarteRio.App.ViewModels
             refreshVpnPingsCts?.Dispose();
             refreshVpnPingsCts = new CancellationTokenSource();
             CancellationToken cancellationToken = refreshVpnPingsCts.Token;
-            _ = PingVpnServersAsync(cancellationToken);
+            _ = LoadPingsAsync();
         }
 
         /// <summary>
@@ -609,15 +477,15 @@ namespace GarteRio.App.ViewModels
         public bool IsAppUpdateChecking => AppUpdateStatusKind == AppUpdateStatusKind.Checking;
         public bool ShowAppUpdateStatus =>
             AppUpdateStatusKind is AppUpdateStatusKind.UpToDate
-                or AppUpdateStatusKind.CheckFailed
-                or AppUpdateStatusKind.Ready;
+                or AppUpdateStatusKind.Error
+                or AppUpdateStatusKind.Available;
 
         /// <summary>
         /// Can execute only while no check or install is in progress, as defined by
         /// CanCheckAppUpdate.
         /// </summary>
         [RelayCommand(CanExecute = nameof(CanCheckAppUpdate))]
-        private Task CheckAppUpdateManuallyAsync() => PerformAppUpdateCheckAsync(false);
+        private Task CheckAppUpdateAsync() => PerformAppUpdateCheckAsync(false);
 
         /// <summary>
         /// The banner is suppressed after a dismissal. The toast is shown at most once per
@@ -648,54 +516,41 @@ namespace GarteRio.App.ViewModels
         }
 
         /// <summary>
-        /// Installs the release already found by a check. With none, or none newer, it only asks
-        /// the user to retry. The dialog is closed with a true result only after the install
-        /// succeeds.
+        /// Installs the release already found by a check. With none, it only asks the user to retry.
+        /// The package is downloaded with progress, then applied; applying restarts the app.
         /// </summary>
-        public async Task InstallAppUpdateFromPromptAsync(Window dialog)
+        public async Task InstallAppUpdateFromPromptAsync(Window? dialog)
         {
+            if (!AppUpdateAvailable || string.IsNullOrWhiteSpace(apiBaseUrl))
+            {
+                AppUpdateHint = "Попробуйте нажать повторно";
+                return;
+            }
+
+            IsAppUpdateBusy = true;
             try
             {
-                if (LatestRelease == null || !LatestRelease.IsUpdateAvailable)
+                string package = await appUpdater.DownloadUpdatePackageAsync(apiBaseUrl, LatestAppVersion, new Progress<double>(SetAppUpdateProgress)).ConfigureAwait(true);
+                // Only a FluentWindow is closed. Other window types stay open.
+                if (dialog is Wpf.Ui.Controls.FluentWindow window)
                 {
-                    await Application.Current.Dispatcher.InvokeAsync(() =>
-                    {
-                        AppUpdateHint = "Попробуйте нажать повторно";
-                        SetAppUpdateUiState(AppUpdateState.Idle);
-                    });
-                    return;
+                    window.DialogResult = true;
+                    window.Close();
                 }
 
-                ReleaseAssetInfo selectedAsset = await EnsureSelectedReleaseAssetAsync(LatestRelease, CancellationToken.None).ConfigureAwait(false);
-                await DownloadAndInstallAppUpdateAsync(LatestRelease, selectedAsset).ConfigureAwait(false);
-                await Application.Current.Dispatcher.InvokeAsync(() =>
+                if (!await appUpdater.ApplyUpdatePackageAndRestartAsync(package).ConfigureAwait(true))
                 {
-                    SetAppUpdateUiState(AppUpdateState.RestartRequired);
-                    // Only a FluentWindow is closed. Other window types stay open.
-                    if (dialog is Wpf.Ui.Controls.FluentWindow window)
-                    {
-                        window.DialogResult = true;
-                        window.Close();
-                    }
-                });
-            }
-            catch (AppUpdateStateException ex)
-            {
-                await Application.Current.Dispatcher.InvokeAsync(() =>
-                {
-                    AppUpdateHint = ex.Message;
-                    SetAppUpdateUiState(ex.State);
-                    Toast.Show(ex.Message, AppToastKind.Error);
-                });
+                    AppUpdateHint = "Попробуйте нажать повторно";
+                }
             }
             catch (Exception ex)
             {
-                await Application.Current.Dispatcher.InvokeAsync(() =>
-                {
-                    AppUpdateHint = "Не удалось скачать обновление: " + ex.Message;
-                    SetAppUpdateUiState(AppUpdateState.DownloadFailed);
-                    Toast.Show("Не удалось скачать обновление: " + ex.Message, AppToastKind.Error);
-                });
+                AppUpdateHint = "Не удалось скачать обновление: " + ex.Message;
+                Toast.Show("Не удалось скачать обновление: " + ex.Message, AppToastKind.Error);
+            }
+            finally
+            {
+                IsAppUpdateBusy = false;
             }
         }
 
@@ -711,8 +566,8 @@ namespace GarteRio.App.ViewModels
             OnPropertyChanged(nameof(SubscriptionShortText));
             OnPropertyChanged(nameof(SubscriptionStatusText));
             OnPropertyChanged(nameof(SubscriptionIsActive));
-            RefreshSubscriptionsCommand.NotifyCanExecuteChanged();
-            RefreshVpnPingsCommand.NotifyCanExecuteChanged();
+            RefreshVpnServersCommand.NotifyCanExecuteChanged();
+            RefreshProxyPingsCommand.NotifyCanExecuteChanged();
         }
 
         private void CancelProxySubscriptionRefresh()
@@ -751,13 +606,13 @@ namespace GarteRio.App.ViewModels
         {
             try
             {
-                await Task.Delay(TimeSpan.FromSeconds(90), cancellationToken).ConfigureAwait(false);
-                await RunPeriodicVpnRandomSubscriptionRefreshAsync(cancellationToken).ConfigureAwait(false);
+                await Task.Delay(TimeSpan.FromSeconds(90), cancellationToken).ConfigureAwait(true);
+                await RefreshVpnFromAccountAsync(true, false).ConfigureAwait(true);
 
                 while (!cancellationToken.IsCancellationRequested)
                 {
-                    await Task.Delay(TimeSpan.FromHours(36), cancellationToken).ConfigureAwait(false);
-                    await RunPeriodicVpnRandomSubscriptionRefreshAsync(cancellationToken).ConfigureAwait(false);
+                    await Task.Delay(TimeSpan.FromHours(36), cancellationToken).ConfigureAwait(true);
+                    await RefreshVpnFromAccountAsync(true, false).ConfigureAwait(true);
                 }
             }
             catch (OperationCanceledException)

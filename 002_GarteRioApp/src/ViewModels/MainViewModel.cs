@@ -8,6 +8,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Data;
+using System.Windows.Media.Imaging;
 using Wpf.Ui.Controls;
 using GarteRio.App.Models;
 using GarteRio.App.Services;
@@ -334,13 +335,13 @@ public partial class MainViewModel : ObservableObject
     private bool autoUpdateDpiEnabled = true;
 
     [ObservableProperty]
-    private VpnMode vpnModeChoice = VpnMode.SystemProxy;
+    private VpnMode vpnMode = VpnMode.SystemProxy;
 
     [ObservableProperty]
-    private VpnRoutingProfile vpnRoutingChoice = VpnRoutingProfile.RussiaServices;
+    private VpnRoutingProfile vpnRoutingProfile = VpnRoutingProfile.RussiaServices;
 
     [ObservableProperty]
-    private string engineVersionText = StringTable.gws();
+    private string engineVersion = StringTable.gws();
 
     [ObservableProperty]
     private string latestVersionText = StringTable.gws();
@@ -509,6 +510,7 @@ public partial class MainViewModel : ObservableObject
     private IAsyncRelayCommand? linkDeviceCommand;
 
     // Backing fields of the hand-written properties in MainViewModel.5.cs and .6.cs.
+    private bool proxyEnabled;
     private bool isPingRunning;
     private bool isFavorite;
     private bool isSupportOpen;
@@ -547,6 +549,87 @@ public partial class MainViewModel : ObservableObject
     private bool isLoginBusy;
     private SimpleMode simpleMode;
     private bool isSimpleModeChanging;
+
+    // Observable state. The change handlers named here live in MainViewModel.6.cs.
+    [ObservableProperty] private ConnectionState connectionState;
+    [ObservableProperty] private bool dpiBypassEnabled;
+    [ObservableProperty] private bool tgWsProxyEnabled;
+    [ObservableProperty] private bool autostartEnabled;
+    [ObservableProperty] private bool autoSelectBestProfile;
+    [ObservableProperty] private bool dpiGameFilterEnabled;
+    [ObservableProperty] private bool isBusy;
+    [ObservableProperty] private bool isDpiToggleBusy;
+    [ObservableProperty] private bool isVpnToggleBusy;
+    [ObservableProperty] private bool isTgToggleBusy;
+    [ObservableProperty] private bool isVpnServersLoading;
+    [ObservableProperty] private int mainTabIndex;
+    [ObservableProperty] private string statusText = StringTable.guh();
+    [ObservableProperty] private string proxyHint = StringTable.guh();
+    [ObservableProperty] private ServiceTestMode selectedTestMode;
+    [ObservableProperty] private ProxyProfileItem? selectedProxy;
+    [ObservableProperty] private ZapretConfigRankItem? selectedDpiProfile;
+    [ObservableProperty] private string accountMobileVpnUrl = StringTable.guh();
+    [ObservableProperty] private BitmapImage? accountMobileVpnQr;
+    [ObservableProperty] private string? testProgress;
+    [ObservableProperty] private string accountCabinetHint = StringTable.guh();
+    [ObservableProperty] private bool isAccountCabinetBusy;
+    [ObservableProperty] private string accountNewEmail = StringTable.guh();
+    [ObservableProperty] private string accountEmailPassword = StringTable.guh();
+    [ObservableProperty] private string accountNickname = StringTable.guh();
+    [ObservableProperty] private string curlHint = StringTable.guh();
+    [ObservableProperty] private string sessionLogText = StringTable.guh();
+    [ObservableProperty] private int supportUnreadCount;
+    [ObservableProperty] private bool showEmailVerifyBanner;
+    [ObservableProperty] private bool isDpiBenchmarkActive;
+    [ObservableProperty] private double dpiBenchmarkPercent;
+    [ObservableProperty] private string dpiBenchmarkEtaText = StringTable.guh();
+    [ObservableProperty] private string confirmTitle = StringTable.guh();
+    [ObservableProperty] private string confirmText = StringTable.guh();
+    [ObservableProperty] private string confirmOkText = StringTable.guh();
+    [ObservableProperty] private bool confirmIsDanger;
+    [ObservableProperty] private bool confirmShowDontAsk;
+    [ObservableProperty] private bool confirmDontAsk;
+    [ObservableProperty] private bool isConfirmOpen;
+    [ObservableProperty] private string? designStateOverride;
+    [ObservableProperty] private bool isFieldSkin;
+
+    partial void OnDpiBypassEnabledChanged(bool value) => ApplyDpiBypassEnabled(value);
+    partial void OnTgWsProxyEnabledChanged(bool value) => ApplyTgWsProxyEnabled(value);
+    partial void OnVpnModeChanged(VpnMode value) => ApplyVpnMode(value);
+    partial void OnVpnRoutingProfileChanged(VpnRoutingProfile value) => ApplyVpnRoutingProfile(value);
+    partial void OnAutostartEnabledChanged(bool value) => ApplyAutostartEnabled(value);
+    partial void OnAutoSelectBestProfileChanged(bool value) => ApplyAutoSelectBestProfile(value);
+    partial void OnDpiGameFilterEnabledChanged(bool value) => ApplyDpiGameFilterEnabled(value);
+    // IsBusy gates connect, disconnect, tests, benchmark and the DPI header action; the handler
+    // that refreshes them is the one named OnProxyEnabledChanged.
+    partial void OnIsBusyChanged(bool value)
+    {
+        OnProxyEnabledChanged(value);
+        CloseShellCommand.NotifyCanExecuteChanged();
+    }
+
+    partial void OnIsDpiToggleBusyChanged(bool value) => OnServerPickerStateChanged(value);
+    partial void OnIsVpnToggleBusyChanged(bool value) => OnSimpleRoutingChanged(value);
+    partial void OnIsTgToggleBusyChanged(bool value) => OnAutoUpdateChanged(value);
+    partial void OnIsVpnServersLoadingChanged(bool value) => OnVpnRefreshStateChanged(value);
+    partial void OnStatusTextChanged(string value) => NotifyStatusTextChanged(value);
+    partial void OnProxyHintChanged(string value) => OnVpnHintChanged(value);
+    partial void OnSelectedTestModeChanged(ServiceTestMode value) => OnServiceTestModeChanged(value);
+    partial void OnSelectedProxyChanged(ProxyProfileItem? value) => OnSelectedProxyProfileChanged(value);
+    partial void OnSelectedDpiProfileChanged(ZapretConfigRankItem? value) => OnSelectedZapretConfigChanged(value);
+    partial void OnAccountMobileVpnUrlChanged(string value) => NotifyTextChanged(value);
+    partial void OnAccountMobileVpnQrChanged(BitmapImage? value) => OnSimpleModeImageChanged(value!);
+    partial void OnIsDpiBenchmarkActiveChanged(bool value) => RunDpiBenchmarkCommand.NotifyCanExecuteChanged();
+
+    public ObservableCollection<OnboardingPage> OnboardingPages => onboardingPages;
+    public IReadOnlyList<HelpGroup> HelpGroups => helpGroups;
+    public ObservableCollection<SimpleCountryItem> SimpleCountries => countryItems;
+    public ObservableCollection<string> VpnApps => extraItems;
+    public ObservableCollection<string> RunningAppChoices => logLines;
+
+    private static string GetErrorArea(ErrorEntry entry) => entry.Area;
+
+    private static HelpGroup BuildHelpGroup(IGrouping<string, ErrorEntry> group) => new(group.Key, group.ToList());
 
     public MainViewModel()
     {
@@ -697,6 +780,50 @@ public partial class MainViewModel : ObservableObject
     public Task RefreshAccountNowAsync() => ReloadAccountAsync(false, default);
 
     /// <summary>
+    /// App's start entry, called once the main window exists. Restoring the settings also restores
+    /// the account session, starts the account polling and the deferred update check, and then
+    /// prepares the DPI engine and autostarts the modules (InitializeAsync with forceStart, the
+    /// startup flag). A copy relaunched with administrator rights then resumes its connect, and the
+    /// app-update loop runs until StopAsync.
+    /// </summary>
+    public async Task StartAsync()
+    {
+        AppNavigator.LoggedOut += OnLoggedOut;
+        await ApplySettingsOnStartupAsync(true);
+        _ = ResumeConnectAfterRelaunchAsync();
+        appUpdateLoopCts = new CancellationTokenSource();
+        _ = RunAppUpdateCheckLoopAsync(appUpdateLoopCts.Token);
+    }
+
+    /// <summary>
+    /// App's exit entry: the background loops end, then DPI bypass, the VPN (with the system proxy
+    /// and the processes it owns) and the Telegram bridge are stopped together.
+    /// </summary>
+    public async Task StopAsync()
+    {
+        AppNavigator.LoggedOut -= OnLoggedOut;
+        StopAuthPolling();
+        appUpdateLoopCts?.Cancel();
+        refreshVpnPingsCts?.Cancel();
+        dnsCancellation?.Cancel();
+        await StopAllAsync();
+    }
+
+    /// <summary>
+    /// After sign-out the view model forgets the account, and the entitlement gates close.
+    /// </summary>
+    private void OnLoggedOut()
+    {
+        StopAuthPolling();
+        dnsCancellation?.Cancel();
+        authSession = null;
+        accountProfile = null;
+        IsAccountDropdownOpen = false;
+        IsAccountLinked = false;
+        ApplyEntitlementGates();
+    }
+
+    /// <summary>
     /// Restarts polling: any previous loop is cancelled first so only one sync loop runs. Nothing
     /// starts without an auth session.
     /// </summary>
@@ -710,7 +837,7 @@ public partial class MainViewModel : ObservableObject
 
         proxyCancellation = new CancellationTokenSource();
         // Fire-and-forget; the token in proxyCancellation is the only way to stop the loop.
-        _ = SyncAccountAsync(proxyCancellation.Token);
+        _ = RunAccountRefreshLoopAsync(proxyCancellation.Token);
     }
 
     private void StopAuthPolling()
