@@ -36,7 +36,6 @@ public static class AdminRelauncher
         }
         catch (Exception ex) when (ex is Win32Exception or InvalidOperationException or PlatformNotSupportedException)
         {
-            AppSessionLog.Instance.Exception(nameof(AdminRelauncher), ex);
             return false;
         }
     }

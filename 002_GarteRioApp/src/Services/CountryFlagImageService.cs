@@ -11,5 +11,5 @@ public static class CountryFlagImageService
     private static readonly CountryFlagImageConverter Converter = new();
 
     public static void LoadInto(ProxyProfileItem item) =>
-        item.FlagImage = Converter.Convert(item.CountryCode, typeof(ImageSource), null!, CultureInfo.InvariantCulture) as ImageSource;
+        item.FlagImage = Converter.Convert(item.CountryCode, typeof(ImageSource), null!, CultureInfo.InvariantCulture) as ImageSource ?? item.FlagImage;
 }
