@@ -12,6 +12,7 @@ namespace GarteRio.App.ViewModels;
 
 public partial class MainViewModel : ObservableObject
 {
+    [RelayCommand]
     private async Task DismissDpiFirstRunHintAsync()
     {
         // The flag is saved before the bindings are told it changed.
@@ -163,6 +164,7 @@ public partial class MainViewModel : ObservableObject
         }
     }
 
+    [RelayCommand]
     private async Task ToggleExpertModuleAsync()
     {
         if (ExpertModuleBusy)
@@ -186,6 +188,7 @@ public partial class MainViewModel : ObservableObject
         NotifyPropertyNames();
     }
 
+    [RelayCommand]
     private async Task ToggleConnectionAsync()
     {
         if (IsProxyRunning)

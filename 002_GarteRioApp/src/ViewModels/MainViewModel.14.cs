@@ -199,12 +199,14 @@ public partial class MainViewModel : ObservableObject
         NotifySimpleProperties();
     }
 
+    [RelayCommand]
     private async Task InstallUpdateFromPromptAndCloseAsync()
     {
         await InstallAppUpdateFromPromptAsync(null);
         CloseShell();
     }
 
+    [RelayCommand]
     private async Task OpenLinkDeviceAsync()
     {
         IsAccountDropdownOpen = false;
@@ -274,6 +276,7 @@ public partial class MainViewModel : ObservableObject
         OnPropertyChanged(StringTable.gwd());
     }
 
+    [RelayCommand]
     private async Task OpenLoginAsync()
     {
         LoginShellVm = new LoginViewModel();

@@ -115,6 +115,7 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>Выбор страны сервера в простом режиме и проверка авторизации.</summary>
+    [RelayCommand]
     private async Task SelectSimpleServerCountryAsync(string? country)
     {
         this.SimpleServerCountry = country ?? StringTable.guh();
@@ -141,6 +142,7 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>Меню аккаунта: без привязки — обновление подписок, иначе открыть/закрыть с подгрузкой данных.</summary>
+    [RelayCommand]
     private async Task ToggleAccountDropdownAsync()
     {
         if (!this.IsAccountLinked)
@@ -160,6 +162,7 @@ public partial class MainViewModel : ObservableObject
         this.IsAccountDropdownOpen = true;
     }
 
+    [RelayCommand]
     private async Task ShowUpdatePromptAsync()
     {
         if (this.AppUpdateAvailable)

@@ -50,6 +50,7 @@ public partial class MainViewModel : ObservableObject
     /// Turning off only drops the bypass flag while a proxy or Telegram bridge still runs. A full
     /// disconnect happens only when the bypass engine is the last active service.
     /// </summary>
+    [RelayCommand]
     private async Task ToggleSimpleAccelAsync()
     {
         if (IsSimpleAccelOn)
@@ -93,6 +94,7 @@ public partial class MainViewModel : ObservableObject
             await ConnectCommand.ExecuteAsync(null);
     }
 
+    [RelayCommand]
     private async Task ToggleSimpleConnectionAsync()
     {
         // Ignored while connecting so a second tap cannot start an overlapping connect or
@@ -108,6 +110,7 @@ public partial class MainViewModel : ObservableObject
         NotifySimpleProperties();
     }
 
+    [RelayCommand]
     private async Task ToggleSimpleVpnAsync()
     {
         if (IsSimpleVpnOn)
