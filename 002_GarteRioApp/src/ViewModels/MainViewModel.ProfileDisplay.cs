@@ -20,10 +20,11 @@ namespace GarteRio.App.ViewModels
     public partial class MainViewModel
     {
         // Tariff keys in the form NormalizeTariff gives them. The free tag is also the "no
-        // subscription" value that the account reload compares the previous tariff with.
+        // subscription" value that the account reload compares the previous tariff with; the basic
+        // and standard keys are the two plans the checkout command accepts (MainViewModel.Commands.cs).
         private static readonly string GarteRioFreeTierTag = StringTable.TariffNoSubscription();
-        private const string GarteRioTierTokenBasic = "basic";
-        private const string GarteRioTierTokenStandard = "standard";
+        private static readonly string GarteRioTierTokenBasic = StringTable.gyv();
+        private static readonly string GarteRioTierTokenStandard = StringTable.gys();
         private const string GarteRioTierTokenTooling = "tooling";
         private const string GarteRioTierTokenVpn = "vpn";
 
