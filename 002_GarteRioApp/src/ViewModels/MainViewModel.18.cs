@@ -13,8 +13,10 @@ namespace GarteRio.App.ViewModels;
 
 public partial class MainViewModel : ObservableObject
 {
+    private bool CanCheckSupportUpdates() => !IsBusy;
+
     [RelayCommand(CanExecute = nameof(CanCheckSupportUpdates))]
-    private async Task OpenSupportShellAsync()
+    private async Task ShowSupportAsync()
     {
         try
         {
@@ -32,7 +34,7 @@ public partial class MainViewModel : ObservableObject
                     return;
             }
 
-            var api = new SupportApiService(settings.AlsatroApiBaseUrl, GetDeviceIdAsync);
+            var api = new SupportApiService(settings.AlsatroApiBaseUrl, RequireAccessTokenAsync);
             SupportShellVm = new SupportViewModel(api, () => AlsatroProductAttributions.ActiveBrand);
             OpenShell(AppShellView.Support);
         }
@@ -48,6 +50,7 @@ public partial class MainViewModel : ObservableObject
     /// Turning off only drops the bypass flag while a proxy or Telegram bridge still runs. A full
     /// disconnect happens only when the bypass engine is the last active service.
     /// </summary>
+    [RelayCommand]
     private async Task ToggleSimpleAccelAsync()
     {
         if (IsSimpleAccelOn)
@@ -73,7 +76,7 @@ public partial class MainViewModel : ObservableObject
         }
 
         isClosing = true;
-        if (IsConnectedNow)
+        if (IsConnected)
         {
             // While connected, a running proxy with the default VPN mode leaves the state
             // unchanged. Otherwise bypass is enabled on the live connection.
@@ -91,6 +94,7 @@ public partial class MainViewModel : ObservableObject
             await ConnectCommand.ExecuteAsync(null);
     }
 
+    [RelayCommand]
     private async Task ToggleSimpleConnectionAsync()
     {
         // Ignored while connecting so a second tap cannot start an overlapping connect or
@@ -99,13 +103,14 @@ public partial class MainViewModel : ObservableObject
             return;
 
         if (IsSimpleVpn)
-            await DisconnectAsync2();
+            await ToggleSimpleVpnAsync();
         else
-            await ConnectAsync2();
+            await ToggleSimpleAccelAsync();
 
         NotifySimpleProperties();
     }
 
+    [RelayCommand]
     private async Task ToggleSimpleVpnAsync()
     {
         if (IsSimpleVpnOn)
@@ -136,8 +141,8 @@ public partial class MainViewModel : ObservableObject
             return;
         }
 
-        await EnsureAuthenticatedAsync();
-        if (IsConnectedNow)
+        await CheckAccountLinkAsync(true);
+        if (IsConnected)
         {
             // Keeps the close flag set when bypass is already running alongside the new proxy.
             isClosing |= IsDpiRunning;
@@ -158,6 +163,23 @@ public partial class MainViewModel : ObservableObject
         _ = Task.Run(ProbeUpstreamsThenRefreshAsync);
     }
 
+    /// <summary>
+    /// Starts the VPN core for the share link in the mode that applies now (system proxy while
+    /// elevation is pending), with the routing profile and the per-app filter from the settings.
+    /// </summary>
+    private async Task<(bool Started, VpnMode Mode)> StartVpnWithProgressAsync(string uri, IProgress<string> progress, CancellationToken cancellationToken)
+    {
+        var mode = EffectiveVpnMode;
+        var filterMode = settings.VpnAppFilterMode switch
+        {
+            "include" => VpnAppFilterMode.OnlySelected,
+            "exclude" => VpnAppFilterMode.ExceptSelected,
+            _ => VpnAppFilterMode.All,
+        };
+        await vpnProxy.StartAsync(uri, mode, VpnRoutingProfile, progress, cancellationToken, new VpnAppFilter(filterMode, VpnApps.ToList()));
+        return (vpnProxy.IsRunning, mode);
+    }
+
     private async Task StopAllAsync()
     {
         AppSessionLog.Instance.Info(StringTable.StopAllLogArea(), StringTable.StopAllStarting());
@@ -165,7 +187,7 @@ public partial class MainViewModel : ObservableObject
         // All three stops start before any is awaited, so they run concurrently. The logged time
         // covers the slowest of them.
         var dpiStop = dpiEngine.StopAsync();
-        var tunnelStop = SetTunnelEnabledAsync(false);
+        var tunnelStop = RunBackgroundTaskAsync(false);
         var telegramStop = telegramBridge.StopAsync();
         await Task.WhenAll(dpiStop, tunnelStop, telegramStop).ConfigureAwait(true);
         ClearErrorDetails();
@@ -178,12 +200,12 @@ public partial class MainViewModel : ObservableObject
     {
         // The proxy is restarted only when the check passes and a proxy connection is currently
         // live.
-        if (await CheckProxyAsync(profile) && ConnectionState == ConnectionState.Connected && ProxyEnabled)
+        if (await ActivateProxyProfileAsync(profile) && ConnectionState == ConnectionState.Connected && ProxyEnabled)
         {
             AppSessionLog.Instance.Info(
                 StringTable.ProxyLogArea(),
                 StringTable.ProxyRestartPrefix() + SelectedProxy?.Name + StringTable.ProxyRestartSuffix());
-            await StopTelegramProxyAsync(true);
+            await ConnectProxyAsync(true);
         }
     }
 
@@ -251,7 +273,7 @@ public partial class MainViewModel : ObservableObject
         }
 
         await vlessConfigStore.SaveAsync(profiles);
-        await SyncStateAsync();
+        await ReloadProxyItemsAsync();
         // Returns the total stored profile count, not the number of links added.
         return profiles.Count;
     }
