@@ -13,6 +13,9 @@ namespace GarteRio.App.Services
 {
     public sealed class HevSocks5TunnelRuntimeService
     {
+        /// <summary>The tunnel's process name: hev-socks5-tunnel.exe without .exe.</summary>
+        public const string EngineTag = "hev-socks5-tunnel";
+
         private static readonly HttpClient HttpClient = new() { Timeout = TimeSpan.FromMinutes(10) };
         private static readonly string BundledExecutablePath = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),

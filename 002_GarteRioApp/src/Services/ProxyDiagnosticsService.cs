@@ -98,7 +98,7 @@ public static class ProxyDiagnosticsService
             var server = key.GetValue(Tr.DiagLog.RegistryProxyServer) as string ?? Tr.DiagLog.DiagDash;
             // When no override value exists, the app's built-in bypass list is logged in its
             // place.
-            var bypass = key.GetValue(Tr.DiagLog.RegistryProxyOverride) as string ?? AlsatroAppSettings.HardcodedSystemProxyBypass;
+            var bypass = key.GetValue(Tr.DiagLog.RegistryProxyOverride) as string ?? LocalAppNetworkBypass.WindowsProxyOverride;
 
             log.Info(Tr.DiagLog.ProxyCategory, Tr.DiagLog.RegSnapshotLine(enabled, server));
             if (!string.IsNullOrWhiteSpace(bypass))

@@ -7,6 +7,9 @@ namespace GarteRio.App.Services;
 /// <summary>Runs sing-box as TUN for the whole system.</summary>
 public sealed class SingBoxTunService : IAsyncDisposable
 {
+    /// <summary>The engine's process name: sing-box.exe without .exe.</summary>
+    public const string EngineTag = "sing-box";
+
     private readonly VlessEngineRuntimeService _runtime = new();
     private readonly object _sync = new();
     private Process? _process;

@@ -16,6 +16,9 @@ public sealed class VlessProxyService : IAsyncDisposable
     /// </summary>
     public const int LocalMixedPort = 10808;
 
+    /// <summary>The same sing-box.exe as the TUN service runs.</summary>
+    public const string EngineTag = SingBoxTunService.EngineTag;
+
     private readonly VlessEngineRuntimeService _engine = new();
     private readonly object _gate = new();
 

@@ -94,7 +94,7 @@ public sealed class VpnProxyService : IAsyncDisposable
         _systemProxyPipeline.LogFilePath;
 
     public string EngineTag =>
-        _tunnel.IsRunning ? SplitTunnelProcessService.EngineTag :
+        _tunnel.IsRunning ? HevSocks5TunnelRuntimeService.EngineTag :
         _xray.IsRunning ? XrayCoreProcessService.EngineTag :
         _singBoxTun.IsRunning ? SingBoxTunService.EngineTag :
         VlessProxyService.EngineTag;

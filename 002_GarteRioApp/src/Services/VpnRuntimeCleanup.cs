@@ -16,7 +16,7 @@ public static class VpnRuntimeCleanup
     /// </summary>
     private static readonly string[] ProcessNames =
     [
-        SplitTunnelProcessService.EngineTag,
+        HevSocks5TunnelRuntimeService.EngineTag,
         XrayCoreProcessService.EngineTag,
         SingBoxTunService.EngineTag
     ];

@@ -12,6 +12,7 @@ namespace GarteRio.App.Services;
 public static class WindowsSystemProxyService
 {
     private const string RegPath = @"Software\Microsoft\Windows\CurrentVersion\Internet Settings";
+    public const string RegistryInternetSettingsKeyPathForDiagnostics = RegPath;
     private const int InternetOptionSettingsChanged = 39;
     private const int InternetOptionRefresh = 37;
     private const uint HwndBroadcast = 0xffff;

@@ -13,6 +13,9 @@ namespace GarteRio.App.Services;
 /// </summary>
 public sealed class XrayCoreProcessService : IAsyncDisposable
 {
+    /// <summary>The engine's process name: xray.exe without .exe.</summary>
+    public const string EngineTag = "xray";
+
     private readonly XrayEngineRuntimeService xrayEngineRuntime = new();
     private readonly object syncRoot = new();
     private Process? xrayProcess;
