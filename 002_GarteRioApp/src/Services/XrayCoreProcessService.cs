@@ -77,7 +77,7 @@ public sealed class XrayCoreProcessService : IAsyncDisposable
         var startInfo = new ProcessStartInfo
         {
             FileName = executablePath,
-            Arguments = $"run -c \"{configPath}\" --format jsonv5",
+            Arguments = $"run -c \"{configPath}\"",
             WorkingDirectory = sessionDirectory,
             CreateNoWindow = true,
             UseShellExecute = false,
