@@ -33,7 +33,7 @@ public sealed class GeoAssetsRuntimeService
     public async Task EnsureReadyAsync(IProgress<string>? progress, CancellationToken cancellationToken)
     {
         string dat = Path.Combine(_userGeoDir, "geoip.dat");
-        string db = Path.Combine(_userGeoDir, "geosite.db");
+        string db = Path.Combine(_userGeoDir, "geosite.dat");
 
         string? bundled = BundledRuntimeSeed.GetComponentBundlePath("geo");
         if (bundled != null)
@@ -41,7 +41,7 @@ public sealed class GeoAssetsRuntimeService
             try
             {
                 if (!File.Exists(dat) && File.Exists(Path.Combine(bundled, "geoip.dat"))) File.Copy(Path.Combine(bundled, "geoip.dat"), dat);
-                if (!File.Exists(db) && File.Exists(Path.Combine(bundled, "geosite.db"))) File.Copy(Path.Combine(bundled, "geosite.db"), db);
+                if (!File.Exists(db) && File.Exists(Path.Combine(bundled, "geosite.dat"))) File.Copy(Path.Combine(bundled, "geosite.dat"), db);
             }
             catch { /* seed copia; segue com fallback */ }
         }
@@ -58,7 +58,7 @@ public sealed class GeoAssetsRuntimeService
 
         progress?.Report("Baixando base de sites/países…");
         await DownloadAsync("https://github.com/Loyalsoldier/v2ray-rules-dat/releases/latest/download/geoip.dat", dat, cancellationToken);
-        await DownloadAsync("https://github.com/Loyalsoldier/geoip/releases/latest/download/Country.mmdb", db, cancellationToken);
+        await DownloadAsync("https://github.com/Loyalsoldier/v2ray-rules-dat/releases/latest/download/geosite.dat", db, cancellationToken);
     }
 
     private static bool CopyFromInstallDir(string destinationDat, string destinationDb)
@@ -66,7 +66,7 @@ public sealed class GeoAssetsRuntimeService
         try
         {
             string sourceDat = Path.Combine(PackageGeoDir, "geoip.dat");
-            string sourceDb = Path.Combine(PackageGeoDir, "geosite.db");
+            string sourceDb = Path.Combine(PackageGeoDir, "geosite.dat");
             // Copies only when both source files exist, so the user folder never gets half of a
             // pair from here.
             if (!File.Exists(sourceDat) || !File.Exists(sourceDb)) return false;
