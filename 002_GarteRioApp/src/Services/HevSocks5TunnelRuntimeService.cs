@@ -22,12 +22,13 @@ namespace GarteRio.App.Services
             ProductBranding.ProductName,
             "Tools",
             "tun2socks",
-            "tun2socks-windows-amd64.exe");
+            EngineTag + ".exe");
 
         private readonly string _runtimeRoot;
 
         public HevSocks5TunnelRuntimeService()
         {
+            // The folder and bundle component keep the name the installer seeds (Tools\tun2socks).
             _runtimeRoot = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                 ProductBranding.AppName,
@@ -40,7 +41,7 @@ namespace GarteRio.App.Services
 
         public string? GetExecutablePath()
         {
-            var executablePath = Path.Combine(_runtimeRoot, "tun2socks-windows-amd64.exe");
+            var executablePath = Path.Combine(_runtimeRoot, EngineTag + ".exe");
             return File.Exists(executablePath) ? executablePath : null;
         }
 
@@ -67,14 +68,14 @@ namespace GarteRio.App.Services
                     File.Copy(sourceFile, Path.Combine(_runtimeRoot, Path.GetFileName(sourceFile)), true);
                 }
 
-                progress?.Report("Bundled tun2socks runtime copied from source tree.");
+                progress?.Report("Bundled hev-socks5-tunnel runtime copied from source tree.");
                 if (IsRuntimeReady())
                 {
                     return;
                 }
             }
 
-            progress?.Report("Resolving latest tun2socks release...");
+            progress?.Report("Resolving latest hev-socks5-tunnel release...");
             var downloadUrl = await GetLatestReleaseAssetUrlAsync(cancellationToken);
             var tempArchivePath = Path.Combine(Path.GetTempPath(), $"{ProductBranding.ServiceName}-tun2socks-{Guid.NewGuid():N}.zip");
             var tempExtractPath = Path.Combine(Path.GetTempPath(), $"{ProductBranding.ServiceName}-tun2socks-{Guid.NewGuid():N}");
@@ -90,9 +91,9 @@ namespace GarteRio.App.Services
                 Directory.CreateDirectory(tempExtractPath);
                 ZipFile.ExtractToDirectory(tempArchivePath, tempExtractPath);
 
-                var extractedExecutable = Directory.EnumerateFiles(tempExtractPath, "tun2socks-windows-amd64.exe", SearchOption.AllDirectories).FirstOrDefault()
-                    ?? Directory.EnumerateFiles(tempExtractPath, "tun2socks*.exe", SearchOption.AllDirectories).FirstOrDefault()
-                    ?? throw new InvalidOperationException("The extracted tun2socks release does not contain an expected Windows executable.");
+                var extractedExecutable = Directory.EnumerateFiles(tempExtractPath, EngineTag + ".exe", SearchOption.AllDirectories).FirstOrDefault()
+                    ?? Directory.EnumerateFiles(tempExtractPath, EngineTag + "*.exe", SearchOption.AllDirectories).FirstOrDefault()
+                    ?? throw new InvalidOperationException("The extracted hev-socks5-tunnel release does not contain an expected Windows executable.");
                 var extractedDirectory = Path.GetDirectoryName(extractedExecutable)!;
                 foreach (var sourceFile in Directory.EnumerateFiles(extractedDirectory))
                 {
@@ -115,19 +116,19 @@ namespace GarteRio.App.Services
 
         private static async Task<string> GetLatestReleaseAssetUrlAsync(CancellationToken cancellationToken)
         {
-            using var request = new HttpRequestMessage(HttpMethod.Get, "https://api.github.com/repos/xjasonlyu/tun2socks/releases/latest");
+            using var request = new HttpRequestMessage(HttpMethod.Get, "https://api.github.com/repos/heiher/hev-socks5-tunnel/releases/latest");
             request.Headers.UserAgent.ParseAdd($"{ProductBranding.ServiceName}/1.0");
 
             using var response = await HttpClient.SendAsync(request, cancellationToken);
             response.EnsureSuccessStatusCode();
             var metadata = await response.Content.ReadFromJsonAsync<ReleaseInfo>(cancellationToken: cancellationToken)
-                ?? throw new InvalidOperationException("Could not retrieve the latest tun2socks release metadata.");
+                ?? throw new InvalidOperationException("Could not retrieve the latest hev-socks5-tunnel release metadata.");
 
             var asset = metadata.Assets?.FirstOrDefault(static item =>
-                            string.Equals(item.Name, "tun2socks-windows-amd64.zip", StringComparison.OrdinalIgnoreCase));
+                            string.Equals(item.Name, "hev-socks5-tunnel-win64.zip", StringComparison.OrdinalIgnoreCase));
             if (asset?.BrowserDownloadUrl == null)
             {
-                throw new InvalidOperationException("The latest tun2socks release does not contain a Windows amd64 archive.");
+                throw new InvalidOperationException("The latest hev-socks5-tunnel release does not contain a Windows amd64 archive.");
             }
 
             return asset.BrowserDownloadUrl;
