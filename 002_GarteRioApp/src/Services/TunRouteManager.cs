@@ -18,9 +18,10 @@ public sealed class TunRouteManager
     private bool _applied;
 
     /// <summary>
-    /// Next hop of the tunnel adapter; both half-default routes point here.
+    /// Next hop of the tunnel adapter, its own address (ipv4 in HevSocks5TunnelConfigBuilder); both
+    /// half-default routes point here.
     /// </summary>
-    private const string TunGateway = "198.18.0.1";
+    private const string TunGateway = "10.70.0.2";
     private const int Metric = 3;
 
     public async Task ApplyAsync(string serverHost, IProgress<string>? progress, CancellationToken ct = default)
@@ -74,8 +75,8 @@ public sealed class TunRouteManager
 
         // Removes the two half-default routes before the server host routes, so the server stays
         // reachable through the real gateway until the end.
-        RunRoute("0.0.0.0/1");
-        RunRoute("128.0.0.0/1");
+        RunRoute(StringTable.Get("str_0071") + "0.0.0.0/1");
+        RunRoute(StringTable.Get("str_0071") + "128.0.0.0/1");
         foreach (var ip in targets)
             RunRoute(StringTable.Get("str_0071") + ip + "/32");
     }
