@@ -5,10 +5,13 @@ namespace GarteRio.App.Services;
 
 public static class VpnRuntimeCleanup
 {
+    /// <summary>
+    /// The app's data folder, which holds every core it installs: runtime\vless-engine,
+    /// engines\xray, Tools\tun2socks, runtimes\tg-ws-proxy-rs (the folders the installer seeds).
+    /// </summary>
     private static readonly string RuntimeRoot = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-        AlsatroAppPaths.RootFolderName,
-        "runtime");
+        AlsatroAppPaths.RootFolderName);
 
     /// <summary>
     /// Matched by engine tag as the process name, so any program with the same name is found here
@@ -60,7 +63,7 @@ public static class VpnRuntimeCleanup
             {
                 try
                 {
-                    // Only executables under this app's runtime folder are killed; same-named
+                    // Only executables under this app's data folder are killed; same-named
                     // programs elsewhere are left running.
                     if (!IsOwnedProcess(process))
                         continue;
