@@ -64,7 +64,6 @@ public static class WindowsSystemProxyService
                 RefreshWinInetProxy();
             }
 
-            key.DeleteValue("AutoConfigURL", false);
             RefreshWinHttpProxyUi();
         }
         catch
