@@ -225,7 +225,7 @@ public class VpnRuntimeTests
     }
 
     [Fact]
-    public async Task CleanupStopsOnlyTheCoresUnderTheAppFolder()
+    public void CleanupOnShutdownStopsOnlyTheCoresUnderTheAppFolder()
     {
         // Ownership goes by the executable's path, and a script's executable is its interpreter: a copy of sleep
         // stands in for a leftover xray.exe here, named without .exe as Windows names the process.
@@ -241,7 +241,8 @@ public class VpnRuntimeTests
         try
         {
             Assert.True(VpnRuntimeCleanup.IsOwnedProcessRunning());
-            await VpnRuntimeCleanup.StopOwnedProcessesAsync();
+            // What exit and --cleanup-network run; the proxy repair before it stops at the registry here.
+            NetworkCleanupService.RestoreOnShutdown();
 
             Assert.True(owned.WaitForExit(5000));
             Assert.False(foreign.HasExited);
