@@ -746,5 +746,5 @@ public partial class MainViewModel : ObservableObject
         logoutCommand ??= new AsyncRelayCommand(ChangeAccountEmailAsync);
 
     public IAsyncRelayCommand ResendEmailVerificationCommand =>
-        linkDeviceCommand ??= new AsyncRelayCommand(InstallAppUpdateAsync);
+        linkDeviceCommand ??= new AsyncRelayCommand(ResendVerificationAsync);
 }
