@@ -549,13 +549,13 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Removes all whitespace, including the spaces between words, before the table replacements.
+    /// Collapses each run of whitespace into one space before the table replacements.
     /// The result is cut to 220 characters plus "…", so it never exceeds 221. A 300-character
     /// message becomes 221.
     /// </summary>
     private static string SanitizeDetail(string message)
     {
-        var text = Regex.Replace(message, @"\s+", string.Empty);
+        var text = Regex.Replace(message, @"\s+", " ");
         text = text.Replace(StringTable.gtr(), StringTable.gts())
             .Replace(StringTable.gtt(), StringTable.gts())
             .Trim();
