@@ -9,7 +9,7 @@ namespace GarteRio.App.ViewModels;
 public partial class MainViewModel
 {
     [RelayCommand]
-    private async Task openAccountDropdownAsync()
+    private async Task SignOutAsync()
     {
         IsAccountDropdownOpen = false;
         // A live tunnel is torn down before logout so no connection outlives the session.

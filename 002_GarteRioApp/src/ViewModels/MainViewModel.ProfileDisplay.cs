@@ -416,10 +416,10 @@ namespace GarteRio.App.ViewModels
 
         /// <summary>
         /// The first call only opens the dropdown and refreshes the avatar. A second call while it
-        /// is open closes it. This command does not clear the session.
+        /// is open closes it.
         /// </summary>
         [RelayCommand]
-        private async Task SignOutAsync()
+        private async Task openAccountDropdownAsync()
         {
             if (!IsAccountDropdownOpen)
             {
