@@ -438,7 +438,7 @@ public partial class MainViewModel : ObservableObject
         _ = appSettingsStore.SaveAsync(settings);
         RefreshStatusTexts();
         NotifyStatusChanged();
-        StopProxyAsync(value);
+        _ = ToggleTelegramProxyAsync(value);
     }
 
     /// <summary>

@@ -159,7 +159,7 @@ public partial class MainViewModel : ObservableObject
         if (ConnectionState == ConnectionState.Connected)
         {
             if (!gate.Dpi) await HandleConnectAsync(false);
-            if (!gate.Telegram) await StopProxyAsync(false);
+            if (!gate.Telegram) await RestartTelegramBridgeAsync(false);
             if (!HasVpnEntitlement()) await ConnectProxyAsync(false);
         }
 
