@@ -177,7 +177,7 @@ public partial class MainViewModel : ObservableObject
         }
         else if (page == StringTable.gyr())
         {
-            await StopProxyAsync();
+            await ToggleConnectionAsync();
         }
         else if (page == StringTable.hdu())
         {
