@@ -655,7 +655,16 @@ public partial class MainViewModel : ObservableObject
         Toast.TryRestoreUnread();
     }
 
-    private static bool IsProxyProfileItem(object item) => item is ProxyProfileItem;
+    /// <summary>
+    /// A profile is shown when its country matches the country filter (the "all" option passes
+    /// every country) and its name holds the search text.
+    /// </summary>
+    private bool IsProxyProfileItem(object item) =>
+        item is ProxyProfileItem profile
+        && (VpnCountryFilter is null || VpnCountryFilter == StringTable.gxp()
+            || string.Equals(GetProfileCountry(profile), VpnCountryFilter, StringComparison.OrdinalIgnoreCase))
+        && (string.IsNullOrWhiteSpace(VpnSearchText)
+            || profile.Name.Contains(VpnSearchText.Trim(), StringComparison.OrdinalIgnoreCase));
 
     /// <summary>
     /// Rebuilds the country list from the current profiles, dropping blank values and
