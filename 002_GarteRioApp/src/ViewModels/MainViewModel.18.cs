@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Windows;
-using GarteRio.App.Attribution;
 using GarteRio.App.Models;
 using GarteRio.App.Services;
 using GarteRio.Text;
@@ -27,15 +26,15 @@ public partial class MainViewModel : ObservableObject
                         "MainVm_SupportSignInTitle",
                         "Сначала подключите аккаунт в настройках"),
                     AppToastKind.Warning);
-                await ReloadSettingsAsync();
-                // Checked again after reloading settings, because the account may have been linked
-                // elsewhere.
+                await RefreshAccountInternalAsync();
+                // Checked again after restoring the stored session, because the account may have
+                // been linked elsewhere.
                 if (!IsAccountLinked || authSession is null)
                     return;
             }
 
             var api = new SupportApiService(settings.AlsatroApiBaseUrl, RequireAccessTokenAsync);
-            SupportShellVm = new SupportViewModel(api, () => AlsatroProductAttributions.ActiveBrand);
+            SupportShellVm = new SupportViewModel(api, () => AppSessionLog.Instance.GetText());
             OpenShell(AppShellView.Support);
         }
         catch (Exception ex)

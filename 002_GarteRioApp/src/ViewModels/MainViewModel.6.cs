@@ -42,6 +42,9 @@ public partial class MainViewModel : ObservableObject
         OnPropertyChanged(nameof(ShowTgWsProxySettingsCards));
         OnPropertyChanged(nameof(ShowGlobalSettingsCards));
         OnPropertyChanged(nameof(IsShellOverlayOpen));
+        // Leaving the support page drops its view model, which stops its refresh timer.
+        if (value != AppShellView.Support)
+            SupportShellVm = null;
     }
 
     public bool IsShellOverlayOpen => ActiveShellView != AppShellView.None;
@@ -63,7 +66,6 @@ public partial class MainViewModel : ObservableObject
     private void CloseShell()
     {
         ActiveShellView = AppShellView.None;
-        SupportShellVm?.Dispose();
         SupportShellVm = null;
         ServiceLinksShellVm = null;
         AuthShellVm = null;
@@ -106,6 +108,8 @@ public partial class MainViewModel : ObservableObject
             if (EqualityComparer<SupportViewModel?>.Default.Equals(supportVm, value))
                 return;
             OnPropertyChanging();
+            // The replaced support view model is disposed, so it stops polling the API.
+            supportVm?.Dispose();
             supportVm = value;
             OnPropertyChanged();
         }
