@@ -87,9 +87,9 @@ public sealed partial class SupportViewModel : ObservableObject, IDisposable
             NewSubject = string.Empty;
             NewBody = string.Empty;
             await LoadTicketsAsync();
-            // LoadTicketsAsync runs first so the list holds the new ticket, but the selection is a
-            // separate object built from the create response, not the item in Tickets.
-            SelectedTicket = MapTicket(ticket);
+            // LoadTicketsAsync runs first so the list holds the new ticket, and the selection is
+            // that item in Tickets (the create response only if the reload failed).
+            SelectedTicket = Tickets.FirstOrDefault(t => t.Id == ticket.Id) ?? MapTicket(ticket);
         }
         catch (Exception ex)
         {
