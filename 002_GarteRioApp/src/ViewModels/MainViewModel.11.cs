@@ -277,12 +277,13 @@ public partial class MainViewModel : ObservableObject
     /// </summary>
     public void SetLoginShellPassword(string password)
     {
-        pendingCode = password;
+        if (LoginShellVm != null)
+            LoginShellVm.Password = password;
         ConfirmLoginShellCommand.NotifyCanExecuteChanged();
     }
 
     private bool CanConfirmLoginShell() =>
-        !IsBusy && !string.IsNullOrWhiteSpace(LoginShellVm?.Login) && !string.IsNullOrEmpty(pendingCode);
+        !IsBusy && !string.IsNullOrWhiteSpace(LoginShellVm?.Login) && !string.IsNullOrEmpty(LoginShellVm?.Password);
 
     [RelayCommand(CanExecute = nameof(CanConfirmLoginShell))]
     private async Task ConfirmLoginShellAsync()
@@ -294,7 +295,7 @@ public partial class MainViewModel : ObservableObject
         }
 
         var login = (LoginShellVm.Login ?? StringTable.guh()).Trim();
-        var password = pendingCode ?? StringTable.guh();
+        var password = LoginShellVm.Password ?? StringTable.guh();
         // Both the login and the password must be non-empty. Only the login is trimmed.
         if (login.Length == 0 || password.Length == 0)
         {

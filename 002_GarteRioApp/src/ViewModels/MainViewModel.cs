@@ -502,7 +502,6 @@ public partial class MainViewModel : ObservableObject
     private string? cachedNickname;
     private string? apiBaseUrl;
     private string? cachedMobileVpnUrl;
-    private string? pendingCode;
     private IAsyncRelayCommand? refreshAccountCommand;
     private IAsyncRelayCommand? saveAccountCommand;
     private IAsyncRelayCommand? loginCommand;
