@@ -246,7 +246,7 @@ public partial class MainViewModel : ObservableObject
                 accessToken => api.GetSubscriptionAsync(accessToken, cancellationToken),
                 cancellationToken);
 
-            if (string.Equals(subscription.Type, StringTable.jsc(), StringComparison.OrdinalIgnoreCase)
+            if (string.Equals(subscription.Type, StringTable.SubscriptionTypeVless(), StringComparison.OrdinalIgnoreCase)
                 && !string.IsNullOrWhiteSpace(subscription.Url))
             {
                 AccountMobileVpnUrl = subscription.Url.Trim();
