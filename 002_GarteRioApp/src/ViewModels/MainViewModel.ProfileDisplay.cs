@@ -35,10 +35,11 @@ namespace GarteRio.App.ViewModels
             public const string RuCultureName = "ru-RU";
         }
 
+        // The site pages live under the account API's base URL (AppSettings.AlsatroApiBaseUrl).
         private static class GarteRioWebConstants
         {
-            public static string HubTariffCatalogHttpUrl() => "https://hub.example/tariffs";
-            public static string AccountProfileHttpUrl() => "https://hub.example/account";
+            public static string HubTariffCatalogHttpUrl(string baseUrl) => baseUrl + "/tariffs";
+            public static string AccountProfileHttpUrl(string baseUrl) => baseUrl + "/account";
         }
 
         /// <summary>
@@ -373,7 +374,7 @@ namespace GarteRio.App.ViewModels
         [RelayCommand]
         private void OpenWebsite()
         {
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(GarteRioWebConstants.HubTariffCatalogHttpUrl())
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(GarteRioWebConstants.HubTariffCatalogHttpUrl(ApiDefaults.ResolveBaseUrl(settings.AlsatroApiBaseUrl)))
             {
                 UseShellExecute = true,
             });
@@ -403,7 +404,7 @@ namespace GarteRio.App.ViewModels
             IsAccountDropdownOpen = false;
             try
             {
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(GarteRioWebConstants.AccountProfileHttpUrl())
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(GarteRioWebConstants.AccountProfileHttpUrl(ApiDefaults.ResolveBaseUrl(settings.AlsatroApiBaseUrl)))
                 {
                     UseShellExecute = true,
                 });
