@@ -87,7 +87,7 @@ public partial class MainViewModel : ObservableObject
         OnPropertyChanged(nameof(IsVpnBlockListMode));
     }
 
-    private void AddVpnApp(string? appName)
+    private void AddVpnAppCore(string? appName)
     {
         // Only the file name is kept, so a full picker path like C:\Tools\app.exe is stored as
         // app.exe; null or blank input becomes empty and is ignored.
@@ -122,14 +122,14 @@ public partial class MainViewModel : ObservableObject
         };
         if (dialog.ShowDialog() == true)
         {
-            AddVpnApp(dialog.FileName);
+            AddVpnAppCore(dialog.FileName);
         }
     }
 
     [RelayCommand]
-    private void AddVpnAppCommand(string? appName)
+    private void AddVpnApp(string? appName)
     {
-        AddVpnApp(appName);
+        AddVpnAppCore(appName);
     }
 
     [RelayCommand]
