@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Threading;
+using GarteRio.App.Models;
 using GarteRio.App.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -86,9 +87,9 @@ public sealed partial class SupportViewModel : ObservableObject, IDisposable
             NewSubject = string.Empty;
             NewBody = string.Empty;
             await LoadTicketsAsync();
-            // LoadTicketsAsync runs first so the list holds the new ticket, but the selection is a
-            // separate object built from the create response, not the item in Tickets.
-            SelectedTicket = MapTicket(ticket);
+            // LoadTicketsAsync runs first so the list holds the new ticket, and the selection is
+            // that item in Tickets (the create response only if the reload failed).
+            SelectedTicket = Tickets.FirstOrDefault(t => t.Id == ticket.Id) ?? MapTicket(ticket);
         }
         catch (Exception ex)
         {
