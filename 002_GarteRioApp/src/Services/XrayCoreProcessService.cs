@@ -13,6 +13,9 @@ namespace GarteRio.App.Services;
 /// </summary>
 public sealed class XrayCoreProcessService : IAsyncDisposable
 {
+    /// <summary>The engine's process name: xray.exe without .exe.</summary>
+    public const string EngineTag = "xray";
+
     private readonly XrayEngineRuntimeService xrayEngineRuntime = new();
     private readonly object syncRoot = new();
     private Process? xrayProcess;
@@ -74,7 +77,7 @@ public sealed class XrayCoreProcessService : IAsyncDisposable
         var startInfo = new ProcessStartInfo
         {
             FileName = executablePath,
-            Arguments = $"run -c \"{configPath}\" --format jsonv5",
+            Arguments = $"run -c \"{configPath}\"",
             WorkingDirectory = sessionDirectory,
             CreateNoWindow = true,
             UseShellExecute = false,

@@ -239,7 +239,7 @@ public partial class MainViewModel : ObservableObject
     // ── Status queries ──────────────────────────────────────────
 
     [RelayCommand]
-    private void CopyTelegramLink()
+    private void ShowTelegramProxySetup()
     {
         ShowTelegramSetup(BuildTelegramConnection());
     }
@@ -293,7 +293,7 @@ public partial class MainViewModel : ObservableObject
                 // The proxy is switched off, but an owned process is still running, so the tunnel
                 // is stopped in the background. The task is not awaited.
                 if (!ProxyEnabled && VpnRuntimeCleanup.IsOwnedProcessRunning())
-                    _ = SetTunnelEnabledAsync(false);
+                    _ = RunBackgroundTaskAsync(false);
                 break;
 
             case ConnectionState.Connecting:
@@ -358,6 +358,21 @@ public partial class MainViewModel : ObservableObject
         OnPropertyChanged(nameof(ShellStatusDotKey));
         UpdateTray();
     }
+
+    public string SubscriptionAccessText => IsAccountLinked ? SubscriptionStatusText : "Войдите в аккаунт";
+    public string TunVpnSubscriptionHint => EntitlementVpn ? StringTable.guh() : "ВПН доступен в тарифе с ВПН";
+    public string DpiSubscriptionHint => EntitlementDpi ? StringTable.guh() : "Ускорение доступно в платном тарифе";
+    public string TelegramSubscriptionHint => EntitlementTelegram ? StringTable.guh() : "Прокси для Telegram доступен в платном тарифе";
+    public string ProfilesSubscriptionHint => EntitlementVpn ? StringTable.guh() : "Серверы ВПН появятся после оформления тарифа";
+
+    /// <summary>Resource key of the status dot's brush: green, amber, red or grey.</summary>
+    public string ShellStatusDotKey => ConnectionState switch
+    {
+        ConnectionState.Connected => StringTable.DpiPillUpToDateKey(),
+        ConnectionState.Connecting => StringTable.DpiPillUpdateAvailableKey(),
+        ConnectionState.Error => StringTable.DpiPillNoLinkKey(),
+        _ => StringTable.DpiPillUnknownKey()
+    };
 
     private void UpdateTray()
     {
@@ -534,13 +549,13 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Removes all whitespace, including the spaces between words, before the table replacements.
+    /// Collapses each run of whitespace into one space before the table replacements.
     /// The result is cut to 220 characters plus "…", so it never exceeds 221. A 300-character
     /// message becomes 221.
     /// </summary>
     private static string SanitizeDetail(string message)
     {
-        var text = Regex.Replace(message, @"\s+", string.Empty);
+        var text = Regex.Replace(message, @"\s+", " ");
         text = text.Replace(StringTable.gtr(), StringTable.gts())
             .Replace(StringTable.gtt(), StringTable.gts())
             .Trim();
