@@ -101,7 +101,7 @@ public static class StringTable
     public static string gxn() => nameof(gxn);
     public static string gxo() => nameof(gxo);
     public static string gxp() => nameof(gxp);
-    public static string gxq() => nameof(gxq);
+    public static string gxq() => PageAccel();
     public static string gxr() => nameof(gxr);
     public static string gxs() => nameof(gxs);
     public static string gxt() => "#FF808080";
@@ -128,7 +128,7 @@ public static class StringTable
     public static string gyo() => nameof(gyo);
     public static string gyp() => nameof(gyp);
     public static string gyq() => nameof(gyq);
-    public static string gyr() => nameof(gyr);
+    public static string gyr() => PageVpn();
     public static string gys() => nameof(gys);
     public static string gyv() => nameof(gyv);
     public static string gzs() => nameof(gzs);
@@ -187,8 +187,8 @@ public static class StringTable
     public static string hdp() => "";
     public static string hdq() => "";
     public static string hdr() => "";
-    public static string hdu() => nameof(hdu);
-    public static string hdw() => nameof(hdw);
+    public static string hdu() => PageTelegram();
+    public static string hdw() => PageLog();
     public static string hek() => nameof(hek);
     public static string hfd() => nameof(hfd);
     public static string hfe() => nameof(hfe);
