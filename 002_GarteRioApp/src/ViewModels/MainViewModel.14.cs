@@ -71,6 +71,7 @@ public partial class MainViewModel : ObservableObject
         AutostartDpiEnabled = settings.AutostartDpiEnabled;
         MinimizeToTrayOnClose = settings.MinimizeToTrayOnClose;
         StartMinimizedToTray = settings.StartMinimizedToTray;
+        IsOnboardingOpen = !settings.OnboardingDone;
         AutoSelectBestProfile = settings.AutoSelectBestProfile;
         DpiGameFilterEnabled = settings.DpiGameFilterEnabled;
 

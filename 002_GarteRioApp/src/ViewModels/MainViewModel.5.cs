@@ -847,6 +847,12 @@ public partial class MainViewModel : ObservableObject
                 OnPropertyChanging(nameof(IsOnboardingOpen));
                 isViewReady = value;
                 OnPropertyChanged(nameof(IsOnboardingOpen));
+                // Closing the onboarding marks it done, so it shows only until the user finishes it once.
+                if (!value && !settings.OnboardingDone)
+                {
+                    settings.OnboardingDone = true;
+                    _ = appSettingsStore.SaveAsync(settings);
+                }
             }
         }
     }
