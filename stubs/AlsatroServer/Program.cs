@@ -123,7 +123,7 @@ app.MapGet("/hub/subscription", (HttpContext ctx) => Authed(ctx, (account, _) =>
     var url = SubscriptionUrl(ctx, account);
     return Results.Json(new AlsatroSubscriptionResponse
     {
-        Type = "vless", Url = url, ContentBase64 = state.SubscriptionContent(account),
+        Type = StringTable.SubscriptionTypeVless(), Url = url, ContentBase64 = state.SubscriptionContent(account),
         QrPngBase64 = Convert.ToBase64String(PngByteQRCodeHelper.GetQRCode(url, QRCodeGenerator.ECCLevel.M, 8)),
     }, json.AlsatroSubscriptionResponse);
 }));
