@@ -120,7 +120,7 @@ public class AccountTests : IClassFixture<AlsatroServerFixture>
 
         var subscription = await api.GetSubscriptionAsync(session.AccessToken, default);
 
-        Assert.Equal("vless", subscription.Type);
+        Assert.Equal(StringTable.SubscriptionTypeVless(), subscription.Type);
         Assert.Equal(subscription.ContentBase64, await server.Admin.GetStringAsync(subscription.Url));
         Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47 }, Convert.FromBase64String(subscription.QrPngBase64!)[..4]);
     }
