@@ -1,5 +1,4 @@
 using System.Globalization;
-using GarteRio.Text;
 
 namespace GarteRio.App.Services;
 
@@ -40,7 +39,9 @@ public static class AppText
         // in SubscriptionCuration.Tier, which compares it with the lower-cased link value).
         ["SubscriptionTierTwoSecurity"] = "xtls",
         ["err_grpc_transport"] = "Транспорт gRPC не поддерживается. Выберите другой сервер.",
-        ["profile_default_name"] = StringTable.VlessProfiles_DefaultProfileName,
+        // The name of a server with a blank title; ResolveProfileName (MainViewModel.3.cs) gives a
+        // link that is not a URI the same name.
+        ["profile_default_name"] = "Сервер",
         ["AccessRights"] = "Недостаточно прав для копирования wintun.dll. Запустите GarteRio от имени администратора.",
     };
 
