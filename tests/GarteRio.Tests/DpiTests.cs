@@ -166,6 +166,24 @@ public sealed class DpiTests : IDisposable
     }
 
     [Fact]
+    public void Preparer_ListsEachVpnNodeAddressAsThatOneAddress()
+    {
+        DpiEnvironmentPreparer.VpnNodeUris = ["vless://id@192.0.2.7:443", "vless://id@[2001:db8::1]:443"];
+        try
+        {
+            DpiEnvironmentPreparer.EnsureReady(_root);
+        }
+        finally
+        {
+            DpiEnvironmentPreparer.VpnNodeUris = [];
+        }
+
+        var lines = File.ReadAllLines(Path.Combine(_root, "lists", FilesPaths.Websites));
+        Assert.Contains("192.0.2.7/32", lines);
+        Assert.Contains("2001:db8::1/128", lines);
+    }
+
+    [Fact]
     public void VoicePatch_KeepsTheNextPhaseSeparate()
     {
         WriteProfile("general.bat", Profile);

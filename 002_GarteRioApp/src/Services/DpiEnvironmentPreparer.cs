@@ -78,9 +78,9 @@ public static class DpiEnvironmentPreparer
                 // Direct IP address in the URI
                 if (IPAddress.TryParse(parsed.Host, out IPAddress? directIp))
                 {
-                    // A literal IP is kept whatever its family, so an IPv6 host also gets a /32
-                    // suffix. Only resolved names are filtered to IPv4.
-                    ipsToAdd.Add($"{directIp}/32");
+                    // A literal IP is kept whatever its family, as that one address (/32 or
+                    // /128). Only resolved names are filtered to IPv4.
+                    ipsToAdd.Add($"{directIp}/{(directIp.AddressFamily == AddressFamily.InterNetwork ? 32 : 128)}");
                     continue;
                 }
 
