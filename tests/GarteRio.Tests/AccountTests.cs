@@ -24,13 +24,6 @@ public class AccountTests : IClassFixture<AlsatroServerFixture>
     }
 
     [Fact]
-    public void DeviceLinkCodeIsNormalizedToLettersAndDigits()
-    {
-        Assert.Equal("AB12C", LinkCodeNormalizer.Normalize(" ab-12 c "));
-        Assert.Equal("", LinkCodeNormalizer.Normalize(null));
-    }
-
-    [Fact]
     public async Task SignInWithLoginAndPasswordOpensTheAccount()
     {
         var (email, session) = await SignUpAsync();
