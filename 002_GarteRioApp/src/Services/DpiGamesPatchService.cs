@@ -9,7 +9,7 @@ namespace GarteRio.App.Services;
 public static class DpiGamesPatchService
 {
     public const string GamesIpset = "ipset-games.txt";
-    private const string GamesIpsetBackup = "ipset-all.txt.backup";
+    internal const string GamesIpsetBackup = "ipset-all.txt.backup";
 
     private static readonly Regex ArgsLineRegex = new(
         @"^(?<indent>\s*(?:set\s+)?ARGS=)(?<body>.+?)(?<suffix>\s*)$",

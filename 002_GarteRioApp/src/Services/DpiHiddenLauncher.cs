@@ -10,7 +10,7 @@ namespace GarteRio.App.Services;
 /// </summary>
 public static class DpiHiddenLauncher
 {
-    private const string WinwsProcessName = "winws";
+    private const string WinwsProcessName = Tr.DiagLog.ProcAlsatroBypassName;
     private const string LogCategory = "DpiEngine";
 
     private static readonly object Gate = new();

@@ -6,7 +6,7 @@ namespace GarteRio.App.Services;
 /// </summary>
 public static class DpiRobloxListEnhancer
 {
-    private const string BuiltinDomainsFileName = "list-roblox.txt";
+    internal const string BuiltinDomainsFileName = "list-roblox.txt";
 
     public static void EnsureRobloxDomains(string engineRoot) =>
         DpiUserListMerger.MergeFromAsset(

@@ -24,7 +24,7 @@ public static class FilesPaths
     public const string IpsetAll = "ipset-all.txt";
     public const string IpsetExcludeUser = "ipset-exclude-user.txt";
     public const string GamesHostlist = DpiGamesPatchService.GamesIpset;
-    public const string GamesIpsetLegacy = "ipset-all.txt.backup";
+    public const string GamesIpsetLegacy = DpiGamesPatchService.GamesIpsetBackup;
 
     /// <summary>Bootstrap line of an otherwise empty ipset (a TEST-NET-3 address).</summary>
     public const string Placeholder4 = "203.0.113.113/32";

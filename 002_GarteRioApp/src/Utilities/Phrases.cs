@@ -1,3 +1,5 @@
+using GarteRio.App.Services;
+
 namespace GarteRio.App.Utilities;
 
 /// <summary>
@@ -17,7 +19,7 @@ public static class Phrases
     public const string GamesIpsetPath = @"%~dp0lists\" + FilesPaths.GamesHostlist;
     public const string ExcludeArgFragment = @"--ipset-exclude=""%~dp0lists\" + FilesPaths.IpsetExcludeUser;
     public const string NewlineAppendExclude = " " + ExcludeArgFragment + "\"";
-    public const string RobloxExcludeFragment = @"--hostlist-exclude=""%~dp0lists\list-roblox.txt";
+    public const string RobloxExcludeFragment = @"--hostlist-exclude=""%~dp0lists\" + DpiRobloxListEnhancer.BuiltinDomainsFileName;
     public const string NewlineAppendRobloxExclude = " " + RobloxExcludeFragment + "\"";
 
     /// <summary>Never matches, so the per-profile rewrite leaves the body as it is.</summary>
