@@ -649,6 +649,8 @@ public partial class MainViewModel : ObservableObject
         var view = proxyProfilesView.View;
         view.Filter = IsProxyProfileItem;
         ReloadSessionLog();
+        // The onboarding opens on its first step, so that page is marked current from the start.
+        OnOnboardingPageChanged(OnboardingStep);
         // Restoring the unread toast comes after the Changed subscription so the restored toast
         // raises property notifications for the view.
         Toast.TryRestoreUnread();
