@@ -173,11 +173,12 @@ public partial class MainViewModel : ObservableObject
     {
         var authVm = new AuthViewModel();
         var tcs = new TaskCompletionSource<bool>();
-        // The auth session finishes only when Authenticated fires; until then the awaiting caller
-        // stays suspended.
+        // The auth session finishes when Authenticated fires, or with false when the shell is
+        // closed without signing in; until then the awaiting caller stays suspended.
         authVm.Authenticated += result => this.CompleteAuthSessionAsync(tcs, result);
         this.AuthShellVm = authVm;
         this.OpenShell(AppShellView.Auth);
+        _ = this.CreateShellCloseWaiter().ContinueWith(_ => tcs.TrySetResult(false), TaskScheduler.Default);
         return await tcs.Task;
     }
 
