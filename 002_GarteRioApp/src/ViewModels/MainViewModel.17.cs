@@ -121,6 +121,8 @@ public partial class MainViewModel : ObservableObject
         this.SimpleServerCountry = country ?? StringTable.guh();
         this.IsSimpleServerPickerOpen = false;
         await this.CheckAccountLinkAsync(true);
+        // The best server of the chosen country (of all of them for Auto) becomes the selected one.
+        await this.EnsureSimpleProxySelectedAsync();
     }
 
     /// <summary>Делает профиль прокси активным; если он уже активен — ничего не меняет.</summary>
