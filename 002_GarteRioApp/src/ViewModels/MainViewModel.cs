@@ -689,10 +689,9 @@ public partial class MainViewModel : ObservableObject
             VpnCountryFilterOptions.Add(country);
         }
 
-        if (!VpnCountryFilterOptions.Contains(current))
-        {
-            VpnCountryFilter = StringTable.gxp();
-        }
+        // The captured choice is put back, since the bound selection may now be null; a country
+        // that is gone falls back to the "all" option.
+        VpnCountryFilter = VpnCountryFilterOptions.Contains(current) ? current : StringTable.gxp();
     }
 
     /// <summary>
