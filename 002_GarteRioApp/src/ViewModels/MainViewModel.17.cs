@@ -121,6 +121,8 @@ public partial class MainViewModel : ObservableObject
         this.SimpleServerCountry = country ?? StringTable.guh();
         this.IsSimpleServerPickerOpen = false;
         await this.CheckAccountLinkAsync(true);
+        // The best server of the chosen country (of all of them for Auto) becomes the selected one.
+        await this.EnsureSimpleProxySelectedAsync();
     }
 
     /// <summary>Делает профиль прокси активным; если он уже активен — ничего не меняет.</summary>
@@ -173,11 +175,12 @@ public partial class MainViewModel : ObservableObject
     {
         var authVm = new AuthViewModel();
         var tcs = new TaskCompletionSource<bool>();
-        // The auth session finishes only when Authenticated fires; until then the awaiting caller
-        // stays suspended.
+        // The auth session finishes when Authenticated fires, or with false when the shell is
+        // closed without signing in; until then the awaiting caller stays suspended.
         authVm.Authenticated += result => this.CompleteAuthSessionAsync(tcs, result);
         this.AuthShellVm = authVm;
         this.OpenShell(AppShellView.Auth);
+        _ = this.CreateShellCloseWaiter().ContinueWith(_ => tcs.TrySetResult(false), TaskScheduler.Default);
         return await tcs.Task;
     }
 

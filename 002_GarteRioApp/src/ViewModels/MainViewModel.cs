@@ -649,6 +649,8 @@ public partial class MainViewModel : ObservableObject
         var view = proxyProfilesView.View;
         view.Filter = IsProxyProfileItem;
         ReloadSessionLog();
+        // The onboarding opens on its first step, so that page is marked current from the start.
+        OnOnboardingPageChanged(OnboardingStep);
         // Restoring the unread toast comes after the Changed subscription so the restored toast
         // raises property notifications for the view.
         Toast.TryRestoreUnread();
@@ -687,10 +689,9 @@ public partial class MainViewModel : ObservableObject
             VpnCountryFilterOptions.Add(country);
         }
 
-        if (!VpnCountryFilterOptions.Contains(current))
-        {
-            VpnCountryFilter = StringTable.gxp();
-        }
+        // The captured choice is put back, since the bound selection may now be null; a country
+        // that is gone falls back to the "all" option.
+        VpnCountryFilter = VpnCountryFilterOptions.Contains(current) ? current : StringTable.gxp();
     }
 
     /// <summary>
