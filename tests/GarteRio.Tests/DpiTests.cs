@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using System.Net;
-using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using GarteRio.App.Models;
 using GarteRio.App.Services;
@@ -246,7 +245,7 @@ public sealed class DpiTests : IDisposable
         var targets = new List<ZapretTarget>
         {
             new() { Name = "Reached", Url = server.Url("ok"), PingHost = "127.0.0.1" },
-            new() { Name = "Closed", Url = $"http://127.0.0.1:{ClosedPort()}/", PingHost = "127.0.0.1" },
+            new() { Name = "Closed", Url = $"http://127.0.0.1:{VpnLinksTests.FreePort()}/", PingHost = "127.0.0.1" },
         };
         var items = new ObservableCollection<ServiceCheckItem>();
         var tester = new ServiceTester();
@@ -288,20 +287,11 @@ public sealed class DpiTests : IDisposable
             await Task.Delay(100);
     }
 
-    private static int ClosedPort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
     /// <summary>An HTTP server on 127.0.0.1 answering each path with the status the test gives.</summary>
     private sealed class LoopbackServer : IDisposable
     {
         private readonly HttpListener _listener = new();
-        private readonly int _port = ClosedPort();
+        private readonly int _port = VpnLinksTests.FreePort();
 
         public LoopbackServer(Func<string, int> status)
         {

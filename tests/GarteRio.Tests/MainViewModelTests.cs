@@ -35,10 +35,7 @@ public sealed class MainViewModelTests
     [Fact]
     public async Task TcpPing_ClosedPort_IsUnreachableOnlyForTcpTransports()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        var port = VpnLinksTests.FreePort();
 
         Assert.Equal(StringTable.hdi(), await TcpPingService.PingDisplayAsync("127.0.0.1", port, quicChoosesTlsAlpn: true));
         Assert.Equal(StringTable.gws(), await TcpPingService.PingDisplayAsync("127.0.0.1", port, quicChoosesTlsAlpn: false));

@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.IO.Compression;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -171,10 +170,7 @@ public class SystemServicesTests
         public UpdateFeed(byte[] package)
         {
             this.package = package;
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            var port = VpnLinksTests.FreePort();
             BaseUrl = $"http://127.0.0.1:{port}/updates";
             metadata = JsonSerializer.SerializeToUtf8Bytes(new
             {

@@ -40,15 +40,6 @@ public class VpnRuntimeTests
         return path;
     }
 
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
     private static bool Accepts(int port)
     {
         try
@@ -83,7 +74,7 @@ public class VpnRuntimeTests
     public async Task XrayStartsOnItsInboundPortAndStops()
     {
         InstallCore(Path.Combine("engines", "xray"), "xray.exe");
-        var port = FreePort();
+        var port = VpnLinksTests.FreePort();
         await using var xray = new XrayCoreProcessService();
 
         await xray.StartAsync(XrayConfig(port), Path.Combine(AppData, "runtime", "geo"), "session", port, null);
@@ -210,7 +201,7 @@ public class VpnRuntimeTests
     public async Task TelegramBridgeServesOnLoopbackAndStops()
     {
         InstallCore(Path.Combine("runtimes", "tg-ws-proxy-rs"), "tg-ws-proxy.exe");
-        var settings = new AppSettings { TelegramMtprotoPort = FreePort() };
+        var settings = new AppSettings { TelegramMtprotoPort = VpnLinksTests.FreePort() };
         await using var bridge = new TelegramWsBridgeService();
 
         await bridge.StartAsync(settings, new AppSettingsStore(), null);
