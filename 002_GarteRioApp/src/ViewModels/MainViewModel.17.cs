@@ -89,7 +89,17 @@ public partial class MainViewModel : ObservableObject
     private bool CanRunDpiBenchmark() => !IsBusy && !IsDpiBenchmarkActive;
 
     [RelayCommand(CanExecute = nameof(CanRunDpiBenchmark))]
-    private Task RunDpiBenchmark() => RunDpiBenchmarkAsync(new Progress<string>(ReportTestProgress));
+    private async Task RunDpiBenchmark()
+    {
+        try
+        {
+            await RunDpiBenchmarkAsync(new Progress<string>(ReportTestProgress));
+        }
+        catch (Exception ex)
+        {
+            TestProgress = ExplainError(ex);
+        }
+    }
 
     [RelayCommand(CanExecute = nameof(CanRunTests))]
     private async Task RunServiceTestsAsync()
