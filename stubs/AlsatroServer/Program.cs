@@ -163,7 +163,7 @@ app.MapGet("/hub/support/unread-count", (HttpContext ctx) => Authed(ctx, (accoun
     Results.Json(new AlsatroUnreadCountDto { Count = state.Tickets.Values.Count(t => t.UserId == account.Id && t.Dto.UserUnread) },
         json.AlsatroUnreadCountDto)));
 
-app.MapGet("/hub/support/{id:guid}", (HttpContext ctx, Guid id) => Authed(ctx, (account, _) =>
+app.MapGet("/hub/support/{id:guid}/messages", (HttpContext ctx, Guid id) => Authed(ctx, (account, _) =>
 {
     if (state.OwnTicket(account, id) is not { } ticket)
         return Error(404, "ticket_not_found", "Обращение не найдено");

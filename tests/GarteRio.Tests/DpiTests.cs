@@ -63,7 +63,8 @@ public sealed class DpiTests : IDisposable
     [Fact]
     public void ProfileStartLine_GivesWinwsArguments_WithListsBinAndPortsExpanded()
     {
-        WriteProfile("general.bat", Profile);
+        // Lines after the start line are not arguments.
+        WriteProfile("general.bat", Profile + "exit /b\n");
 
         var args = DpiBatProfileParser.ParseWinwsArgs(_root, "general.bat");
 

@@ -76,6 +76,9 @@ public class VpnConfigTests
             ((string)o["type"]!, (string)o["server"]!, (int)o["server_port"]!, (string)o["password"]!, (string)o["tls"]!["server_name"]!));
         Assert.Equal(("salamander", "ob"), ((string)o["obfs"]!["type"]!, (string)o["obfs"]!["password"]!));
         Assert.Equal("direct", (string)only["route"]!["final"]!);
+        // The server's own name is resolved without going through the proxy.
+        var resolver = (string)only["route"]![StringTable.DefaultDomainResolverKey()]!;
+        Assert.Null(only["dns"]!["servers"]!.AsArray().Single(s => (string)s!["tag"]! == resolver)!["detour"]);
         var appRule = only["route"]!["rules"]!.AsArray().Last()!;
         Assert.Equal(("Telegram.exe", "chrome.exe", "proxy"),
             ((string)appRule["process_name"]![0]!, (string)appRule["process_name"]![1]!, (string)appRule["outbound"]!));

@@ -216,6 +216,21 @@ public class VpnRuntimeTests
     }
 
     [Fact]
+    public async Task NetworkRepairLeavesARequestTheCallerCancelled()
+    {
+        using var cts = new CancellationTokenSource();
+        var calls = 0;
+        await Assert.ThrowsAsync<TaskCanceledException>(() => NetworkConnectivityGuard.ExecuteWithNetworkRepairAsync(async ct =>
+        {
+            calls++;
+            cts.Cancel();
+            await Task.Delay(Timeout.Infinite, ct);
+            return 0;
+        }, cts.Token));
+        Assert.Equal(1, calls);
+    }
+
+    [Fact]
     public void CleanupOnShutdownStopsOnlyTheCoresUnderTheAppFolder()
     {
         // Ownership goes by the executable's path, and a script's executable is its interpreter: a copy of sleep

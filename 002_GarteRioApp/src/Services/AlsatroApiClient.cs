@@ -195,7 +195,7 @@ public sealed partial class AlsatroApiClient
         Guid ticketId,
         CancellationToken ct)
     {
-        using var request = new HttpRequestMessage(HttpMethod.Get, $"hub/support/{ticketId}");
+        using var request = new HttpRequestMessage(HttpMethod.Get, $"hub/support/{ticketId}/messages");
         AddAuthorization(request, accessToken);
         AddDeviceIdentity(request);
         var list = await SendJsonAsync(request, Json.ListAlsatroSupportMessageDto, ct);

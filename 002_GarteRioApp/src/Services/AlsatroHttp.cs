@@ -74,6 +74,11 @@ public static class AlsatroHttp
                 socket.Dispose();
                 lastError = error;
             }
+            catch
+            {
+                socket.Dispose();
+                throw;
+            }
         }
         // Reached when every address failed or none were available; lastError is null in the
         // latter case.

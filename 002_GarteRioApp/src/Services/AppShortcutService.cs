@@ -65,7 +65,8 @@ public static class AppShortcutService
             Environment.GetFolderPath(Environment.SpecialFolder.StartMenu),
             "Programs",
             $"{AppDisplayName}.lnk");
-        // The Start menu shortcut is always written, creating it if absent.
+        // The Start menu shortcut is always written, creating it and its folder if absent.
+        Directory.CreateDirectory(Path.GetDirectoryName(startMenuShortcutPath)!);
         CreateOrUpdateShortcut(startMenuShortcutPath, executablePath, installDir);
 
         NotifyShellAssociationChanged();

@@ -18,12 +18,12 @@ public static class DpiBatProfileParser
     /// </summary>
     private static readonly Regex BatCaretRegex = new(@"\^\s*\r?\n", RegexOptions.Compiled);
     /// <summary>
-    /// Singleline lets args run to the end of the file, so everything after the first matching
-    /// winws.exe is captured as arguments.
+    /// Args run to the end of the joined start line, so the lines after it are not captured as
+    /// arguments.
     /// </summary>
     private static readonly Regex WinwsInvokeRegex = new(
         @"start\s+""zapret:[^""]*""\s+/min\s+""[^""]*winws\.exe""\s+(?<args>.+)",
-        RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.Singleline);
+        RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     public static IReadOnlyList<string> ParseWinwsArgs(string engineRoot, string batFileName)
     {

@@ -306,8 +306,7 @@ public sealed class DpiEngineRuntimeService
                     AppSessionLog.Instance.Warn(
                         "DpiEngine",
                         $"Could not rename runtime folder quickly: {swapEx.Message}. Trying merge install.");
-                    CopyDirectoryReplacingPartial(stageDir, runtimeRoot);
-                    if (!RuntimeLayoutComplete())
+                    if (!CopyDirectoryReplacingPartial(stageDir, runtimeRoot) || !RuntimeLayoutComplete())
                     {
                         throw new IOException(
                             $"Could not persist runtime into '{runtimeRoot}'. Close Zapret/WinDivert and retry.",
@@ -383,9 +382,11 @@ public sealed class DpiEngineRuntimeService
         }
     }
 
-    private static void CopyDirectoryReplacingPartial(string source, string destination)
+    /// <summary>False when a file could not be replaced, so old and new files are mixed.</summary>
+    private static bool CopyDirectoryReplacingPartial(string source, string destination)
     {
         Directory.CreateDirectory(destination);
+        var complete = true;
 
         foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
         {
@@ -398,9 +399,12 @@ public sealed class DpiEngineRuntimeService
             }
             catch (IOException)
             {
-                // File may be locked by an in-use leftover copy.
+                // File may be locked by an in-use leftover copy; the rest are still copied.
+                complete = false;
             }
         }
+
+        return complete;
     }
 
     private static void TryDeleteRuntimeDirectory(string path)

@@ -82,13 +82,18 @@ public sealed class GeoAssetsRuntimeService
     }
 
     /// <summary>
-    /// Failures and cancellation propagate to the caller; a partly written file may stay at the
-    /// destination.
+    /// Failures and cancellation propagate to the caller; the file is written beside the
+    /// destination and moved there only when complete, so a partly written file never stands there.
     /// </summary>
     private static async Task DownloadAsync(string url, string destination, CancellationToken cancellationToken)
     {
-        await using Stream source = await Api.GetStreamAsync(url, cancellationToken);
-        await using FileStream output = File.Create(destination);
-        await source.CopyToAsync(output, cancellationToken);
+        string partial = destination + ".part";
+        await using (Stream source = await Api.GetStreamAsync(url, cancellationToken))
+        await using (FileStream output = File.Create(partial))
+        {
+            await source.CopyToAsync(output, cancellationToken);
+        }
+
+        File.Move(partial, destination, overwrite: true);
     }
 }

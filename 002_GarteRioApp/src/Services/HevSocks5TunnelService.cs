@@ -133,7 +133,9 @@ public sealed class HevSocks5TunnelService : IAsyncDisposable
 
         if (process.HasExited)
         {
-            // The tail is read before StopAsync so the log file still holds this run's output.
+            // The tail is read once the redirected output is drained, and before StopAsync so the
+            // log file still holds this run's output.
+            process.WaitForExit();
             var logTail = ReadLogTail(_logFilePath);
             await StopAsync();
             throw new InvalidOperationException(string.IsNullOrWhiteSpace(logTail)
@@ -201,7 +203,11 @@ public sealed class HevSocks5TunnelService : IAsyncDisposable
         {
             if (_logFilePath is not null)
             {
-                File.AppendAllText(_logFilePath, line + Environment.NewLine);
+                // Both output streams append here; the lock keeps them from opening the file at once.
+                lock (_processGate)
+                {
+                    File.AppendAllText(_logFilePath, line + Environment.NewLine);
+                }
             }
             AppSessionLog.Instance.AppendExternal(AppBranding.LegacyLogTag, line);
         }

@@ -19,8 +19,8 @@ public static class NetworkConnectivityGuard
     }
 
     /// <summary>
-    /// TaskCanceledException also covers HttpClient timeouts, so cancellation by the caller's token
-    /// counts as repairable too.
+    /// TaskCanceledException also covers HttpClient timeouts, so a cancellation counts as repairable
+    /// too; ExecuteWithNetworkRepairAsync leaves out the caller's own.
     /// </summary>
     public static bool IsRepairableNetworkFault(Exception ex)
         => ex is HttpRequestException or TaskCanceledException;
@@ -41,8 +41,8 @@ public static class NetworkConnectivityGuard
     }
 
     /// <summary>
-    /// Retries exactly once after a repair. A second network fault or any other exception reaches
-    /// the caller.
+    /// Retries exactly once after a repair. A second network fault, a cancellation by the caller's
+    /// token or any other exception reaches the caller.
     /// </summary>
     public static async Task<T> ExecuteWithNetworkRepairAsync<T>(
         Func<CancellationToken, Task<T>> action,
@@ -52,7 +52,7 @@ public static class NetworkConnectivityGuard
         {
             return await action(ct);
         }
-        catch (Exception ex) when (IsRepairableNetworkFault(ex))
+        catch (Exception ex) when (IsRepairableNetworkFault(ex) && !ct.IsCancellationRequested)
         {
             // Proxy settings are reset before the retry, so the retry can reach the network
             // directly.

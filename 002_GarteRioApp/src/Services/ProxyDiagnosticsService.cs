@@ -12,10 +12,10 @@ namespace GarteRio.App.Services;
 public static class ProxyDiagnosticsService
 {
     /// <summary>
-    /// Shared client for the direct trace request: 12-second timeout, created once and reused
-    /// across runs instead of being built per call.
+    /// Shared client for the direct trace request: no proxy, not even the system one, 12-second
+    /// timeout, created once and reused across runs instead of being built per call.
     /// </summary>
-    private static readonly HttpClient HttpTimeout = new() { Timeout = TimeSpan.FromSeconds(12) };
+    private static readonly HttpClient HttpTimeout = new(new HttpClientHandler { UseProxy = false }) { Timeout = TimeSpan.FromSeconds(12) };
 
     /// <summary>
     /// Each step catches its own errors and writes them to the session log, so one failing check

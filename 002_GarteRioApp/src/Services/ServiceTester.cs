@@ -104,9 +104,9 @@ public sealed class ServiceTester
                 }
             }
 
-            // Falls back from ping host to URL to an empty string; the empty string yields the
-            // dash placeholder, not a failure.
-            var latency = await QuickPingAsync(target.PingHost ?? target.Url ?? "", cancellationToken);
+            // Falls back from ping host to the URL's host to an empty string; the empty string
+            // yields the dash placeholder, not a failure.
+            var latency = await QuickPingAsync(target.PingHost ?? UrlHost(target.Url), cancellationToken);
             item.Latency = latency;
             item.Details = httpParts.Count > 0 ? string.Join(' ', httpParts) : AppText.Get("ServiceNoHttpProbe");
             item.Status = InferStatus(httpParts, latency);
@@ -186,7 +186,7 @@ public sealed class ServiceTester
                 counts.UserTargetPassed = httpParts.Any(p => p.Contains("=401", StringComparison.Ordinal));
             }
 
-            var latency = await QuickPingAsync(target.PingHost ?? target.Url ?? "", cancellationToken);
+            var latency = await QuickPingAsync(target.PingHost ?? UrlHost(target.Url), cancellationToken);
             // Ping success is judged by comparing localized text, so this must match exactly what
             // QuickPingAsync returns for failure or an empty host.
             if (latency == AppText.Get("PingFail") || latency == AppText.Get("ServicePlaceholderDash"))
@@ -326,6 +326,9 @@ public sealed class ServiceTester
         return AppText.Get("ServiceStatusUnknown");
     }
 
+    private static string UrlHost(string? url) =>
+        Uri.TryCreate(url, UriKind.Absolute, out var uri) ? uri.Host : "";
+
     private static async Task<string> QuickPingAsync(string host, CancellationToken cancellationToken)
     {
         if (string.IsNullOrWhiteSpace(host))
@@ -353,7 +356,7 @@ public sealed class ServiceTester
             var avg = samples.Average();
             return $"{avg:F0} {AppText.Get("PingMs")}";
         }
-        catch
+        catch (Exception) when (!cancellationToken.IsCancellationRequested)
         {
             return AppText.Get("PingFail");
         }

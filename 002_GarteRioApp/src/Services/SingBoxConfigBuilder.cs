@@ -115,7 +115,7 @@ public static class SingBoxConfigBuilder
                 ["rules"] = BuildRouteRules(StringTable.LocalInboundTag(), routingProfile),
                 ["final"] = "proxy",
                 ["auto_detect_interface"] = true,
-                [StringTable.DefaultDomainResolverKey()] = "dns-proxy",
+                [StringTable.DefaultDomainResolverKey()] = "dns-local",
             },
         };
 
@@ -125,9 +125,11 @@ public static class SingBoxConfigBuilder
     private static JsonObject BuildTunDnsSection(VpnRoutingProfile routingProfile)
     {
         // The "dns-proxy" and backup servers are reached through the "proxy" detour. Their queries
-        // therefore leave through the tunnel, not the local network.
+        // therefore leave through the tunnel, not the local network. "dns-local" is the system's
+        // resolver: it resolves the proxy server's own name, which cannot wait for the proxy.
         var servers = new JsonArray
         {
+            new JsonObject { ["type"] = "local", ["tag"] = "dns-local" },
             new JsonObject
             {
                 ["type"] = StringTable.DnsServerType(),
@@ -286,7 +288,7 @@ public static class SingBoxConfigBuilder
                     alwaysDirect),
                 ["final"] = filter?.Mode == VpnAppFilterMode.OnlySelected ? "direct" : "proxy",
                 ["auto_detect_interface"] = true,
-                [StringTable.DefaultDomainResolverKey()] = "dns-proxy",
+                [StringTable.DefaultDomainResolverKey()] = "dns-local",
             },
         };
 

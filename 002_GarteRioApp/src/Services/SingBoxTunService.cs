@@ -71,6 +71,8 @@ public sealed class SingBoxTunService : IAsyncDisposable
         await Task.Delay(TimeSpan.FromSeconds(1.2), cancellationToken);
         if (proc.HasExited)
         {
+            // Waits for the redirected output to be drained into the log before its tail is read.
+            proc.WaitForExit();
             string tail = ReadLogTail(_logFile);
             // StopAsync clears the stored handle, so IsRunning reports false once this throws.
             await StopAsync();
@@ -116,8 +118,8 @@ public sealed class SingBoxTunService : IAsyncDisposable
         try
         {
             // This runs on the redirect reader threads, so a failing log write is swallowed rather
-            // than thrown on them.
-            File.AppendAllText(_logFile, e.Data + Environment.NewLine);
+            // than thrown on them; the lock keeps the two readers from opening the file at once.
+            lock (_sync) File.AppendAllText(_logFile, e.Data + Environment.NewLine);
             AppSessionLog.Instance.AppendExternal(AppText.Get("GuiLogSingBox"), e.Data);
         }
         catch

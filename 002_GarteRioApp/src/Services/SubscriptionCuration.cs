@@ -48,7 +48,7 @@ public static class SubscriptionCuration
         if (security is "none" or "tls")
             return transport == "tcp" ? 0 : 3;
         if (security == "reality")
-            return flow == "xhtls-rprx-vision" ? -1 : 1;
+            return flow == "xtls-rprx-vision" ? -1 : 1;
         // The tier-2 security name comes from the text table, not from a literal here.
         if (security == AppText.Get("SubscriptionTierTwoSecurity"))
             return 2;

@@ -66,12 +66,12 @@ public sealed class TelegramBridgeRuntimeService
         {
             release = await FetchLatestReleaseAsync(cancellationToken);
         }
-        catch (Exception ex) when (hasExisting && IsOfflineOrRateLimit(ex))
+        catch (Exception ex) when (hasExisting && IsOfflineOrRateLimit(ex) && !cancellationToken.IsCancellationRequested)
         {
             progress?.Report("Используется локальная версия tg-ws-proxy");
             return existing!;
         }
-        catch (Exception ex) when (IsOfflineOrRateLimit(ex))
+        catch (Exception ex) when (IsOfflineOrRateLimit(ex) && !cancellationToken.IsCancellationRequested)
         {
             throw new InvalidOperationException(
                 "Не удалось связаться с GitHub. Запустите GarteRio с интернетом — " +
@@ -110,7 +110,7 @@ public sealed class TelegramBridgeRuntimeService
         using var request = new HttpRequestMessage(HttpMethod.Get, url);
         request.Headers.UserAgent.ParseAdd("GarteRio/1.0");
 
-        var response = await HttpClient.SendAsync(request, cancellationToken);
+        using var response = await HttpClient.SendAsync(request, cancellationToken);
         response.EnsureSuccessStatusCode();
 
         var payload = await response.Content.ReadFromJsonAsync<GitHubRelease>(cancellationToken);
@@ -141,6 +141,14 @@ public sealed class TelegramBridgeRuntimeService
             await using (var file = File.Create(tempZip))
                 await stream.CopyToAsync(file, cancellationToken);
 
+            Directory.CreateDirectory(extractDir);
+            ZipFile.ExtractToDirectory(tempZip, extractDir);
+
+            var sourceExe = Directory.EnumerateFiles(extractDir, "tg-ws-proxy.exe", SearchOption.AllDirectories)
+                .FirstOrDefault()
+                ?? throw new InvalidOperationException("В архиве не найден tg-ws-proxy.exe.");
+
+            // Старая версия удаляется только после того, как новая распакована и найдена.
             if (Directory.Exists(_runtimeRoot))
             {
                 foreach (var entry in Directory.EnumerateFileSystemEntries(_runtimeRoot))
@@ -153,13 +161,6 @@ public sealed class TelegramBridgeRuntimeService
                         File.Delete(entry);
                 }
             }
-
-            Directory.CreateDirectory(extractDir);
-            ZipFile.ExtractToDirectory(tempZip, extractDir);
-
-            var sourceExe = Directory.EnumerateFiles(extractDir, "tg-ws-proxy.exe", SearchOption.AllDirectories)
-                .FirstOrDefault()
-                ?? throw new InvalidOperationException("В архиве не найден tg-ws-proxy.exe.");
 
             var targetExe = Path.Combine(_runtimeRoot, "tg-ws-proxy.exe");
             File.Copy(sourceExe, targetExe, overwrite: true);

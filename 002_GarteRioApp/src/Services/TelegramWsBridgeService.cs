@@ -335,12 +335,15 @@ public sealed class TelegramWsBridgeService : IAsyncDisposable
         {
             foreach (var process in Process.GetProcessesByName(name))
             {
-                try
+                using (process)
                 {
-                    process.Kill(entireProcessTree: true);
-                }
-                catch
-                {
+                    try
+                    {
+                        process.Kill(entireProcessTree: true);
+                    }
+                    catch
+                    {
+                    }
                 }
             }
         }

@@ -38,6 +38,7 @@ public sealed class TunRouteManager
             return;
         }
 
+        string[] targets;
         lock (_gate)
         {
             // A second call while routes are in place returns without touching them.
@@ -46,20 +47,27 @@ public sealed class TunRouteManager
             _breathTargetsIps.Clear();
             _breathTargetsIps.AddRange(resolved.Select(ip => ip.ToString()));
             _applied = true;
+            targets = _breathTargetsIps.ToArray();
         }
 
         // Host routes to the server go in first, through the real gateway, so tunnel traffic to
         // the server does not loop back into the tunnel once the catch-all routes exist.
-        foreach (var ip in _breathTargetsIps)
+        foreach (var ip in targets)
             RunRoute(StringTable.Get("str_0221") + ip + StringTable.Get("str_0222") + gw + StringTable.Get("str_0223") + Metric);
 
         // Gives up after 20 tries 250 ms apart, about 5 s, and then adds the routes anyway.
         await WaitForTunnelLinkAsync(ct);
 
-        RunRoute($"{StringTable.Get("str_0027")}{TunGateway}{StringTable.Get("str_0223")}{Metric}");
-        RunRoute($"{StringTable.Get("str_0224")}{TunGateway}{StringTable.Get("str_0223")}{Metric}");
+        // A Revert during the wait has already cleared the state, so the catch-all routes are added
+        // under the lock only while this cycle is still applied; Revert then removes them.
+        lock (_gate)
+        {
+            if (!_applied) return;
+            RunRoute($"{StringTable.Get("str_0027")}{TunGateway}{StringTable.Get("str_0223")}{Metric}");
+            RunRoute($"{StringTable.Get("str_0224")}{TunGateway}{StringTable.Get("str_0223")}{Metric}");
+        }
         progress?.Report(StringTable.Get("str_0225"));
-        AppSessionLog.Instance.Info(StringTable.TunRouteSectionName(), StringTable.Get("str_0226") + string.Join(", ", _breathTargetsIps) + StringTable.Get("str_0227") + gw + StringTable.Get("str_0228") + TunGateway + StringTable.Get("str_0081"));
+        AppSessionLog.Instance.Info(StringTable.TunRouteSectionName(), StringTable.Get("str_0226") + string.Join(", ", targets) + StringTable.Get("str_0227") + gw + StringTable.Get("str_0228") + TunGateway + StringTable.Get("str_0081"));
     }
 
     public void Revert()

@@ -83,7 +83,7 @@ public sealed class VlessEngineRuntimeService
         {
             latest = await FetchLatestReleaseAsync(cancellationToken);
         }
-        catch (Exception ex) when (IsTransientNetworkError(ex))
+        catch (Exception ex) when (IsTransientNetworkError(ex) && !cancellationToken.IsCancellationRequested)
         {
             // Offline, or the release API is temporarily broken. Keep
             // whatever we already have (bundled or previously downloaded)
@@ -131,7 +131,7 @@ public sealed class VlessEngineRuntimeService
             $"https://api.github.com/repos/{UpstreamRepository}/releases/latest");
         request.Headers.UserAgent.ParseAdd("GarteRio");
 
-        HttpResponseMessage response = await ArchiveHttpClient.SendAsync(request, cancellationToken);
+        using HttpResponseMessage response = await ArchiveHttpClient.SendAsync(request, cancellationToken);
         response.EnsureSuccessStatusCode();
 
         GitHubRelease? json = await response.Content.ReadFromJsonAsync<GitHubRelease>(cancellationToken);
@@ -168,8 +168,18 @@ public sealed class VlessEngineRuntimeService
                 await stream.CopyToAsync(fs, cancellationToken);
             }
 
+            Directory.CreateDirectory(extractRoot);
+            ZipFile.ExtractToDirectory(zipPath, extractRoot);
+
+            string? source = FindExecutableRecursive(extractRoot);
+            if (source == null)
+            {
+                throw new InvalidOperationException("The downloaded privacy engine is incomplete.");
+            }
+
             // Keep the state file we are about to write; clear everything
-            // else (previous engine files) so upgrades are clean.
+            // else (previous engine files) so upgrades are clean. This runs
+            // only once the new engine is extracted and found.
             if (Directory.Exists(_runtimeRoot))
             {
                 foreach (string entry in Directory.EnumerateFileSystemEntries(_runtimeRoot))
@@ -188,15 +198,6 @@ public sealed class VlessEngineRuntimeService
                         File.Delete(entry);
                     }
                 }
-            }
-
-            Directory.CreateDirectory(extractRoot);
-            ZipFile.ExtractToDirectory(zipPath, extractRoot);
-
-            string? source = FindExecutableRecursive(extractRoot);
-            if (source == null)
-            {
-                throw new InvalidOperationException("The downloaded privacy engine is incomplete.");
             }
 
             // Copy everything next to the executable directly into the

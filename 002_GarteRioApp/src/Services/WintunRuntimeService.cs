@@ -62,7 +62,8 @@ public static class WintunRuntimeService
                 AppSessionLog.Instance.Info("Runtime", $"wintun.dll установлен: {destination} из {url}");
                 return;
             }
-            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException)
+            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException or InvalidDataException or InvalidOperationException
+                                       && !cancellationToken.IsCancellationRequested)
             {
                 lastError = ex;
                 AppSessionLog.Instance.Info("Runtime", $"Источник wintun.dll {url} недоступен: {ex.Message}");

@@ -8,8 +8,8 @@ using JsonSourceGeneration;
 namespace GarteRio.App.Services;
 
 /// <summary>
-/// Owns at most one engine process at a time; syncRoot guards only the xrayProcess field, so
-/// StartAsync and StopAsync calls are not serialized against each other.
+/// Owns at most one engine process at a time; syncRoot guards only the xrayProcess field and the
+/// log appends, so StartAsync and StopAsync calls are not serialized against each other.
 /// </summary>
 public sealed class XrayCoreProcessService : IAsyncDisposable
 {
@@ -138,6 +138,8 @@ public sealed class XrayCoreProcessService : IAsyncDisposable
         await Task.Delay(400, cancellationToken);
         if (childProcess.HasExited)
         {
+            // Waits for the redirected output to be drained into the log before its tail is read.
+            childProcess.WaitForExit();
             string xrayTail = ReadLogTail(logFilePath);
             await StopAsync();
             throw new InvalidOperationException(
@@ -246,7 +248,11 @@ public sealed class XrayCoreProcessService : IAsyncDisposable
         {
             if (logFilePath is not null)
             {
-                File.AppendAllText(logFilePath, line + Environment.NewLine);
+                // Both output streams append here; the lock keeps them from opening the file at once.
+                lock (syncRoot)
+                {
+                    File.AppendAllText(logFilePath, line + Environment.NewLine);
+                }
             }
 
             AppSessionLog.Instance.AppendExternal(SessionLogChannels.Xray, line);

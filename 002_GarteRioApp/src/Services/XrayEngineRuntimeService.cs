@@ -72,7 +72,7 @@ public sealed class XrayEngineRuntimeService
         {
             latest = await FetchLatestReleaseAsync(cancellationToken).ConfigureAwait(false);
         }
-        catch (Exception ex) when (IsNetworkOrIoFailure(ex))
+        catch (Exception ex) when (IsNetworkOrIoFailure(ex) && !cancellationToken.IsCancellationRequested)
         {
             if (haveExe)
             {
@@ -107,7 +107,7 @@ public sealed class XrayEngineRuntimeService
         using var req = new HttpRequestMessage(HttpMethod.Get, RepoApi);
         // GitHub rejects requests without a User-Agent, so this must never be empty.
         req.Headers.UserAgent.ParseAdd("GarteRio/1.0");
-        var resp = await Http.SendAsync(req, ct).ConfigureAwait(false);
+        using var resp = await Http.SendAsync(req, ct).ConfigureAwait(false);
         resp.EnsureSuccessStatusCode();
 
         var doc = await resp.Content.ReadFromJsonAsync<ReleaseResponse>(ct).ConfigureAwait(false)
@@ -138,6 +138,13 @@ public sealed class XrayEngineRuntimeService
                 await dl.CopyToAsync(fs, ct).ConfigureAwait(false);
             }
 
+            Directory.CreateDirectory(extractTemp);
+            ZipFile.ExtractToDirectory(zipTemp, extractTemp);
+
+            var exeSrc = Directory.EnumerateFiles(extractTemp, "xray.exe", SearchOption.AllDirectories).FirstOrDefault()
+                         ?? throw new InvalidOperationException("Extracted Xray archive did not contain xray.exe.");
+
+            // The installed engine is cleared only once the new xray.exe is extracted and found.
             if (Directory.Exists(_runtimeRoot))
             {
                 foreach (var old in Directory.EnumerateFileSystemEntries(_runtimeRoot))
@@ -153,12 +160,6 @@ public sealed class XrayEngineRuntimeService
                         File.Delete(old);
                 }
             }
-
-            Directory.CreateDirectory(extractTemp);
-            ZipFile.ExtractToDirectory(zipTemp, extractTemp);
-
-            var exeSrc = Directory.EnumerateFiles(extractTemp, "xray.exe", SearchOption.AllDirectories).FirstOrDefault()
-                         ?? throw new InvalidOperationException("Extracted Xray archive did not contain xray.exe.");
 
             var exeDest = Path.Combine(_runtimeRoot, "xray.exe");
             File.Copy(exeSrc, exeDest, overwrite: true);

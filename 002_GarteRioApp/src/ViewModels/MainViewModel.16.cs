@@ -109,7 +109,7 @@ public partial class MainViewModel : ObservableObject
     {
         // The email comes from the account profile when it has one, and from the entered
         // AccountEmail otherwise; a blank result stops before any request is sent.
-        var email = accountProfile?.Email?.Trim() ?? AccountEmail.Trim();
+        var email = (string.IsNullOrWhiteSpace(accountProfile?.Email) ? AccountEmail : accountProfile.Email).Trim();
         if (email.Length == 0)
         {
             AccountCabinetHint = L.Hint_AccountEmailEmpty();
@@ -242,7 +242,7 @@ public partial class MainViewModel : ObservableObject
             while (await timer.WaitForNextTickAsync(cancellationToken))
             {
                 if (IsAppUpdateCheckDue(twelveHourInterval))
-                    await Application.Current.Dispatcher.InvokeAsync(new Func<Task>(RefreshAllAsync), DispatcherPriority.Background);
+                    await await Application.Current.Dispatcher.InvokeAsync(new Func<Task>(RefreshAllAsync), DispatcherPriority.Background);
             }
         }
         catch (OperationCanceledException)

@@ -187,6 +187,8 @@ public sealed partial class SupportViewModel : ObservableObject, IDisposable
         try
         {
             var dtos = await _api.GetMessagesAsync(id, _cts.Token);
+            // A reply for a ticket that is no longer selected is dropped.
+            if (SelectedTicket?.Id != id) return;
             Messages = [.. dtos.Select(d => new SupportMessageItem
             {
                 IsFromAdmin = d.IsFromAdmin,
@@ -209,8 +211,8 @@ public sealed partial class SupportViewModel : ObservableObject, IDisposable
         // again.
         if (v != null) IsCreating = false;
         UpdateVisibility();
-        // This runs fire-and-forget. If the selection changes quickly, an earlier reply can arrive
-        // after a later one and replace Messages with the wrong ticket's conversation.
+        // This runs fire-and-forget. If the selection changes quickly, an earlier reply that arrives
+        // after a later one is dropped by LoadMessagesAsync.
         if (v != null) _ = LoadMessagesAsync(v.Id);
         else Messages.Clear();
     }
