@@ -654,8 +654,8 @@ public sealed class InstallerEngine
             CopyFileIfMissing(Path.Combine(bundledGeo, "geosite.dat"), Path.Combine(geoTarget, "geosite.dat"));
         }
 
-        string bundledWin = Path.Combine(bundled, "wintun", "amd64", "wintun.dll");
-        if (File.Exists(bundledWin))
+        string bundledWintun = Path.Combine(bundled, "wintun", "amd64", "wintun.dll");
+        if (File.Exists(bundledWintun))
         {
             // wintun.dll is placed only into runtime folders that already exist, and an existing
             // copy is never replaced.
@@ -664,7 +664,7 @@ public sealed class InstallerEngine
                 string target = Path.Combine(productData, runtimeDir);
                 if (Directory.Exists(target))
                 {
-                    CopyFileIfMissing(bundledWin, Path.Combine(target, "wintun.dll"));
+                    CopyFileIfMissing(bundledWintun, Path.Combine(target, "wintun.dll"));
                 }
             }
         }
