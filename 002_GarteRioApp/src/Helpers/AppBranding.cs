@@ -24,9 +24,9 @@ public static class AppBranding
     public const string InstallerProductSlug = ProductBranding.ProductName;
     public const string LauncherLogTag = "Launcher";
     /// <summary>Session log category of the TUN tunnel (hev-socks5-tunnel).</summary>
-    public const string LegacyLogTag = "Tunnel";
+    public const string TunnelLogTag = "Tunnel";
     /// <summary>Working folder of the tunnel under its runtime folder.</summary>
-    public const string DpiRuntimeFolderName = "session";
+    public const string TunnelWorkingFolderName = "session";
 
     private static readonly HashSet<Window> s_subscribedWindows = [];
 

@@ -52,7 +52,7 @@ public sealed class HevSocks5TunnelService : IAsyncDisposable
         // log files.
         await StopAsync();
 
-        var workingDirectory = Path.Combine(_runtimeService.RuntimeRoot, AppBranding.DpiRuntimeFolderName);
+        var workingDirectory = Path.Combine(_runtimeService.RuntimeRoot, AppBranding.TunnelWorkingFolderName);
         Directory.CreateDirectory(workingDirectory);
 
         var configPath = Path.Combine(workingDirectory, "tun.yaml");
@@ -68,7 +68,7 @@ public sealed class HevSocks5TunnelService : IAsyncDisposable
         // object exists on that path, so only the flag is recorded.
         if (!DpiHiddenLauncher.IsRunningAsAdministrator())
         {
-            log.Info(AppBranding.LegacyLogTag, "Режим TUN без регистрации в диспетчере задач Windows (Pririria уже с правами администратора, WF по-прежнему с UAC).");
+            log.Info(AppBranding.TunnelLogTag, "Режим TUN без регистрации в диспетчере задач Windows (Pririria уже с правами администратора, WF по-прежнему с UAC).");
             progress?.Report("Запуск TUN-модуля…");
 
             await HostManager.ExecuteStreamAsync(
@@ -82,7 +82,7 @@ public sealed class HevSocks5TunnelService : IAsyncDisposable
                 _hiddenProcessRegistered = true;
             }
 
-            log.Info(AppBranding.LegacyLogTag, "Низкоуровневый модуль АтлевсHUB зарегистрирован во внутреннем мониторе ветки.");
+            log.Info(AppBranding.TunnelLogTag, "Низкоуровневый модуль АтлевсHUB зарегистрирован во внутреннем мониторе ветки.");
             progress?.Report("Системный модуль ветки запущен.");
             return;
         }
@@ -109,7 +109,7 @@ public sealed class HevSocks5TunnelService : IAsyncDisposable
         process.ErrorDataReceived += (_, args) => AppendProcessLogLine(args.Data);
         process.OutputDataReceived += (_, args) => AppendProcessLogLine(args.Data);
 
-        log.Info(AppBranding.LegacyLogTag, "Starting hev-socks5-tunnel.exe");
+        log.Info(AppBranding.TunnelLogTag, "Starting hev-socks5-tunnel.exe");
 
         if (!process.Start())
         {
@@ -143,7 +143,7 @@ public sealed class HevSocks5TunnelService : IAsyncDisposable
                 : $"Модуль ветки завершился с ошибкой: {logTail}");
         }
 
-        log.Info(AppBranding.LegacyLogTag, "hev-socks5-tunnel is still running");
+        log.Info(AppBranding.TunnelLogTag, "hev-socks5-tunnel is still running");
         progress?.Report("Системный модуль ветки запущен.");
     }
 
@@ -163,7 +163,7 @@ public sealed class HevSocks5TunnelService : IAsyncDisposable
 
         if (hiddenRegistered)
         {
-            AppSessionLog.Instance.Info(AppBranding.LegacyLogTag, "Stopping hidden hev-socks5-tunnel session");
+            AppSessionLog.Instance.Info(AppBranding.TunnelLogTag, "Stopping hidden hev-socks5-tunnel session");
             try
             {
                 // Errors from closing the helper session are swallowed so the local process is
@@ -180,7 +180,7 @@ public sealed class HevSocks5TunnelService : IAsyncDisposable
             return;
         }
 
-        AppSessionLog.Instance.Info(AppBranding.LegacyLogTag, "Stopping hev-socks5-tunnel.exe");
+        AppSessionLog.Instance.Info(AppBranding.TunnelLogTag, "Stopping hev-socks5-tunnel.exe");
         await ProcessKiller.KillProcessTreeAsync(process, 0);
     }
 
@@ -209,7 +209,7 @@ public sealed class HevSocks5TunnelService : IAsyncDisposable
                     File.AppendAllText(_logFilePath, line + Environment.NewLine);
                 }
             }
-            AppSessionLog.Instance.AppendExternal(AppBranding.LegacyLogTag, line);
+            AppSessionLog.Instance.AppendExternal(AppBranding.TunnelLogTag, line);
         }
         catch
         {
