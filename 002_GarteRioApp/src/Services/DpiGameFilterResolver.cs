@@ -21,7 +21,7 @@ public static class DpiGameFilterResolver
     /// </summary>
     public static (string TcpPorts, string UdpPorts) Resolve(string engineRoot)
     {
-        string filter = IOPath.Combine(engineRoot, FilesPaths.TcpPorts, FilesPaths.GameFilter);
+        string filter = IOPath.Combine(engineRoot, FilesPaths.Utils, FilesPaths.GameFilter);
         if (!File.Exists(filter))
             return (TcpPorts.HttpHttps, TcpPorts.HttpHttps);
 

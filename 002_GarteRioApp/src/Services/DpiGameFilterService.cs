@@ -16,7 +16,7 @@ public static class DpiGameFilterService
 
     public static void Apply(string engineRoot, bool enabled)
     {
-        Directory.CreateDirectory(IOPath.Combine(engineRoot, FilesPaths.TcpPorts));
+        Directory.CreateDirectory(IOPath.Combine(engineRoot, FilesPaths.Utils));
         string filter = GetFilterPath(engineRoot);
         if (enabled)
         {
@@ -33,5 +33,5 @@ public static class DpiGameFilterService
     }
 
     private static string GetFilterPath(string engineRoot)
-        => IOPath.Combine(engineRoot, FilesPaths.TcpPorts, FilesPaths.GameFilter);
+        => IOPath.Combine(engineRoot, FilesPaths.Utils, FilesPaths.GameFilter);
 }

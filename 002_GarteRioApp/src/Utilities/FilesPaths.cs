@@ -10,8 +10,8 @@ public static class FilesPaths
 {
     public const string Lists = "lists";
 
-    /// <summary>The folder of the game-filter flag file (not the TcpPorts class).</summary>
-    public const string TcpPorts = "utils";
+    /// <summary>The folder of the game-filter flag file.</summary>
+    public const string Utils = "utils";
 
     public const string GameFilter = "game_filter.enabled";
 
