@@ -142,7 +142,7 @@ public sealed class DpiTests : IDisposable
         Assert.Contains("roblox.com", ListLines("list-roblox.txt"));
         Assert.Contains("192.168.0.0/16", ListLines(FilesPaths.IpsetExcludeUser));
         Assert.Equal(["# ipset", "1.2.3.0/24"], ListLines(FilesPaths.IpsetAll));
-        Assert.True(File.Exists(Path.Combine(_root, "lists", FilesPaths.GamesHostlist)));
+        Assert.True(File.Exists(Path.Combine(_root, "lists", FilesPaths.IpsetGames)));
         Assert.True(File.Exists(Path.Combine(_root, "utils", "discord_voice_wide.enabled")));
         var args = DpiBatProfileParser.ParseWinwsArgs(_root, "general.bat");
         Assert.Contains("--wf-udp=443,50000-65535," + TcpPorts.HttpHttps, args);

@@ -48,7 +48,7 @@ public static class DpiGamesPatchService
     private static void NormalizeGamesIpsetInEngine(string engineRoot)
     {
         string lists = IOPath.Combine(engineRoot, FilesPaths.Lists);
-        string canonical = IOPath.Combine(lists, FilesPaths.GamesHostlist);
+        string canonical = IOPath.Combine(lists, FilesPaths.IpsetGames);
         string legacy = IOPath.Combine(lists, FilesPaths.GamesIpsetLegacy);
         if (!File.Exists(legacy))
         {

@@ -23,7 +23,7 @@ public static class FilesPaths
 
     public const string IpsetAll = "ipset-all.txt";
     public const string IpsetExcludeUser = "ipset-exclude-user.txt";
-    public const string GamesHostlist = DpiGamesPatchService.GamesIpset;
+    public const string IpsetGames = DpiGamesPatchService.GamesIpset;
     public const string GamesIpsetLegacy = DpiGamesPatchService.GamesIpsetBackup;
 
     /// <summary>Bootstrap line of an otherwise empty ipset (a TEST-NET-3 address).</summary>

@@ -16,7 +16,7 @@ public static class Phrases
     public const string SetArgsPrefix = "";
 
     public const string LegacyIpsetPath = @"%~dp0lists\" + FilesPaths.GamesIpsetLegacy;
-    public const string GamesIpsetPath = @"%~dp0lists\" + FilesPaths.GamesHostlist;
+    public const string GamesIpsetPath = @"%~dp0lists\" + FilesPaths.IpsetGames;
     public const string ExcludeArgFragment = @"--ipset-exclude=""%~dp0lists\" + FilesPaths.IpsetExcludeUser;
     public const string NewlineAppendExclude = " " + ExcludeArgFragment + "\"";
     public const string RobloxExcludeFragment = @"--hostlist-exclude=""%~dp0lists\" + DpiRobloxListEnhancer.BuiltinDomainsFileName;
