@@ -13,17 +13,17 @@ public sealed partial class OnboardingPage(string title, string text, SymbolRegu
     /// Both brushes are frozen so they become read-only and can be shared across threads. An
     /// unparseable color string throws here.
     /// </summary>
-    public Brush Accent { get; } = Sealed(new SolidColorBrush((Color)ColorConverter.ConvertFromString(color)));
+    public Brush Accent { get; } = AsFrozen(new SolidColorBrush((Color)ColorConverter.ConvertFromString(color)));
     /// <summary>
     /// The tint uses the same color at 15% opacity.
     /// </summary>
-    public Brush Tint { get; } = Sealed(new SolidColorBrush((Color)ColorConverter.ConvertFromString(color)) { Opacity = .15 });
+    public Brush Tint { get; } = AsFrozen(new SolidColorBrush((Color)ColorConverter.ConvertFromString(color)) { Opacity = .15 });
     [ObservableProperty]
     private bool isCurrent;
 
     public bool IsPhone { get; init; }
 
-    private static Brush Sealed(Brush brush)
+    private static Brush AsFrozen(Brush brush)
     {
         brush.Freeze();
         return brush;
