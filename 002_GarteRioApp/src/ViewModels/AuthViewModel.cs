@@ -54,9 +54,9 @@ public sealed partial class AuthViewModel : ObservableObject
             {
                 // Login is trimmed and null-safe; the password is only checked for blank and sent
                 // as typed.
-                var l = (Login ?? StringTable.guh()).Trim();
-                if (l.Length == 0 || string.IsNullOrWhiteSpace(Password)) { ErrorText = AppUserErrors.Format(StringTable.hqj()); return; }
-                result = await sessions.LoginAsync(l, Password, default);
+                var trimmedLogin = (Login ?? StringTable.guh()).Trim();
+                if (trimmedLogin.Length == 0 || string.IsNullOrWhiteSpace(Password)) { ErrorText = AppUserErrors.Format(StringTable.hqj()); return; }
+                result = await sessions.LoginAsync(trimmedLogin, Password, default);
             }
             // Raised only on success and inside try, so a listener's exception also ends up in
             // ErrorText.
