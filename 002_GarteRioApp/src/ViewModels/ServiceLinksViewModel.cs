@@ -33,22 +33,22 @@ public partial class ServiceLinksViewModel : ObservableObject
     [RelayCommand]
     private async Task AddAsync()
     {
-        var t = NewUrl.Trim();
-        if (string.IsNullOrEmpty(t))
+        var url = NewUrl.Trim();
+        if (string.IsNullOrEmpty(url))
             return;
-        if (!t.StartsWith("http://", System.StringComparison.OrdinalIgnoreCase)
-            && !t.StartsWith("https://", System.StringComparison.OrdinalIgnoreCase))
+        if (!url.StartsWith("http://", System.StringComparison.OrdinalIgnoreCase)
+            && !url.StartsWith("https://", System.StringComparison.OrdinalIgnoreCase))
         {
-            t = "https://" + t;
+            url = "https://" + url;
         }
 
-        if (Links.Contains(t))
+        if (Links.Contains(url))
         {
             NewUrl = string.Empty;
             return;
         }
 
-        Links.Add(t);
+        Links.Add(url);
         // The whole list is copied back into the settings before saving, so the saved order always
         // matches what is shown.
         _settings.CustomServiceUrls = Links.ToList();
