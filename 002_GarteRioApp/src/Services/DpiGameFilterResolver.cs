@@ -28,7 +28,7 @@ public static class DpiGameFilterResolver
         string mode = File.ReadAllLines(filter).FirstOrDefault()?.Trim() ?? string.Empty;
         return mode.ToLowerInvariant() switch
         {
-            Phrases.GameFilterModeGaming => (GameTcpPorts, TcpPorts.HttpHttps),
+            Phrases.GameFilterModeTcp => (GameTcpPorts, TcpPorts.HttpHttps),
             GameFilterSentinel => (TcpPorts.HttpHttps, GameUdpPorts),
             _ => (GameTcpPorts, GameUdpPorts),
         };

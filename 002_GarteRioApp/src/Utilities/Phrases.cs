@@ -10,7 +10,7 @@ namespace GarteRio.App.Utilities;
 public static class Phrases
 {
     /// <summary>The engine's TCP-only game filter mode word (a switch label: constant, lower case).</summary>
-    public const string GameFilterModeGaming = "tcp";
+    public const string GameFilterModeTcp = "tcp";
 
     /// <summary>Empty: the matched indent already ends with ARGS=.</summary>
     public const string SetArgsPrefix = "";
