@@ -10,7 +10,7 @@ public static class AppNavigator
 
     public static async Task LogoutAsync()
     {
-        await new AlsatroAuthStore().ClearAsync().ConfigureAwait(true);
+        await new AlsatroAuthStore().ClearAsync();
         LoggedOut?.Invoke();
     }
 }

@@ -26,14 +26,14 @@ public static class WpfUi
         var dispatcher = Application.Current?.Dispatcher;
         if (dispatcher == null || dispatcher.CheckAccess())
         {
-            await action().ConfigureAwait(true);
+            await action();
             return;
         }
 
         // Dispatching a Func<Task> yields the task itself. That inner task is awaited too, so the
         // caller sees the async work finish and any exception it throws.
-        var inner = await dispatcher.InvokeAsync(action, DispatcherPriority.Normal).Task.ConfigureAwait(true);
-        await inner.ConfigureAwait(true);
+        var inner = await dispatcher.InvokeAsync(action, DispatcherPriority.Normal).Task;
+        await inner;
     }
 
     public static Task InvokeAsync(Action action)
