@@ -11,7 +11,7 @@ public static class BundledRuntimeSeed
 
     public static string? GetBundleRoot()
     {
-        var root = Path.Combine(AppContext.BaseDirectory, RuntimePaths.RuntimeFolderName, RuntimePaths.XraySubFolderName);
+        var root = Path.Combine(AppContext.BaseDirectory, RuntimePaths.AssetsFolderName, RuntimePaths.RuntimeSubFolderName);
         return Directory.Exists(root) ? root : null;
     }
 

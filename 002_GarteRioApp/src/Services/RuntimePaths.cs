@@ -6,6 +6,6 @@ namespace GarteRio.App.Services;
 /// </summary>
 public static class RuntimePaths
 {
-    public const string RuntimeFolderName = "Assets";
-    public const string XraySubFolderName = "runtime";
+    public const string AssetsFolderName = "Assets";
+    public const string RuntimeSubFolderName = "runtime";
 }

@@ -78,8 +78,8 @@ public static class WintunRuntimeService
         var wintunArch = Environment.Is64BitOperatingSystem ? "amd64" : "x86";
         var applicationCandidates = new[]
         {
-            Path.Combine(AppContext.BaseDirectory, RuntimePaths.RuntimeFolderName, RuntimePaths.XraySubFolderName, "wintun", wintunArch, XrayLauncher.WintunFileName),
-            Path.Combine(AppContext.BaseDirectory, RuntimePaths.XraySubFolderName, "wintun", wintunArch, XrayLauncher.WintunFileName),
+            Path.Combine(AppContext.BaseDirectory, RuntimePaths.AssetsFolderName, RuntimePaths.RuntimeSubFolderName, "wintun", wintunArch, XrayLauncher.WintunFileName),
+            Path.Combine(AppContext.BaseDirectory, RuntimePaths.RuntimeSubFolderName, "wintun", wintunArch, XrayLauncher.WintunFileName),
             Path.Combine(AppContext.BaseDirectory, XrayLauncher.WintunFileName)
         };
 
