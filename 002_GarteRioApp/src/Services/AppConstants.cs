@@ -17,5 +17,5 @@ public static class AppConstants
 
     public const string V2RayRuntimeFolderName = "v2ray";
     public const string SingBoxConfigFileName = "config.json";
-    public const string V2RayLogFileName = "sing-box.log";
+    public const string SingBoxLogFileName = "sing-box.log";
 }

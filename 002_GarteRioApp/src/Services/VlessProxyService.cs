@@ -81,7 +81,7 @@ public sealed class VlessProxyService : IAsyncDisposable
 
         // The old log is deleted so that the tail read on failure only shows output from this
         // start attempt.
-        _logFilePath = Path.Combine(runDir, AppConstants.V2RayLogFileName);
+        _logFilePath = Path.Combine(runDir, AppConstants.SingBoxLogFileName);
         if (File.Exists(_logFilePath))
             File.Delete(_logFilePath);
 
