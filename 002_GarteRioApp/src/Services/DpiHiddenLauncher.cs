@@ -62,7 +62,7 @@ public static class DpiHiddenLauncher
 
         if (UseHost())
         {
-            await HostManager.ExecuteStreamAsync(exe, binDir, args, cancellationToken).ConfigureAwait(false);
+            await HostManager.StartEngineAsync(exe, binDir, args, cancellationToken).ConfigureAwait(false);
             lock (Gate)
                 _hostLaunch = (exe, binDir, args.ToArray());
             return;

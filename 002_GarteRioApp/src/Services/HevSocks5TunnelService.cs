@@ -71,7 +71,7 @@ public sealed class HevSocks5TunnelService : IAsyncDisposable
             log.Info(AppBranding.LegacyLogTag, "Режим TUN без регистрации в диспетчере задач Windows (Pririria уже с правами администратора, WF по-прежнему с UAC).");
             progress?.Report("Запуск TUN-модуля…");
 
-            await HostManager.ExecuteStreamAsync(
+            await HostManager.StartEngineAsync(
                 executablePath,
                 workingDirectory,
                 [configPath],

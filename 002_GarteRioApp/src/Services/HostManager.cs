@@ -27,7 +27,7 @@ public static class HostManager
     }
 
     /// <summary>The host starts the program elevated with the given working folder and arguments.</summary>
-    public static async Task ExecuteStreamAsync(string exe, string workDir, IReadOnlyList<string> args, CancellationToken ct)
+    public static async Task StartEngineAsync(string exe, string workDir, IReadOnlyList<string> args, CancellationToken ct)
     {
         await EnsureConnectedAsync(ct).ConfigureAwait(false);
         await Client.StartEngineAsync(exe, workDir, args, ct).ConfigureAwait(false);
