@@ -12,7 +12,7 @@ public static class DpiEnvironmentPreparer
 {
     /// <summary>
     /// Order matters. The list files must exist before the cleanup, enhancers, exclude sync and
-    /// harmonizer edit them. The games patch reads the games list written earlier. The quiet
+    /// harmonizer edit them. The games patch reads the games list written earlier. The TCP timestamps
     /// command and the WinDivert service stop run last.
     /// </summary>
     public static void EnsureReady(string engineRoot)
@@ -26,7 +26,7 @@ public static class DpiEnvironmentPreparer
         DpiListHarmonizer.Harmonize(engineRoot);
         DpiDiscordVoicePatchService.Apply(engineRoot);
         DpiGamesPatchService.Apply(engineRoot);
-        DpiHiddenLauncher.RunHiddenCommandQuietly();
+        DpiHiddenLauncher.EnableTcpTimestamps();
         DpiHiddenLauncher.StopWinDivertServices(engineRoot);
     }
     /// <summary>

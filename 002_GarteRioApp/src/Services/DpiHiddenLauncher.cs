@@ -170,7 +170,7 @@ public static class DpiHiddenLauncher
     /// Enables TCP timestamps, which the bundle's profiles rely on (its service.bat does the same
     /// before a start). Output is discarded and a failure is ignored.
     /// </summary>
-    public static void RunHiddenCommandQuietly() =>
+    public static void EnableTcpTimestamps() =>
         RunQuietly("netsh", "interface", "tcp", "set", "global", "timestamps=enabled");
 
     private static void StopWinDivertDriver()
