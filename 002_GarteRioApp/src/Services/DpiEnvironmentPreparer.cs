@@ -53,8 +53,8 @@ public static class DpiEnvironmentPreparer
         EnsureFile(IOPath.Combine(lists, FilesPaths.Websites), "# alsatro-routes");
         // Runs after EnsureFile, so the file always exists at this point, even on first run.
         SyncVpnNodeIpsToList(IOPath.Combine(lists, FilesPaths.Websites));
-        EnsureFile(IOPath.Combine(lists, FilesPaths.IpsetAll), "203.0.113.113/32");
-        EnsureFile(IOPath.Combine(lists, FilesPaths.IpsetExcludeUser), "203.0.113.113/32");
+        EnsureFile(IOPath.Combine(lists, FilesPaths.IpsetAll), FilesPaths.Placeholder4);
+        EnsureFile(IOPath.Combine(lists, FilesPaths.IpsetExcludeUser), FilesPaths.Placeholder4);
     }
 
     /// <summary>
