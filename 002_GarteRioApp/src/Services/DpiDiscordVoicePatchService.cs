@@ -11,12 +11,12 @@ namespace GarteRio.App.Services;
 /// </summary>
 public static class DpiDiscordVoicePatchService
 {
-    private const string GameFilterRange = "50000-50100";
-    private const string GameFilterWide = "50000-65535";
+    private const string DiscordVoiceRange = "50000-50100";
+    private const string DiscordVoiceWideRange = "50000-65535";
     private const string WideFlagRelativePath = "utils/discord_voice_wide.enabled";
     private const string FixedWwwGoogleBin = "%BIN%quic_initial_www_google_com.bin";
     private const string FixedDbankcloudBin = "%BIN%quic_initial_dbankcloud_ru.bin";
-    private const string DirectoryPhase =
+    private const string IpsetFakePhase =
         "--filter-udp=%GameFilterUDP% --ipset=\"%LISTS%ipset-all.txt\" " +
         "--ipset-exclude=\"%LISTS%ipset-exclude.txt\" " +
         "--ipset-exclude=\"%LISTS%ipset-exclude-user.txt\" --dpi-desync=fake --dpi-desync-repeats=12 --dpi-desync-cutoff=n2";
@@ -52,11 +52,11 @@ public static class DpiDiscordVoicePatchService
     {
         // Runs are idempotent. After widening, the text no longer contains "50000-50100", and the
         // replaced phase starts with a placeholder the regex cannot match.
-        var result = content.Replace(GameFilterRange, GameFilterWide, StringComparison.Ordinal);
+        var result = content.Replace(DiscordVoiceRange, DiscordVoiceWideRange, StringComparison.Ordinal);
         result = result.Replace(FixedWwwGoogleBin, FixedDbankcloudBin, StringComparison.Ordinal);
-        result = DiscordVoiceDirectoryPhaseRegex.Replace(
+        result = DiscordVoiceListPhaseRegex.Replace(
             result,
-            m => m.Groups["indent"].Value + DirectoryPhase + " --new");
+            m => m.Groups["indent"].Value + IpsetFakePhase + " --new");
         return result;
     }
 
@@ -64,7 +64,7 @@ public static class DpiDiscordVoicePatchService
     /// Multiline makes ^ match each line start. The range group accepts 50000, 50001 or 50003 with
     /// any upper bound, including the widened 65535.
     /// </summary>
-    private static readonly Regex DiscordVoiceDirectoryPhaseRegex = new(
+    private static readonly Regex DiscordVoiceListPhaseRegex = new(
         @"(?<indent>^[ \t]*)--filter-udp=(?<range>5000[013]-\d+) --filter-l7=discord,stun --hostlist=""%LISTS%list-discord-voice\.txt"" --new",
         RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Compiled);
 }
