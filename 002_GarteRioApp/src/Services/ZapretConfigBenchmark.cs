@@ -45,7 +45,7 @@ public sealed class ZapretConfigBenchmark
 
         progress.Report($"{StringTable.LabStart}{totalConfigs}{StringTable.LabStartSuffix}");
 
-        var quickStack = new List<(string File, int VariantIndex, StandardBenchmarkResult Result)>(configs.Count);
+        var quickResults = new List<(string File, int VariantIndex, StandardBenchmarkResult Result)>(configs.Count);
 
         for (var i = 0; i < configs.Count; i++)
         {
@@ -70,16 +70,16 @@ public sealed class ZapretConfigBenchmark
                 engineRoot, file, quickTargets, QuickTimeoutMs, 4, progress,
                 cancellationToken).ConfigureAwait(false);
 
-            quickStack.Add((file, i, result));
+            quickResults.Add((file, i, result));
         }
 
         // The comparer passes its arguments swapped, so ascending order puts the best first.
         // Finalists are the first FinalistLimit entries in that order, or all of them when there
         // are fewer configs.
-        var finalists = quickStack
+        var finalists = quickResults
             .OrderBy(s => s.Result, Comparer<StandardBenchmarkResult>.Create((a, b) =>
                 BenchmarkScoring.Compare(b, a)))
-            .Take(Math.Min(FinalistLimit, quickStack.Count))
+            .Take(Math.Min(FinalistLimit, quickResults.Count))
             .Select(s => (s.File, s.VariantIndex))
             .ToList();
 
@@ -89,11 +89,11 @@ public sealed class ZapretConfigBenchmark
         // finds a key. Finalists then overwrite their entry with the lab result. Keys ignore case,
         // so file names that differ only by case share one entry.
         var labByFile = new Dictionary<string, StandardBenchmarkResult>(StringComparer.OrdinalIgnoreCase);
-        var rankStack = new List<ZapretConfigRankItem>(configs.Count);
-        foreach (var (file, _) in quickStack.Select(s => (s.File, s.VariantIndex)))
+        var rankItems = new List<ZapretConfigRankItem>(configs.Count);
+        foreach (var (file, _) in quickResults.Select(s => (s.File, s.VariantIndex)))
         {
             // This match is case-sensitive, unlike the dictionary keys.
-            var quick = quickStack.First(s => s.File == file).Result;
+            var quick = quickResults.First(s => s.File == file).Result;
             labByFile[file] = quick;
         }
 
@@ -128,7 +128,7 @@ public sealed class ZapretConfigBenchmark
             var name = DpiVariantListHelper.FormatVariantLabel(file, i);
             var bench = labByFile[file];
 
-            rankStack.Add(new ZapretConfigRankItem
+            rankItems.Add(new ZapretConfigRankItem
             {
                 VariantIndex = i + 1,
                 DisplayName = name,
@@ -142,7 +142,7 @@ public sealed class ZapretConfigBenchmark
         }
 
         // The ranking mixes lab results for finalists with quick results for everyone else.
-        rankStack.Sort((a, b) => BenchmarkScoring.Compare(b.BenchmarkScore, a.BenchmarkScore));
+        rankItems.Sort((a, b) => BenchmarkScoring.Compare(b.BenchmarkScore, a.BenchmarkScore));
 
         // The best config is chosen only among finalists, so a config scored only by the quick
         // pass can never be marked best. A null result means nothing qualified.
@@ -151,8 +151,8 @@ public sealed class ZapretConfigBenchmark
                      .Select(kv => (kv.Key, kv.Value))
                      .ToList());
 
-        foreach (var item in rankStack)
-            item.IsBest = item.FileName == best?.Item1;
+        foreach (var item in rankItems)
+            item.IsBest = item.FileName == best?.File;
 
         stepProgress?.Report(new BenchmarkProgressReport
         {
@@ -161,7 +161,7 @@ public sealed class ZapretConfigBenchmark
 
         progress.Report(best != null ? StringTable.LabBenchmarkBetterFull : StringTable.LabCompleteButNoGood);
 
-        return (best?.Item1, rankStack);
+        return (best?.File, rankItems);
     }
 
     // ── Вспомогательные ─────────────────────────────────────────────────────
@@ -188,11 +188,9 @@ public sealed class ZapretConfigBenchmark
             // and 3000 ms for the lab pass.
             await Task.Delay(Math.Max(0, timeoutMs - 2000), cancellationToken).ConfigureAwait(false);
 
-            var result = await _tester.RunStandardBenchmarkAsync(
+            return await _tester.RunStandardBenchmarkAsync(
                 targets, progress, cancellationToken,
                 maxParallel).ConfigureAwait(false);
-
-            return result;
         }
         catch (OperationCanceledException) { throw; }
         catch (Exception ex)
