@@ -67,13 +67,11 @@ public sealed class AppTrayService : IDisposable
     /// </summary>
     private static ToolStripMenuItem CreateStatusMenuItem(string label)
     {
-        var item = new ToolStripMenuItem(label + Strings.TrayStatusChecking)
+        return new ToolStripMenuItem(label + Strings.TrayStatusChecking)
         {
             Enabled = false,
             ForeColor = SystemColors.GrayText
         };
-
-        return item;
     }
 
     public void UpdateModuleIndicators(

@@ -29,8 +29,7 @@ public sealed class UiDispatcherThrottle : IDisposable
             _cts?.Cancel();
             _cts?.Dispose();
             _cts = new CancellationTokenSource();
-            var token = _cts.Token;
-            _ = FireAfterDelay(token);
+            _ = FireAfterDelay(_cts.Token);
         }
     }
 
