@@ -31,14 +31,14 @@ public sealed class DpiEngineRuntimeService
 
     public DpiEngineRuntimeService()
     {
-        var appData = Path.Combine(
+        var zapretRoot = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
             "GarteRio",
             "runtime",
             "zapret");
-        Directory.CreateDirectory(appData);
-        runtimeRoot = appData;
-        metaPath = Path.Combine(appData, "installed.json");
+        Directory.CreateDirectory(zapretRoot);
+        runtimeRoot = zapretRoot;
+        metaPath = Path.Combine(zapretRoot, "installed.json");
     }
 
     public string RuntimeRoot => runtimeRoot;
