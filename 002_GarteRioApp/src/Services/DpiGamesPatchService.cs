@@ -79,8 +79,8 @@ public static class DpiGamesPatchService
     {
         // A trailing caret continues the line. It is removed before fragments are appended and
         // added back at the end, so the appended arguments stay inside the continued command.
-        bool hasTrailingCarret = body.TrimEnd().EndsWith('^');
-        string trimmed = hasTrailingCarret
+        bool hasTrailingCaret = body.TrimEnd().EndsWith('^');
+        string trimmed = hasTrailingCaret
             ? body.TrimEnd()[..^1].TrimEnd()
             : body.TrimEnd();
 
@@ -101,7 +101,7 @@ public static class DpiGamesPatchService
             trimmed += Phrases.NewlineAppendLists;
         }
 
-        if (!hasTrailingCarret)
+        if (!hasTrailingCaret)
             return trimmed;
 
         return trimmed + Phrases.CarretSuffix;
