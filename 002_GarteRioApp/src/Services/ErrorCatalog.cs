@@ -1,5 +1,3 @@
-using GarteRio.App.Services;
-
 namespace GarteRio.App.Services;
 
 /// <summary>
