@@ -93,13 +93,13 @@ public sealed class ServiceTester
                     foreach (var (header, extra) in RawProbeOrder)
                     {
                         cancellationToken.ThrowIfCancellationRequested();
-                        var raw = await ToolProbe.RunProbeAsync(
+                        var probeResult = await ToolProbe.RunProbeAsync(
                             target.Url,
                             header,
                             extra,
                             BrowserProbeTimeoutSeconds,
                             cancellationToken);
-                        httpParts.Add(header + "=" + raw.Code);
+                        httpParts.Add(header + "=" + probeResult.Code);
                     }
                 }
             }
@@ -133,13 +133,13 @@ public sealed class ServiceTester
                 foreach (var (header, extra) in RawProbeOrder)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
-                    var raw = await ToolProbe.RunProbeAsync(
+                    var probeResult = await ToolProbe.RunProbeAsync(
                         target.Url,
                         header,
                         extra,
                         BrowserProbeTimeoutSeconds,
                         cancellationToken);
-                    httpParts.Add(header + "=" + raw.Code);
+                    httpParts.Add(header + "=" + probeResult.Code);
                 }
             }
 
@@ -281,7 +281,7 @@ public sealed class ServiceTester
             foreach (var (header, extra) in RawProbeOrderDpi)
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                var raw = await ToolProbe.RunProbeWithDataAsync(
+                var probeResult = await ToolProbe.RunProbeWithDataAsync(
                     entry.Host,
                     header,
                     extra,
@@ -289,8 +289,8 @@ public sealed class ServiceTester
                     DpiResponseReadBytes,
                     BrowserProbeTimeoutSeconds,
                     cancellationToken);
-                parts.Add(header + "=" + raw.Code);
-                if (raw.LikelyBlocked)
+                parts.Add(header + "=" + probeResult.Code);
+                if (probeResult.LikelyBlocked)
                     likelyBlocked = true;
             }
 
