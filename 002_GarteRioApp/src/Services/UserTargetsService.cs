@@ -20,7 +20,7 @@ public static class UserTargetsService
             if (seen.Add(key)) list.Add(t);
         }
 
-        var n = 0;
+        var acceptedCount = 0;
         foreach (var raw in customUrls)
         {
             if (string.IsNullOrWhiteSpace(raw)) continue;
@@ -35,7 +35,7 @@ public static class UserTargetsService
             if (!seen.Add(url)) continue;
             // Numbering counts only accepted entries, so skipped blanks and duplicates leave no
             // gaps in the names.
-            n++;
+            acceptedCount++;
             // Хост для пинга = URL без протокола и пути.
             var ping = url.Replace(StringTable.Get("str_0072"), string.Empty, StringComparison.OrdinalIgnoreCase)
                           .Replace(StringTable.Get("str_0059"), string.Empty, StringComparison.OrdinalIgnoreCase);
@@ -44,7 +44,7 @@ public static class UserTargetsService
             if (slash >= 0) ping = ping[..slash];
             list.Add(new ZapretTarget
             {
-                Name = StringTable.Get("str_0273") + n,
+                Name = StringTable.Get("str_0273") + acceptedCount,
                 Url = url,
                 PingHost = ping,
             });
