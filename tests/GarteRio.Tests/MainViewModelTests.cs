@@ -21,7 +21,7 @@ public sealed class MainViewModelTests
         try
         {
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            var display = await TcpPingService.PingDisplayAsync("127.0.0.1", port, quicChoosesTlsAlpn: true);
+            var display = await TcpPingService.PingDisplayAsync("127.0.0.1", port, serverSpeaksTcp: true);
 
             Assert.EndsWith(StringTable.jsu(), display);
             Assert.True(int.Parse(display[..^StringTable.jsu().Length]) > 0);
@@ -37,8 +37,8 @@ public sealed class MainViewModelTests
     {
         var port = VpnLinksTests.FreePort();
 
-        Assert.Equal(StringTable.hdi(), await TcpPingService.PingDisplayAsync("127.0.0.1", port, quicChoosesTlsAlpn: true));
-        Assert.Equal(StringTable.gws(), await TcpPingService.PingDisplayAsync("127.0.0.1", port, quicChoosesTlsAlpn: false));
+        Assert.Equal(StringTable.hdi(), await TcpPingService.PingDisplayAsync("127.0.0.1", port, serverSpeaksTcp: true));
+        Assert.Equal(StringTable.gws(), await TcpPingService.PingDisplayAsync("127.0.0.1", port, serverSpeaksTcp: false));
     }
 
     [Fact]

@@ -13,10 +13,10 @@ public static class TcpPingService
 
     /// <summary>
     /// Milliseconds plus the unit on success. A failed connect reads as unreachable only when the
-    /// server speaks TCP (quicChoosesTlsAlpn, set by the caller for TCP transports); for other
+    /// server speaks TCP (serverSpeaksTcp, set by the caller for TCP transports); for other
     /// transports a closed TCP port says nothing, so the row keeps the no-data text.
     /// </summary>
-    public static async Task<string> PingDisplayAsync(string host, int port, bool quicChoosesTlsAlpn)
+    public static async Task<string> PingDisplayAsync(string host, int port, bool serverSpeaksTcp)
     {
         using var client = new TcpClient();
         using var cts = new CancellationTokenSource(Timeout);
@@ -28,7 +28,7 @@ public static class TcpPingService
         }
         catch (Exception ex) when (ex is SocketException or OperationCanceledException)
         {
-            return quicChoosesTlsAlpn ? StringTable.hdi() : StringTable.gws();
+            return serverSpeaksTcp ? StringTable.hdi() : StringTable.gws();
         }
     }
 }

@@ -164,7 +164,7 @@ public partial class MainViewModel
         }
 
         var isTcp = profile.TransportTag.Equals(StringTable.iws(), StringComparison.OrdinalIgnoreCase);
-        var ms = await TcpPingService.PingDisplayAsync(profile.Host, profile.Port, quicChoosesTlsAlpn: isTcp);
+        var ms = await TcpPingService.PingDisplayAsync(profile.Host, profile.Port, serverSpeaksTcp: isTcp);
 
         await InvokeOnUiThreadAsync(new PingDisplayUpdater { Profile = profile, displayText = ms }.SetText);
     }
