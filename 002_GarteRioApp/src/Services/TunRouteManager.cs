@@ -13,7 +13,7 @@ namespace GarteRio.App.Services;
 public sealed class TunRouteManager
 {
     private readonly object _gate = new();
-    private readonly List<string> _breathTargetsIps = [];
+    private readonly List<string> _serverHostIps = [];
     private string? _upstreamGw;
     private bool _applied;
 
@@ -44,10 +44,10 @@ public sealed class TunRouteManager
             // A second call while routes are in place returns without touching them.
             if (_applied) return;
             _upstreamGw = gw;
-            _breathTargetsIps.Clear();
-            _breathTargetsIps.AddRange(resolved.Select(ip => ip.ToString()));
+            _serverHostIps.Clear();
+            _serverHostIps.AddRange(resolved.Select(ip => ip.ToString()));
             _applied = true;
-            targets = _breathTargetsIps.ToArray();
+            targets = _serverHostIps.ToArray();
         }
 
         // Host routes to the server go in first, through the real gateway, so tunnel traffic to
@@ -76,8 +76,8 @@ public sealed class TunRouteManager
         lock (_gate)
         {
             if (!_applied) return;
-            targets = _breathTargetsIps.ToArray();
-            _breathTargetsIps.Clear();
+            targets = _serverHostIps.ToArray();
+            _serverHostIps.Clear();
             _applied = false;
         }
 
@@ -132,12 +132,12 @@ public sealed class TunRouteManager
     {
         for (var attempt = 0; attempt < 20; attempt++)
         {
-            if (TryOpenTunnelLink()) return;
+            if (IsTunnelLinkUp()) return;
             await Task.Delay(250, ct);
         }
     }
 
-    private static bool TryOpenTunnelLink()
+    private static bool IsTunnelLinkUp()
     {
         return NetworkInterface.GetAllNetworkInterfaces()
             .Any(n => n.OperationalStatus == OperationalStatus.Up
