@@ -14,7 +14,7 @@ public sealed class GeoAssetsRuntimeService
     /// One shared client for all downloads; the ten-minute timeout covers large geo files over slow
     /// links.
     /// </summary>
-    private static readonly HttpClient Api = new() { Timeout = TimeSpan.FromMinutes(10) };
+    private static readonly HttpClient DownloadClient = new() { Timeout = TimeSpan.FromMinutes(10) };
     private static readonly string PackageGeoDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "GarteRio", "runtime", "components", "geo");
     private readonly string _userGeoDir;
 
@@ -32,47 +32,47 @@ public sealed class GeoAssetsRuntimeService
     /// </summary>
     public async Task EnsureReadyAsync(IProgress<string>? progress, CancellationToken cancellationToken)
     {
-        string dat = Path.Combine(_userGeoDir, "geoip.dat");
-        string db = Path.Combine(_userGeoDir, "geosite.dat");
+        string geoIpPath = Path.Combine(_userGeoDir, "geoip.dat");
+        string geoSitePath = Path.Combine(_userGeoDir, "geosite.dat");
 
         string? bundled = BundledRuntimeSeed.GetComponentBundlePath("geo");
         if (bundled != null)
         {
             try
             {
-                if (!File.Exists(dat) && File.Exists(Path.Combine(bundled, "geoip.dat"))) File.Copy(Path.Combine(bundled, "geoip.dat"), dat);
-                if (!File.Exists(db) && File.Exists(Path.Combine(bundled, "geosite.dat"))) File.Copy(Path.Combine(bundled, "geosite.dat"), db);
+                if (!File.Exists(geoIpPath) && File.Exists(Path.Combine(bundled, "geoip.dat"))) File.Copy(Path.Combine(bundled, "geoip.dat"), geoIpPath);
+                if (!File.Exists(geoSitePath) && File.Exists(Path.Combine(bundled, "geosite.dat"))) File.Copy(Path.Combine(bundled, "geosite.dat"), geoSitePath);
             }
             catch { /* seed copia; segue com fallback */ }
         }
 
         // Both files must exist to skip the fallbacks; one missing file sends both through the
         // next source.
-        if (File.Exists(dat) && File.Exists(db)) return;
+        if (File.Exists(geoIpPath) && File.Exists(geoSitePath)) return;
 
-        if (CopyFromInstallDir(dat, db))
+        if (CopyFromInstallDir(geoIpPath, geoSitePath))
         {
             progress?.Report("Base de sites/países local pronta.");
             return;
         }
 
         progress?.Report("Baixando base de sites/países…");
-        await DownloadAsync("https://github.com/Loyalsoldier/v2ray-rules-dat/releases/latest/download/geoip.dat", dat, cancellationToken);
-        await DownloadAsync("https://github.com/Loyalsoldier/v2ray-rules-dat/releases/latest/download/geosite.dat", db, cancellationToken);
+        await DownloadAsync("https://github.com/Loyalsoldier/v2ray-rules-dat/releases/latest/download/geoip.dat", geoIpPath, cancellationToken);
+        await DownloadAsync("https://github.com/Loyalsoldier/v2ray-rules-dat/releases/latest/download/geosite.dat", geoSitePath, cancellationToken);
     }
 
-    private static bool CopyFromInstallDir(string destinationDat, string destinationDb)
+    private static bool CopyFromInstallDir(string geoIpDestination, string geoSiteDestination)
     {
         try
         {
-            string sourceDat = Path.Combine(PackageGeoDir, "geoip.dat");
-            string sourceDb = Path.Combine(PackageGeoDir, "geosite.dat");
+            string geoIpSource = Path.Combine(PackageGeoDir, "geoip.dat");
+            string geoSiteSource = Path.Combine(PackageGeoDir, "geosite.dat");
             // Copies only when both source files exist, so the user folder never gets half of a
             // pair from here.
-            if (!File.Exists(sourceDat) || !File.Exists(sourceDb)) return false;
+            if (!File.Exists(geoIpSource) || !File.Exists(geoSiteSource)) return false;
             // Overwrite is allowed because a file from an earlier step may already be present.
-            File.Copy(sourceDat, destinationDat, true);
-            File.Copy(sourceDb, destinationDb, true);
+            File.Copy(geoIpSource, geoIpDestination, true);
+            File.Copy(geoSiteSource, geoSiteDestination, true);
             return true;
         }
         catch
@@ -88,7 +88,7 @@ public sealed class GeoAssetsRuntimeService
     private static async Task DownloadAsync(string url, string destination, CancellationToken cancellationToken)
     {
         string partial = destination + ".part";
-        await using (Stream source = await Api.GetStreamAsync(url, cancellationToken))
+        await using (Stream source = await DownloadClient.GetStreamAsync(url, cancellationToken))
         await using (FileStream output = File.Create(partial))
         {
             await source.CopyToAsync(output, cancellationToken);
