@@ -52,7 +52,7 @@ public sealed class XrayEngineRuntimeService
         BundledRuntimeSeed.TrySeed(
             "xray",
             _runtimeRoot,
-            IsInUse,
+            HasEngineExecutable,
             false);
 
         if (ReadInstalledStamp() is null && GetExecutablePath() is not null)
@@ -220,7 +220,7 @@ public sealed class XrayEngineRuntimeService
     }
 
     /// <summary>True when an engine executable is already present.</summary>
-    private bool IsInUse()
+    private bool HasEngineExecutable()
         => GetExecutablePath() is not null;
 
     private sealed record ReleaseInfo(string Tag, string DownloadUrl);
