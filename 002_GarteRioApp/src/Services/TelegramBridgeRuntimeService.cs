@@ -20,8 +20,8 @@ public sealed class TelegramBridgeRuntimeService
 
     public TelegramBridgeRuntimeService()
     {
-        var localApp = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-        _runtimeRoot = Path.Combine(localApp, "GarteRio", "runtimes", "tg-ws-proxy-rs");
+        var roamingAppData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+        _runtimeRoot = Path.Combine(roamingAppData, "GarteRio", "runtimes", "tg-ws-proxy-rs");
         Directory.CreateDirectory(_runtimeRoot);
         _versionInfoPath = Path.Combine(_runtimeRoot, "version.json");
     }
