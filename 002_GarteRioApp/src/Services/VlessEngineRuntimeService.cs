@@ -27,13 +27,13 @@ public sealed class VlessEngineRuntimeService
 
     public VlessEngineRuntimeService()
     {
-        string appData = Path.Combine(
+        string engineFolder = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
             "GarteRio", "runtime", "vless-engine");
-        Directory.CreateDirectory(appData);
+        Directory.CreateDirectory(engineFolder);
 
-        _runtimeRoot = appData;
-        _stateFile = Path.Combine(appData, "state.json");
+        _runtimeRoot = engineFolder;
+        _stateFile = Path.Combine(engineFolder, "state.json");
     }
 
     public string RuntimeRoot => _runtimeRoot;
@@ -171,7 +171,7 @@ public sealed class VlessEngineRuntimeService
             Directory.CreateDirectory(extractRoot);
             ZipFile.ExtractToDirectory(zipPath, extractRoot);
 
-            string? source = FindExecutableRecursive(extractRoot);
+            string? source = FindExecutableFolder(extractRoot);
             if (source == null)
             {
                 throw new InvalidOperationException("The downloaded privacy engine is incomplete.");
@@ -224,7 +224,7 @@ public sealed class VlessEngineRuntimeService
         }
     }
 
-    private static string? FindExecutableRecursive(string root)
+    private static string? FindExecutableFolder(string root)
     {
         string direct = Path.Combine(root, "sing-box.exe");
         if (File.Exists(direct))
@@ -234,7 +234,7 @@ public sealed class VlessEngineRuntimeService
 
         foreach (string directory in Directory.GetDirectories(root))
         {
-            string? found = FindExecutableRecursive(directory);
+            string? found = FindExecutableFolder(directory);
             if (found != null)
             {
                 return found;
