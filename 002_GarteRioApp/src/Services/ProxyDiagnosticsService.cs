@@ -15,7 +15,7 @@ public static class ProxyDiagnosticsService
     /// Shared client for the direct trace request: no proxy, not even the system one, 12-second
     /// timeout, created once and reused across runs instead of being built per call.
     /// </summary>
-    private static readonly HttpClient HttpTimeout = new(new HttpClientHandler { UseProxy = false }) { Timeout = TimeSpan.FromSeconds(12) };
+    private static readonly HttpClient DirectHttp = new(new HttpClientHandler { UseProxy = false }) { Timeout = TimeSpan.FromSeconds(12) };
 
     /// <summary>
     /// Each step catches its own errors and writes them to the session log, so one failing check
@@ -40,10 +40,10 @@ public static class ProxyDiagnosticsService
         // without a running core is logged as a warning instead.
         if (proxyRunning)
         {
-            var api = await TryGetClashApiAsync("127.0.0.1", localPort, cancellationToken);
+            var portOpen = await CanConnectAsync("127.0.0.1", localPort, cancellationToken);
             log.Info(
                 Tr.DiagLog.ProxyCategory,
-                api
+                portOpen
                     ? Tr.DiagLog.ClashApiOk(localPort)
                     : Tr.DiagLog.ClashApiFail(localPort));
             await TryWriteSingBoxJournalAsync(localPort, log, cancellationToken);
@@ -152,7 +152,7 @@ public static class ProxyDiagnosticsService
     /// Only checks that a TCP connection to host:port can be opened; any failure, including
     /// cancellation, is reported as false rather than thrown.
     /// </summary>
-    private static async Task<bool> TryGetClashApiAsync(string host, int port, CancellationToken cancellationToken)
+    private static async Task<bool> CanConnectAsync(string host, int port, CancellationToken cancellationToken)
     {
         try
         {
@@ -200,7 +200,7 @@ public static class ProxyDiagnosticsService
     {
         try
         {
-            using var resp = await HttpTimeout.GetAsync(Tr.DiagLog.CloudflareTraceUrl, cancellationToken);
+            using var resp = await DirectHttp.GetAsync(Tr.DiagLog.CloudflareTraceUrl, cancellationToken);
             var body = (await resp.Content.ReadAsStringAsync(cancellationToken)).Trim();
             log.Info(Tr.DiagLog.ProxyCategory, Tr.DiagLog.CdnTraceDirectPrefix + body);
         }
