@@ -169,7 +169,7 @@ public sealed class TelegramWsBridgeService : IAsyncDisposable
         // Out-of-range ports such as 0 or 70000 fall back to 1443.
         if (preferredPort is < 1 or > 65535)
         {
-            preferredPort = 1443;
+            preferredPort = TelegramProxyConfigService.DefaultMtprotoPort;
         }
 
         // If the preferred port is taken, the fallbacks are tried in order.
