@@ -54,7 +54,7 @@ public sealed class VlessProxyService : IAsyncDisposable
         IProgress<string>? progress,
         CancellationToken cancellationToken = default)
     {
-        AppSessionLog? log = AppSessionLog.Instance;
+        var log = AppSessionLog.Instance;
         log.Info(AppLogCategory.Vpn, "StartAsync");
         // Validation runs before the engine download and before any running process is stopped, so
         // an unusable link leaves the current session untouched.
@@ -150,8 +150,7 @@ public sealed class VlessProxyService : IAsyncDisposable
         if (process is null)
             return Task.CompletedTask;
 
-        var log = AppSessionLog.Instance;
-        log.Info(AppLogCategory.Vpn, "StopAsync");
+        AppSessionLog.Instance.Info(AppLogCategory.Vpn, "StopAsync");
         return ProcessKiller.KillProcessTreeAsync(process, 0);
     }
 
