@@ -268,7 +268,7 @@ public static class XrayVlessConfigBuilder
             user["flow"] = link.Flow!;
         }
 
-        var vnext = new JsonObject
+        return new JsonObject
         {
             ["tag"] = "proxy",
             ["protocol"] = "vless",
@@ -286,8 +286,6 @@ public static class XrayVlessConfigBuilder
             },
             ["streamSettings"] = BuildStreamSettings(link)
         };
-
-        return vnext;
     }
 
     private static JsonObject BuildStreamSettings(VlessParsedLink link)
