@@ -67,12 +67,12 @@ namespace GarteRio.App.Services
             return false;
         }
 
-        private static bool Yield<T>(ProxyLinkType t, T p, out ProxyLinkType type, out object parsed)
+        private static bool Yield<T>(ProxyLinkType foundType, T foundLink, out ProxyLinkType type, out object parsed)
         {
-            type = t;
+            type = foundType;
             // The generic parameter lets each parser's concrete result be stored as object without
             // a cast at every call site.
-            parsed = p!;
+            parsed = foundLink!;
             return true;
         }
     }
