@@ -94,7 +94,7 @@ public sealed class VlessConfigStore
         }
     }
 
-    public static bool IsValidVlessUri(string uri) => ProxyUriValidator.IsSupportedShareLink(uri);
+    public static bool IsValidShareLink(string uri) => ProxyUriValidator.IsSupportedShareLink(uri);
 
     public static bool IsValidProxyInput(string input) => ProxyUriValidator.IsValidProxyInput(input);
 
