@@ -746,13 +746,13 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 		}
 		writer.WriteStartObject();
 		writer.WriteString(IdJsonName, value.Id);
-		writer.WriteString(encodedName33, value.Title);
+		writer.WriteString(TitleJsonName, value.Title);
 		writer.WriteString(BodyJsonName, value.Body);
-		writer.WriteString(encodedName35, value.Kind);
-		writer.WriteString(encodedName36, value.ActionUrl);
-		writer.WriteString(encodedName37, value.ActionLabel);
+		writer.WriteString(KindJsonName, value.Kind);
+		writer.WriteString(ActionUrlJsonName, value.ActionUrl);
+		writer.WriteString(ActionLabelJsonName, value.ActionLabel);
 		writer.WriteString(encodedCreatedAtUtc, value.CreatedAtUtc);
-		writer.WriteBoolean(encodedName39, value.IsMandatory);
+		writer.WriteBoolean(IsMandatoryJsonName, value.IsMandatory);
 		writer.WriteEndObject();
 	}
 
@@ -782,11 +782,11 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 		writer.WriteStartObject();
 		writer.WriteString(IdJsonName, value.Id);
 		writer.WriteString(SubjectJsonName, value.Subject);
-		writer.WriteString(encodedName40, value.Status);
-		writer.WriteBoolean(encodedName49, value.UserUnread);
+		writer.WriteString(StatusJsonName, value.Status);
+		writer.WriteBoolean(UserUnreadJsonName, value.UserUnread);
 		writer.WriteBoolean(encodedLogRequested, value.LogRequested);
 		writer.WriteString(encodedCreatedAtUtc, value.CreatedAtUtc);
-		writer.WriteString(encodedName51, value.UpdatedAtUtc);
+		writer.WriteString(UpdatedAtUtcJsonName, value.UpdatedAtUtc);
 		writer.WriteEndObject();
 	}
 }

@@ -311,15 +311,15 @@ namespace JsonSourceGeneration
             }
 
             jsonWriter.WriteStartObject();
-            jsonWriter.WriteString(encodedName18, value.UserId);
+            jsonWriter.WriteString(UserIdJsonName, value.UserId);
             jsonWriter.WriteString(emailName, value.Email);
-            jsonWriter.WriteString(encodedName20, value.Nickname);
-            jsonWriter.WritePropertyName(encodedName21);
+            jsonWriter.WriteString(NicknameJsonName, value.Nickname);
+            jsonWriter.WritePropertyName(TelegramIdJsonName);
             global::System.Text.Json.JsonSerializer.Serialize(jsonWriter, value.TelegramId, NullableInt64);
             jsonWriter.WriteString(TariffJsonName, value.Tariff);
             jsonWriter.WriteString(encodedName05, value.TariffDisplay);
             jsonWriter.WriteString(encodedName22, value.Plan);
-            jsonWriter.WriteString(encodedName23, value.Role);
+            jsonWriter.WriteString(RoleJsonName, value.Role);
             jsonWriter.WriteBoolean(encodedIsAdminName, value.IsAdmin);
             jsonWriter.WritePropertyName(encodedExpiresAtUtcName);
             global::System.Text.Json.JsonSerializer.Serialize(jsonWriter, value.ExpiresAtUtc, NullableDateTime);
@@ -327,9 +327,9 @@ namespace JsonSourceGeneration
             jsonWriter.WriteBoolean(encodedEmailVerifiedName, value.EmailVerified);
             jsonWriter.WritePropertyName(encodedEntitlementsName);
             this.WriteEntitlements(jsonWriter, value.Entitlements);
-            jsonWriter.WriteString(encodedName29, value.VlessSubscriptionUrl);
-            jsonWriter.WriteString(encodedName30, value.RoutingProfilesUrl);
-            jsonWriter.WriteString(encodedName31, value.RecommendedRoutingProfileId);
+            jsonWriter.WriteString(VlessSubscriptionUrlJsonName, value.VlessSubscriptionUrl);
+            jsonWriter.WriteString(RoutingProfilesUrlJsonName, value.RoutingProfilesUrl);
+            jsonWriter.WriteString(RecommendedRoutingProfileIdJsonName, value.RecommendedRoutingProfileId);
             jsonWriter.WriteEndObject();
         }
 

@@ -75,7 +75,7 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 			return;
 		}
 		writer.WriteStartObject();
-		writer.WriteString(encodedName61, value.Login);
+		writer.WriteString(LoginJsonName, value.Login);
 		// Utf8JsonWriter writes a JSON null for a null string, so a missing password still
 		// produces the key with a null value.
 		writer.WriteString(PasswordJsonName, value.Password);
@@ -142,7 +142,7 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 	}
 
 	/// <summary>
-	/// Writes a single-key object. The key comes from encodedName16 and must match the name in
+	/// Writes a single-key object. The key comes from RefreshTokenJsonName and must match the name in
 	/// CreateRefreshTokenProperties.
 	/// </summary>
 	private void SerializeRefreshTokenRequest(Utf8JsonWriter writer, RefreshTokenRequest value)
@@ -153,7 +153,7 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 			return;
 		}
 		writer.WriteStartObject();
-		writer.WriteString(encodedName16, value.RefreshToken);
+		writer.WriteString(RefreshTokenJsonName, value.RefreshToken);
 		writer.WriteEndObject();
 	}
 
@@ -357,7 +357,7 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 	}
 
 	/// <summary>
-	/// The key comes from encodedName20 and must match the PropertyName set in
+	/// The key comes from NicknameJsonName and must match the PropertyName set in
 	/// CreateUpdateNicknameProperties.
 	/// </summary>
 	private void SerializeUpdateNicknameRequest(Utf8JsonWriter writer, NicknameRequest value)
@@ -368,7 +368,7 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 			return;
 		}
 		writer.WriteStartObject();
-		writer.WriteString(encodedName20, value.Nickname);
+		writer.WriteString(NicknameJsonName, value.Nickname);
 		writer.WriteEndObject();
 	}
 

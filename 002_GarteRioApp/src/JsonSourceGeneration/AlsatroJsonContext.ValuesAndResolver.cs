@@ -464,9 +464,9 @@ namespace JsonSourceGeneration
         private static readonly global::System.Text.Json.JsonEncodedText amountRubName = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jqs());
         private static readonly global::System.Text.Json.JsonEncodedText TariffJsonName = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jqt());
         private static readonly global::System.Text.Json.JsonEncodedText encodedName05 = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jqu());
-        private static readonly global::System.Text.Json.JsonEncodedText encodedName06 = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jqv());
-        private static readonly global::System.Text.Json.JsonEncodedText encodedName07 = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jqw());
-        private static readonly global::System.Text.Json.JsonEncodedText encodedName08 = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jqx());
+        private static readonly global::System.Text.Json.JsonEncodedText OsJsonName = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jqv());
+        private static readonly global::System.Text.Json.JsonEncodedText OsMajorJsonName = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jqw());
+        private static readonly global::System.Text.Json.JsonEncodedText ModelJsonName = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jqx());
         private static readonly global::System.Text.Json.JsonEncodedText dpiName = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jqy());
         private static readonly global::System.Text.Json.JsonEncodedText encodedName10 = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.hdu());
         private static readonly global::System.Text.Json.JsonEncodedText encodedName11 = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.gyr());
@@ -474,45 +474,45 @@ namespace JsonSourceGeneration
         private static readonly global::System.Text.Json.JsonEncodedText encodedHwidName = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jra());
         private static readonly global::System.Text.Json.JsonEncodedText encodedDeviceName = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jrb());
         private static readonly global::System.Text.Json.JsonEncodedText encodedAccessTokenName = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jrc());
-        private static readonly global::System.Text.Json.JsonEncodedText encodedName16 = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jrd());
+        private static readonly global::System.Text.Json.JsonEncodedText RefreshTokenJsonName = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jrd());
         private static readonly global::System.Text.Json.JsonEncodedText encodedMeName = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jre());
-        private static readonly global::System.Text.Json.JsonEncodedText encodedName18 = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jrf());
+        private static readonly global::System.Text.Json.JsonEncodedText UserIdJsonName = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jrf());
         private static readonly global::System.Text.Json.JsonEncodedText emailName = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jrg());
-        private static readonly global::System.Text.Json.JsonEncodedText encodedName20 = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jrh());
-        private static readonly global::System.Text.Json.JsonEncodedText encodedName21 = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jri());
+        private static readonly global::System.Text.Json.JsonEncodedText NicknameJsonName = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jrh());
+        private static readonly global::System.Text.Json.JsonEncodedText TelegramIdJsonName = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jri());
         private static readonly global::System.Text.Json.JsonEncodedText encodedName22 = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jrj());
-        private static readonly global::System.Text.Json.JsonEncodedText encodedName23 = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jrk());
+        private static readonly global::System.Text.Json.JsonEncodedText RoleJsonName = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jrk());
         private static readonly global::System.Text.Json.JsonEncodedText encodedIsAdminName = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jrl());
         private static readonly global::System.Text.Json.JsonEncodedText encodedExpiresAtUtcName = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jrm());
         private static readonly global::System.Text.Json.JsonEncodedText encodedIsSubscriptionUnlimitedName = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jrn());
         private static readonly global::System.Text.Json.JsonEncodedText encodedEmailVerifiedName = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jro());
         private static readonly global::System.Text.Json.JsonEncodedText encodedEntitlementsName = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jrp());
-        private static readonly global::System.Text.Json.JsonEncodedText encodedName29 = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jrq());
-        private static readonly global::System.Text.Json.JsonEncodedText encodedName30 = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jrr());
-        private static readonly global::System.Text.Json.JsonEncodedText encodedName31 = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jrs());
+        private static readonly global::System.Text.Json.JsonEncodedText VlessSubscriptionUrlJsonName = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jrq());
+        private static readonly global::System.Text.Json.JsonEncodedText RoutingProfilesUrlJsonName = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jrr());
+        private static readonly global::System.Text.Json.JsonEncodedText RecommendedRoutingProfileIdJsonName = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jrs());
         /// <summary>
         /// The same encoded name can be shared by every DTO that has a property with this name.
         /// </summary>
         private static readonly global::System.Text.Json.JsonEncodedText IdJsonName = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jjj());
-        private static readonly global::System.Text.Json.JsonEncodedText encodedName33 = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jrt());
+        private static readonly global::System.Text.Json.JsonEncodedText TitleJsonName = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jrt());
         private static readonly global::System.Text.Json.JsonEncodedText BodyJsonName = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jru());
-        private static readonly global::System.Text.Json.JsonEncodedText encodedName35 = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jrv());
-        private static readonly global::System.Text.Json.JsonEncodedText encodedName36 = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jrw());
-        private static readonly global::System.Text.Json.JsonEncodedText encodedName37 = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jrx());
+        private static readonly global::System.Text.Json.JsonEncodedText KindJsonName = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jrv());
+        private static readonly global::System.Text.Json.JsonEncodedText ActionUrlJsonName = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jrw());
+        private static readonly global::System.Text.Json.JsonEncodedText ActionLabelJsonName = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jrx());
         private static readonly global::System.Text.Json.JsonEncodedText encodedCreatedAtUtc = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jry());
-        private static readonly global::System.Text.Json.JsonEncodedText encodedName39 = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jrz());
-        private static readonly global::System.Text.Json.JsonEncodedText encodedName40 = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jsa());
+        private static readonly global::System.Text.Json.JsonEncodedText IsMandatoryJsonName = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jrz());
+        private static readonly global::System.Text.Json.JsonEncodedText StatusJsonName = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jsa());
         private static readonly global::System.Text.Json.JsonEncodedText encodedName41 = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jsb());
-        private static readonly global::System.Text.Json.JsonEncodedText encodedName42 = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.itx());
-        private static readonly global::System.Text.Json.JsonEncodedText encodedName43 = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jsc());
-        private static readonly global::System.Text.Json.JsonEncodedText encodedName44 = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jsd());
-        private static readonly global::System.Text.Json.JsonEncodedText encodedName45 = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jse());
+        private static readonly global::System.Text.Json.JsonEncodedText TypeJsonName = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.itx());
+        private static readonly global::System.Text.Json.JsonEncodedText UrlJsonName = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jsc());
+        private static readonly global::System.Text.Json.JsonEncodedText ContentBase64JsonName = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jsd());
+        private static readonly global::System.Text.Json.JsonEncodedText QrPngBase64JsonName = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jse());
         private static readonly global::System.Text.Json.JsonEncodedText encodedIsFromAdmin = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jsf());
         private static readonly global::System.Text.Json.JsonEncodedText encodedHasLogs = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jsg());
         private static readonly global::System.Text.Json.JsonEncodedText SubjectJsonName = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jsh());
-        private static readonly global::System.Text.Json.JsonEncodedText encodedName49 = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jsi());
+        private static readonly global::System.Text.Json.JsonEncodedText UserUnreadJsonName = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jsi());
         private static readonly global::System.Text.Json.JsonEncodedText encodedLogRequested = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jsj());
-        private static readonly global::System.Text.Json.JsonEncodedText encodedName51 = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jsk());
+        private static readonly global::System.Text.Json.JsonEncodedText UpdatedAtUtcJsonName = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jsk());
         private static readonly global::System.Text.Json.JsonEncodedText DisplayNameJsonName = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jsl());
         private static readonly global::System.Text.Json.JsonEncodedText PurchasableJsonName = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jsm());
         private static readonly global::System.Text.Json.JsonEncodedText DescriptionJsonName = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jsn());
@@ -522,7 +522,7 @@ namespace JsonSourceGeneration
         private static readonly global::System.Text.Json.JsonEncodedText NewEmailJsonName = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jsr());
         private static readonly global::System.Text.Json.JsonEncodedText PasswordJsonName = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.isr());
         private static readonly global::System.Text.Json.JsonEncodedText LogsJsonName = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.hnu());
-        private static readonly global::System.Text.Json.JsonEncodedText encodedName61 = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jss());
+        private static readonly global::System.Text.Json.JsonEncodedText LoginJsonName = global::System.Text.Json.JsonEncodedText.Encode(global::GarteRio.Text.StringTable.jss());
     }
 }
 #pragma warning restore CS0162, CS0219, CS0618, CS0612, CS0649, IDE0059, IDE1006, SYSLIB1104, SYSLIB1220
