@@ -15,8 +15,8 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 	private JsonTypeInfo<AlsatroNotificationDto>? notificationDtoInfo;
 	private JsonTypeInfo<RefreshTokenRequest>? refreshTokenRequestInfo;
 	private JsonTypeInfo<ReplySupportRequest>? replySupportRequestInfo;
-	private JsonTypeInfo<EmailRequest>? registeredModelThreeInfo;
-	private JsonTypeInfo<NicknameRequest>? registeredModelTwoInfo;
+	private JsonTypeInfo<EmailRequest>? emailRequestInfo;
+	private JsonTypeInfo<NicknameRequest>? nicknameRequestInfo;
 	private JsonTypeInfo<List<AlsatroNotificationDto>>? notificationDtoListInfo;
 	private JsonTypeInfo<List<AlsatroSupportMessageDto>>? supportMessageListInfo;
 	private JsonTypeInfo<List<AlsatroSupportTicketDto>>? supportTicketListInfo;
@@ -31,7 +31,7 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 	private JsonTypeInfo<AlsatroUnreadCountDto>? UnreadCountTypeInfo;
 	private JsonTypeInfo<EmailChangeRequest>? ChangeEmailTypeInfo;
 	private JsonTypeInfo<TariffRequest>? CheckoutTypeInfo;
-	private JsonTypeInfo<CreateSupportTicketRequest>? SupportTicketTypeInfo;
+	private JsonTypeInfo<CreateSupportTicketRequest>? SupportTicketRequestTypeInfo;
 	private JsonTypeInfo<LoginRequest>? LoginTypeInfo;
 	private JsonTypeInfo<AlsatroLinkStartRequest>? linkStartRequestInfo;
 	private JsonTypeInfo<AlsatroLinkStartResponse>? linkStartResponseInfo;
@@ -54,21 +54,21 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 	/// <summary>
 	/// Holders for the options captured by the Create methods of AlsatroModels.g.cs.
 	/// </summary>
-	private sealed class PropertyInfoProvider1
+	private sealed class LoginPropertyInfoProvider
 	{
 		public JsonSerializerOptions Options = null!;
 
 		public JsonPropertyInfo[] GetPropertyInfos(JsonSerializerContext _) => CreateLoginProperties(Options);
 	}
 
-	private sealed class PropertyInfoProvider17
+	private sealed class UnreadCountPropertyInfoProvider
 	{
 		public JsonSerializerOptions Options = null!;
 
 		public JsonPropertyInfo[] GetPropertyInfos(JsonSerializerContext _) => CreateUnreadCountProperties(Options);
 	}
 
-	private sealed class PropertyInfoProvider19
+	private sealed class ChangeEmailPropertyInfoProvider
 	{
 		public JsonSerializerOptions Options = null!;
 
@@ -82,11 +82,11 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 		public JsonPropertyInfo[] GetPropertyInfos(JsonSerializerContext _) => CreateCheckoutProperties(Options);
 	}
 
-	private sealed class PropertyInfoProvider21
+	private sealed class SupportTicketRequestPropertyInfoProvider
 	{
 		public JsonSerializerOptions Options = null!;
 
-		public JsonPropertyInfo[] GetPropertyInfos(JsonSerializerContext _) => CreateSupportTicketProperties(Options);
+		public JsonPropertyInfo[] GetPropertyInfos(JsonSerializerContext _) => CreateSupportTicketRequestProperties(Options);
 	}
 
 	private JsonTypeInfo<bool> CreateBooleanTypeInfo(JsonSerializerOptions options)

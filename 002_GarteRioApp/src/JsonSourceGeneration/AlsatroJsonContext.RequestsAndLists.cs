@@ -242,7 +242,7 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 		writer.WriteEndObject();
 	}
 
-	public JsonTypeInfo<EmailRequest> ResendVerificationApiRequest => registeredModelThreeInfo ?? (registeredModelThreeInfo = (JsonTypeInfo<EmailRequest>)Options.GetTypeInfo(typeof(EmailRequest)));
+	public JsonTypeInfo<EmailRequest> ResendVerificationApiRequest => emailRequestInfo ?? (emailRequestInfo = (JsonTypeInfo<EmailRequest>)Options.GetTypeInfo(typeof(EmailRequest)));
 
 	private JsonTypeInfo<EmailRequest> CreateResendVerificationRequestInfo(JsonSerializerOptions options)
 	{
@@ -307,7 +307,7 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 		writer.WriteEndObject();
 	}
 
-	public JsonTypeInfo<NicknameRequest> UpdateNicknameApiRequest => registeredModelTwoInfo ?? (registeredModelTwoInfo = (JsonTypeInfo<NicknameRequest>)Options.GetTypeInfo(typeof(NicknameRequest)));
+	public JsonTypeInfo<NicknameRequest> UpdateNicknameApiRequest => nicknameRequestInfo ?? (nicknameRequestInfo = (JsonTypeInfo<NicknameRequest>)Options.GetTypeInfo(typeof(NicknameRequest)));
 
 	private JsonTypeInfo<NicknameRequest> CreateUpdateNicknameRequestInfo(JsonSerializerOptions options)
 	{

@@ -368,7 +368,7 @@ namespace JsonSourceGeneration
             }
             if (type == typeof(global::GarteRio.App.Models.CreateSupportTicketRequest))
             {
-                return CreateSupportTicketTypeInfo2(options);
+                return CreateSupportTicketRequestTypeInfo(options);
             }
             if (type == typeof(global::JsonSourceGeneration.LoginRequest))
             {

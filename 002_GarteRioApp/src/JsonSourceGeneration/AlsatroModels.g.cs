@@ -152,7 +152,7 @@ namespace JsonSourceGeneration
         
         private global::System.Text.Json.Serialization.Metadata.JsonTypeInfo<global::GarteRio.App.Models.AlsatroUnreadCountDto> CreateUnreadCountTypeInfo(global::System.Text.Json.JsonSerializerOptions options)
         {
-            AlsatroJsonContext.PropertyInfoProvider17 innerInstance = new AlsatroJsonContext.PropertyInfoProvider17();
+            AlsatroJsonContext.UnreadCountPropertyInfoProvider innerInstance = new AlsatroJsonContext.UnreadCountPropertyInfoProvider();
             innerInstance.Options = options;
             if (!TryCreateValueInfo(innerInstance.Options, out global::System.Text.Json.Serialization.Metadata.JsonTypeInfo<global::GarteRio.App.Models.AlsatroUnreadCountDto>? jsonTypeInfo))
             {
@@ -217,7 +217,7 @@ namespace JsonSourceGeneration
         
         private global::System.Text.Json.Serialization.Metadata.JsonTypeInfo<global::JsonSourceGeneration.EmailChangeRequest> CreateChangeEmailTypeInfo(global::System.Text.Json.JsonSerializerOptions options)
         {
-            AlsatroJsonContext.PropertyInfoProvider19 innerInstance = new AlsatroJsonContext.PropertyInfoProvider19();
+            AlsatroJsonContext.ChangeEmailPropertyInfoProvider innerInstance = new AlsatroJsonContext.ChangeEmailPropertyInfoProvider();
             innerInstance.Options = options;
             if (!TryCreateValueInfo(innerInstance.Options, out global::System.Text.Json.Serialization.Metadata.JsonTypeInfo<global::JsonSourceGeneration.EmailChangeRequest>? jsonTypeInfo))
             {
@@ -364,12 +364,12 @@ namespace JsonSourceGeneration
         
         public global::System.Text.Json.Serialization.Metadata.JsonTypeInfo<global::GarteRio.App.Models.CreateSupportTicketRequest> CreateSupportTicketRequest
         {
-            get => SupportTicketTypeInfo ?? (SupportTicketTypeInfo = (global::System.Text.Json.Serialization.Metadata.JsonTypeInfo<global::GarteRio.App.Models.CreateSupportTicketRequest>)Options.GetTypeInfo(typeof(global::GarteRio.App.Models.CreateSupportTicketRequest)));
+            get => SupportTicketRequestTypeInfo ?? (SupportTicketRequestTypeInfo = (global::System.Text.Json.Serialization.Metadata.JsonTypeInfo<global::GarteRio.App.Models.CreateSupportTicketRequest>)Options.GetTypeInfo(typeof(global::GarteRio.App.Models.CreateSupportTicketRequest)));
         }
         
-        private global::System.Text.Json.Serialization.Metadata.JsonTypeInfo<global::GarteRio.App.Models.CreateSupportTicketRequest> CreateSupportTicketTypeInfo2(global::System.Text.Json.JsonSerializerOptions options)
+        private global::System.Text.Json.Serialization.Metadata.JsonTypeInfo<global::GarteRio.App.Models.CreateSupportTicketRequest> CreateSupportTicketRequestTypeInfo(global::System.Text.Json.JsonSerializerOptions options)
         {
-            AlsatroJsonContext.PropertyInfoProvider21 innerInstance = new AlsatroJsonContext.PropertyInfoProvider21();
+            AlsatroJsonContext.SupportTicketRequestPropertyInfoProvider innerInstance = new AlsatroJsonContext.SupportTicketRequestPropertyInfoProvider();
             innerInstance.Options = options;
             if (!TryCreateValueInfo(innerInstance.Options, out global::System.Text.Json.Serialization.Metadata.JsonTypeInfo<global::GarteRio.App.Models.CreateSupportTicketRequest>? jsonTypeInfo))
             {
@@ -389,7 +389,7 @@ namespace JsonSourceGeneration
             return jsonTypeInfo;
         }
         
-        private static global::System.Text.Json.Serialization.Metadata.JsonPropertyInfo[] CreateSupportTicketProperties(global::System.Text.Json.JsonSerializerOptions options)
+        private static global::System.Text.Json.Serialization.Metadata.JsonPropertyInfo[] CreateSupportTicketRequestProperties(global::System.Text.Json.JsonSerializerOptions options)
         {
             global::System.Text.Json.Serialization.Metadata.JsonPropertyInfo[] properties = new global::System.Text.Json.Serialization.Metadata.JsonPropertyInfo[3];
             
@@ -476,7 +476,7 @@ namespace JsonSourceGeneration
         
         private global::System.Text.Json.Serialization.Metadata.JsonTypeInfo<global::JsonSourceGeneration.LoginRequest> CreateLoginTypeInfo(global::System.Text.Json.JsonSerializerOptions options)
         {
-            AlsatroJsonContext.PropertyInfoProvider1 innerInstance = new AlsatroJsonContext.PropertyInfoProvider1();
+            AlsatroJsonContext.LoginPropertyInfoProvider innerInstance = new AlsatroJsonContext.LoginPropertyInfoProvider();
             innerInstance.Options = options;
             if (!TryCreateValueInfo(innerInstance.Options, out global::System.Text.Json.Serialization.Metadata.JsonTypeInfo<global::JsonSourceGeneration.LoginRequest>? jsonTypeInfo))
             {
