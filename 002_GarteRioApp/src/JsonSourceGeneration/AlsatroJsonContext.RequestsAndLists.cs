@@ -405,18 +405,16 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 			return;
 		}
 		writer.WriteStartArray();
-		int num = 0;
+		int index = 0;
 		while (true)
 		{
-			List<AlsatroNotificationDto> list = value;
 			// Count is read again on every pass, so the loop stops at the list's current length.
-			if (num >= list.Count)
+			if (index >= value.Count)
 			{
 				break;
 			}
-			AlsatroNotificationDto item = list[num];
-			WriteNotificationDto(writer, item);
-			num++;
+			WriteNotificationDto(writer, value[index]);
+			index++;
 		}
 		writer.WriteEndArray();
 	}
@@ -428,13 +426,13 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 		JsonTypeInfo<List<AlsatroSupportMessageDto>> typeInfo = default(JsonTypeInfo<List<AlsatroSupportMessageDto>>);
 		if (!TryCreateValueInfo<List<AlsatroSupportMessageDto>>(options, out typeInfo))
 		{
-			// SerializeHandler = SerializeNotificationList resolves to the
-			// List<AlsatroSupportMessageDto> overload by delegate type, not to the notification
+			// SerializeHandler = SerializeSupportMessageList, the
+			// List<AlsatroSupportMessageDto> writer, not the notification
 			// writer.
 			JsonCollectionInfoValues<List<AlsatroSupportMessageDto>> collectionInfo = new JsonCollectionInfoValues<List<AlsatroSupportMessageDto>>
 			{
 				ObjectCreator = () => new List<AlsatroSupportMessageDto>(),
-				SerializeHandler = SerializeNotificationList
+				SerializeHandler = SerializeSupportMessageList
 			};
 			typeInfo = JsonMetadataServices.CreateListInfo<List<AlsatroSupportMessageDto>, AlsatroSupportMessageDto>(options, collectionInfo);
 			typeInfo.NumberHandling = null;
@@ -444,11 +442,12 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 	}
 
 	/// <summary>
-	/// This overload and the two around it share one name and differ only by list element type.
+	/// Unlike this writer, the notification and tariff list writers share one name
+	/// (SerializeNotificationList) and differ only by list element type.
 	/// Each SerializeHandler assignment picks its overload by that type, so renaming one overload
 	/// or changing its parameter type silently rebinds or breaks the list infos that point at it.
 	/// </summary>
-	private void SerializeNotificationList(Utf8JsonWriter writer, List<AlsatroSupportMessageDto> value)
+	private void SerializeSupportMessageList(Utf8JsonWriter writer, List<AlsatroSupportMessageDto> value)
 	{
 		if (value == null)
 		{
@@ -456,17 +455,15 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 			return;
 		}
 		writer.WriteStartArray();
-		int num = 0;
+		int index = 0;
 		while (true)
 		{
-			List<AlsatroSupportMessageDto> list = value;
-			if (num >= list.Count)
+			if (index >= value.Count)
 			{
 				break;
 			}
-			AlsatroSupportMessageDto item = list[num];
-			WriteSupportMessageDto(writer, item);
-			num++;
+			WriteSupportMessageDto(writer, value[index]);
+			index++;
 		}
 		writer.WriteEndArray();
 	}
@@ -478,12 +475,12 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 		JsonTypeInfo<List<AlsatroSupportTicketDto>> typeInfo = default(JsonTypeInfo<List<AlsatroSupportTicketDto>>);
 		if (!TryCreateValueInfo<List<AlsatroSupportTicketDto>>(options, out typeInfo))
 		{
-			// Same name, but the handler resolves to the List<AlsatroSupportTicketDto> overload,
+			// The handler is the List<AlsatroSupportTicketDto> writer,
 			// which writes each item with WriteSupportTicketDto.
 			JsonCollectionInfoValues<List<AlsatroSupportTicketDto>> collectionInfo = new JsonCollectionInfoValues<List<AlsatroSupportTicketDto>>
 			{
 				ObjectCreator = () => new List<AlsatroSupportTicketDto>(),
-				SerializeHandler = SerializeNotificationList
+				SerializeHandler = SerializeSupportTicketList
 			};
 			typeInfo = JsonMetadataServices.CreateListInfo<List<AlsatroSupportTicketDto>, AlsatroSupportTicketDto>(options, collectionInfo);
 			typeInfo.NumberHandling = null;
@@ -492,7 +489,7 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 		return typeInfo;
 	}
 
-	private void SerializeNotificationList(Utf8JsonWriter writer, List<AlsatroSupportTicketDto> value)
+	private void SerializeSupportTicketList(Utf8JsonWriter writer, List<AlsatroSupportTicketDto> value)
 	{
 		if (value == null)
 		{
@@ -500,17 +497,15 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 			return;
 		}
 		writer.WriteStartArray();
-		int num = 0;
+		int index = 0;
 		while (true)
 		{
-			List<AlsatroSupportTicketDto> list = value;
-			if (num >= list.Count)
+			if (index >= value.Count)
 			{
 				break;
 			}
-			AlsatroSupportTicketDto item = list[num];
-			WriteSupportTicketDto(writer, item);
-			num++;
+			WriteSupportTicketDto(writer, value[index]);
+			index++;
 		}
 		writer.WriteEndArray();
 	}
