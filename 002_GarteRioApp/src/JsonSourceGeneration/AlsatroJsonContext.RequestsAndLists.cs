@@ -16,7 +16,7 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 	/// </summary>
 	private static JsonPropertyInfo[] CreateLoginProperties(JsonSerializerOptions options)
 	{
-		JsonPropertyInfo[] result = new JsonPropertyInfo[2]
+		return new JsonPropertyInfo[2]
 		{
 			JsonMetadataServices.CreatePropertyInfo(options, new JsonPropertyInfoValues<string>
 			{
@@ -57,7 +57,6 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 				JsonPropertyName = null
 			})
 		};
-		return result;
 	}
 
 	/// <summary>
@@ -116,7 +115,7 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 
 	private static JsonPropertyInfo[] CreateRefreshTokenProperties(JsonSerializerOptions options)
 	{
-		JsonPropertyInfo[] result = new JsonPropertyInfo[1]
+		return new JsonPropertyInfo[1]
 		{
 			JsonMetadataServices.CreatePropertyInfo(options, new JsonPropertyInfoValues<string>
 			{
@@ -138,7 +137,6 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 				JsonPropertyName = null
 			})
 		};
-		return result;
 	}
 
 	/// <summary>
@@ -181,7 +179,7 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 
 	private static JsonPropertyInfo[] CreateReplySupportProperties(JsonSerializerOptions options)
 	{
-		JsonPropertyInfo[] result = new JsonPropertyInfo[2]
+		return new JsonPropertyInfo[2]
 		{
 			JsonMetadataServices.CreatePropertyInfo(options, new JsonPropertyInfoValues<string>
 			{
@@ -222,7 +220,6 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 				JsonPropertyName = null
 			})
 		};
-		return result;
 	}
 
 	/// <summary>
@@ -266,7 +263,7 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 
 	private static JsonPropertyInfo[] CreateResendVerificationProperties(JsonSerializerOptions options)
 	{
-		JsonPropertyInfo[] result = new JsonPropertyInfo[1]
+		return new JsonPropertyInfo[1]
 		{
 			JsonMetadataServices.CreatePropertyInfo(options, new JsonPropertyInfoValues<string>
 			{
@@ -288,7 +285,6 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 				JsonPropertyName = null
 			})
 		};
-		return result;
 	}
 
 	/// <summary>
@@ -331,7 +327,7 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 
 	private static JsonPropertyInfo[] CreateUpdateNicknameProperties(JsonSerializerOptions options)
 	{
-		JsonPropertyInfo[] result = new JsonPropertyInfo[1]
+		return new JsonPropertyInfo[1]
 		{
 			JsonMetadataServices.CreatePropertyInfo(options, new JsonPropertyInfoValues<string>
 			{
@@ -353,7 +349,6 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 				JsonPropertyName = null
 			})
 		};
-		return result;
 	}
 
 	/// <summary>
