@@ -48,9 +48,9 @@ public static class AlsatroHttp
         return ipv4;
     }
 
-    private static async ValueTask<Stream> ConnectDirectAsync(SocketsHttpConnectionContext _, CancellationToken cancellationToken)
+    private static async ValueTask<Stream> ConnectDirectAsync(SocketsHttpConnectionContext context, CancellationToken cancellationToken)
     {
-        var host = _.DnsEndPoint.Host;
+        var host = context.DnsEndPoint.Host;
         IPAddress[] addresses;
         // A DNS failure leaves the list empty, so only the fixed fallback address can still be
         // tried.
@@ -66,7 +66,7 @@ public static class AlsatroHttp
                 // Each address gets at most 5 seconds, within the handler's overall 30-second
                 // connect timeout.
                 connectCancellation.CancelAfter(TimeSpan.FromSeconds(5));
-                await socket.ConnectAsync(address, _.DnsEndPoint.Port, connectCancellation.Token);
+                await socket.ConnectAsync(address, context.DnsEndPoint.Port, connectCancellation.Token);
                 return new NetworkStream(socket, ownsSocket: true);
             }
             catch (Exception error) when (!cancellationToken.IsCancellationRequested)
