@@ -29,7 +29,7 @@ public sealed class AuthSessionService
             async token =>
             {
                 var api = new AlsatroApiClient(baseUrl);
-                var (context, refreshed) = await api
+                var (me, refreshed) = await api
                     .GetMeAsync(session.AccessToken, session.RefreshToken, token)
                     .ConfigureAwait(false);
 
@@ -49,7 +49,7 @@ public sealed class AuthSessionService
                     await _store.SaveAsync(session, token).ConfigureAwait(false);
                 }
 
-                return new AuthSessionResult(session, context);
+                return new AuthSessionResult(session, me);
             },
             ct)
             .ConfigureAwait(false);
