@@ -23,10 +23,10 @@ public static class DeviceHwidService
         {
             // A blank or whitespace-only file counts as missing and is overwritten with a new
             // GUID.
-            var t = File.ReadAllText(path).Trim();
-            if (!string.IsNullOrEmpty(t))
+            var storedHwid = File.ReadAllText(path).Trim();
+            if (!string.IsNullOrEmpty(storedHwid))
             {
-                _cached = t;
+                _cached = storedHwid;
                 return _cached!;
             }
         }
