@@ -357,7 +357,7 @@ public sealed partial class AlsatroApiClient
         // The body is read only on failure, because success responses of these calls carry nothing
         // the caller uses.
         var body = await response.Content.ReadAsStringAsync(ct);
-        throw AlsatroRestException(response.StatusCode, body);
+        throw CreateApiException(response.StatusCode, body);
     }
 
     private async Task<string> SendForStringAsync(HttpRequestMessage request, CancellationToken ct)
@@ -368,7 +368,7 @@ public sealed partial class AlsatroApiClient
         var body = await response.Content.ReadAsStringAsync(ct);
         if (!response.IsSuccessStatusCode)
         {
-            throw AlsatroRestException(response.StatusCode, body);
+            throw CreateApiException(response.StatusCode, body);
         }
 
         return body;
@@ -389,7 +389,7 @@ public sealed partial class AlsatroApiClient
     /// Builds, but does not throw, the exception so call sites can write "throw" and the compiler
     /// sees the path end.
     /// </summary>
-    private static AlsatroApiException AlsatroRestException(HttpStatusCode statusCode, string body)
+    private static AlsatroApiException CreateApiException(HttpStatusCode statusCode, string body)
     {
         string? error = null;
         string? detail = null;
