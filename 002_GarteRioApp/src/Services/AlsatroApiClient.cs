@@ -171,8 +171,7 @@ public sealed partial class AlsatroApiClient
         using var request = new HttpRequestMessage(HttpMethod.Get, "hub/support/tickets");
         AddAuthorization(request, accessToken);
         AddDeviceIdentity(request);
-        var list = await SendJsonAsync(request, Json.ListAlsatroSupportTicketDto, ct);
-        return list;
+        return await SendJsonAsync(request, Json.ListAlsatroSupportTicketDto, ct);
     }
 
     public async Task<AlsatroSupportTicketDto> CreateSupportTicketAsync(
@@ -198,8 +197,7 @@ public sealed partial class AlsatroApiClient
         using var request = new HttpRequestMessage(HttpMethod.Get, $"hub/support/{ticketId}/messages");
         AddAuthorization(request, accessToken);
         AddDeviceIdentity(request);
-        var list = await SendJsonAsync(request, Json.ListAlsatroSupportMessageDto, ct);
-        return list;
+        return await SendJsonAsync(request, Json.ListAlsatroSupportMessageDto, ct);
     }
 
     public async Task<AlsatroSupportMessageDto> ReplySupportTicketAsync(
