@@ -1,3 +1,5 @@
+using GarteRio.App.Services;
+
 namespace GarteRio.App.Models;
 
 public sealed class AppSettings
@@ -37,10 +39,10 @@ public sealed class AppSettings
     /// <summary>
     /// База сервера для активации ключей (часто совпадает с HTTPS subscription API).
     /// </summary>
-    public string AlsatroApiBaseUrl { get; set; } = "https://api.example";
+    public string AlsatroApiBaseUrl { get; set; } = ApiDefaults.BaseUrl;
 
     public bool TgWsProxyEnabled { get; set; }
-    public int TelegramMtprotoPort { get; set; } = 1443;
+    public int TelegramMtprotoPort { get; set; } = TelegramProxyConfigService.DefaultMtprotoPort;
     public string? TelegramMtprotoSecret { get; set; }
     /// <summary>Порт встроенного Telegram/VK SOCKS5 (0 = только MTProto).</summary>
     public int TelegramSocksPort { get; set; }

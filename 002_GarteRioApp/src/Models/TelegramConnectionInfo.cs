@@ -23,7 +23,7 @@ namespace GarteRio.App.Models
         /// <summary>
         /// Данные. Прослушиваемый локальный порт
         /// </summary>
-        public required int Port { init; get; } = 1443;
+        public required int Port { init; get; } = TelegramProxyConfigService.DefaultMtprotoPort;
 
 
         /// <summary>
