@@ -22,13 +22,10 @@ public partial class ProxyProfileItem : ObservableObject
     {
         get
         {
-            int v;
             // Zero and negative values count as no data, the same as a missing ping.
             if (PingMs is { } n && n > 0)
-                v = n;
-            else
-                return StringTable.gws();
-            return $"{v}{StringTable.hfd()}";
+                return $"{n}{StringTable.hfd()}";
+            return StringTable.gws();
         }
     }
 
