@@ -16,7 +16,7 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 	/// </summary>
 	private static JsonPropertyInfo[] CreateLoginProperties(JsonSerializerOptions options)
 	{
-		JsonPropertyInfo[] result = new JsonPropertyInfo[2]
+		return new JsonPropertyInfo[2]
 		{
 			JsonMetadataServices.CreatePropertyInfo(options, new JsonPropertyInfoValues<string>
 			{
@@ -57,7 +57,6 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 				JsonPropertyName = null
 			})
 		};
-		return result;
 	}
 
 	/// <summary>
@@ -75,7 +74,7 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 			return;
 		}
 		writer.WriteStartObject();
-		writer.WriteString(encodedName61, value.Login);
+		writer.WriteString(LoginJsonName, value.Login);
 		// Utf8JsonWriter writes a JSON null for a null string, so a missing password still
 		// produces the key with a null value.
 		writer.WriteString(PasswordJsonName, value.Password);
@@ -116,7 +115,7 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 
 	private static JsonPropertyInfo[] CreateRefreshTokenProperties(JsonSerializerOptions options)
 	{
-		JsonPropertyInfo[] result = new JsonPropertyInfo[1]
+		return new JsonPropertyInfo[1]
 		{
 			JsonMetadataServices.CreatePropertyInfo(options, new JsonPropertyInfoValues<string>
 			{
@@ -138,11 +137,10 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 				JsonPropertyName = null
 			})
 		};
-		return result;
 	}
 
 	/// <summary>
-	/// Writes a single-key object. The key comes from encodedName16 and must match the name in
+	/// Writes a single-key object. The key comes from RefreshTokenJsonName and must match the name in
 	/// CreateRefreshTokenProperties.
 	/// </summary>
 	private void SerializeRefreshTokenRequest(Utf8JsonWriter writer, RefreshTokenRequest value)
@@ -153,7 +151,7 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 			return;
 		}
 		writer.WriteStartObject();
-		writer.WriteString(encodedName16, value.RefreshToken);
+		writer.WriteString(RefreshTokenJsonName, value.RefreshToken);
 		writer.WriteEndObject();
 	}
 
@@ -181,7 +179,7 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 
 	private static JsonPropertyInfo[] CreateReplySupportProperties(JsonSerializerOptions options)
 	{
-		JsonPropertyInfo[] result = new JsonPropertyInfo[2]
+		return new JsonPropertyInfo[2]
 		{
 			JsonMetadataServices.CreatePropertyInfo(options, new JsonPropertyInfoValues<string>
 			{
@@ -222,7 +220,6 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 				JsonPropertyName = null
 			})
 		};
-		return result;
 	}
 
 	/// <summary>
@@ -242,7 +239,7 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 		writer.WriteEndObject();
 	}
 
-	public JsonTypeInfo<EmailRequest> ResendVerificationApiRequest => registeredModelThreeInfo ?? (registeredModelThreeInfo = (JsonTypeInfo<EmailRequest>)Options.GetTypeInfo(typeof(EmailRequest)));
+	public JsonTypeInfo<EmailRequest> ResendVerificationApiRequest => emailRequestInfo ?? (emailRequestInfo = (JsonTypeInfo<EmailRequest>)Options.GetTypeInfo(typeof(EmailRequest)));
 
 	private JsonTypeInfo<EmailRequest> CreateResendVerificationRequestInfo(JsonSerializerOptions options)
 	{
@@ -266,7 +263,7 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 
 	private static JsonPropertyInfo[] CreateResendVerificationProperties(JsonSerializerOptions options)
 	{
-		JsonPropertyInfo[] result = new JsonPropertyInfo[1]
+		return new JsonPropertyInfo[1]
 		{
 			JsonMetadataServices.CreatePropertyInfo(options, new JsonPropertyInfoValues<string>
 			{
@@ -288,7 +285,6 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 				JsonPropertyName = null
 			})
 		};
-		return result;
 	}
 
 	/// <summary>
@@ -307,7 +303,7 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 		writer.WriteEndObject();
 	}
 
-	public JsonTypeInfo<NicknameRequest> UpdateNicknameApiRequest => registeredModelTwoInfo ?? (registeredModelTwoInfo = (JsonTypeInfo<NicknameRequest>)Options.GetTypeInfo(typeof(NicknameRequest)));
+	public JsonTypeInfo<NicknameRequest> UpdateNicknameApiRequest => nicknameRequestInfo ?? (nicknameRequestInfo = (JsonTypeInfo<NicknameRequest>)Options.GetTypeInfo(typeof(NicknameRequest)));
 
 	private JsonTypeInfo<NicknameRequest> CreateUpdateNicknameRequestInfo(JsonSerializerOptions options)
 	{
@@ -331,7 +327,7 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 
 	private static JsonPropertyInfo[] CreateUpdateNicknameProperties(JsonSerializerOptions options)
 	{
-		JsonPropertyInfo[] result = new JsonPropertyInfo[1]
+		return new JsonPropertyInfo[1]
 		{
 			JsonMetadataServices.CreatePropertyInfo(options, new JsonPropertyInfoValues<string>
 			{
@@ -353,11 +349,10 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 				JsonPropertyName = null
 			})
 		};
-		return result;
 	}
 
 	/// <summary>
-	/// The key comes from encodedName20 and must match the PropertyName set in
+	/// The key comes from NicknameJsonName and must match the PropertyName set in
 	/// CreateUpdateNicknameProperties.
 	/// </summary>
 	private void SerializeUpdateNicknameRequest(Utf8JsonWriter writer, NicknameRequest value)
@@ -368,7 +363,7 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 			return;
 		}
 		writer.WriteStartObject();
-		writer.WriteString(encodedName20, value.Nickname);
+		writer.WriteString(NicknameJsonName, value.Nickname);
 		writer.WriteEndObject();
 	}
 
@@ -405,18 +400,16 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 			return;
 		}
 		writer.WriteStartArray();
-		int num = 0;
+		int index = 0;
 		while (true)
 		{
-			List<AlsatroNotificationDto> list = value;
 			// Count is read again on every pass, so the loop stops at the list's current length.
-			if (num >= list.Count)
+			if (index >= value.Count)
 			{
 				break;
 			}
-			AlsatroNotificationDto item = list[num];
-			WriteNotificationDto(writer, item);
-			num++;
+			WriteNotificationDto(writer, value[index]);
+			index++;
 		}
 		writer.WriteEndArray();
 	}
@@ -428,13 +421,13 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 		JsonTypeInfo<List<AlsatroSupportMessageDto>> typeInfo = default(JsonTypeInfo<List<AlsatroSupportMessageDto>>);
 		if (!TryCreateValueInfo<List<AlsatroSupportMessageDto>>(options, out typeInfo))
 		{
-			// SerializeHandler = SerializeNotificationList resolves to the
-			// List<AlsatroSupportMessageDto> overload by delegate type, not to the notification
+			// SerializeHandler = SerializeSupportMessageList, the
+			// List<AlsatroSupportMessageDto> writer, not the notification
 			// writer.
 			JsonCollectionInfoValues<List<AlsatroSupportMessageDto>> collectionInfo = new JsonCollectionInfoValues<List<AlsatroSupportMessageDto>>
 			{
 				ObjectCreator = () => new List<AlsatroSupportMessageDto>(),
-				SerializeHandler = SerializeNotificationList
+				SerializeHandler = SerializeSupportMessageList
 			};
 			typeInfo = JsonMetadataServices.CreateListInfo<List<AlsatroSupportMessageDto>, AlsatroSupportMessageDto>(options, collectionInfo);
 			typeInfo.NumberHandling = null;
@@ -444,11 +437,12 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 	}
 
 	/// <summary>
-	/// This overload and the two around it share one name and differ only by list element type.
+	/// Unlike this writer, the notification and tariff list writers share one name
+	/// (SerializeNotificationList) and differ only by list element type.
 	/// Each SerializeHandler assignment picks its overload by that type, so renaming one overload
 	/// or changing its parameter type silently rebinds or breaks the list infos that point at it.
 	/// </summary>
-	private void SerializeNotificationList(Utf8JsonWriter writer, List<AlsatroSupportMessageDto> value)
+	private void SerializeSupportMessageList(Utf8JsonWriter writer, List<AlsatroSupportMessageDto> value)
 	{
 		if (value == null)
 		{
@@ -456,17 +450,15 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 			return;
 		}
 		writer.WriteStartArray();
-		int num = 0;
+		int index = 0;
 		while (true)
 		{
-			List<AlsatroSupportMessageDto> list = value;
-			if (num >= list.Count)
+			if (index >= value.Count)
 			{
 				break;
 			}
-			AlsatroSupportMessageDto item = list[num];
-			WriteSupportMessageDto(writer, item);
-			num++;
+			WriteSupportMessageDto(writer, value[index]);
+			index++;
 		}
 		writer.WriteEndArray();
 	}
@@ -478,12 +470,12 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 		JsonTypeInfo<List<AlsatroSupportTicketDto>> typeInfo = default(JsonTypeInfo<List<AlsatroSupportTicketDto>>);
 		if (!TryCreateValueInfo<List<AlsatroSupportTicketDto>>(options, out typeInfo))
 		{
-			// Same name, but the handler resolves to the List<AlsatroSupportTicketDto> overload,
+			// The handler is the List<AlsatroSupportTicketDto> writer,
 			// which writes each item with WriteSupportTicketDto.
 			JsonCollectionInfoValues<List<AlsatroSupportTicketDto>> collectionInfo = new JsonCollectionInfoValues<List<AlsatroSupportTicketDto>>
 			{
 				ObjectCreator = () => new List<AlsatroSupportTicketDto>(),
-				SerializeHandler = SerializeNotificationList
+				SerializeHandler = SerializeSupportTicketList
 			};
 			typeInfo = JsonMetadataServices.CreateListInfo<List<AlsatroSupportTicketDto>, AlsatroSupportTicketDto>(options, collectionInfo);
 			typeInfo.NumberHandling = null;
@@ -492,7 +484,7 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 		return typeInfo;
 	}
 
-	private void SerializeNotificationList(Utf8JsonWriter writer, List<AlsatroSupportTicketDto> value)
+	private void SerializeSupportTicketList(Utf8JsonWriter writer, List<AlsatroSupportTicketDto> value)
 	{
 		if (value == null)
 		{
@@ -500,17 +492,15 @@ internal partial class AlsatroJsonContext : JsonSerializerContext, IJsonTypeInfo
 			return;
 		}
 		writer.WriteStartArray();
-		int num = 0;
+		int index = 0;
 		while (true)
 		{
-			List<AlsatroSupportTicketDto> list = value;
-			if (num >= list.Count)
+			if (index >= value.Count)
 			{
 				break;
 			}
-			AlsatroSupportTicketDto item = list[num];
-			WriteSupportTicketDto(writer, item);
-			num++;
+			WriteSupportTicketDto(writer, value[index]);
+			index++;
 		}
 		writer.WriteEndArray();
 	}
