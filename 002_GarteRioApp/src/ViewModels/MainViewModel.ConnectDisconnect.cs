@@ -253,7 +253,7 @@ public partial class MainViewModel
 
         IsDpiToggleBusy = true;
         // Set for the duration of the stop and always reset in finally.
-        isDpiRunning = true;
+        suppressToggleHandlers = true;
         try
         {
             if (dpiEngine.IsRunning())
@@ -278,7 +278,7 @@ public partial class MainViewModel
         }
         finally
         {
-            isDpiRunning = false;
+            suppressToggleHandlers = false;
             IsDpiToggleBusy = false;
             RefreshStatusTexts();
             NotifyStatusChanged();
@@ -311,7 +311,7 @@ public partial class MainViewModel
         }
 
         IsVpnToggleBusy = true;
-        isDpiRunning = true;
+        suppressToggleHandlers = true;
         try
         {
             if (ProxyEnabled)
@@ -331,7 +331,7 @@ public partial class MainViewModel
         }
         finally
         {
-            isDpiRunning = false;
+            suppressToggleHandlers = false;
             IsVpnToggleBusy = false;
             RefreshStatusTexts();
             NotifyStatusChanged();

@@ -25,21 +25,21 @@ namespace GarteRio.App.ViewModels;
 public partial class MainViewModel : ObservableObject
 {
     /// <summary>
-    /// Stored in vpnFilterPlaceholder, so any code that reads that field directly sees this status
+    /// Stored in dpiStatusText, so any code that reads that field directly sees this status
     /// text. The ordinal string comparison below means null and "" count as different values, and
     /// each change between them raises notifications.
     /// </summary>
     public string DpiStatusText
     {
-        get => vpnFilterPlaceholder;
+        get => dpiStatusText;
         set
         {
             // An equal value returns before either notification, so the view is not refreshed for
             // an assignment that changes nothing.
-            if (!EqualityComparer<string>.Default.Equals(vpnFilterPlaceholder, value))
+            if (!EqualityComparer<string>.Default.Equals(dpiStatusText, value))
             {
                 OnPropertyChanging(nameof(DpiStatusText));
-                vpnFilterPlaceholder = value;
+                dpiStatusText = value;
                 OnPropertyChanged(nameof(DpiStatusText));
             }
         }
@@ -47,34 +47,34 @@ public partial class MainViewModel : ObservableObject
 
     public string ProxyStatusText
     {
-        get => vpnCountryPlaceholder;
+        get => proxyStatusText;
         set
         {
-            if (!EqualityComparer<string>.Default.Equals(vpnCountryPlaceholder, value))
+            if (!EqualityComparer<string>.Default.Equals(proxyStatusText, value))
             {
                 OnPropertyChanging(nameof(ProxyStatusText));
-                vpnCountryPlaceholder = value;
+                proxyStatusText = value;
                 OnPropertyChanged(nameof(ProxyStatusText));
             }
         }
     }
 
     /// <summary>
-    /// Backed by isPingRunning. Writing that field directly skips OnDpiBypassStateChanged and
+    /// Backed by isDpiRunning. Writing that field directly skips OnDpiBypassStateChanged and
     /// leaves the view stale.
     /// </summary>
     public bool IsDpiRunning
     {
-        get => isPingRunning;
+        get => isDpiRunning;
         set
         {
-            if (!EqualityComparer<bool>.Default.Equals(isPingRunning, value))
+            if (!EqualityComparer<bool>.Default.Equals(isDpiRunning, value))
             {
                 OnPropertyChanging(nameof(IsDpiRunning));
                 // The field is assigned before the handler runs, so the handler sees the new value
                 // through the property. The view is notified only after the handler returns. Any
                 // property the handler sets raises its own PropertyChanged before this one.
-                isPingRunning = value;
+                isDpiRunning = value;
                 // The handler runs only on a real transition. Setting the same value twice calls
                 // it once.
                 OnDpiBypassStateChanged(value);
@@ -84,18 +84,18 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Backed by isFavorite. A change here runs OnDpiFilterStateChanged, which is not the handler
+    /// Backed by isProxyRunning. A change here runs OnDpiFilterStateChanged, which is not the handler
     /// that IsDpiRunning calls.
     /// </summary>
     public bool IsProxyRunning
     {
-        get => isFavorite;
+        get => isProxyRunning;
         set
         {
-            if (!EqualityComparer<bool>.Default.Equals(isFavorite, value))
+            if (!EqualityComparer<bool>.Default.Equals(isProxyRunning, value))
             {
                 OnPropertyChanging(nameof(IsProxyRunning));
-                isFavorite = value;
+                isProxyRunning = value;
                 // Runs between the field write and PropertyChanged. An exception here leaves the
                 // field changed but the view un-notified.
                 OnDpiFilterStateChanged(value);
@@ -125,30 +125,30 @@ public partial class MainViewModel : ObservableObject
 
     public string TelegramStatusText
     {
-        get => vpnLoadingText;
+        get => telegramStatusText;
         set
         {
-            if (!EqualityComparer<string>.Default.Equals(vpnLoadingText, value))
+            if (!EqualityComparer<string>.Default.Equals(telegramStatusText, value))
             {
                 OnPropertyChanging(nameof(TelegramStatusText));
-                vpnLoadingText = value;
+                telegramStatusText = value;
                 OnPropertyChanged(nameof(TelegramStatusText));
             }
         }
     }
 
     /// <summary>
-    /// Backed by isSupportOpen. Each change runs OnTgWsStateChanged before the view is told.
+    /// Backed by isTgRunning. Each change runs OnTgWsStateChanged before the view is told.
     /// </summary>
     public bool IsTgRunning
     {
-        get => isSupportOpen;
+        get => isTgRunning;
         set
         {
-            if (!EqualityComparer<bool>.Default.Equals(isSupportOpen, value))
+            if (!EqualityComparer<bool>.Default.Equals(isTgRunning, value))
             {
                 OnPropertyChanging(nameof(IsTgRunning));
-                isSupportOpen = value;
+                isTgRunning = value;
                 OnTgWsStateChanged(value);
                 OnPropertyChanged(nameof(IsTgRunning));
             }
@@ -157,31 +157,31 @@ public partial class MainViewModel : ObservableObject
 
     public string TelegramEngineVersion
     {
-        get => vpnUpdateText;
+        get => telegramEngineVersion;
         set
         {
-            if (!EqualityComparer<string>.Default.Equals(vpnUpdateText, value))
+            if (!EqualityComparer<string>.Default.Equals(telegramEngineVersion, value))
             {
                 OnPropertyChanging(nameof(TelegramEngineVersion));
-                vpnUpdateText = value;
+                telegramEngineVersion = value;
                 OnPropertyChanged(nameof(TelegramEngineVersion));
             }
         }
     }
 
     /// <summary>
-    /// Backed by vpnRefreshEnabled. The value is stored before ApplyAutoUpdateDpiComponents runs,
+    /// Backed by autoUpdateDpiComponents. The value is stored before ApplyAutoUpdateDpiComponents runs,
     /// so a failed apply still leaves the new value in place.
     /// </summary>
     public bool AutoUpdateDpiComponents
     {
-        get => vpnRefreshEnabled;
+        get => autoUpdateDpiComponents;
         set
         {
-            if (!EqualityComparer<bool>.Default.Equals(vpnRefreshEnabled, value))
+            if (!EqualityComparer<bool>.Default.Equals(autoUpdateDpiComponents, value))
             {
                 OnPropertyChanging(nameof(AutoUpdateDpiComponents));
-                vpnRefreshEnabled = value;
+                autoUpdateDpiComponents = value;
                 ApplyAutoUpdateDpiComponents(value);
                 OnPropertyChanged(nameof(AutoUpdateDpiComponents));
             }
@@ -189,18 +189,18 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Backed by showProxyTiles. ApplyAutostartDpiEnabled runs only when the value differs from the
+    /// Backed by autostartDpiEnabled. ApplyAutostartDpiEnabled runs only when the value differs from the
     /// stored one.
     /// </summary>
     public bool AutostartDpiEnabled
     {
-        get => showProxyTiles;
+        get => autostartDpiEnabled;
         set
         {
-            if (!EqualityComparer<bool>.Default.Equals(showProxyTiles, value))
+            if (!EqualityComparer<bool>.Default.Equals(autostartDpiEnabled, value))
             {
                 OnPropertyChanging(nameof(AutostartDpiEnabled));
-                showProxyTiles = value;
+                autostartDpiEnabled = value;
                 ApplyAutostartDpiEnabled(value);
                 OnPropertyChanged(nameof(AutostartDpiEnabled));
             }
@@ -208,17 +208,17 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Backed by showTelegramTiles. ApplyMinimizeToTrayOnClose runs only on an actual change.
+    /// Backed by minimizeToTrayOnClose. ApplyMinimizeToTrayOnClose runs only on an actual change.
     /// </summary>
     public bool MinimizeToTrayOnClose
     {
-        get => showTelegramTiles;
+        get => minimizeToTrayOnClose;
         set
         {
-            if (!EqualityComparer<bool>.Default.Equals(showTelegramTiles, value))
+            if (!EqualityComparer<bool>.Default.Equals(minimizeToTrayOnClose, value))
             {
                 OnPropertyChanging(nameof(MinimizeToTrayOnClose));
-                showTelegramTiles = value;
+                minimizeToTrayOnClose = value;
                 ApplyMinimizeToTrayOnClose(value);
                 OnPropertyChanged(nameof(MinimizeToTrayOnClose));
             }
@@ -226,17 +226,17 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Backed by isLinkDeviceOpen. ApplyStartMinimizedToTray runs only on an actual change.
+    /// Backed by startMinimizedToTray. ApplyStartMinimizedToTray runs only on an actual change.
     /// </summary>
     public bool StartMinimizedToTray
     {
-        get => isLinkDeviceOpen;
+        get => startMinimizedToTray;
         set
         {
-            if (!EqualityComparer<bool>.Default.Equals(isLinkDeviceOpen, value))
+            if (!EqualityComparer<bool>.Default.Equals(startMinimizedToTray, value))
             {
                 OnPropertyChanging(nameof(StartMinimizedToTray));
-                isLinkDeviceOpen = value;
+                startMinimizedToTray = value;
                 ApplyStartMinimizedToTray(value);
                 OnPropertyChanged(nameof(StartMinimizedToTray));
             }
@@ -244,17 +244,17 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Backed by proxyHintText. Each change of the hint runs OnStatusLabelChanged.
+    /// Backed by dpiUpdateHint. Each change of the hint runs OnStatusLabelChanged.
     /// </summary>
     public string DpiUpdateHint
     {
-        get => proxyHintText;
+        get => dpiUpdateHint;
         set
         {
-            if (!EqualityComparer<string>.Default.Equals(proxyHintText, value))
+            if (!EqualityComparer<string>.Default.Equals(dpiUpdateHint, value))
             {
                 OnPropertyChanging(nameof(DpiUpdateHint));
-                proxyHintText = value;
+                dpiUpdateHint = value;
                 OnStatusLabelChanged(value);
                 OnPropertyChanged(nameof(DpiUpdateHint));
             }
@@ -300,19 +300,19 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Backed by downloadProgress. EqualityComparer&lt;double&gt; treats NaN as equal to NaN, so
+    /// Backed by dpiUpdateCheckProgress. EqualityComparer&lt;double&gt; treats NaN as equal to NaN, so
     /// assigning NaN repeatedly raises one notification. Values that differ only slightly, such as
     /// 0.5 and 0.5000001, each notify.
     /// </summary>
     public double DpiUpdateCheckProgress
     {
-        get => downloadProgress;
+        get => dpiUpdateCheckProgress;
         set
         {
-            if (!EqualityComparer<double>.Default.Equals(downloadProgress, value))
+            if (!EqualityComparer<double>.Default.Equals(dpiUpdateCheckProgress, value))
             {
                 OnPropertyChanging(nameof(DpiUpdateCheckProgress));
-                downloadProgress = value;
+                dpiUpdateCheckProgress = value;
                 OnPropertyChanged(nameof(DpiUpdateCheckProgress));
             }
         }
@@ -320,13 +320,13 @@ public partial class MainViewModel : ObservableObject
 
     public string DpiUpdateCheckStatusText
     {
-        get => telegramHintText;
+        get => dpiUpdateCheckStatusText;
         set
         {
-            if (!EqualityComparer<string>.Default.Equals(telegramHintText, value))
+            if (!EqualityComparer<string>.Default.Equals(dpiUpdateCheckStatusText, value))
             {
                 OnPropertyChanging(nameof(DpiUpdateCheckStatusText));
-                telegramHintText = value;
+                dpiUpdateCheckStatusText = value;
                 OnPropertyChanged(nameof(DpiUpdateCheckStatusText));
             }
         }
@@ -334,31 +334,31 @@ public partial class MainViewModel : ObservableObject
 
     public string AccountStatusText
     {
-        get => accountSubtitle;
+        get => accountStatusText;
         set
         {
-            if (!EqualityComparer<string>.Default.Equals(accountSubtitle, value))
+            if (!EqualityComparer<string>.Default.Equals(accountStatusText, value))
             {
                 OnPropertyChanging(nameof(AccountStatusText));
-                accountSubtitle = value;
+                accountStatusText = value;
                 OnPropertyChanged(nameof(AccountStatusText));
             }
         }
     }
 
     /// <summary>
-    /// Backed by isPaymentPending. A change here runs OnDpiSettingsChanged before the view sees the
+    /// Backed by isAccountLinked. A change here runs OnDpiSettingsChanged before the view sees the
     /// new value.
     /// </summary>
     public bool IsAccountLinked
     {
-        get => isPaymentPending;
+        get => isAccountLinked;
         set
         {
-            if (!EqualityComparer<bool>.Default.Equals(isPaymentPending, value))
+            if (!EqualityComparer<bool>.Default.Equals(isAccountLinked, value))
             {
                 OnPropertyChanging(nameof(IsAccountLinked));
-                isPaymentPending = value;
+                isAccountLinked = value;
                 OnDpiSettingsChanged(value);
                 OnPropertyChanged(nameof(IsAccountLinked));
             }
@@ -367,30 +367,30 @@ public partial class MainViewModel : ObservableObject
 
     public bool ShowAccountSection
     {
-        get => isOfferVisible;
+        get => showAccountSection;
         set
         {
-            if (!EqualityComparer<bool>.Default.Equals(isOfferVisible, value))
+            if (!EqualityComparer<bool>.Default.Equals(showAccountSection, value))
             {
                 OnPropertyChanging(nameof(ShowAccountSection));
-                isOfferVisible = value;
+                showAccountSection = value;
                 OnPropertyChanged(nameof(ShowAccountSection));
             }
         }
     }
 
     /// <summary>
-    /// Backed by isNewsVisible and has no handler; the change only notifies the view.
+    /// Backed by hasPendingPayment and has no handler; the change only notifies the view.
     /// </summary>
     public bool HasPendingPayment
     {
-        get => isNewsVisible;
+        get => hasPendingPayment;
         set
         {
-            if (!EqualityComparer<bool>.Default.Equals(isNewsVisible, value))
+            if (!EqualityComparer<bool>.Default.Equals(hasPendingPayment, value))
             {
                 OnPropertyChanging(nameof(HasPendingPayment));
-                isNewsVisible = value;
+                hasPendingPayment = value;
                 OnPropertyChanged(nameof(HasPendingPayment));
             }
         }
@@ -398,13 +398,13 @@ public partial class MainViewModel : ObservableObject
 
     public bool ShowPayBasic
     {
-        get => isDnsEnabled;
+        get => showPayBasic;
         set
         {
-            if (!EqualityComparer<bool>.Default.Equals(isDnsEnabled, value))
+            if (!EqualityComparer<bool>.Default.Equals(showPayBasic, value))
             {
                 OnPropertyChanging(nameof(ShowPayBasic));
-                isDnsEnabled = value;
+                showPayBasic = value;
                 OnPropertyChanged(nameof(ShowPayBasic));
             }
         }
@@ -412,13 +412,13 @@ public partial class MainViewModel : ObservableObject
 
     public bool ShowPayPremium
     {
-        get => isTunnelActive;
+        get => showPayPremium;
         set
         {
-            if (!EqualityComparer<bool>.Default.Equals(isTunnelActive, value))
+            if (!EqualityComparer<bool>.Default.Equals(showPayPremium, value))
             {
                 OnPropertyChanging(nameof(ShowPayPremium));
-                isTunnelActive = value;
+                showPayPremium = value;
                 OnPropertyChanged(nameof(ShowPayPremium));
             }
         }
@@ -426,13 +426,13 @@ public partial class MainViewModel : ObservableObject
 
     public string PayBasicLabel
     {
-        get => onboardingTitle;
+        get => payBasicLabel;
         set
         {
-            if (!EqualityComparer<string>.Default.Equals(onboardingTitle, value))
+            if (!EqualityComparer<string>.Default.Equals(payBasicLabel, value))
             {
                 OnPropertyChanging(nameof(PayBasicLabel));
-                onboardingTitle = value;
+                payBasicLabel = value;
                 OnPropertyChanged(nameof(PayBasicLabel));
             }
         }
@@ -440,13 +440,13 @@ public partial class MainViewModel : ObservableObject
 
     public string PayPremiumLabel
     {
-        get => onboardingText;
+        get => payPremiumLabel;
         set
         {
-            if (!EqualityComparer<string>.Default.Equals(onboardingText, value))
+            if (!EqualityComparer<string>.Default.Equals(payPremiumLabel, value))
             {
                 OnPropertyChanging(nameof(PayPremiumLabel));
-                onboardingText = value;
+                payPremiumLabel = value;
                 OnPropertyChanged(nameof(PayPremiumLabel));
             }
         }
@@ -454,13 +454,13 @@ public partial class MainViewModel : ObservableObject
 
     public string AccountEmail
     {
-        get => proxyStatusText;
+        get => accountEmail;
         set
         {
-            if (!EqualityComparer<string>.Default.Equals(proxyStatusText, value))
+            if (!EqualityComparer<string>.Default.Equals(accountEmail, value))
             {
                 OnPropertyChanging(nameof(AccountEmail));
-                proxyStatusText = value;
+                accountEmail = value;
                 OnPropertyChanged(nameof(AccountEmail));
             }
         }
@@ -468,13 +468,13 @@ public partial class MainViewModel : ObservableObject
 
     public string AccountTariffName
     {
-        get => telegramStatusText;
+        get => accountTariffName;
         set
         {
-            if (!EqualityComparer<string>.Default.Equals(telegramStatusText, value))
+            if (!EqualityComparer<string>.Default.Equals(accountTariffName, value))
             {
                 OnPropertyChanging(nameof(AccountTariffName));
-                telegramStatusText = value;
+                accountTariffName = value;
                 OnPropertyChanged(nameof(AccountTariffName));
             }
         }
@@ -482,13 +482,13 @@ public partial class MainViewModel : ObservableObject
 
     public string SubscriptionPaidUntilText
     {
-        get => serviceTitleText;
+        get => subscriptionPaidUntilText;
         set
         {
-            if (!EqualityComparer<string>.Default.Equals(serviceTitleText, value))
+            if (!EqualityComparer<string>.Default.Equals(subscriptionPaidUntilText, value))
             {
                 OnPropertyChanging(nameof(SubscriptionPaidUntilText));
-                serviceTitleText = value;
+                subscriptionPaidUntilText = value;
                 OnPropertyChanged(nameof(SubscriptionPaidUntilText));
             }
         }
@@ -496,13 +496,13 @@ public partial class MainViewModel : ObservableObject
 
     public string SubscriptionShortText
     {
-        get => serviceStatusText;
+        get => subscriptionShortText;
         set
         {
-            if (!EqualityComparer<string>.Default.Equals(serviceStatusText, value))
+            if (!EqualityComparer<string>.Default.Equals(subscriptionShortText, value))
             {
                 OnPropertyChanging(nameof(SubscriptionShortText));
-                serviceStatusText = value;
+                subscriptionShortText = value;
                 OnPropertyChanged(nameof(SubscriptionShortText));
             }
         }
@@ -510,13 +510,13 @@ public partial class MainViewModel : ObservableObject
 
     public string SubscriptionStatusText
     {
-        get => serviceFooterText;
+        get => subscriptionStatusText;
         set
         {
-            if (!EqualityComparer<string>.Default.Equals(serviceFooterText, value))
+            if (!EqualityComparer<string>.Default.Equals(subscriptionStatusText, value))
             {
                 OnPropertyChanging(nameof(SubscriptionStatusText));
-                serviceFooterText = value;
+                subscriptionStatusText = value;
                 OnPropertyChanged(nameof(SubscriptionStatusText));
             }
         }
@@ -615,13 +615,13 @@ public partial class MainViewModel : ObservableObject
 
     public string AppVersion
     {
-        get => rankTitleText;
+        get => appVersion;
         set
         {
-            if (!EqualityComparer<string>.Default.Equals(rankTitleText, value))
+            if (!EqualityComparer<string>.Default.Equals(appVersion, value))
             {
                 OnPropertyChanging(nameof(AppVersion));
-                rankTitleText = value;
+                appVersion = value;
                 OnPropertyChanged(nameof(AppVersion));
             }
         }
@@ -629,13 +629,13 @@ public partial class MainViewModel : ObservableObject
 
     public string AppUpdateHint
     {
-        get => rankStatusText;
+        get => appUpdateHint;
         set
         {
-            if (!EqualityComparer<string>.Default.Equals(rankStatusText, value))
+            if (!EqualityComparer<string>.Default.Equals(appUpdateHint, value))
             {
                 OnPropertyChanging(nameof(AppUpdateHint));
-                rankStatusText = value;
+                appUpdateHint = value;
                 OnPropertyChanged(nameof(AppUpdateHint));
             }
         }
@@ -643,31 +643,31 @@ public partial class MainViewModel : ObservableObject
 
     public bool AppUpdateAvailable
     {
-        get => isSaveBusy;
+        get => appUpdateAvailable;
         set
         {
-            if (!EqualityComparer<bool>.Default.Equals(isSaveBusy, value))
+            if (!EqualityComparer<bool>.Default.Equals(appUpdateAvailable, value))
             {
                 OnPropertyChanging(nameof(AppUpdateAvailable));
-                isSaveBusy = value;
+                appUpdateAvailable = value;
                 OnPropertyChanged(nameof(AppUpdateAvailable));
             }
         }
     }
 
     /// <summary>
-    /// Backed by isRestartPending. A change here runs OnAppUpdateAvailabilityChanged, not a handler
+    /// Backed by isAppUpdateBusy. A change here runs OnAppUpdateAvailabilityChanged, not a handler
     /// tied to AppUpdateAvailable.
     /// </summary>
     public bool IsAppUpdateBusy
     {
-        get => isRestartPending;
+        get => isAppUpdateBusy;
         set
         {
-            if (!EqualityComparer<bool>.Default.Equals(isRestartPending, value))
+            if (!EqualityComparer<bool>.Default.Equals(isAppUpdateBusy, value))
             {
                 OnPropertyChanging(nameof(IsAppUpdateBusy));
-                isRestartPending = value;
+                isAppUpdateBusy = value;
                 OnAppUpdateAvailabilityChanged(value);
                 OnPropertyChanged(nameof(IsAppUpdateBusy));
             }
@@ -712,13 +712,13 @@ public partial class MainViewModel : ObservableObject
 
     public string LatestAppVersion
     {
-        get => rankHintText;
+        get => latestAppVersion;
         set
         {
-            if (!EqualityComparer<string>.Default.Equals(rankHintText, value))
+            if (!EqualityComparer<string>.Default.Equals(latestAppVersion, value))
             {
                 OnPropertyChanging(nameof(LatestAppVersion));
-                rankHintText = value;
+                latestAppVersion = value;
                 OnPropertyChanged(nameof(LatestAppVersion));
             }
         }
@@ -726,31 +726,31 @@ public partial class MainViewModel : ObservableObject
 
     public bool ShowAppUpdateBanner
     {
-        get => isAppUpdating;
+        get => showAppUpdateBanner;
         set
         {
-            if (!EqualityComparer<bool>.Default.Equals(isAppUpdating, value))
+            if (!EqualityComparer<bool>.Default.Equals(showAppUpdateBanner, value))
             {
                 OnPropertyChanging(nameof(ShowAppUpdateBanner));
-                isAppUpdating = value;
+                showAppUpdateBanner = value;
                 OnPropertyChanged(nameof(ShowAppUpdateBanner));
             }
         }
     }
 
     /// <summary>
-    /// Backed by rankFooterText. Every distinct edit of the search text runs OnProxyFilterChanged
+    /// Backed by vpnSearchText. Every distinct edit of the search text runs OnProxyFilterChanged
     /// once.
     /// </summary>
     public string VpnSearchText
     {
-        get => rankFooterText;
+        get => vpnSearchText;
         set
         {
-            if (!EqualityComparer<string>.Default.Equals(rankFooterText, value))
+            if (!EqualityComparer<string>.Default.Equals(vpnSearchText, value))
             {
                 OnPropertyChanging(nameof(VpnSearchText));
-                rankFooterText = value;
+                vpnSearchText = value;
                 OnProxyFilterChanged(value);
                 OnPropertyChanged(nameof(VpnSearchText));
             }
@@ -758,18 +758,18 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Backed by defaultRegionLabel. A change runs OnProfileFilterChanged. Because the comparison
+    /// Backed by vpnCountryFilter. A change runs OnProfileFilterChanged. Because the comparison
     /// is ordinal, a change of case alone counts as a change.
     /// </summary>
     public string VpnCountryFilter
     {
-        get => defaultRegionLabel;
+        get => vpnCountryFilter;
         set
         {
-            if (!EqualityComparer<string>.Default.Equals(defaultRegionLabel, value))
+            if (!EqualityComparer<string>.Default.Equals(vpnCountryFilter, value))
             {
                 OnPropertyChanging(nameof(VpnCountryFilter));
-                defaultRegionLabel = value;
+                vpnCountryFilter = value;
                 OnProfileFilterChanged(value);
                 OnPropertyChanged(nameof(VpnCountryFilter));
             }
@@ -778,13 +778,13 @@ public partial class MainViewModel : ObservableObject
 
     public string VpnLastUpdateText
     {
-        get => defaultRegionText;
+        get => vpnLastUpdateText;
         set
         {
-            if (!EqualityComparer<string>.Default.Equals(defaultRegionText, value))
+            if (!EqualityComparer<string>.Default.Equals(vpnLastUpdateText, value))
             {
                 OnPropertyChanging(nameof(VpnLastUpdateText));
-                defaultRegionText = value;
+                vpnLastUpdateText = value;
                 OnPropertyChanged(nameof(VpnLastUpdateText));
             }
         }
@@ -792,13 +792,13 @@ public partial class MainViewModel : ObservableObject
 
     public bool IsAppSettingsOverlayOpen
     {
-        get => isCheckBusy;
+        get => isAppSettingsOverlayOpen;
         set
         {
-            if (!EqualityComparer<bool>.Default.Equals(isCheckBusy, value))
+            if (!EqualityComparer<bool>.Default.Equals(isAppSettingsOverlayOpen, value))
             {
                 OnPropertyChanging(nameof(IsAppSettingsOverlayOpen));
-                isCheckBusy = value;
+                isAppSettingsOverlayOpen = value;
                 OnPropertyChanged(nameof(IsAppSettingsOverlayOpen));
             }
         }
@@ -806,31 +806,31 @@ public partial class MainViewModel : ObservableObject
 
     public bool IsAccountDropdownOpen
     {
-        get => isPublicIpShown;
+        get => isAccountDropdownOpen;
         set
         {
-            if (!EqualityComparer<bool>.Default.Equals(isPublicIpShown, value))
+            if (!EqualityComparer<bool>.Default.Equals(isAccountDropdownOpen, value))
             {
                 OnPropertyChanging(nameof(IsAccountDropdownOpen));
-                isPublicIpShown = value;
+                isAccountDropdownOpen = value;
                 OnPropertyChanged(nameof(IsAccountDropdownOpen));
             }
         }
     }
 
     /// <summary>
-    /// Backed by sessionHeader. A change runs OnMainTabNameChanged, and switching null to "" counts
+    /// Backed by expertPage. A change runs OnMainTabNameChanged, and switching null to "" counts
     /// as a change.
     /// </summary>
     public string ExpertPage
     {
-        get => sessionHeader;
+        get => expertPage;
         set
         {
-            if (!EqualityComparer<string>.Default.Equals(sessionHeader, value))
+            if (!EqualityComparer<string>.Default.Equals(expertPage, value))
             {
                 OnPropertyChanging(nameof(ExpertPage));
-                sessionHeader = value;
+                expertPage = value;
                 OnMainTabNameChanged(value);
                 OnPropertyChanged(nameof(ExpertPage));
             }
@@ -839,13 +839,13 @@ public partial class MainViewModel : ObservableObject
 
     public bool IsOnboardingOpen
     {
-        get => isViewReady;
+        get => isOnboardingOpen;
         set
         {
-            if (!EqualityComparer<bool>.Default.Equals(isViewReady, value))
+            if (!EqualityComparer<bool>.Default.Equals(isOnboardingOpen, value))
             {
                 OnPropertyChanging(nameof(IsOnboardingOpen));
-                isViewReady = value;
+                isOnboardingOpen = value;
                 OnPropertyChanged(nameof(IsOnboardingOpen));
                 // Closing the onboarding marks it done, so it shows only until the user finishes it once.
                 if (!value && !settings.OnboardingDone)
@@ -858,18 +858,18 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Backed by activeTabIndex. No range is enforced here, so any int, including negatives, is
+    /// Backed by onboardingStep. No range is enforced here, so any int, including negatives, is
     /// stored and passed to OnOnboardingPageChanged.
     /// </summary>
     public int OnboardingStep
     {
-        get => activeTabIndex;
+        get => onboardingStep;
         set
         {
-            if (!EqualityComparer<int>.Default.Equals(activeTabIndex, value))
+            if (!EqualityComparer<int>.Default.Equals(onboardingStep, value))
             {
                 OnPropertyChanging(nameof(OnboardingStep));
-                activeTabIndex = value;
+                onboardingStep = value;
                 OnOnboardingPageChanged(value);
                 OnPropertyChanged(nameof(OnboardingStep));
             }

@@ -182,30 +182,30 @@ public partial class MainViewModel : ObservableObject
 
     public bool TelegramSetupProxyRunning
     {
-        get => isTelegramConnected;
+        get => telegramSetupProxyRunning;
         set
         {
-            if (isTelegramConnected == value)
+            if (telegramSetupProxyRunning == value)
                 return;
             OnPropertyChanging();
-            isTelegramConnected = value;
+            telegramSetupProxyRunning = value;
             OnPropertyChanged();
         }
     }
 
     /// <summary>
-    /// Backed by the field isLoginBusy, so that field and this mode always hold the same value. A
+    /// Backed by the field isExpertMode, so that field and this mode always hold the same value. A
     /// change is saved at once and may close the settings page, so set it only from user intent.
     /// </summary>
     public bool IsExpertMode
     {
-        get => isLoginBusy;
+        get => isExpertMode;
         set
         {
-            if (isLoginBusy == value)
+            if (isExpertMode == value)
                 return;
             OnPropertyChanging();
-            isLoginBusy = value;
+            isExpertMode = value;
             ApplyUiExpertMode(value);
             OnPropertyChanged();
         }
@@ -252,18 +252,18 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Backed by the field accountEmailText. A null country is stored and saved as null, like any
+    /// Backed by the field simpleServerCountry. A null country is stored and saved as null, like any
     /// other value.
     /// </summary>
     public string? SimpleServerCountry
     {
-        get => accountEmailText;
+        get => simpleServerCountry;
         set
         {
-            if (EqualityComparer<string?>.Default.Equals(accountEmailText, value))
+            if (EqualityComparer<string?>.Default.Equals(simpleServerCountry, value))
                 return;
             OnPropertyChanging();
-            accountEmailText = value;
+            simpleServerCountry = value;
             ApplySimpleServerCountry(value);
             OnPropertyChanged();
         }
@@ -277,18 +277,18 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Backed by the field isSimpleModeChanging. Plain state with no persistence, closed by
+    /// Backed by the field isSimpleServerPickerOpen. Plain state with no persistence, closed by
     /// ApplySimpleMode on every mode change.
     /// </summary>
     public bool IsSimpleServerPickerOpen
     {
-        get => isSimpleModeChanging;
+        get => isSimpleServerPickerOpen;
         set
         {
-            if (isSimpleModeChanging == value)
+            if (isSimpleServerPickerOpen == value)
                 return;
             OnPropertyChanging();
-            isSimpleModeChanging = value;
+            isSimpleServerPickerOpen = value;
             OnPropertyChanged();
         }
     }
@@ -374,12 +374,12 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Ignored while isServiceAvailable or isDpiRunning is set, or when CanEnableVpnProxy refuses.
+    /// Ignored while isServiceAvailable or suppressToggleHandlers is set, or when CanEnableVpnProxy refuses.
     /// In those cases nothing is saved and no side effect runs.
     /// </summary>
     private void ApplyProxyEnabled(bool value)
     {
-        if (isServiceAvailable || isDpiRunning)
+        if (isServiceAvailable || suppressToggleHandlers)
             return;
         if (!CanEnableVpnProxy(value))
             return;
@@ -413,7 +413,7 @@ public partial class MainViewModel : ObservableObject
     /// </summary>
     private void ApplyDpiBypassEnabled(bool value)
     {
-        if (isServiceAvailable || isDpiRunning)
+        if (isServiceAvailable || suppressToggleHandlers)
             return;
         if (!CanEnableDpiBypass(value))
             return;
@@ -434,7 +434,7 @@ public partial class MainViewModel : ObservableObject
     /// </summary>
     private void ApplyTgWsProxyEnabled(bool value)
     {
-        if (isServiceAvailable || isDpiRunning)
+        if (isServiceAvailable || suppressToggleHandlers)
             return;
         if (!CanEnableTelegramProxy(value))
             return;

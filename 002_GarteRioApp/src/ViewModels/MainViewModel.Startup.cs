@@ -76,8 +76,8 @@ public partial class MainViewModel : ObservableObject
         DpiGameFilterEnabled = settings.DpiGameFilterEnabled;
 
         // The flag is raised while the saved toggles are assigned, so code that checks
-        // isDpiRunning sees a restore in progress. The finally lowers it even if a setter throws.
-        isDpiRunning = true;
+        // suppressToggleHandlers sees a restore in progress. The finally lowers it even if a setter throws.
+        suppressToggleHandlers = true;
         try
         {
             DpiBypassEnabled = settings.DpiBypassEnabled;
@@ -88,7 +88,7 @@ public partial class MainViewModel : ObservableObject
         }
         finally
         {
-            isDpiRunning = false;
+            suppressToggleHandlers = false;
         }
 
         // Миграция: однократно переводим пользователя на режим системного прокси.
@@ -193,9 +193,9 @@ public partial class MainViewModel : ObservableObject
     /// </summary>
     private void ApplyEnvironmentSettings()
     {
-        isLoginBusy = settings.UiExpertMode;
+        isExpertMode = settings.UiExpertMode;
         simpleMode = settings.SimpleMode;
-        accountEmailText = settings.SimpleServerCountry;
+        simpleServerCountry = settings.SimpleServerCountry;
         OnPropertyChanged(nameof(SimpleServerCountry));
         NotifySimpleProperties();
     }

@@ -364,72 +364,51 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty]
     private string vpnServerText = StringTable.guh();
 
-    [ObservableProperty]
-    private string vpnFilterPlaceholder = StringTable.gxj();
+    private string dpiStatusText = StringTable.gxj();
 
-    [ObservableProperty]
-    private string vpnCountryPlaceholder = StringTable.gxj();
+    private string proxyStatusText = StringTable.gxj();
 
-    [ObservableProperty]
-    private string vpnLoadingText = StringTable.gxj();
+    private string telegramStatusText = StringTable.gxj();
 
-    [ObservableProperty]
-    private string vpnUpdateText = StringTable.gws();
+    private string telegramEngineVersion = StringTable.gws();
 
-    [ObservableProperty]
-    private bool vpnRefreshEnabled = true;
+    private bool autoUpdateDpiComponents = true;
 
-    [ObservableProperty]
-    private bool showProxyTiles = true;
+    private bool autostartDpiEnabled = true;
 
-    [ObservableProperty]
-    private bool showTelegramTiles = true;
+    private bool minimizeToTrayOnClose = true;
 
-    [ObservableProperty]
-    private string proxyHintText = StringTable.guh();
+    private string dpiUpdateHint = StringTable.guh();
 
-    [ObservableProperty]
-    private string telegramHintText = StringTable.guh();
+    private string dpiUpdateCheckStatusText = StringTable.guh();
 
-    [ObservableProperty]
-    private string accountSubtitle = StringTable.gxk();
+    private string accountStatusText = StringTable.gxk();
 
-    [ObservableProperty]
-    private string onboardingTitle = StringTable.gxl();
+    private string payBasicLabel = StringTable.gxl();
 
-    [ObservableProperty]
-    private string onboardingText = StringTable.gxm();
+    private string payPremiumLabel = StringTable.gxm();
 
-    private string proxyStatusText = StringTable.guh();
+    private string accountEmail = StringTable.guh();
 
-    private string telegramStatusText = StringTable.gws();
+    private string accountTariffName = StringTable.gws();
 
-    [ObservableProperty]
-    private string serviceTitleText = StringTable.gxn();
+    private string subscriptionPaidUntilText = StringTable.gxn();
 
-    [ObservableProperty]
-    private string serviceStatusText = StringTable.guh();
+    private string subscriptionShortText = StringTable.guh();
 
-    [ObservableProperty]
-    private string serviceFooterText = StringTable.gxo();
+    private string subscriptionStatusText = StringTable.gxo();
 
-    [ObservableProperty]
-    private string rankTitleText = StringTable.gws();
+    private string appVersion = StringTable.gws();
 
-    [ObservableProperty]
-    private string rankStatusText = StringTable.guh();
+    private string appUpdateHint = StringTable.guh();
 
-    [ObservableProperty]
-    private string rankHintText = StringTable.guh();
+    private string latestAppVersion = StringTable.guh();
 
-    [ObservableProperty]
-    private string rankFooterText = StringTable.guh();
+    private string vpnSearchText = StringTable.guh();
 
-    [ObservableProperty]
-    private string defaultRegionLabel = StringTable.gxp();
+    private string vpnCountryFilter = StringTable.gxp();
 
-    [ObservableProperty]
-    private string defaultRegionText = StringTable.gws();
+    private string vpnLastUpdateText = StringTable.gws();
 
     private readonly SemaphoreSlim telegramSemaphore = new(1, 1);
     private readonly SemaphoreSlim operationSemaphore = new(1, 1);
@@ -445,8 +424,7 @@ public partial class MainViewModel : ObservableObject
     private readonly ObservableCollection<ProxyProfileItem> proxyProfileItems = new();
     private DateTime lastUpdateUtc = DateTime.MinValue;
 
-    [ObservableProperty]
-    private string sessionHeader = StringTable.gxq();
+    private string expertPage = StringTable.gxq();
 
     /// <summary>
     /// Built once per instance from the static error catalog, grouped by area.
@@ -464,8 +442,7 @@ public partial class MainViewModel : ObservableObject
         new OnboardingPage(StringTable.gye(), StringTable.gyf(), (SymbolRegular)62945, StringTable.gyg()) { IsPhone = true }
     };
 
-    [ObservableProperty]
-    private string accountEmailText = StringTable.guh();
+    private string simpleServerCountry = StringTable.guh();
 
     private readonly ObservableCollection<SimpleCountryItem> countryItems = new();
     private readonly ObservableCollection<string> extraItems = new();
@@ -490,7 +467,7 @@ public partial class MainViewModel : ObservableObject
     private bool elevationPending;
     private bool enforceEntitlements;
     private bool isServiceAvailable;
-    private bool isDpiRunning;
+    private bool suppressToggleHandlers;
     private bool isAccountLoaded;
     private bool isSyncing;
     private bool isClosing;
@@ -510,33 +487,33 @@ public partial class MainViewModel : ObservableObject
 
     // Backing fields of the hand-written properties in MainViewModel.5.cs and .6.cs.
     private bool proxyEnabled;
-    private bool isPingRunning;
-    private bool isFavorite;
-    private bool isSupportOpen;
-    private bool isLinkDeviceOpen;
+    private bool isDpiRunning;
+    private bool isProxyRunning;
+    private bool isTgRunning;
+    private bool startMinimizedToTray;
     private DpiUpdateStatus dpiUpdateStatus;
     private bool isDpiUpdateCheckActive;
-    private double downloadProgress;
-    private bool isPaymentPending;
-    private bool isOfferVisible;
-    private bool isNewsVisible;
-    private bool isDnsEnabled;
-    private bool isTunnelActive;
+    private double dpiUpdateCheckProgress;
+    private bool isAccountLinked;
+    private bool showAccountSection;
+    private bool hasPendingPayment;
+    private bool showPayBasic;
+    private bool showPayPremium;
     private bool isRouteBusy;
     private bool isTelemetryOn;
     private bool isLogsVisible;
     private bool isSettingsOpen;
     private bool isSimpleMode;
     private bool isAboutOpen;
-    private bool isSaveBusy;
-    private bool isRestartPending;
+    private bool appUpdateAvailable;
+    private bool isAppUpdateBusy;
     private AppUpdateStatusKind appUpdateStatus;
     private double appUpdateProgress;
-    private bool isAppUpdating;
-    private bool isCheckBusy;
-    private bool isPublicIpShown;
-    private bool isViewReady;
-    private int activeTabIndex;
+    private bool showAppUpdateBanner;
+    private bool isAppSettingsOverlayOpen;
+    private bool isAccountDropdownOpen;
+    private bool isOnboardingOpen;
+    private int onboardingStep;
     private AppShellView shellView;
     private SupportViewModel? supportVm;
     private ServiceLinksViewModel? serviceLinksVm;
@@ -544,10 +521,10 @@ public partial class MainViewModel : ObservableObject
     private LoginViewModel? loginVm;
     private LinkDeviceViewModel? linkDeviceVm;
     private TelegramConnectionInfo? telegramInfo;
-    private bool isTelegramConnected;
-    private bool isLoginBusy;
+    private bool telegramSetupProxyRunning;
+    private bool isExpertMode;
     private SimpleMode simpleMode;
-    private bool isSimpleModeChanging;
+    private bool isSimpleServerPickerOpen;
 
     // Observable state. The change handlers named here live in MainViewModel.6.cs.
     [ObservableProperty] private ConnectionState connectionState;
