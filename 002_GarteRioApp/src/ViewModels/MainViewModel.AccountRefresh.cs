@@ -33,7 +33,7 @@ public partial class MainViewModel : ObservableObject
                     // With auto-update on, the engine is made ready unconditionally and its return
                     // value becomes the runtime path used by the environment and game filter steps
                     // below.
-                    pendingStatusText = await dpiEngine.EnsureReadyAsync(progress, CancellationToken.None);
+                    dpiRuntimeRoot = await dpiEngine.EnsureReadyAsync(progress, CancellationToken.None);
                     DpiUpdateHint = StringTable.DpiComponentsUpdated();
                 }
                 else
@@ -53,12 +53,12 @@ public partial class MainViewModel : ObservableObject
                     // forces a download even though auto-update is off.
                     if (hasProfiles)
                     {
-                        pendingStatusText = runtimeRoot;
+                        dpiRuntimeRoot = runtimeRoot;
                     }
                     else
                     {
                         progress.Report(StringTable.StatusCheckingUpdates());
-                        pendingStatusText = await dpiEngine.EnsureReadyAsync(progress, CancellationToken.None);
+                        dpiRuntimeRoot = await dpiEngine.EnsureReadyAsync(progress, CancellationToken.None);
                     }
                 }
 
@@ -68,8 +68,8 @@ public partial class MainViewModel : ObservableObject
                 settings.InstalledEngineTag = EngineVersion;
                 await appSettingsStore.SaveAsync(settings, default);
                 InitializeRuntimeRoot();
-                DpiEnvironmentPreparer.EnsureReady(pendingStatusText);
-                DpiGameFilterService.Apply(pendingStatusText, DpiGameFilterEnabled);
+                DpiEnvironmentPreparer.EnsureReady(dpiRuntimeRoot);
+                DpiGameFilterService.Apply(dpiRuntimeRoot, DpiGameFilterEnabled);
                 // Only fills in an up-to-date status when neither update branch set one and a real
                 // version is known.
                 if (DpiUpdateStatus == DpiUpdateStatus.Unknown && !string.IsNullOrWhiteSpace(EngineVersion) && EngineVersion != StringTable.SettingsNotInstalled())
@@ -158,7 +158,7 @@ public partial class MainViewModel : ObservableObject
 
         // Zero timeout: a reload already in progress makes this call return at once instead of
         // queueing a second one.
-        if (!await telegramSemaphore.WaitAsync(0, cancellationToken))
+        if (!await accountReloadSemaphore.WaitAsync(0, cancellationToken))
         {
             return;
         }
@@ -226,7 +226,7 @@ public partial class MainViewModel : ObservableObject
         {
             // Released only on paths that acquired it, since the early return for a busy semaphore
             // happens before the try.
-            telegramSemaphore.Release();
+            accountReloadSemaphore.Release();
         }
     }
 

@@ -15,19 +15,19 @@ public partial class MainViewModel : ObservableObject
         // The semaphore is released only in the finally block, so every path out after this wait,
         // including the early return and a rethrown exception, frees it for the next VPN
         // operation.
-        await this.vpnSemaphore.WaitAsync(CancellationToken.None);
+        await this.benchmarkSemaphore.WaitAsync(CancellationToken.None);
         this.IsDpiBenchmarkActive = true;
         this.DpiBenchmarkPercent = 0;
         this.DpiBenchmarkEtaText = StringTable.jyx();
         try
         {
             WindowsSystemProxyService.RestoreOnStartup();
-            // The ready directory is cached in pendingStatusText, so EnsureReadyAsync runs only
+            // The ready directory is cached in dpiRuntimeRoot, so EnsureReadyAsync runs only
             // when that field is null or empty.
-            var baseDir = string.IsNullOrEmpty(this.pendingStatusText)
+            var baseDir = string.IsNullOrEmpty(this.dpiRuntimeRoot)
                 ? await this.dpiEngine.EnsureReadyAsync(progress, CancellationToken.None)
-                : this.pendingStatusText;
-            this.pendingStatusText = baseDir;
+                : this.dpiRuntimeRoot;
+            this.dpiRuntimeRoot = baseDir;
             // An active connection is dropped before testing, so the measurements run without the
             // tunnel in the path.
             if (this.ConnectionState == ConnectionState.Connected)
@@ -82,7 +82,7 @@ public partial class MainViewModel : ObservableObject
             this.IsDpiBenchmarkActive = false;
             this.DpiBenchmarkPercent = 0;
             this.DpiBenchmarkEtaText = StringTable.guh();
-            this.vpnSemaphore.Release();
+            this.benchmarkSemaphore.Release();
         }
     }
 

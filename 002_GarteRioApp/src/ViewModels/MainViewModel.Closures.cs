@@ -30,7 +30,7 @@ public partial class MainViewModel : ObservableObject
 
 		internal void Run()
 		{
-			DpiVariantListHelper.PopulateFromEngine(Owner.pendingStatusText, Owner.ProfileRanks, forceReload);
+			DpiVariantListHelper.PopulateFromEngine(Owner.dpiRuntimeRoot, Owner.ProfileRanks, forceReload);
 			Owner.OnPropertyChanged(StringTable.hmd());
 			Owner.OnPropertyChanged(StringTable.hmp());
 			Owner.OnPropertyChanged(StringTable.hmo());
@@ -138,14 +138,14 @@ public partial class MainViewModel : ObservableObject
 
 		internal void Report2(string text)
 		{
-			// Reports are forwarded only while cachedNickname is non-null, that is, only during
+			// Reports are forwarded only while proxyStartStatus is non-null, that is, only during
 			// the proxy start window in ConnectProxyAsync. Reports that arrive after it is cleared
 			// are dropped.
-			if (ViewModel.cachedNickname == null)
+			if (ViewModel.proxyStartStatus == null)
 			{
 				return;
 			}
-			ViewModel.cachedNickname = text;
+			ViewModel.proxyStartStatus = text;
 			ViewModel.ProxyStatusText = text;
 			ViewModel.StatusText = text;
 			Progress?.Report(text);
@@ -174,7 +174,7 @@ public partial class MainViewModel : ObservableObject
 			if (!ViewModel.TgWsProxyEnabled)
 			{
 				// A disabled feature clears its last error so no stale failure stays on screen.
-				ViewModel.cachedCabinetHint = null;
+				ViewModel.telegramErrorDetail = null;
 				return null;
 			}
 			try
@@ -186,9 +186,9 @@ public partial class MainViewModel : ObservableObject
 			}
 			catch (Exception ex)
 			{
-				ViewModel.cachedCabinetHint = ExplainError(ex);
-				AppSessionLog.Instance.Error(StringTable.hbx(), ViewModel.cachedCabinetHint);
-				return StringTable.hcp() + ViewModel.cachedCabinetHint;
+				ViewModel.telegramErrorDetail = ExplainError(ex);
+				AppSessionLog.Instance.Error(StringTable.hbx(), ViewModel.telegramErrorDetail);
+				return StringTable.hcp() + ViewModel.telegramErrorDetail;
 			}
 		}
 
@@ -196,7 +196,7 @@ public partial class MainViewModel : ObservableObject
 		{
 			if (!ViewModel.DpiBypassEnabled)
 			{
-				ViewModel.cachedEmail = null;
+				ViewModel.dpiErrorDetail = null;
 				return null;
 			}
 			try
@@ -204,14 +204,14 @@ public partial class MainViewModel : ObservableObject
 				try
 				{
 					string text = await ViewModel.dpiEngine.EnsureReadyAsync(Progress, CancellationToken.None).ConfigureAwait(continueOnCapturedContext: true);
-					ViewModel.pendingStatusText = text;
+					ViewModel.dpiRuntimeRoot = text;
 				}
 				catch (Exception ex) when (ViewModel.dpiEngine.DiscoverProfiles().Count > 0)
 				{
 					// A failed setup is tolerated only when profiles are already discovered. In
 					// that case the existing runtime root is used and the error is reported as
 					// progress rather than thrown.
-					ViewModel.pendingStatusText = ViewModel.dpiEngine.RuntimeRoot;
+					ViewModel.dpiRuntimeRoot = ViewModel.dpiEngine.RuntimeRoot;
 					Progress.Report(ExplainError(ex));
 				}
 				ViewModel.EngineVersion = ViewModel.ReadInstalledEngineVersion() ?? ViewModel.EngineVersion;
@@ -231,25 +231,25 @@ public partial class MainViewModel : ObservableObject
 					await ViewModel.appSettingsStore.SaveAsync(ViewModel.settings).ConfigureAwait(continueOnCapturedContext: true);
 					ViewModel.SyncDpiSelection();
 				}
-				DpiEnvironmentPreparer.EnsureReady(ViewModel.pendingStatusText);
-				DpiGameFilterService.Apply(ViewModel.pendingStatusText, ViewModel.DpiGameFilterEnabled);
+				DpiEnvironmentPreparer.EnsureReady(ViewModel.dpiRuntimeRoot);
+				DpiGameFilterService.Apply(ViewModel.dpiRuntimeRoot, ViewModel.DpiGameFilterEnabled);
 				Progress.Report(StringTable.GetCachedString2730() + ViewModel.BestProfileSummary + StringTable.kmq());
 				ViewModel.DpiStatusText = StringTable.hbc();
 				using CancellationTokenSource shutdown = new CancellationTokenSource(TimeSpan.FromSeconds(90.0));
 				// Preparation, start and the running check share one 90-second budget, not 90
 				// seconds each.
 				await ViewModel.dpiEngine.PrepareLaunchAsync(shutdown.Token).ConfigureAwait(continueOnCapturedContext: true);
-				await ViewModel.dpiEngine.StartProfileAsync(ViewModel.pendingStatusText, text2, shutdown.Token).ConfigureAwait(continueOnCapturedContext: true);
+				await ViewModel.dpiEngine.StartProfileAsync(ViewModel.dpiRuntimeRoot, text2, shutdown.Token).ConfigureAwait(continueOnCapturedContext: true);
 				await ViewModel.dpiEngine.WaitUntilRunningAsync(shutdown.Token).ConfigureAwait(continueOnCapturedContext: true);
-				ViewModel.cachedEmail = null;
+				ViewModel.dpiErrorDetail = null;
 				AppSessionLog.Instance.Info(StringTable.hbv(), StringTable.GetCachedString2731() + text2);
 				return null;
 			}
 			catch (Exception ex2)
 			{
-				ViewModel.cachedEmail = ExplainError(ex2);
-				AppSessionLog.Instance.Error(StringTable.hbv(), ViewModel.cachedEmail);
-				return StringTable.hcn() + ViewModel.cachedEmail;
+				ViewModel.dpiErrorDetail = ExplainError(ex2);
+				AppSessionLog.Instance.Error(StringTable.hbv(), ViewModel.dpiErrorDetail);
+				return StringTable.hcn() + ViewModel.dpiErrorDetail;
 			}
 		}
 
@@ -257,7 +257,7 @@ public partial class MainViewModel : ObservableObject
 		{
 			if (!ViewModel.ProxyEnabled)
 			{
-				ViewModel.cachedEmailPassword = null;
+				ViewModel.vpnErrorDetail = null;
 				ViewModel.CancelProxySubscriptionRefresh();
 				// Turning the proxy off also stops subscription refresh and disables the tunnel,
 				// so nothing from an earlier session keeps running.
@@ -275,17 +275,17 @@ public partial class MainViewModel : ObservableObject
 				using CancellationTokenSource startupCts = new CancellationTokenSource(TimeSpan.FromSeconds(75.0));
 				// Setting this field before the start turns on forwarding in ProgressForwarder.
 				// Clearing it right after the start turns forwarding off.
-				ViewModel.cachedNickname = StringTable.jvl() + ViewModel.SelectedProxy.Name + StringTable.gtu();
+				ViewModel.proxyStartStatus = StringTable.jvl() + ViewModel.SelectedProxy.Name + StringTable.gtu();
 				(bool, VpnMode) tuple = await ViewModel.StartVpnWithProgressAsync(ViewModel.SelectedProxy.Uri, ViewModel.CreateProgressReporter(Progress), startupCts.Token).ConfigureAwait(continueOnCapturedContext: true);
 				var (item, vpnMode) = tuple;
-				ViewModel.cachedNickname = null;
+				ViewModel.proxyStartStatus = null;
 				// Success requires both the returned flag and a running proxy. Either one false
 				// counts as a failed start and goes through the cleanup below.
 				if (!item || !ViewModel.vpnProxy.IsRunning)
 				{
 					throw new InvalidOperationException(StringTable.GetCachedString2733());
 				}
-				ViewModel.cachedEmailPassword = null;
+				ViewModel.vpnErrorDetail = null;
 				if (vpnMode == VpnMode.SystemProxy)
 				{
 					// The port here must match the one written to the log message below.
@@ -319,19 +319,19 @@ public partial class MainViewModel : ObservableObject
 			catch (Exception ex)
 			{
 				Exception ex2 = ex;
-				ViewModel.cachedNickname = null;
+				ViewModel.proxyStartStatus = null;
 				// On any failure the refresh is cancelled, the proxy is stopped and the system
 				// proxy is restored. This keeps the machine from pointing at a proxy that is not
 				// running.
 				ViewModel.CancelProxySubscriptionRefresh();
 				await ViewModel.vpnProxy.StopAsync().ConfigureAwait(continueOnCapturedContext: true);
 				WindowsSystemProxyService.Restore();
-				ViewModel.cachedEmailPassword = ExplainError(ex2);
-				ViewModel.ProxyHint = ViewModel.cachedEmailPassword;
-				AppSessionLog.Instance.Error(StringTable.jit(), ViewModel.cachedEmailPassword);
+				ViewModel.vpnErrorDetail = ExplainError(ex2);
+				ViewModel.ProxyHint = ViewModel.vpnErrorDetail;
+				AppSessionLog.Instance.Error(StringTable.jit(), ViewModel.vpnErrorDetail);
 				// Switches the main view to tab 1 so the proxy error hint is shown to the user.
 				ViewModel.MainTabIndex = 1;
-				return StringTable.hco() + ViewModel.cachedEmailPassword;
+				return StringTable.hco() + ViewModel.vpnErrorDetail;
 			}
 		}
 	}

@@ -270,7 +270,7 @@ public partial class MainViewModel
             // stopped state.
             settings.DpiBypassEnabled = false;
             _ = appSettingsStore.SaveAsync(settings);
-            cachedEmail = null;
+            dpiErrorDetail = null;
             if (showHint)
             {
                 ProxyHint = StringTable.DpiStoppedHint();
@@ -323,7 +323,7 @@ public partial class MainViewModel
             _ = appSettingsStore.SaveAsync(settings);
             // The toggle and saved setting are cleared before the tunnel is torn down.
             await RunBackgroundTaskAsync(false).ConfigureAwait(true);
-            cachedEmailPassword = null;
+            vpnErrorDetail = null;
             if (showHint)
             {
                 ProxyHint = StringTable.ProxyStoppedHint();

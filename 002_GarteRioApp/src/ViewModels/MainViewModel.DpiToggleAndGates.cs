@@ -23,7 +23,7 @@ public partial class MainViewModel : ObservableObject
 
         // Serializes engine start and stop; the finally block releases it on every path, including
         // the early returns.
-        await dpiSemaphore.WaitAsync().ConfigureAwait(true);
+        await moduleSemaphore.WaitAsync().ConfigureAwait(true);
         try
         {
             // A false forceCheck means stop: the engine is stopped and any stored error text is
@@ -32,7 +32,7 @@ public partial class MainViewModel : ObservableObject
             {
                 AppSessionLog.Instance.Info(StringTable.hbv(), StringTable.jvd());
                 await dpiEngine.StopAsync().ConfigureAwait(true);
-                cachedEmail = null;
+                dpiErrorDetail = null;
                 return;
             }
 
@@ -44,10 +44,10 @@ public partial class MainViewModel : ObservableObject
             try
             {
                 AppSessionLog.Instance.Info(StringTable.hbv(), StringTable.jvb());
-                pendingStatusText = await dpiEngine.EnsureReadyAsync(null, CancellationToken.None).ConfigureAwait(true);
+                dpiRuntimeRoot = await dpiEngine.EnsureReadyAsync(null, CancellationToken.None).ConfigureAwait(true);
                 InitializeRuntimeRoot();
-                DpiEnvironmentPreparer.EnsureReady(pendingStatusText);
-                DpiGameFilterService.Apply(pendingStatusText, DpiGameFilterEnabled);
+                DpiEnvironmentPreparer.EnsureReady(dpiRuntimeRoot);
+                DpiGameFilterService.Apply(dpiRuntimeRoot, DpiGameFilterEnabled);
 
                 string? profilePath = GetEffectiveDpiProfile();
                 if (string.IsNullOrEmpty(profilePath))
@@ -58,21 +58,21 @@ public partial class MainViewModel : ObservableObject
                 // One 90-second budget covers both the profile start and the wait for the running
                 // state, so a slow start leaves less time for the wait.
                 using var startCts = new CancellationTokenSource(TimeSpan.FromSeconds(90));
-                await dpiEngine.StartProfileAsync(pendingStatusText, profilePath, startCts.Token).ConfigureAwait(true);
+                await dpiEngine.StartProfileAsync(dpiRuntimeRoot, profilePath, startCts.Token).ConfigureAwait(true);
                 await dpiEngine.WaitUntilRunningAsync(startCts.Token).ConfigureAwait(true);
-                cachedEmail = null;
+                dpiErrorDetail = null;
             }
             catch (Exception ex)
             {
-                // Failures are not rethrown. The explained text is kept in cachedEmail and shown
+                // Failures are not rethrown. The explained text is kept in dpiErrorDetail and shown
                 // through RefreshStatusTexts.
-                cachedEmail = ExplainError(ex);
-                AppSessionLog.Instance.Error(StringTable.hbv(), cachedEmail);
+                dpiErrorDetail = ExplainError(ex);
+                AppSessionLog.Instance.Error(StringTable.hbv(), dpiErrorDetail);
             }
         }
         finally
         {
-            dpiSemaphore.Release();
+            moduleSemaphore.Release();
             // Runs after Release so the status refresh does not happen while the lock is held.
             RefreshStatusTexts();
         }

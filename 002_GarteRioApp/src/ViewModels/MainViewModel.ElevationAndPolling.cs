@@ -67,7 +67,7 @@ public partial class MainViewModel : ObservableObject {
         lastUpdateUtc = DateTime.UtcNow;
         // A zero timeout makes this a non-blocking try-lock: a refresh already running causes this
         // call to return instead of queueing behind it.
-        if (!await operationSemaphore.WaitAsync(0))
+        if (!await vpnRefreshSemaphore.WaitAsync(0))
         {
             return;
         }
@@ -78,7 +78,7 @@ public partial class MainViewModel : ObservableObject {
         }
         finally
         {
-            operationSemaphore.Release();
+            vpnRefreshSemaphore.Release();
         }
     }
 
@@ -166,7 +166,7 @@ public partial class MainViewModel : ObservableObject {
             IProgress<string> progress = new Progress<string>(ReportTestStatus);
             // The returned text is kept for later display rather than shown now, since the finally
             // block overwrites the status line.
-            pendingStatusText = await dpiEngine.EnsureReadyAsync(progress, CancellationToken.None);
+            dpiRuntimeRoot = await dpiEngine.EnsureReadyAsync(progress, CancellationToken.None);
             EngineVersion = ReadInstalledEngineVersion() ?? StringTable.jxq();
             settings.InstalledEngineTag = EngineVersion;
             await appSettingsStore.SaveAsync(settings, default);

@@ -21,7 +21,7 @@ public partial class MainViewModel : ObservableObject
     /// </summary>
     private string? ReadInstalledEngineVersion()
     {
-        var path = Path.Combine(pendingStatusText, StringTable.hak());
+        var path = Path.Combine(dpiRuntimeRoot, StringTable.hak());
         if (!File.Exists(path))
             return settings.InstalledEngineTag;
 
@@ -432,7 +432,7 @@ public partial class MainViewModel : ObservableObject
     /// <summary>
     /// True only when the proxy is enabled, not running, and a non-blank error detail is stored.
     /// </summary>
-    public bool HasProxyError => ProxyEnabled && !vpnProxy.IsRunning && !string.IsNullOrWhiteSpace(cachedEmailPassword);
+    public bool HasProxyError => ProxyEnabled && !vpnProxy.IsRunning && !string.IsNullOrWhiteSpace(vpnErrorDetail);
 
     private string GetDpiStatusText()
     {
@@ -440,11 +440,11 @@ public partial class MainViewModel : ObservableObject
             return "Выключен";
         if (dpiEngine.IsRunning())
             return "Работает: " + BestProfileSummary;
-        return FormatStatusWithDetail("Критическая ошибка DPI обхода", cachedEmail);
+        return FormatStatusWithDetail("Критическая ошибка DPI обхода", dpiErrorDetail);
     }
 
     /// <summary>
-    /// Precedence: off, where a leftover owned process is still reported, then cachedNickname, then
+    /// Precedence: off, where a leftover owned process is still reported, then proxyStartStatus, then
     /// running, then a stored error, then no proxy selected, and finally a connecting message.
     /// </summary>
     private string GetProxyStatusText()
@@ -456,14 +456,14 @@ public partial class MainViewModel : ObservableObject
             return "Выключен";
         }
 
-        if (cachedNickname != null)
-            return cachedNickname;
+        if (proxyStartStatus != null)
+            return proxyStartStatus;
 
         if (vpnProxy.IsRunning && SelectedProxy != null)
             return "Работает: " + SelectedProxy.Name + " · SOCKS5 127.0.0.1:10808";
 
-        if (!string.IsNullOrWhiteSpace(cachedEmailPassword))
-            return FormatStatusWithDetail("Критическая ошибка VPN-прокси", cachedEmailPassword);
+        if (!string.IsNullOrWhiteSpace(vpnErrorDetail))
+            return FormatStatusWithDetail("Критическая ошибка VPN-прокси", vpnErrorDetail);
 
         if (SelectedProxy == null)
             return "Выберите прокси во вкладке «Профили»";
@@ -479,7 +479,7 @@ public partial class MainViewModel : ObservableObject
         if (telegramBridge.IsRunning)
             return FormatTelegramLabel(BuildTelegramConnection());
 
-        return FormatStatusWithDetail("Критическая ошибка Telegram-прокси", cachedCabinetHint);
+        return FormatStatusWithDetail("Критическая ошибка Telegram-прокси", telegramErrorDetail);
     }
 
     private static string FormatStatusWithDetail(string text, string? detail)
@@ -492,13 +492,13 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// A non-null cachedNickname overrides every other status. Module errors are checked before the
+    /// A non-null proxyStartStatus overrides every other status. Module errors are checked before the
     /// Connected summary, so they replace it even when the connection is up.
     /// </summary>
     private string BuildStatusText()
     {
-        if (cachedNickname != null)
-            return cachedNickname;
+        if (proxyStartStatus != null)
+            return proxyStartStatus;
 
         if (ConnectionState == ConnectionState.Connecting)
             return "○ Подключение...";
@@ -536,14 +536,14 @@ public partial class MainViewModel : ObservableObject
     {
         var issues = new List<string>();
 
-        if (DpiBypassEnabled && !dpiEngine.IsRunning() && !string.IsNullOrWhiteSpace(cachedEmail))
-            issues.Add("DPI: " + SanitizeDetail(cachedEmail!));
+        if (DpiBypassEnabled && !dpiEngine.IsRunning() && !string.IsNullOrWhiteSpace(dpiErrorDetail))
+            issues.Add("DPI: " + SanitizeDetail(dpiErrorDetail!));
 
-        if (ProxyEnabled && !vpnProxy.IsRunning && !string.IsNullOrWhiteSpace(cachedEmailPassword))
-            issues.Add("VPN: " + SanitizeDetail(cachedEmailPassword!));
+        if (ProxyEnabled && !vpnProxy.IsRunning && !string.IsNullOrWhiteSpace(vpnErrorDetail))
+            issues.Add("VPN: " + SanitizeDetail(vpnErrorDetail!));
 
-        if (TgWsProxyEnabled && !telegramBridge.IsRunning && !string.IsNullOrWhiteSpace(cachedCabinetHint))
-            issues.Add("TG: " + SanitizeDetail(cachedCabinetHint!));
+        if (TgWsProxyEnabled && !telegramBridge.IsRunning && !string.IsNullOrWhiteSpace(telegramErrorDetail))
+            issues.Add("TG: " + SanitizeDetail(telegramErrorDetail!));
 
         return issues;
     }
@@ -565,9 +565,9 @@ public partial class MainViewModel : ObservableObject
 
     private void ClearErrorDetails()
     {
-        cachedEmail = null;
-        cachedEmailPassword = null;
-        cachedCabinetHint = null;
+        dpiErrorDetail = null;
+        vpnErrorDetail = null;
+        telegramErrorDetail = null;
     }
 
     private string GetStatusText() => BuildStatusText();
@@ -587,15 +587,15 @@ public partial class MainViewModel : ObservableObject
 
             // A profile with no rank entry falls back to its display name resolved from the
             // runtime root.
-            return DpiVariantListHelper.ResolveDisplayName(pendingStatusText, profile);
+            return DpiVariantListHelper.ResolveDisplayName(dpiRuntimeRoot, profile);
         }
     }
 
     private void InitializeRuntimeRoot()
     {
         // The runtime root is filled only when empty, so a value already set is kept.
-        if (string.IsNullOrEmpty(pendingStatusText))
-            pendingStatusText = dpiEngine.RuntimeRoot;
+        if (string.IsNullOrEmpty(dpiRuntimeRoot))
+            dpiRuntimeRoot = dpiEngine.RuntimeRoot;
 
         RefreshProfileRanks(true);
     }

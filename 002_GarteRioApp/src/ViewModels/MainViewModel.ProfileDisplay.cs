@@ -523,7 +523,7 @@ namespace GarteRio.App.ViewModels
         /// </summary>
         public async Task InstallAppUpdateFromPromptAsync(Window? dialog)
         {
-            if (!AppUpdateAvailable || string.IsNullOrWhiteSpace(apiBaseUrl))
+            if (!AppUpdateAvailable || string.IsNullOrWhiteSpace(appUpdateDownloadUrl))
             {
                 AppUpdateHint = "Попробуйте нажать повторно";
                 return;
@@ -532,7 +532,7 @@ namespace GarteRio.App.ViewModels
             IsAppUpdateBusy = true;
             try
             {
-                string package = await appUpdater.DownloadUpdatePackageAsync(apiBaseUrl, LatestAppVersion, new Progress<double>(SetAppUpdateProgress)).ConfigureAwait(true);
+                string package = await appUpdater.DownloadUpdatePackageAsync(appUpdateDownloadUrl, LatestAppVersion, new Progress<double>(SetAppUpdateProgress)).ConfigureAwait(true);
                 // Only a FluentWindow is closed. Other window types stay open.
                 if (dialog is Wpf.Ui.Controls.FluentWindow window)
                 {

@@ -27,20 +27,20 @@ public partial class MainViewModel : ObservableObject
             {
                 // The benchmark runs under the semaphore; its failure is logged and kept as the
                 // hint, not thrown, so the status refresh still runs.
-                await dpiSemaphore.WaitAsync();
+                await moduleSemaphore.WaitAsync();
                 try
                 {
                     await StartTelegramBridgeAsync(new Progress<string>(_ => { }), CancellationToken.None);
-                    cachedCabinetHint = null;
+                    telegramErrorDetail = null;
                 }
                 catch (Exception ex)
                 {
-                    cachedCabinetHint = ExplainError(ex);
-                    AppSessionLog.Instance.Error(StringTable.hbx(), cachedCabinetHint);
+                    telegramErrorDetail = ExplainError(ex);
+                    AppSessionLog.Instance.Error(StringTable.hbx(), telegramErrorDetail);
                 }
                 finally
                 {
-                    dpiSemaphore.Release();
+                    moduleSemaphore.Release();
                 }
             }
 
@@ -57,7 +57,7 @@ public partial class MainViewModel : ObservableObject
 
         // The same semaphore guards the bridge restart and the benchmark, so proxy start or stop
         // never overlaps a bridge change.
-        await dpiSemaphore.WaitAsync();
+        await moduleSemaphore.WaitAsync();
         try
         {
             if (VpnMode == VpnMode.SystemProxy)
@@ -82,13 +82,13 @@ public partial class MainViewModel : ObservableObject
 
                 AppSessionLog.Instance.Info(StringTable.jit(), StringTable.jvk());
                 var ss = $"{StringTable.jvl()}{SelectedProxy.Name}{StringTable.gtu()}";
-                cachedNickname = ss;
+                proxyStartStatus = ss;
                 ProxyStatusText = ss;
                 StatusText = ss;
 
                 var (_, mode) = await StartVpnWithProgressAsync(SelectedProxy.Uri, CreateProgressReporter(null), CancellationToken.None);
-                cachedNickname = null;
-                cachedEmailPassword = null;
+                proxyStartStatus = null;
+                vpnErrorDetail = null;
 
                 // The local mixed proxy is only registered when the start reports system-proxy
                 // mode; routed mode needs no system proxy.
@@ -104,32 +104,32 @@ public partial class MainViewModel : ObservableObject
                     try
                     {
                         await StartTelegramBridgeAsync(new Progress<string>(_ => { }), CancellationToken.None);
-                        cachedCabinetHint = null;
+                        telegramErrorDetail = null;
                     }
                     catch (Exception ex)
                     {
-                        cachedCabinetHint = ExplainError(ex);
-                        AppSessionLog.Instance.Error(StringTable.hbx(), cachedCabinetHint);
+                        telegramErrorDetail = ExplainError(ex);
+                        AppSessionLog.Instance.Error(StringTable.hbx(), telegramErrorDetail);
                     }
                 }
             }
             catch (Exception ex)
             {
-                // On failure the error text is kept in cachedEmailPassword and shown as the hint,
+                // On failure the error text is kept in vpnErrorDetail and shown as the hint,
                 // so the status refresh can show why the connect failed.
-                cachedNickname = null;
-                cachedEmailPassword = ExplainError(ex);
-                ProxyHint = cachedEmailPassword;
-                AppSessionLog.Instance.Error(StringTable.jit(), cachedEmailPassword);
-                Toast.Show(StringTable.ily() + cachedEmailPassword, AppToastKind.Error);
+                proxyStartStatus = null;
+                vpnErrorDetail = ExplainError(ex);
+                ProxyHint = vpnErrorDetail;
+                AppSessionLog.Instance.Error(StringTable.jit(), vpnErrorDetail);
+                Toast.Show(StringTable.ily() + vpnErrorDetail, AppToastKind.Error);
             }
         }
         finally
         {
             // The release and status refresh run on every path, including the early throw for a
             // missing profile, so the semaphore is never left held.
-            cachedNickname = null;
-            dpiSemaphore.Release();
+            proxyStartStatus = null;
+            moduleSemaphore.Release();
             RefreshStatusTexts();
         }
     }
@@ -161,7 +161,7 @@ public partial class MainViewModel : ObservableObject
         if (ConnectionState != ConnectionState.Connected)
             return;
 
-        await dpiSemaphore.WaitAsync();
+        await moduleSemaphore.WaitAsync();
         try
         {
             if (startProxy)
@@ -175,24 +175,24 @@ public partial class MainViewModel : ObservableObject
                 {
                     AppSessionLog.Instance.Info(StringTable.hbx(), StringTable.jvm());
                     await StartTelegramBridgeAsync(new Progress<string>(_ => { }), CancellationToken.None);
-                    cachedCabinetHint = null;
+                    telegramErrorDetail = null;
                 }
                 catch (Exception ex)
                 {
-                    cachedCabinetHint = ExplainError(ex);
-                    AppSessionLog.Instance.Error(StringTable.hbx(), cachedCabinetHint);
+                    telegramErrorDetail = ExplainError(ex);
+                    AppSessionLog.Instance.Error(StringTable.hbx(), telegramErrorDetail);
                 }
             }
             else
             {
                 AppSessionLog.Instance.Info(StringTable.hbx(), StringTable.jvn());
                 await telegramBridge.StopAsync();
-                cachedCabinetHint = null;
+                telegramErrorDetail = null;
             }
         }
         finally
         {
-            dpiSemaphore.Release();
+            moduleSemaphore.Release();
             RefreshStatusTexts();
         }
     }

@@ -58,11 +58,11 @@ public partial class MainViewModel : ObservableObject
         // The first active profile wins; with no active profile the first row is taken, and with
         // an empty list the selection becomes null.
         var pick = ProxyProfiles.FirstOrDefault(p => p.IsActive) ?? ProxyProfiles.FirstOrDefault();
-        // isSyncing stays set while SelectedProxy is assigned, so handlers that check the flag can
+        // syncingProxySelection stays set while SelectedProxy is assigned, so handlers that check the flag can
         // tell this is a programmatic sync and not a user pick.
-        isSyncing = true;
+        syncingProxySelection = true;
         SelectedProxy = pick;
-        isSyncing = false;
+        syncingProxySelection = false;
         OnPropertyChanged(L.Prop_ControlActionLabel());
         OnPropertyChanged(L.Prop_ControlKeyActionLabel());
         OnPropertyChanged(L.Prop_SelectedProxyDetails());

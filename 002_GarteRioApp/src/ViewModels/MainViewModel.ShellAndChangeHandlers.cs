@@ -509,10 +509,10 @@ public partial class MainViewModel : ObservableObject
     {
         settings.DpiGameFilterEnabled = value;
         _ = appSettingsStore.SaveAsync(settings);
-        // pendingStatusText is treated as a directory path here. The filter is applied only when
+        // dpiRuntimeRoot is treated as a directory path here. The filter is applied only when
         // that directory exists, so an empty or missing path just saves the setting.
-        if (!string.IsNullOrEmpty(pendingStatusText) && Directory.Exists(pendingStatusText))
-            DpiGameFilterService.Apply(pendingStatusText, value);
+        if (!string.IsNullOrEmpty(dpiRuntimeRoot) && Directory.Exists(dpiRuntimeRoot))
+            DpiGameFilterService.Apply(dpiRuntimeRoot, value);
         if (ConnectionState == ConnectionState.Connected && DpiBypassEnabled)
             _ = ReapplyVpnModeAsync();
     }
@@ -550,23 +550,23 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Skipped while isSyncing, so programmatic selection during a sync triggers no benchmark. A
+    /// Skipped while syncingProxySelection, so programmatic selection during a sync triggers no benchmark. A
     /// null selection does nothing.
     /// </summary>
     private void OnSelectedProxyProfileChanged(ProxyProfileItem? value)
     {
-        if (isSyncing || value is null)
+        if (syncingProxySelection || value is null)
             return;
         RefreshStatusTexts();
         _ = CheckProxyAndRestartAsync(value);
     }
 
     /// <summary>
-    /// Skipped while isAccountLoaded is set or when the selection is null.
+    /// Skipped while syncingDpiSelection is set or when the selection is null.
     /// </summary>
     private void OnSelectedZapretConfigChanged(ZapretConfigRankItem? value)
     {
-        if (isAccountLoaded || value is null)
+        if (syncingDpiSelection || value is null)
             return;
         SelectDpiProfile(value);
     }
@@ -738,17 +738,17 @@ public partial class MainViewModel : ObservableObject
     /// The command is created lazily and cached, so bindings always receive the same instance.
     /// </summary>
     public IAsyncRelayCommand OpenAccountCabinetCommand =>
-        refreshAccountCommand ??= new AsyncRelayCommand(OpenAccountCabinetAsync);
+        openAccountCabinetCommand ??= new AsyncRelayCommand(OpenAccountCabinetAsync);
 
     public IAsyncRelayCommand SaveNicknameCommand =>
-        saveAccountCommand ??= new AsyncRelayCommand(SaveNicknameAsync);
+        saveNicknameCommand ??= new AsyncRelayCommand(SaveNicknameAsync);
 
     public IAsyncRelayCommand RequestPasswordResetCommand =>
-        loginCommand ??= new AsyncRelayCommand(SendPasswordResetAsync);
+        requestPasswordResetCommand ??= new AsyncRelayCommand(SendPasswordResetAsync);
 
     public IAsyncRelayCommand ChangeEmailCommand =>
-        logoutCommand ??= new AsyncRelayCommand(ChangeAccountEmailAsync);
+        changeEmailCommand ??= new AsyncRelayCommand(ChangeAccountEmailAsync);
 
     public IAsyncRelayCommand ResendEmailVerificationCommand =>
-        linkDeviceCommand ??= new AsyncRelayCommand(ResendVerificationAsync);
+        resendEmailVerificationCommand ??= new AsyncRelayCommand(ResendVerificationAsync);
 }

@@ -54,7 +54,7 @@ public partial class MainViewModel : ObservableObject
     {
         if (IsSimpleAccelOn)
         {
-            isClosing = false;
+            accelWantedBesideVpn = false;
             if (!IsDpiRunning)
                 return;
 
@@ -74,7 +74,7 @@ public partial class MainViewModel : ObservableObject
             return;
         }
 
-        isClosing = true;
+        accelWantedBesideVpn = true;
         if (IsConnected)
         {
             // While connected, a running proxy with the default VPN mode leaves the state
@@ -116,7 +116,7 @@ public partial class MainViewModel : ObservableObject
         {
             // With the close flag set and the bypass engine stopped, switching off starts bypass
             // in place of the proxy rather than disconnecting.
-            if (isClosing && !IsDpiRunning)
+            if (accelWantedBesideVpn && !IsDpiRunning)
             {
                 DpiBypassEnabled = true;
                 if (ProxyEnabled)
@@ -144,12 +144,12 @@ public partial class MainViewModel : ObservableObject
         if (IsConnected)
         {
             // Keeps the close flag set when bypass is already running alongside the new proxy.
-            isClosing |= IsDpiRunning;
+            accelWantedBesideVpn |= IsDpiRunning;
             ProxyEnabled = true;
             return;
         }
 
-        isClosing = false;
+        accelWantedBesideVpn = false;
         DpiBypassEnabled = false;
         ProxyEnabled = true;
         if (ConnectCommand.CanExecute(null))

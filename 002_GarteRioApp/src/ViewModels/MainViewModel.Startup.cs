@@ -153,7 +153,7 @@ public partial class MainViewModel : ObservableObject
 
         // A check runs only when no update is known yet or the base URL is empty. If it still
         // finds none, nothing is saved.
-        if (!AppUpdateAvailable || string.IsNullOrWhiteSpace(apiBaseUrl))
+        if (!AppUpdateAvailable || string.IsNullOrWhiteSpace(appUpdateDownloadUrl))
         {
             await PerformAppUpdateCheckAsync(false);
             if (!AppUpdateAvailable)

@@ -30,8 +30,8 @@ public partial class MainViewModel : ObservableObject
                 AppUpdateHint = result.Summary;
                 AppUpdateAvailable = result.UpdateAvailable;
                 LatestAppVersion = result.LatestVersion ?? StringTable.guh();
-                apiBaseUrl = result.DownloadUrl;
-                cachedMobileVpnUrl = result.LatestVersion;
+                appUpdateDownloadUrl = result.DownloadUrl;
+                lastFoundAppVersion = result.LatestVersion;
                 settings.LastAppUpdateCheckUtc = DateTime.UtcNow;
                 // A blank ETag or version keeps the previous stored value, so the next check can
                 // still send the last good one.

@@ -56,11 +56,11 @@ public partial class MainViewModel : ObservableObject
         // and the rebuild below would never run. File names are compared case-insensitively.
         var changed = !string.Equals(EffectiveDpiProfile, item.FileName, StringComparison.OrdinalIgnoreCase);
         settings.SelectedDpiProfileFileName = item.FileName;
-        // isAccountLoaded is raised only for the duration of this assignment and lowered right
+        // syncingDpiSelection is raised only for the duration of this assignment and lowered right
         // after, so handlers run by the SelectedDpiProfile setter see it set.
-        isAccountLoaded = true;
+        syncingDpiSelection = true;
         SelectedDpiProfile = item;
-        isAccountLoaded = false;
+        syncingDpiSelection = false;
         OnPropertyChanged(nameof(DpiProfileLabel));
         RefreshStatusTexts();
         // Saving is fire-and-forget. The UI does not wait for the file write, and a failed save is
@@ -89,12 +89,12 @@ public partial class MainViewModel : ObservableObject
             row.IsSelected = row.FileName == selected;
         }
 
-        isAccountLoaded = true;
+        syncingDpiSelection = true;
         // Falls back to the first row when the remembered file is no longer in the list. The
         // result is null only when ProfileRanks is empty.
         SelectedDpiProfile = ProfileRanks.FirstOrDefault(p => p.IsSelected)
             ?? ProfileRanks.FirstOrDefault();
-        isAccountLoaded = false;
+        syncingDpiSelection = false;
         OnPropertyChanged(nameof(DpiProfileLabel));
         RefreshStatusTexts();
     }
@@ -185,7 +185,7 @@ public partial class MainViewModel : ObservableObject
 
     /// <summary>
     /// Resolution order: the effective profile, then the best-ranked row, then the first row. Only
-    /// when there are no ranks and pendingStatusText is non-empty does it scan profiles on disk and
+    /// when there are no ranks and dpiRuntimeRoot is non-empty does it scan profiles on disk and
     /// take the first one. Otherwise it returns null.
     /// </summary>
     private string? GetEffectiveDpiProfile()
@@ -200,7 +200,7 @@ public partial class MainViewModel : ObservableObject
             return rank?.FileName;
         }
 
-        if (!string.IsNullOrEmpty(pendingStatusText))
+        if (!string.IsNullOrEmpty(dpiRuntimeRoot))
         {
             var profiles = dpiEngine.DiscoverProfiles();
             return profiles.Count > 0 ? profiles[0] : null;
@@ -417,9 +417,9 @@ public partial class MainViewModel : ObservableObject
     public bool IsSimpleVpn => SimpleMode == SimpleMode.Vpn;
     public bool IsSimpleVpnOn => IsProxyRunning;
     /// <summary>
-    /// On while the bypass runs, or while it is wanted beside a running VPN (isClosing).
+    /// On while the bypass runs, or while it is wanted beside a running VPN (accelWantedBesideVpn).
     /// </summary>
-    public bool IsSimpleAccelOn => IsDpiRunning || (isClosing && IsProxyRunning);
+    public bool IsSimpleAccelOn => IsDpiRunning || (accelWantedBesideVpn && IsProxyRunning);
     public bool IsSimpleVpnLocked => IsAccountLinked && !EntitlementVpn;
 
     /// <summary>

@@ -320,13 +320,13 @@ public partial class MainViewModel : ObservableObject
     private readonly ZapretConfigBenchmark zapretBenchmark = new();
     private readonly AppUpdateService appUpdater = new();
     private AppSettings settings = new();
-    private string pendingStatusText = StringTable.guh();
+    private string dpiRuntimeRoot = StringTable.guh();
     /// <summary>
-    /// Each semaphore has a count of one, which serializes start and stop of its own module so
-    /// overlapping toggles cannot interleave.
+    /// moduleSemaphore serializes start and stop of the DPI, VPN and Telegram cores so overlapping
+    /// toggles cannot interleave; benchmarkSemaphore lets one DPI benchmark run at a time.
     /// </summary>
-    private readonly SemaphoreSlim dpiSemaphore = new(1, 1);
-    private readonly SemaphoreSlim vpnSemaphore = new(1, 1);
+    private readonly SemaphoreSlim moduleSemaphore = new(1, 1);
+    private readonly SemaphoreSlim benchmarkSemaphore = new(1, 1);
 
     [ObservableProperty]
     private string dpiUpdateHintText = StringTable.gxi();
@@ -410,8 +410,8 @@ public partial class MainViewModel : ObservableObject
 
     private string vpnLastUpdateText = StringTable.gws();
 
-    private readonly SemaphoreSlim telegramSemaphore = new(1, 1);
-    private readonly SemaphoreSlim operationSemaphore = new(1, 1);
+    private readonly SemaphoreSlim accountReloadSemaphore = new(1, 1);
+    private readonly SemaphoreSlim vpnRefreshSemaphore = new(1, 1);
     private readonly CollectionViewSource proxyProfilesView = new();
     private readonly AppToastController toastController = new();
     /// <summary>
@@ -457,35 +457,36 @@ public partial class MainViewModel : ObservableObject
     private Action? exitForElevationRequested;
 
     // Loops: auth polling, proxy subscription refresh, VPN pings, pending payment poll.
-    private CancellationTokenSource? proxyCancellation;
+    private CancellationTokenSource? authPollingCts;
     private CancellationTokenSource? proxySubscriptionCts;
     private CancellationTokenSource? refreshVpnPingsCts;
     private CancellationTokenSource? dnsCancellation;
     private CancellationTokenSource? appUpdateLoopCts;
 
-    // Re-entrancy guards and small state (see the field notes in shared/gaps/mainvm.md).
+    // Re-entrancy guards and small state.
     private bool elevationPending;
     private bool enforceEntitlements;
     private bool isServiceAvailable;
     private bool suppressToggleHandlers;
-    private bool isAccountLoaded;
-    private bool isSyncing;
-    private bool isClosing;
+    private bool syncingDpiSelection;
+    private bool syncingProxySelection;
+    private bool accelWantedBesideVpn;
     private bool appUpdateBannerDismissed;
     private bool appUpdateToastShown;
-    private string? cachedEmail;
-    private string? cachedEmailPassword;
-    private string? cachedCabinetHint;
-    private string? cachedNickname;
-    private string? apiBaseUrl;
-    private string? cachedMobileVpnUrl;
-    private IAsyncRelayCommand? refreshAccountCommand;
-    private IAsyncRelayCommand? saveAccountCommand;
-    private IAsyncRelayCommand? loginCommand;
-    private IAsyncRelayCommand? logoutCommand;
-    private IAsyncRelayCommand? linkDeviceCommand;
+    private string? dpiErrorDetail;
+    private string? vpnErrorDetail;
+    private string? telegramErrorDetail;
+    private string? proxyStartStatus;
+    private string? appUpdateDownloadUrl;
+    private string? lastFoundAppVersion;
+    private IAsyncRelayCommand? openAccountCabinetCommand;
+    private IAsyncRelayCommand? saveNicknameCommand;
+    private IAsyncRelayCommand? requestPasswordResetCommand;
+    private IAsyncRelayCommand? changeEmailCommand;
+    private IAsyncRelayCommand? resendEmailVerificationCommand;
 
-    // Backing fields of the hand-written properties in MainViewModel.5.cs and .6.cs.
+    // Backing fields of the hand-written properties in MainViewModel.ObservableProperties.cs and
+    // MainViewModel.ShellAndChangeHandlers.cs.
     private bool proxyEnabled;
     private bool isDpiRunning;
     private bool isProxyRunning;
@@ -526,7 +527,7 @@ public partial class MainViewModel : ObservableObject
     private SimpleMode simpleMode;
     private bool isSimpleServerPickerOpen;
 
-    // Observable state. The change handlers named here live in MainViewModel.6.cs.
+    // Observable state. The change handlers named here live in MainViewModel.ShellAndChangeHandlers.cs.
     [ObservableProperty] private ConnectionState connectionState;
     [ObservableProperty] private bool dpiBypassEnabled;
     [ObservableProperty] private bool tgWsProxyEnabled;
@@ -821,17 +822,17 @@ public partial class MainViewModel : ObservableObject
             return;
         }
 
-        proxyCancellation = new CancellationTokenSource();
-        // Fire-and-forget; the token in proxyCancellation is the only way to stop the loop.
-        _ = RunAccountRefreshLoopAsync(proxyCancellation.Token);
+        authPollingCts = new CancellationTokenSource();
+        // Fire-and-forget; the token in authPollingCts is the only way to stop the loop.
+        _ = RunAccountRefreshLoopAsync(authPollingCts.Token);
     }
 
     private void StopAuthPolling()
     {
         // Cancel runs before Dispose so a running loop observes cancellation; the field is then
         // cleared so a repeat call does nothing.
-        proxyCancellation?.Cancel();
-        proxyCancellation?.Dispose();
-        proxyCancellation = null;
+        authPollingCts?.Cancel();
+        authPollingCts?.Dispose();
+        authPollingCts = null;
     }
 }
