@@ -246,7 +246,7 @@ public partial class MainViewModel : ObservableObject
         switchGate.Gate = new SemaphoreSlim(3);
         try
         {
-            await Task.WhenAll(profiles.Skip(6).Select(switchGate.ApplyProfileAsync));
+            await Task.WhenAll(profiles.Skip(6).Select(switchGate.MeasurePingAsync));
         }
         finally
         {

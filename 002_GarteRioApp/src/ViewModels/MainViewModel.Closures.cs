@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using GarteRio.App.Models;
@@ -95,7 +94,7 @@ public partial class MainViewModel : ObservableObject
 	{
 		public SemaphoreSlim Gate = null!;
 
-		internal async Task ApplyProfileAsync(ProxyProfileItem profile)
+		internal async Task MeasurePingAsync(ProxyProfileItem profile)
 		{
 			// Only one ping measurement runs at a time. Because the continuation does not return
 			// to the captured context, the ping code runs off the UI thread.
@@ -136,7 +135,7 @@ public partial class MainViewModel : ObservableObject
 
 		public IProgress<string>? Progress;
 
-		internal void Report2(string text)
+		internal void ForwardReport(string text)
 		{
 			// Reports are forwarded only while proxyStartStatus is non-null, that is, only during
 			// the proxy start window in ConnectProxyAsync. Reports that arrive after it is cleared
@@ -181,7 +180,7 @@ public partial class MainViewModel : ObservableObject
 			{
 				Progress.Report(StringTable.hbf());
 				ViewModel.TelegramStatusText = StringTable.hbf();
-				await ViewModel.StartTelegramBridgeAsync(Progress, CancellationToken.None).ConfigureAwait(continueOnCapturedContext: true);
+				await ViewModel.StartTelegramBridgeAsync(Progress, CancellationToken.None);
 				return null;
 			}
 			catch (Exception ex)
@@ -203,8 +202,7 @@ public partial class MainViewModel : ObservableObject
 			{
 				try
 				{
-					string text = await ViewModel.dpiEngine.EnsureReadyAsync(Progress, CancellationToken.None).ConfigureAwait(continueOnCapturedContext: true);
-					ViewModel.dpiRuntimeRoot = text;
+					ViewModel.dpiRuntimeRoot = await ViewModel.dpiEngine.EnsureReadyAsync(Progress, CancellationToken.None);
 				}
 				catch (Exception ex) when (ViewModel.dpiEngine.DiscoverProfiles().Count > 0)
 				{
@@ -216,8 +214,8 @@ public partial class MainViewModel : ObservableObject
 				}
 				ViewModel.EngineVersion = ViewModel.ReadInstalledEngineVersion() ?? ViewModel.EngineVersion;
 				ViewModel.InitializeRuntimeRoot();
-				string text2 = ViewModel.GetEffectiveDpiProfile();
-				if (string.IsNullOrEmpty(text2))
+				string profileFile = ViewModel.GetEffectiveDpiProfile();
+				if (string.IsNullOrEmpty(profileFile))
 				{
 					// This exception is raised inside the outer try, so it ends up in the catch
 					// below and is returned as text rather than propagated.
@@ -225,29 +223,29 @@ public partial class MainViewModel : ObservableObject
 				}
 				// The effective profile is written to settings only when the user has no saved
 				// choice, so an explicit selection is never overwritten.
-				if (!string.IsNullOrEmpty(text2) && string.IsNullOrEmpty(ViewModel.settings.SelectedDpiProfileFileName))
+				if (!string.IsNullOrEmpty(profileFile) && string.IsNullOrEmpty(ViewModel.settings.SelectedDpiProfileFileName))
 				{
-					ViewModel.settings.SelectedDpiProfileFileName = text2;
-					await ViewModel.appSettingsStore.SaveAsync(ViewModel.settings).ConfigureAwait(continueOnCapturedContext: true);
+					ViewModel.settings.SelectedDpiProfileFileName = profileFile;
+					await ViewModel.appSettingsStore.SaveAsync(ViewModel.settings);
 					ViewModel.SyncDpiSelection();
 				}
 				DpiEnvironmentPreparer.EnsureReady(ViewModel.dpiRuntimeRoot);
 				DpiGameFilterService.Apply(ViewModel.dpiRuntimeRoot, ViewModel.DpiGameFilterEnabled);
 				Progress.Report(StringTable.GetCachedString2730() + ViewModel.BestProfileSummary + StringTable.kmq());
 				ViewModel.DpiStatusText = StringTable.hbc();
-				using CancellationTokenSource shutdown = new CancellationTokenSource(TimeSpan.FromSeconds(90.0));
+				using CancellationTokenSource startTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(90.0));
 				// Preparation, start and the running check share one 90-second budget, not 90
 				// seconds each.
-				await ViewModel.dpiEngine.PrepareLaunchAsync(shutdown.Token).ConfigureAwait(continueOnCapturedContext: true);
-				await ViewModel.dpiEngine.StartProfileAsync(ViewModel.dpiRuntimeRoot, text2, shutdown.Token).ConfigureAwait(continueOnCapturedContext: true);
-				await ViewModel.dpiEngine.WaitUntilRunningAsync(shutdown.Token).ConfigureAwait(continueOnCapturedContext: true);
+				await ViewModel.dpiEngine.PrepareLaunchAsync(startTimeout.Token);
+				await ViewModel.dpiEngine.StartProfileAsync(ViewModel.dpiRuntimeRoot, profileFile, startTimeout.Token);
+				await ViewModel.dpiEngine.WaitUntilRunningAsync(startTimeout.Token);
 				ViewModel.dpiErrorDetail = null;
-				AppSessionLog.Instance.Info(StringTable.hbv(), StringTable.GetCachedString2731() + text2);
+				AppSessionLog.Instance.Info(StringTable.hbv(), StringTable.GetCachedString2731() + profileFile);
 				return null;
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				ViewModel.dpiErrorDetail = ExplainError(ex2);
+				ViewModel.dpiErrorDetail = ExplainError(ex);
 				AppSessionLog.Instance.Error(StringTable.hbv(), ViewModel.dpiErrorDetail);
 				return StringTable.hcn() + ViewModel.dpiErrorDetail;
 			}
@@ -261,7 +259,7 @@ public partial class MainViewModel : ObservableObject
 				ViewModel.CancelProxySubscriptionRefresh();
 				// Turning the proxy off also stops subscription refresh and disables the tunnel,
 				// so nothing from an earlier session keeps running.
-				await ViewModel.RunBackgroundTaskAsync(false).ConfigureAwait(continueOnCapturedContext: true);
+				await ViewModel.RunBackgroundTaskAsync(false);
 				return null;
 			}
 			try
@@ -276,12 +274,11 @@ public partial class MainViewModel : ObservableObject
 				// Setting this field before the start turns on forwarding in ProgressForwarder.
 				// Clearing it right after the start turns forwarding off.
 				ViewModel.proxyStartStatus = StringTable.jvl() + ViewModel.SelectedProxy.Name + StringTable.gtu();
-				(bool, VpnMode) tuple = await ViewModel.StartVpnWithProgressAsync(ViewModel.SelectedProxy.Uri, ViewModel.CreateProgressReporter(Progress), startupCts.Token).ConfigureAwait(continueOnCapturedContext: true);
-				var (item, vpnMode) = tuple;
+				var (started, vpnMode) = await ViewModel.StartVpnWithProgressAsync(ViewModel.SelectedProxy.Uri, ViewModel.CreateProgressReporter(Progress), startupCts.Token);
 				ViewModel.proxyStartStatus = null;
 				// Success requires both the returned flag and a running proxy. Either one false
 				// counts as a failed start and goes through the cleanup below.
-				if (!item || !ViewModel.vpnProxy.IsRunning)
+				if (!started || !ViewModel.vpnProxy.IsRunning)
 				{
 					throw new InvalidOperationException(StringTable.GetCachedString2733());
 				}
@@ -289,15 +286,13 @@ public partial class MainViewModel : ObservableObject
 				if (vpnMode == VpnMode.SystemProxy)
 				{
 					// The port here must match the one written to the log message below.
-					WindowsSystemProxyService.EnableMixedProxy(StringTable.hay(), 10808);
+					WindowsSystemProxyService.EnableMixedProxy(StringTable.hay(), LocalProxyPort);
 					ViewModel.ProxyHint = ((ViewModel.VpnMode == VpnMode.SystemProxy && vpnMode == VpnMode.SystemProxy) ? StringTable.GetCachedString2735() : StringTable.GetCachedString2734());
 				}
 				else
 				{
 					ViewModel.ProxyHint = StringTable.GetCachedString2736();
 				}
-				AppSessionLog instance = AppSessionLog.Instance;
-				string component = StringTable.jit();
 				string message;
 				if (vpnMode != VpnMode.SystemProxy)
 				{
@@ -305,28 +300,22 @@ public partial class MainViewModel : ObservableObject
 				}
 				else
 				{
-					DefaultInterpolatedStringHandler defaultInterpolatedStringHandler = new DefaultInterpolatedStringHandler(35, 2);
-					defaultInterpolatedStringHandler.AppendLiteral(StringTable.GetCachedString2738());
-					defaultInterpolatedStringHandler.AppendFormatted(10808);
-					defaultInterpolatedStringHandler.AppendLiteral(StringTable.GetCachedString2739());
-					defaultInterpolatedStringHandler.AppendFormatted(ViewModel.vpnProxy.EngineTag);
-					message = defaultInterpolatedStringHandler.ToStringAndClear();
+					message = $"{StringTable.GetCachedString2738()}{LocalProxyPort}{StringTable.GetCachedString2739()}{ViewModel.vpnProxy.EngineTag}";
 				}
-				instance.Info(component, message);
+				AppSessionLog.Instance.Info(StringTable.jit(), message);
 				ViewModel.StartProxySubscriptionRefresh();
 				return null;
 			}
 			catch (Exception ex)
 			{
-				Exception ex2 = ex;
 				ViewModel.proxyStartStatus = null;
 				// On any failure the refresh is cancelled, the proxy is stopped and the system
 				// proxy is restored. This keeps the machine from pointing at a proxy that is not
 				// running.
 				ViewModel.CancelProxySubscriptionRefresh();
-				await ViewModel.vpnProxy.StopAsync().ConfigureAwait(continueOnCapturedContext: true);
+				await ViewModel.vpnProxy.StopAsync();
 				WindowsSystemProxyService.Restore();
-				ViewModel.vpnErrorDetail = ExplainError(ex2);
+				ViewModel.vpnErrorDetail = ExplainError(ex);
 				ViewModel.ProxyHint = ViewModel.vpnErrorDetail;
 				AppSessionLog.Instance.Error(StringTable.jit(), ViewModel.vpnErrorDetail);
 				// Switches the main view to tab 1 so the proxy error hint is shown to the user.
@@ -342,7 +331,7 @@ public partial class MainViewModel : ObservableObject
 
 		public ConnectDiagnostics Workflow = null!;
 
-		internal void Invoke2()
+		internal void ShowSetup()
 		{
 			Workflow.ViewModel.ShowTelegramSetup(Info);
 		}
@@ -412,7 +401,7 @@ public partial class MainViewModel : ObservableObject
 					DpiUpdateCheckStatusText = StringTable.jva();
 				}
 				// Each step takes 160 ms, so the eleven steps cover roughly 1.8 seconds.
-				await Task.Delay(160, cancellationToken).ConfigureAwait(continueOnCapturedContext: true);
+				await Task.Delay(160, cancellationToken);
 				targetProgress += 7;
 			}
 		}

@@ -75,7 +75,7 @@ public partial class MainViewModel : ObservableObject
         var forwarder = new ProgressForwarder();
         forwarder.ViewModel = this;
         forwarder.Progress = progress;
-        return new Progress<string>(forwarder.Report2);
+        return new Progress<string>(forwarder.ForwardReport);
     }
 
     public AppToastController Toast => toastController;
