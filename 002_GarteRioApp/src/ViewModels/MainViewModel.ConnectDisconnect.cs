@@ -161,7 +161,7 @@ public partial class MainViewModel
 
             if (ProxyEnabled)
             {
-                RunBackgroundWork();
+                StartProxyDiagnostics();
             }
 
             // The setup dialog is shown only when the bridge really came up and the user has not

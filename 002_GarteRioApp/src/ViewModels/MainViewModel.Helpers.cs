@@ -113,14 +113,14 @@ public partial class MainViewModel
         TestProgress = text;
     }
 
-    private async Task RunDiagnosticsAsync2()
+    private async Task RunProxyDiagnosticsAsync()
     {
         // Waits a fixed 1.5 seconds before diagnostics, giving the proxy time to settle after a
         // state change.
         await Task.Delay(1500);
-        // 10808 is passed as the local proxy port; keep it in step with the port the proxy listens
+        // LocalProxyPort is passed as the local proxy port; keep it in step with the port the proxy listens
         // on.
-        await ProxyDiagnosticsService.RunFullAsync(ProxyEnabled, vpnProxy.IsRunning, 10808, vpnProxy.LogFilePath, default);
+        await ProxyDiagnosticsService.RunFullAsync(ProxyEnabled, vpnProxy.IsRunning, LocalProxyPort, vpnProxy.LogFilePath, default);
     }
 
     internal static string GetModuleIndicatorText(ModuleIndicatorState state) => state switch

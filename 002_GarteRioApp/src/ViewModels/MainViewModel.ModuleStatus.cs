@@ -76,11 +76,11 @@ public partial class MainViewModel : ObservableObject
         AppSessionLog.Instance.Clear();
     }
 
-    private void RunBackgroundWork()
+    private void StartProxyDiagnostics()
     {
         // Started without awaiting, so this method returns at once and does not observe the task's
         // exceptions.
-        Task.Run(RunDiagnosticsAsync2);
+        Task.Run(RunProxyDiagnosticsAsync);
     }
 
     private static bool IsProxyConflictMessage(string? hint)

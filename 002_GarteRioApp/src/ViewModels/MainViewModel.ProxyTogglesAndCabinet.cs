@@ -94,9 +94,9 @@ public partial class MainViewModel : ObservableObject
                 // mode; routed mode needs no system proxy.
                 if (mode == VpnMode.SystemProxy)
                 {
-                    // Port 10808 is fixed here and must match the port the started proxy listens
+                    // LocalProxyPort is fixed here and must match the port the started proxy listens
                     // on.
-                    WindowsSystemProxyService.EnableMixedProxy(StringTable.hay(), 10808);
+                    WindowsSystemProxyService.EnableMixedProxy(StringTable.hay(), LocalProxyPort);
                 }
 
                 if (TgWsProxyEnabled)
