@@ -92,7 +92,7 @@ public partial class MainViewModel : ObservableObject
             return;
 
         CancelProxySubscriptionRefresh();
-        await Task.Run(StopServicesAsync).ConfigureAwait(true);
+        await Task.Run(StopServicesAsync);
     }
 
     private async Task SyncAccountWithLogAsync(

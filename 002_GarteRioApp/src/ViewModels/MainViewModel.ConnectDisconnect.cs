@@ -69,7 +69,7 @@ public partial class MainViewModel
         // proxy tunnel can rely on it.
         if (ProxyEnabled && VpnMode == VpnMode.SystemProxy)
         {
-            await StartDpiBypassAsync(false).ConfigureAwait(true);
+            await StartDpiBypassAsync(false);
         }
 
         StatusText = StringTable.Connecting();
@@ -139,7 +139,7 @@ public partial class MainViewModel
             // current state and the joined error message is written last.
             if (!anyRunning)
             {
-                await StopAllAsync().ConfigureAwait(true);
+                await StopAllAsync();
                 ConnectionState = ConnectionState.Error;
                 RefreshStatusTexts();
                 // Shows every collected error in the status line, but only the first one in the
@@ -175,7 +175,7 @@ public partial class MainViewModel
         catch (Exception ex)
         {
             AppSessionLog.Instance.Exception(StringTable.SessionLogSource(), ex);
-            await StopAllAsync().ConfigureAwait(true);
+            await StopAllAsync();
             ConnectionState = ConnectionState.Error;
             StatusText = ExplainError(ex);
             Toast.Show(StatusText, GarteRio.App.Models.AppToastKind.Error);
@@ -219,16 +219,16 @@ public partial class MainViewModel
             var client = CreateApiClient();
             // The server logout runs before the local disconnect and shell close; if it throws,
             // the catch keeps the user signed in and connected.
-            await SyncAccountWithLogAsync(client, token => client.LogoutAsync(token), CancellationToken.None).ConfigureAwait(true);
+            await SyncAccountWithLogAsync(client, token => client.LogoutAsync(token), CancellationToken.None);
             // Tears down active protections only when connected; the check is repeated inside
             // DisconnectSafeAsync.
             if (ConnectionState == ConnectionState.Connected)
             {
-                await DisconnectSafeAsync().ConfigureAwait(true);
+                await DisconnectSafeAsync();
             }
 
             CloseShell();
-            await Services.AppNavigator.LogoutAsync().ConfigureAwait(true);
+            await Services.AppNavigator.LogoutAsync();
             Toast.Show(StringTable.CrmLogoutCompleted(), GarteRio.App.Models.AppToastKind.Info);
         }
         catch (Exception ex)
@@ -258,7 +258,7 @@ public partial class MainViewModel
         {
             if (dpiEngine.IsRunning())
             {
-                await dpiEngine.StopAsync().ConfigureAwait(true);
+                await dpiEngine.StopAsync();
             }
 
             if (DpiBypassEnabled)
@@ -322,7 +322,7 @@ public partial class MainViewModel
             settings.ProxyEnabled = false;
             _ = appSettingsStore.SaveAsync(settings);
             // The toggle and saved setting are cleared before the tunnel is torn down.
-            await RunBackgroundTaskAsync(false).ConfigureAwait(true);
+            await RunBackgroundTaskAsync(false);
             vpnErrorDetail = null;
             if (showHint)
             {
@@ -348,7 +348,7 @@ public partial class MainViewModel
         RefreshStatusTexts();
         try
         {
-            await StopAllAsync().ConfigureAwait(true);
+            await StopAllAsync();
         }
         finally
         {

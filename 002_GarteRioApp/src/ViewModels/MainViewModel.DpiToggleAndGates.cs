@@ -23,7 +23,7 @@ public partial class MainViewModel : ObservableObject
 
         // Serializes engine start and stop; the finally block releases it on every path, including
         // the early returns.
-        await moduleSemaphore.WaitAsync().ConfigureAwait(true);
+        await moduleSemaphore.WaitAsync();
         try
         {
             // A false forceCheck means stop: the engine is stopped and any stored error text is
@@ -31,7 +31,7 @@ public partial class MainViewModel : ObservableObject
             if (!forceCheck)
             {
                 AppSessionLog.Instance.Info(StringTable.hbv(), StringTable.jvd());
-                await dpiEngine.StopAsync().ConfigureAwait(true);
+                await dpiEngine.StopAsync();
                 dpiErrorDetail = null;
                 return;
             }
@@ -44,7 +44,7 @@ public partial class MainViewModel : ObservableObject
             try
             {
                 AppSessionLog.Instance.Info(StringTable.hbv(), StringTable.jvb());
-                dpiRuntimeRoot = await dpiEngine.EnsureReadyAsync(null, CancellationToken.None).ConfigureAwait(true);
+                dpiRuntimeRoot = await dpiEngine.EnsureReadyAsync(null, CancellationToken.None);
                 InitializeRuntimeRoot();
                 DpiEnvironmentPreparer.EnsureReady(dpiRuntimeRoot);
                 DpiGameFilterService.Apply(dpiRuntimeRoot, DpiGameFilterEnabled);
@@ -53,13 +53,13 @@ public partial class MainViewModel : ObservableObject
                 if (string.IsNullOrEmpty(profilePath))
                     throw new InvalidOperationException(StringTable.jvc());
 
-                await dpiEngine.PrepareLaunchAsync(CancellationToken.None).ConfigureAwait(true);
+                await dpiEngine.PrepareLaunchAsync(CancellationToken.None);
 
                 // One 90-second budget covers both the profile start and the wait for the running
                 // state, so a slow start leaves less time for the wait.
                 using var startCts = new CancellationTokenSource(TimeSpan.FromSeconds(90));
-                await dpiEngine.StartProfileAsync(dpiRuntimeRoot, profilePath, startCts.Token).ConfigureAwait(true);
-                await dpiEngine.WaitUntilRunningAsync(startCts.Token).ConfigureAwait(true);
+                await dpiEngine.StartProfileAsync(dpiRuntimeRoot, profilePath, startCts.Token);
+                await dpiEngine.WaitUntilRunningAsync(startCts.Token);
                 dpiErrorDetail = null;
             }
             catch (Exception ex)
@@ -98,7 +98,7 @@ public partial class MainViewModel : ObservableObject
         IsDpiToggleBusy = true;
         try
         {
-            await HandleConnectAsync(elevated).ConfigureAwait(true);
+            await HandleConnectAsync(elevated);
         }
         finally
         {
@@ -111,8 +111,8 @@ public partial class MainViewModel : ObservableObject
         // DPI bypass is stopped before the VPN mode is applied, but only when turning VPN on from
         // Off.
         if (vpnEnabled && VpnMode == VpnMode.Tun)
-            await StopDpiBypassAsync(ConnectionState == ConnectionState.Connected).ConfigureAwait(true);
-        await HandleConnectAsync(vpnEnabled).ConfigureAwait(true);
+            await StopDpiBypassAsync(ConnectionState == ConnectionState.Connected);
+        await HandleConnectAsync(vpnEnabled);
     }
 
     private async Task HandleProxyToggleAsync()

@@ -217,7 +217,7 @@ namespace GarteRio.App.ViewModels
         {
             try
             {
-                AlsatroMeDto? me = await TryGetMeWithSessionAsync(api, cancellationToken).ConfigureAwait(true);
+                AlsatroMeDto? me = await TryGetMeWithSessionAsync(api, cancellationToken);
                 accountProfile = me;
                 return me;
             }
@@ -235,7 +235,7 @@ namespace GarteRio.App.ViewModels
         /// </summary>
         private async Task StartLinkingAsync(AlsatroLinkStartResponse start)
         {
-            AlsatroAuthSession? existing = await alsatroAuthStore.LoadAsync().ConfigureAwait(true);
+            AlsatroAuthSession? existing = await alsatroAuthStore.LoadAsync();
             authSession = new AlsatroAuthSession
             {
                 AccessToken = start.AccessToken,
@@ -243,12 +243,12 @@ namespace GarteRio.App.ViewModels
                 PendingOrderId = existing?.PendingOrderId,
                 SavedAtUtc = DateTime.UtcNow,
             };
-            await alsatroAuthStore.SaveAsync(authSession).ConfigureAwait(true);
+            await alsatroAuthStore.SaveAsync(authSession);
             accountProfile = start.Me;
             IsAccountLinked = true;
             ApplyEntitlementGates();
             StartAuthPolling();
-            await RefreshVpnFromAccountAsync(true, false).ConfigureAwait(true);
+            await RefreshVpnFromAccountAsync(true, false);
         }
 
         /// <summary>
@@ -425,7 +425,7 @@ namespace GarteRio.App.ViewModels
             if (!IsAccountDropdownOpen)
             {
                 IsAccountDropdownOpen = true;
-                await ReloadAccountAsync(false, default).ConfigureAwait(true);
+                await ReloadAccountAsync(false, default);
                 return;
             }
 
@@ -532,7 +532,7 @@ namespace GarteRio.App.ViewModels
             IsAppUpdateBusy = true;
             try
             {
-                string package = await appUpdater.DownloadUpdatePackageAsync(appUpdateDownloadUrl, LatestAppVersion, new Progress<double>(SetAppUpdateProgress)).ConfigureAwait(true);
+                string package = await appUpdater.DownloadUpdatePackageAsync(appUpdateDownloadUrl, LatestAppVersion, new Progress<double>(SetAppUpdateProgress));
                 // Only a FluentWindow is closed. Other window types stay open.
                 if (dialog is Wpf.Ui.Controls.FluentWindow window)
                 {
@@ -540,7 +540,7 @@ namespace GarteRio.App.ViewModels
                     window.Close();
                 }
 
-                if (!await appUpdater.ApplyUpdatePackageAndRestartAsync(package).ConfigureAwait(true))
+                if (!await appUpdater.ApplyUpdatePackageAndRestartAsync(package))
                 {
                     AppUpdateHint = "Попробуйте нажать повторно";
                 }
@@ -608,13 +608,13 @@ namespace GarteRio.App.ViewModels
         {
             try
             {
-                await Task.Delay(TimeSpan.FromSeconds(90), cancellationToken).ConfigureAwait(true);
-                await RefreshVpnFromAccountAsync(true, false).ConfigureAwait(true);
+                await Task.Delay(TimeSpan.FromSeconds(90), cancellationToken);
+                await RefreshVpnFromAccountAsync(true, false);
 
                 while (!cancellationToken.IsCancellationRequested)
                 {
-                    await Task.Delay(TimeSpan.FromHours(36), cancellationToken).ConfigureAwait(true);
-                    await RefreshVpnFromAccountAsync(true, false).ConfigureAwait(true);
+                    await Task.Delay(TimeSpan.FromHours(36), cancellationToken);
+                    await RefreshVpnFromAccountAsync(true, false);
                 }
             }
             catch (OperationCanceledException)

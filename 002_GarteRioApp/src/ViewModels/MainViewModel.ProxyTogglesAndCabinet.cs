@@ -148,7 +148,7 @@ public partial class MainViewModel : ObservableObject
         IsVpnToggleBusy = true;
         try
         {
-            await ConnectProxyAsync(enable).ConfigureAwait(true);
+            await ConnectProxyAsync(enable);
         }
         finally
         {
@@ -208,7 +208,7 @@ public partial class MainViewModel : ObservableObject
         IsTgToggleBusy = true;
         try
         {
-            await RestartTelegramBridgeAsync(enable).ConfigureAwait(true);
+            await RestartTelegramBridgeAsync(enable);
         }
         finally
         {

@@ -197,8 +197,8 @@ public partial class MainViewModel : ObservableObject
     {
         // Switching the mode off and then on again applies it afresh; ConfigureAwait(true) keeps
         // both steps and the code after them on the calling context.
-        await HandleConnectAsync(false).ConfigureAwait(true);
-        await HandleConnectAsync(true).ConfigureAwait(true);
+        await HandleConnectAsync(false);
+        await HandleConnectAsync(true);
     }
 
     private async Task ResumeConnectAfterRelaunchAsync()

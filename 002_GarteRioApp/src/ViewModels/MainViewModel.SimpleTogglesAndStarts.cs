@@ -188,7 +188,7 @@ public partial class MainViewModel : ObservableObject
         var dpiStop = dpiEngine.StopAsync();
         var tunnelStop = RunBackgroundTaskAsync(false);
         var telegramStop = telegramBridge.StopAsync();
-        await Task.WhenAll(dpiStop, tunnelStop, telegramStop).ConfigureAwait(true);
+        await Task.WhenAll(dpiStop, tunnelStop, telegramStop);
         ClearErrorDetails();
         AppSessionLog.Instance.Info(
             StringTable.StopAllLogArea(),
