@@ -42,11 +42,11 @@ public partial class MainViewModel : ObservableObject
                     settings.LastDpiUpdateCheckUtc = check.CheckedUtc;
                     if (check.UpdateAvailable)
                     {
-                        RefreshAccountWithToken(DpiUpdateStatus.UpdateAvailable, check.Summary);
+                        SetDpiUpdateState(DpiUpdateStatus.UpdateAvailable, check.Summary);
                     }
                     else if (!string.IsNullOrEmpty(check.InstalledTag))
                     {
-                        RefreshAccountWithToken(DpiUpdateStatus.UpToDate, check.Summary);
+                        SetDpiUpdateState(DpiUpdateStatus.UpToDate, check.Summary);
                     }
 
                     // Existing profiles are reused as they are; only an empty or missing runtime
@@ -74,7 +74,7 @@ public partial class MainViewModel : ObservableObject
                 // version is known.
                 if (DpiUpdateStatus == DpiUpdateStatus.Unknown && !string.IsNullOrWhiteSpace(EngineVersion) && EngineVersion != StringTable.SettingsNotInstalled())
                 {
-                    RefreshAccountWithToken(DpiUpdateStatus.UpToDate, StringTable.SettingsVersionLabelPrefix() + EngineVersion);
+                    SetDpiUpdateState(DpiUpdateStatus.UpToDate, StringTable.SettingsVersionLabelPrefix() + EngineVersion);
                 }
 
                 // The connectivity check runs only once a benchmark has happened but left no best
@@ -124,7 +124,7 @@ public partial class MainViewModel : ObservableObject
         _ = HandleProxyToggleAsync();
     }
 
-    private async Task LoadAccountAsync(CancellationToken cancellationToken)
+    private async Task LoadSupportUnreadAndNoticesAsync(CancellationToken cancellationToken)
     {
         SupportRequestContext context = new SupportRequestContext();
         context.CancelToken = cancellationToken;
@@ -141,7 +141,7 @@ public partial class MainViewModel : ObservableObject
             // The unread count is fetched before the account sync; a failure in either is only
             // logged and leaves the previous count.
             SupportUnreadCount = await SyncAccountWithLogAsync<int>(context.SupportApiClient, context.FetchSupportUnreadCount, context.CancelToken);
-            await SyncAccountAsync(context.SupportApiClient, context.CancelToken);
+            await ShowMandatoryNotificationsAsync(context.SupportApiClient, context.CancelToken);
         }
         catch (Exception ex)
         {
@@ -194,7 +194,7 @@ public partial class MainViewModel : ObservableObject
                 await LoadPingsAsync();
                 RestartSubscriptionRefresh();
                 // Not awaited, so the unread count may update after this method returns.
-                _ = LoadAccountAsync(cancellationToken);
+                _ = LoadSupportUnreadAndNoticesAsync(cancellationToken);
                 string tariff = NormalizeTariff(accountProfile.Tariff);
                 bool vpnEntitlement = accountProfile.Entitlements.Vpn;
                 if (IsStatusChanged(previousTariff, tariff, previousVpn, vpnEntitlement))
@@ -232,7 +232,7 @@ public partial class MainViewModel : ObservableObject
 
     private async Task LoadPingsAsync()
     {
-        ProfileSwitchGate switchGate = new ProfileSwitchGate();
+        ProfileSwitchGate pingGate = new ProfileSwitchGate();
         var profiles = ProxyProfiles.ToList();
         if (profiles.Count == 0)
         {
@@ -243,18 +243,18 @@ public partial class MainViewModel : ObservableObject
         // them to three at a time, so 10 profiles give 6 parallel then 4 in batches of at most 3.
         var firstProfiles = profiles.Take(6).ToList();
         await Task.WhenAll(firstProfiles.Select(MeasureProxyPingAsync));
-        switchGate.Gate = new SemaphoreSlim(3);
+        pingGate.Gate = new SemaphoreSlim(3);
         try
         {
-            await Task.WhenAll(profiles.Skip(6).Select(switchGate.MeasurePingAsync));
+            await Task.WhenAll(profiles.Skip(6).Select(pingGate.MeasurePingAsync));
         }
         finally
         {
-            switchGate.Gate?.Dispose();
+            pingGate.Gate?.Dispose();
         }
     }
 
-    private async Task<bool> ToggleProxyAsync(bool reportErrors, CancellationToken cancellationToken)
+    private async Task<bool> ImportAccountServersAsync(bool reportErrors, CancellationToken cancellationToken)
     {
         if (authSession == null || !HasVpnEntitlement())
         {
@@ -316,10 +316,10 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Forwards to ToggleProxyAsync, with forceFlag passed as its reportErrors argument.
+    /// Forwards to ImportAccountServersAsync, with forceFlag passed as its reportErrors argument.
     /// </summary>
     private async Task<bool> ApplyTariffAsync(bool forceFlag, CancellationToken cancellationToken)
     {
-        return await ToggleProxyAsync(forceFlag, cancellationToken);
+        return await ImportAccountServersAsync(forceFlag, cancellationToken);
     }
 }

@@ -86,9 +86,9 @@ public partial class MainViewModel : ObservableObject
         await RequestAuthenticationAsync();
     }
 
-    private async Task RunBackgroundTaskAsync(bool skipRun)
+    private async Task StopVpnCoreAsync(bool keepRunning)
     {
-        if (skipRun)
+        if (keepRunning)
             return;
 
         CancelProxySubscriptionRefresh();
@@ -127,7 +127,7 @@ public partial class MainViewModel : ObservableObject
             }
             catch (AlsatroApiException ex) when (ex.StatusCode == 401)
             {
-                if (!await CheckEmailVerifiedAsync(api, ct))
+                if (!await RefreshSessionAsync(api, ct))
                     throw;
                 return await request(authSession.AccessToken);
             }
@@ -144,7 +144,7 @@ public partial class MainViewModel : ObservableObject
     /// a new token pair, which is stored. False when there is nothing to refresh or the server
     /// refuses.
     /// </summary>
-    private async Task<bool> CheckEmailVerifiedAsync(AlsatroApiClient api, CancellationToken ct)
+    private async Task<bool> RefreshSessionAsync(AlsatroApiClient api, CancellationToken ct)
     {
         if (authSession is null || string.IsNullOrWhiteSpace(authSession.RefreshToken))
             return false;
@@ -159,7 +159,7 @@ public partial class MainViewModel : ObservableObject
         }
         catch (AlsatroApiException ex)
         {
-            AppSessionLog.Instance.Exception(nameof(CheckEmailVerifiedAsync), ex);
+            AppSessionLog.Instance.Exception(nameof(RefreshSessionAsync), ex);
             return false;
         }
     }
@@ -185,7 +185,7 @@ public partial class MainViewModel : ObservableObject
         }
 
         NotifySimpleProperties();
-        NotifyPropertyNames();
+        NotifyExpertPageProperties();
     }
 
     [RelayCommand]
@@ -235,7 +235,7 @@ public partial class MainViewModel : ObservableObject
         }
         catch (AlsatroApiException ex) when (ex.StatusCode == 401)
         {
-            var retry = await CheckEmailVerifiedAsync(api, ct);
+            var retry = await RefreshSessionAsync(api, ct);
             if (!retry)
                 return null;
             return await api.GetMeAsync(authSession.AccessToken, ct);

@@ -160,7 +160,7 @@ public partial class MainViewModel : ObservableObject
         if (!this.IsAccountLinked)
         {
             this.IsAccountDropdownOpen = false;
-            await this.RefreshAccountInternalAsync();
+            await this.RestoreAccountSessionAsync();
             return;
         }
 
@@ -195,7 +195,7 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>Показывает обязательные уведомления сервиса и отмечает их прочитанными.</summary>
-    private async Task SyncAccountAsync(AlsatroApiClient apiClient, CancellationToken cancellationToken)
+    private async Task ShowMandatoryNotificationsAsync(AlsatroApiClient apiClient, CancellationToken cancellationToken)
     {
         var notifications = await this.SyncAccountWithLogAsync<IReadOnlyList<AlsatroNotificationDto>>(
             apiClient,

@@ -259,7 +259,7 @@ public partial class MainViewModel : ObservableObject
 				ViewModel.CancelProxySubscriptionRefresh();
 				// Turning the proxy off also stops subscription refresh and disables the tunnel,
 				// so nothing from an earlier session keeps running.
-				await ViewModel.RunBackgroundTaskAsync(false);
+				await ViewModel.StopVpnCoreAsync(false);
 				return null;
 			}
 			try

@@ -39,7 +39,7 @@ public partial class MainViewModel
 
         if (!IsAccountLinked)
         {
-            await RefreshAccountInternalAsync();
+            await RestoreAccountSessionAsync();
             // Linking is checked again after the refresh, because a refresh can link the account;
             // the panel opens only if it did.
             if (!IsAccountLinked)
@@ -49,7 +49,7 @@ public partial class MainViewModel
         // The account is refreshed without its flag before the panel opens, and again with it
         // after the panel closes.
         await ReloadAccountAsync(false, default);
-        await LoadAccountAsync(default);
+        await LoadSupportUnreadAndNoticesAsync(default);
         LoadAccountFields();
         await LoadMobileVpnSubscriptionAsync(default);
 
@@ -94,7 +94,7 @@ public partial class MainViewModel
 
         if (!IsAccountLinked)
         {
-            await RefreshAccountInternalAsync();
+            await RestoreAccountSessionAsync();
             return;
         }
 

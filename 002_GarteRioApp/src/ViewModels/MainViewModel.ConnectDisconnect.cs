@@ -106,18 +106,18 @@ public partial class MainViewModel
 
             if (ProxyEnabled)
             {
-                var zapretError = await diagnostics.ConnectProxyAsync();
-                if (zapretError is not null)
+                var vpnError = await diagnostics.ConnectProxyAsync();
+                if (vpnError is not null)
                 {
-                    errors.Add(zapretError);
+                    errors.Add(vpnError);
                 }
             }
             else
             {
-                var tgStandaloneError = await diagnostics.ConnectProxyAsync();
-                if (tgStandaloneError is not null)
+                var vpnStopError = await diagnostics.ConnectProxyAsync();
+                if (vpnStopError is not null)
                 {
-                    errors.Add(tgStandaloneError);
+                    errors.Add(vpnStopError);
                 }
             }
 
@@ -322,7 +322,7 @@ public partial class MainViewModel
             settings.ProxyEnabled = false;
             _ = appSettingsStore.SaveAsync(settings);
             // The toggle and saved setting are cleared before the tunnel is torn down.
-            await RunBackgroundTaskAsync(false);
+            await StopVpnCoreAsync(false);
             vpnErrorDetail = null;
             if (showHint)
             {

@@ -16,7 +16,7 @@ namespace GarteRio.App.ViewModels;
 
 public partial class MainViewModel : ObservableObject
 {
-    private async Task HandleConnectAsync(bool forceCheck)
+    private async Task HandleConnectAsync(bool switchOn)
     {
         if (ConnectionState != ConnectionState.Connected)
             return;
@@ -26,9 +26,9 @@ public partial class MainViewModel : ObservableObject
         await moduleSemaphore.WaitAsync();
         try
         {
-            // A false forceCheck means stop: the engine is stopped and any stored error text is
+            // A false switchOn means stop: the engine is stopped and any stored error text is
             // cleared.
-            if (!forceCheck)
+            if (!switchOn)
             {
                 AppSessionLog.Instance.Info(StringTable.hbv(), StringTable.jvd());
                 await dpiEngine.StopAsync();

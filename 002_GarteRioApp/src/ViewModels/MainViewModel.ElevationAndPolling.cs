@@ -59,12 +59,12 @@ public partial class MainViewModel : ObservableObject {
 
         // Unforced refreshes are throttled to one per two minutes. The timestamp is stamped before
         // the gate check, so a call turned away by the gate still resets the window.
-        if (!force && DateTime.UtcNow - lastUpdateUtc < TimeSpan.FromMinutes(2))
+        if (!force && DateTime.UtcNow - lastVpnRefreshUtc < TimeSpan.FromMinutes(2))
         {
             return;
         }
 
-        lastUpdateUtc = DateTime.UtcNow;
+        lastVpnRefreshUtc = DateTime.UtcNow;
         // A zero timeout makes this a non-blocking try-lock: a refresh already running causes this
         // call to return instead of queueing behind it.
         if (!await vpnRefreshSemaphore.WaitAsync(0))
@@ -74,7 +74,7 @@ public partial class MainViewModel : ObservableObject {
 
         try
         {
-            await ToggleProxyAsync(interactive, CancellationToken.None);
+            await ImportAccountServersAsync(interactive, CancellationToken.None);
         }
         finally
         {

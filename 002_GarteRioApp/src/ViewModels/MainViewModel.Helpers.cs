@@ -96,7 +96,7 @@ public partial class MainViewModel
         EnvironmentReport.WriteSessionHeader(mode, filterMode + appsSuffix, settings.InterfaceSkin);
     }
 
-    private Task RefreshAllAsync() => PerformAppUpdateCheckAsync(true);
+    private Task CheckAppUpdateSilentlyAsync() => PerformAppUpdateCheckAsync(true);
 
     private void OpenUpdateShell()
     {

@@ -293,7 +293,7 @@ public partial class MainViewModel : ObservableObject
                 // The proxy is switched off, but an owned process is still running, so the tunnel
                 // is stopped in the background. The task is not awaited.
                 if (!ProxyEnabled && VpnRuntimeCleanup.IsOwnedProcessRunning())
-                    _ = RunBackgroundTaskAsync(false);
+                    _ = StopVpnCoreAsync(false);
                 break;
 
             case ConnectionState.Connecting:

@@ -84,7 +84,7 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Backed by isProxyRunning. A change here runs OnDpiFilterStateChanged, which is not the handler
+    /// Backed by isProxyRunning. A change here runs OnProxyRunningChanged, which is not the handler
     /// that IsDpiRunning calls.
     /// </summary>
     public bool IsProxyRunning
@@ -98,14 +98,14 @@ public partial class MainViewModel : ObservableObject
                 isProxyRunning = value;
                 // Runs between the field write and PropertyChanged. An exception here leaves the
                 // field changed but the view un-notified.
-                OnDpiFilterStateChanged(value);
+                OnProxyRunningChanged(value);
                 OnPropertyChanged(nameof(IsProxyRunning));
             }
         }
     }
 
     /// <summary>
-    /// Written by hand because its handler name, OnProxyEnabledChanged, is taken by the IsBusy
+    /// Written by hand because its handler name, RefreshBusyDependents, is taken by the IsBusy
     /// handler in MainViewModel.6.cs.
     /// </summary>
     public bool ProxyEnabled
@@ -244,7 +244,7 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Backed by dpiUpdateHint. Each change of the hint runs OnStatusLabelChanged.
+    /// Backed by dpiUpdateHint. Each change of the hint runs OnDpiUpdateHintChanged.
     /// </summary>
     public string DpiUpdateHint
     {
@@ -255,7 +255,7 @@ public partial class MainViewModel : ObservableObject
             {
                 OnPropertyChanging(nameof(DpiUpdateHint));
                 dpiUpdateHint = value;
-                OnStatusLabelChanged(value);
+                OnDpiUpdateHintChanged(value);
                 OnPropertyChanged(nameof(DpiUpdateHint));
             }
         }
@@ -347,7 +347,7 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Backed by isAccountLinked. A change here runs OnDpiSettingsChanged before the view sees the
+    /// Backed by isAccountLinked. A change here runs OnAccountLinkedChanged before the view sees the
     /// new value.
     /// </summary>
     public bool IsAccountLinked
@@ -359,7 +359,7 @@ public partial class MainViewModel : ObservableObject
             {
                 OnPropertyChanging(nameof(IsAccountLinked));
                 isAccountLinked = value;
-                OnDpiSettingsChanged(value);
+                OnAccountLinkedChanged(value);
                 OnPropertyChanged(nameof(IsAccountLinked));
             }
         }
@@ -656,7 +656,7 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Backed by isAppUpdateBusy. A change here runs OnAppUpdateAvailabilityChanged, not a handler
+    /// Backed by isAppUpdateBusy. A change here runs OnAppUpdateBusyChanged, not a handler
     /// tied to AppUpdateAvailable.
     /// </summary>
     public bool IsAppUpdateBusy
@@ -668,7 +668,7 @@ public partial class MainViewModel : ObservableObject
             {
                 OnPropertyChanging(nameof(IsAppUpdateBusy));
                 isAppUpdateBusy = value;
-                OnAppUpdateAvailabilityChanged(value);
+                OnAppUpdateBusyChanged(value);
                 OnPropertyChanged(nameof(IsAppUpdateBusy));
             }
         }
@@ -819,7 +819,7 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Backed by expertPage. A change runs OnMainTabNameChanged, and switching null to "" counts
+    /// Backed by expertPage. A change runs OnExpertPageChanged, and switching null to "" counts
     /// as a change.
     /// </summary>
     public string ExpertPage
@@ -831,7 +831,7 @@ public partial class MainViewModel : ObservableObject
             {
                 OnPropertyChanging(nameof(ExpertPage));
                 expertPage = value;
-                OnMainTabNameChanged(value);
+                OnExpertPageChanged(value);
                 OnPropertyChanged(nameof(ExpertPage));
             }
         }

@@ -20,7 +20,7 @@ public partial class MainViewModel : ObservableObject
         {
             var ss = Stopwatch.StartNew();
             ProxyStatusText = StringTable.jvh();
-            await RunBackgroundTaskAsync(false);
+            await StopVpnCoreAsync(false);
             AppSessionLog.Instance.Info(StringTable.jit(), $"{StringTable.jvi()}{ss.ElapsedMilliseconds}{StringTable.jsu()}");
 
             if (ConnectionState == ConnectionState.Connected && TgWsProxyEnabled)
@@ -138,7 +138,7 @@ public partial class MainViewModel : ObservableObject
     /// The busy flag drops repeated toggles while one is running; enabling needs a live connection,
     /// disabling does not.
     /// </summary>
-    private async Task ApplyTelegramAsync(bool enable)
+    private async Task ToggleVpnProxyAsync(bool enable)
     {
         if (IsVpnToggleBusy)
             return;
@@ -156,7 +156,7 @@ public partial class MainViewModel : ObservableObject
         }
     }
 
-    private async Task RestartTelegramBridgeAsync(bool startProxy)
+    private async Task RestartTelegramBridgeAsync(bool startBridge)
     {
         if (ConnectionState != ConnectionState.Connected)
             return;
@@ -164,7 +164,7 @@ public partial class MainViewModel : ObservableObject
         await moduleSemaphore.WaitAsync();
         try
         {
-            if (startProxy)
+            if (startBridge)
             {
                 // A bridge that is already running is left as it is; the finally block still
                 // releases the semaphore.

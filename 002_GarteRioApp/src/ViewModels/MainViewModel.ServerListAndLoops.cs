@@ -142,9 +142,9 @@ public partial class MainViewModel : ObservableObject
             // Without forceRefresh, a configured subscription URL is returned early only when its
             // host is not a supported subscription host; otherwise the account-based lookup below
             // is used.
-            var configuredSession = settings.ProxySubscriptionUrls.FirstOrDefault(VlessSubscriptionService.IsSubscriptionUrl)?.Trim();
-            if (!string.IsNullOrWhiteSpace(configuredSession) && !IsSupportedSubscriptionHost(configuredSession))
-                return configuredSession;
+            var configuredUrl = settings.ProxySubscriptionUrls.FirstOrDefault(VlessSubscriptionService.IsSubscriptionUrl)?.Trim();
+            if (!string.IsNullOrWhiteSpace(configuredUrl) && !IsSupportedSubscriptionHost(configuredUrl))
+                return configuredUrl;
         }
 
         if (VlessSubscriptionService.IsSubscriptionUrl(accountProfile?.VlessSubscriptionUrl))
@@ -193,7 +193,7 @@ public partial class MainViewModel : ObservableObject
     private static Task<string?> ResolveSubscriptionUrlAsync(string url) =>
         Task.FromResult(VlessSubscriptionService.NormalizeSubscriptionUrl(url));
 
-    private async Task ReapplyVpnModeAsync()
+    private async Task RestartDpiEngineAsync()
     {
         // Switching the mode off and then on again applies it afresh; ConfigureAwait(true) keeps
         // both steps and the code after them on the calling context.
@@ -242,7 +242,7 @@ public partial class MainViewModel : ObservableObject
             while (await timer.WaitForNextTickAsync(cancellationToken))
             {
                 if (IsAppUpdateCheckDue(twelveHourInterval))
-                    await await Application.Current.Dispatcher.InvokeAsync(new Func<Task>(RefreshAllAsync), DispatcherPriority.Background);
+                    await await Application.Current.Dispatcher.InvokeAsync(new Func<Task>(CheckAppUpdateSilentlyAsync), DispatcherPriority.Background);
             }
         }
         catch (OperationCanceledException)

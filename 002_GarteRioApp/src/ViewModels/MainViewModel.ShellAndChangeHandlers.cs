@@ -293,12 +293,12 @@ public partial class MainViewModel : ObservableObject
         }
     }
 
-    private void NotifyTextChanged(string value)
+    private void NotifyMobileVpnUrlChanged(string value)
     {
         OnPropertyChanged(StringTable.gwd());
     }
 
-    private void OnSimpleModeImageChanged(BitmapImage value)
+    private void NotifyMobileVpnQrChanged(BitmapImage value)
     {
         OnPropertyChanged(StringTable.hiy());
         OnPropertyChanged(StringTable.gwd());
@@ -343,7 +343,7 @@ public partial class MainViewModel : ObservableObject
     /// benchmark and DPI header commands are refreshed here as well as connect, disconnect and
     /// tests.
     /// </summary>
-    private void OnProxyEnabledChanged(bool value)
+    private void RefreshBusyDependents(bool value)
     {
         NotifySimpleProperties();
         OnPropertyChanged(StringTable.hdo());
@@ -358,17 +358,17 @@ public partial class MainViewModel : ObservableObject
         DpiHeaderActionCommand.NotifyCanExecuteChanged();
     }
 
-    private void OnServerPickerStateChanged(bool value)
+    private void OnDpiToggleBusy(bool value)
     {
         NotifyStateChanged();
     }
 
-    private void OnSimpleRoutingChanged(bool value)
+    private void OnVpnToggleBusy(bool value)
     {
         NotifyStateChanged();
     }
 
-    private void OnAutoUpdateChanged(bool value)
+    private void OnTgToggleBusy(bool value)
     {
         NotifyStateChanged();
     }
@@ -404,7 +404,7 @@ public partial class MainViewModel : ObservableObject
         }
         RefreshStatusTexts();
         NotifyStatusChanged();
-        _ = ApplyTelegramAsync(value);
+        _ = ToggleVpnProxyAsync(value);
     }
 
     /// <summary>
@@ -514,7 +514,7 @@ public partial class MainViewModel : ObservableObject
         if (!string.IsNullOrEmpty(dpiRuntimeRoot) && Directory.Exists(dpiRuntimeRoot))
             DpiGameFilterService.Apply(dpiRuntimeRoot, value);
         if (ConnectionState == ConnectionState.Connected && DpiBypassEnabled)
-            _ = ReapplyVpnModeAsync();
+            _ = RestartDpiEngineAsync();
     }
 
     /// <summary>
@@ -558,7 +558,7 @@ public partial class MainViewModel : ObservableObject
         if (syncingProxySelection || value is null)
             return;
         RefreshStatusTexts();
-        _ = CheckProxyAndRestartAsync(value);
+        _ = ActivateProfileAndRestartAsync(value);
     }
 
     /// <summary>
@@ -581,7 +581,7 @@ public partial class MainViewModel : ObservableObject
         UpdateTray();
     }
 
-    private void OnDpiFilterStateChanged(bool value)
+    private void OnProxyRunningChanged(bool value)
     {
         NotifySimpleProperties();
         OnPropertyChanged(StringTable.hbr());
@@ -635,7 +635,7 @@ public partial class MainViewModel : ObservableObject
         _ = appSettingsStore.SaveAsync(settings);
     }
 
-    private void OnStatusLabelChanged(string value)
+    private void OnDpiUpdateHintChanged(string value)
     {
         OnPropertyChanged(StringTable.hju());
         OnPropertyChanged(StringTable.hjv());
@@ -660,7 +660,7 @@ public partial class MainViewModel : ObservableObject
         DpiHeaderActionCommand.NotifyCanExecuteChanged();
     }
 
-    private void OnDpiSettingsChanged(bool value)
+    private void OnAccountLinkedChanged(bool value)
     {
         NotifyTariffPropertiesChanged();
     }
@@ -672,7 +672,7 @@ public partial class MainViewModel : ObservableObject
         OnPropertyChanged(StringTable.hdq());
     }
 
-    private void OnAppUpdateAvailabilityChanged(bool value)
+    private void OnAppUpdateBusyChanged(bool value)
     {
         OnPropertyChanged(StringTable.hkc());
         CheckAppUpdateCommand.NotifyCanExecuteChanged();
@@ -704,7 +704,7 @@ public partial class MainViewModel : ObservableObject
     /// including an empty name, gives 0. Only the first name also triggers a non-forced account
     /// refresh.
     /// </summary>
-    private void OnMainTabNameChanged(string value)
+    private void OnExpertPageChanged(string value)
     {
         MainTabIndex = value == StringTable.gyr() ? 1 : value == StringTable.hdw() ? 2 : 0;
         OnPropertyChanged(StringTable.hkf());

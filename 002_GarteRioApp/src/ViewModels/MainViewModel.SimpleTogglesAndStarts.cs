@@ -26,7 +26,7 @@ public partial class MainViewModel : ObservableObject
                         "MainVm_SupportSignInTitle",
                         "Сначала подключите аккаунт в настройках"),
                     AppToastKind.Warning);
-                await RefreshAccountInternalAsync();
+                await RestoreAccountSessionAsync();
                 // Checked again after restoring the stored session, because the account may have
                 // been linked elsewhere.
                 if (!IsAccountLinked || authSession is null)
@@ -186,7 +186,7 @@ public partial class MainViewModel : ObservableObject
         // All three stops start before any is awaited, so they run concurrently. The logged time
         // covers the slowest of them.
         var dpiStop = dpiEngine.StopAsync();
-        var tunnelStop = RunBackgroundTaskAsync(false);
+        var tunnelStop = StopVpnCoreAsync(false);
         var telegramStop = telegramBridge.StopAsync();
         await Task.WhenAll(dpiStop, tunnelStop, telegramStop);
         ClearErrorDetails();
@@ -195,7 +195,7 @@ public partial class MainViewModel : ObservableObject
             $"{StringTable.StopAllDonePrefix()}{stopwatch.ElapsedMilliseconds}{StringTable.MillisecondsSuffix()}");
     }
 
-    private async Task CheckProxyAndRestartAsync(ProxyProfileItem profile)
+    private async Task ActivateProfileAndRestartAsync(ProxyProfileItem profile)
     {
         // The proxy is restarted only when the check passes and a proxy connection is currently
         // live.

@@ -28,7 +28,7 @@ public partial class MainViewModel : ObservableObject
         }
         catch (AlsatroApiException)
         {
-            if (!await CheckEmailVerifiedAsync(alsatro, ct))
+            if (!await RefreshSessionAsync(alsatro, ct))
                 throw new InvalidOperationException(StringTable.jvo());
         }
 
@@ -54,13 +54,13 @@ public partial class MainViewModel : ObservableObject
         WindowsSystemProxyService.RestoreOnStartup();
         // The tunnel follows the saved ProxyEnabled value here, before the ProxyEnabled property
         // is assigned below.
-        await RunBackgroundTaskAsync(settings.ProxyEnabled);
+        await StopVpnCoreAsync(settings.ProxyEnabled);
 
         // Boot-mirror: повторно зеркалим системный прокси в окружение процесса (HTTP_PROXY и т. п.).
         EnvironmentProxyService.StartSystemProxyMirror();
 
         AutostartEnabled = settings.AutostartEnabled;
-        ApplyEnvironmentSettings();
+        RestoreInterfaceModes();
         OnPropertyChanged(StringTable.hic());
         OnPropertyChanged(StringTable.hid());
         ReloadVpnApps();
@@ -110,7 +110,7 @@ public partial class MainViewModel : ObservableObject
         ShowAccountSection = true;
 
         AppVersion = appUpdater.GetCurrentVersion();
-        await RefreshAccountInternalAsync();
+        await RestoreAccountSessionAsync();
         StartAuthPolling();
         // This call is not awaited, so the update check runs alongside the rest of startup.
         _ = RunDeferredStartupChecksAsync();
@@ -173,7 +173,7 @@ public partial class MainViewModel : ObservableObject
     /// Restores the stored account session. Without one the entitlement gates close at once; with
     /// one the profile is fetched, which applies the gates from the account.
     /// </summary>
-    private async Task RefreshAccountInternalAsync()
+    private async Task RestoreAccountSessionAsync()
     {
         authSession = await alsatroAuthStore.LoadAsync();
         IsAccountLinked = authSession != null;
@@ -191,7 +191,7 @@ public partial class MainViewModel : ObservableObject
     /// (the elevated relaunch saves them too). The backing fields are written so nothing is saved
     /// back; the caller raises the mode notifications.
     /// </summary>
-    private void ApplyEnvironmentSettings()
+    private void RestoreInterfaceModes()
     {
         isExpertMode = settings.UiExpertMode;
         simpleMode = settings.SimpleMode;

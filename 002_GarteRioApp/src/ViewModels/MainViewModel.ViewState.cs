@@ -73,7 +73,7 @@ public partial class MainViewModel : ObservableObject
         if (changed && !IsDpiBenchmarkActive && ConnectionState == ConnectionState.Connected && DpiBypassEnabled)
         {
             Toast.Show("Пересборка с " + item.DisplayName + "…", AppToastKind.Info);
-            _ = ReapplyVpnModeAsync();
+            _ = RestartDpiEngineAsync();
         }
     }
 
@@ -470,7 +470,7 @@ public partial class MainViewModel : ObservableObject
             base.OnPropertyChanged(new PropertyChangedEventArgs(name));
     }
 
-    private void NotifyPropertyNames()
+    private void NotifyExpertPageProperties()
     {
         foreach (var name in expertPagePropertyNames)
             base.OnPropertyChanged(new PropertyChangedEventArgs(name));
@@ -620,7 +620,7 @@ public partial class MainViewModel : ObservableObject
 
         var changed = e.PropertyName;
         if (changed != null && defaultEnabledKeys.Contains(changed))
-            NotifyPropertyNames();
+            NotifyExpertPageProperties();
     }
 
     public bool IsExpertModulePage

@@ -422,7 +422,7 @@ public partial class MainViewModel : ObservableObject
     private readonly ObservableCollection<ServiceCheckItem> serviceCheckItems = new();
     private readonly ObservableCollection<ZapretConfigRankItem> profileRankItems = new();
     private readonly ObservableCollection<ProxyProfileItem> proxyProfileItems = new();
-    private DateTime lastUpdateUtc = DateTime.MinValue;
+    private DateTime lastVpnRefreshUtc = DateTime.MinValue;
 
     private string expertPage = StringTable.gxq();
 
@@ -445,8 +445,8 @@ public partial class MainViewModel : ObservableObject
     private string simpleServerCountry = StringTable.guh();
 
     private readonly ObservableCollection<SimpleCountryItem> countryItems = new();
-    private readonly ObservableCollection<string> extraItems = new();
-    private readonly ObservableCollection<string> logLines = new();
+    private readonly ObservableCollection<string> vpnAppItems = new();
+    private readonly ObservableCollection<string> runningAppChoices = new();
 
     // Account session, confirmation and session-log plumbing.
     private AlsatroMeDto? accountProfile;
@@ -578,31 +578,31 @@ public partial class MainViewModel : ObservableObject
     partial void OnAutoSelectBestProfileChanged(bool value) => ApplyAutoSelectBestProfile(value);
     partial void OnDpiGameFilterEnabledChanged(bool value) => ApplyDpiGameFilterEnabled(value);
     // IsBusy gates connect, disconnect, tests, benchmark and the DPI header action; the handler
-    // that refreshes them is the one named OnProxyEnabledChanged.
+    // that refreshes them is the one named RefreshBusyDependents.
     partial void OnIsBusyChanged(bool value)
     {
-        OnProxyEnabledChanged(value);
+        RefreshBusyDependents(value);
         CloseShellCommand.NotifyCanExecuteChanged();
     }
 
-    partial void OnIsDpiToggleBusyChanged(bool value) => OnServerPickerStateChanged(value);
-    partial void OnIsVpnToggleBusyChanged(bool value) => OnSimpleRoutingChanged(value);
-    partial void OnIsTgToggleBusyChanged(bool value) => OnAutoUpdateChanged(value);
+    partial void OnIsDpiToggleBusyChanged(bool value) => OnDpiToggleBusy(value);
+    partial void OnIsVpnToggleBusyChanged(bool value) => OnVpnToggleBusy(value);
+    partial void OnIsTgToggleBusyChanged(bool value) => OnTgToggleBusy(value);
     partial void OnIsVpnServersLoadingChanged(bool value) => OnVpnRefreshStateChanged(value);
     partial void OnStatusTextChanged(string value) => NotifyStatusTextChanged(value);
     partial void OnProxyHintChanged(string value) => OnVpnHintChanged(value);
     partial void OnSelectedTestModeChanged(ServiceTestMode value) => OnServiceTestModeChanged(value);
     partial void OnSelectedProxyChanged(ProxyProfileItem? value) => OnSelectedProxyProfileChanged(value);
     partial void OnSelectedDpiProfileChanged(ZapretConfigRankItem? value) => OnSelectedZapretConfigChanged(value);
-    partial void OnAccountMobileVpnUrlChanged(string value) => NotifyTextChanged(value);
-    partial void OnAccountMobileVpnQrChanged(BitmapImage? value) => OnSimpleModeImageChanged(value!);
+    partial void OnAccountMobileVpnUrlChanged(string value) => NotifyMobileVpnUrlChanged(value);
+    partial void OnAccountMobileVpnQrChanged(BitmapImage? value) => NotifyMobileVpnQrChanged(value!);
     partial void OnIsDpiBenchmarkActiveChanged(bool value) => RunDpiBenchmarkCommand.NotifyCanExecuteChanged();
 
     public ObservableCollection<OnboardingPage> OnboardingPages => onboardingPages;
     public IReadOnlyList<HelpGroup> HelpGroups => helpGroups;
     public ObservableCollection<SimpleCountryItem> SimpleCountries => countryItems;
-    public ObservableCollection<string> VpnApps => extraItems;
-    public ObservableCollection<string> RunningAppChoices => logLines;
+    public ObservableCollection<string> VpnApps => vpnAppItems;
+    public ObservableCollection<string> RunningAppChoices => runningAppChoices;
 
     private static string GetErrorArea(ErrorEntry entry) => entry.Area;
 
@@ -625,7 +625,7 @@ public partial class MainViewModel : ObservableObject
         // removes without rebinding.
         proxyProfilesView.Source = ProxyProfiles;
         var view = proxyProfilesView.View;
-        view.Filter = IsProxyProfileItem;
+        view.Filter = MatchesVpnFilter;
         ReloadSessionLog();
         // The onboarding opens on its first step, so that page is marked current from the start.
         OnOnboardingPageChanged(OnboardingStep);
@@ -638,7 +638,7 @@ public partial class MainViewModel : ObservableObject
     /// A profile is shown when its country matches the country filter (the "all" option passes
     /// every country) and its name holds the search text.
     /// </summary>
-    private bool IsProxyProfileItem(object item) =>
+    private bool MatchesVpnFilter(object item) =>
         item is ProxyProfileItem profile
         && (VpnCountryFilter is null || VpnCountryFilter == StringTable.gxp()
             || string.Equals(GetProfileCountry(profile), VpnCountryFilter, StringComparison.OrdinalIgnoreCase))
@@ -710,7 +710,7 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     private void DismissToast() => Toast.Dismiss();
 
-    private void RefreshAccountWithToken(DpiUpdateStatus status, string? hint)
+    private void SetDpiUpdateState(DpiUpdateStatus status, string? hint)
     {
         DpiUpdateStatus = status;
         DpiUpdateHint = hint;
@@ -718,7 +718,7 @@ public partial class MainViewModel : ObservableObject
 
     private void ShowToastWithDpiState(string message, AppToastKind kind, DpiUpdateStatus status, string? hint)
     {
-        RefreshAccountWithToken(status, hint);
+        SetDpiUpdateState(status, hint);
         // A duration of 0 is passed to the toast controller.
         Toast.Show(message, kind, 0);
     }
