@@ -140,7 +140,7 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Despite its name this is the session refresh its callers retry after: the refresh token buys
+    /// The session refresh its callers retry after: the refresh token buys
     /// a new token pair, which is stored. False when there is nothing to refresh or the server
     /// refuses.
     /// </summary>

@@ -37,13 +37,12 @@ public partial class MainViewModel : ObservableObject
                 this.Toast.Show(StringTable.jyz(), AppToastKind.Info);
             }
 
-            var (bestZapretConfig, dpiCandidates) = await this.zapretBenchmark.RunAllAsync(
+            var (bestName, dpiCandidates) = await this.zapretBenchmark.RunAllAsync(
                 baseDir,
                 this.MergedTargets,
                 progress,
                 CancellationToken.None,
                 this.CreateBenchmarkProgress());
-            var bestName = bestZapretConfig;
             // With no winner, the candidate ranks are still shown, but settings are left
             // untouched.
             if (bestName is null)

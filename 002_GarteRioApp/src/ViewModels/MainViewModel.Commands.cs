@@ -164,8 +164,8 @@ public partial class MainViewModel
         }
 
         var isTcp = profile.TransportTag.Equals(StringTable.iws(), StringComparison.OrdinalIgnoreCase);
-        var ms = await TcpPingService.PingDisplayAsync(profile.Host, profile.Port, quicChoosesTlsAlpn: isTcp);
+        var pingDisplay = await TcpPingService.PingDisplayAsync(profile.Host, profile.Port, quicChoosesTlsAlpn: isTcp);
 
-        await InvokeOnUiThreadAsync(new PingDisplayUpdater { Profile = profile, displayText = ms }.SetText);
+        await InvokeOnUiThreadAsync(new PingDisplayUpdater { Profile = profile, displayText = pingDisplay }.SetText);
     }
 }

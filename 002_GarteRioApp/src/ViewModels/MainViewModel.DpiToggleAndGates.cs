@@ -78,27 +78,27 @@ public partial class MainViewModel : ObservableObject
         }
     }
 
-    private async Task HandleDpiToggleAsync(bool elevated)
+    private async Task HandleDpiToggleAsync(bool switchOn)
     {
         if (ConnectionState != ConnectionState.Connected || IsDpiToggleBusy)
             return;
 
         // A successful elevation ends the toggle here, and the toggle itself is not run.
-        if (elevated && await EnsureAdminRightsAsync())
+        if (switchOn && await EnsureAdminRightsAsync())
             return;
 
-        if (elevated && IsElevationBlocked)
+        if (switchOn && IsElevationBlocked)
         {
             Toast.Show(StringTable.jve(), AppToastKind.Warning);
             return;
         }
 
         // Stops a second toggle at the busy check until this one finishes. The finally block
-        // clears it even when StartVpnAsync throws.
+        // clears it even when HandleConnectAsync throws.
         IsDpiToggleBusy = true;
         try
         {
-            await HandleConnectAsync(elevated);
+            await HandleConnectAsync(switchOn);
         }
         finally
         {

@@ -105,8 +105,7 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Written by hand because its handler name, RefreshBusyDependents, is taken by the IsBusy
-    /// handler in MainViewModel.6.cs.
+    /// Written by hand; a change runs ApplyProxyEnabled before the view is told.
     /// </summary>
     public bool ProxyEnabled
     {

@@ -12,21 +12,21 @@ namespace GarteRio.App.ViewModels;
 
 public partial class MainViewModel : ObservableObject
 {
-    private async Task ConnectProxyAsync(bool force)
+    private async Task ConnectProxyAsync(bool switchOn)
     {
-        // Without force this path only turns the tunnel off and, if still connected with the
-        // bridge on, reruns the benchmark, then returns early.
-        if (!force)
+        // Switching off only turns the tunnel off and, if still connected with the bridge on,
+        // restarts the Telegram bridge, then returns early.
+        if (!switchOn)
         {
-            var ss = Stopwatch.StartNew();
+            var stopwatch = Stopwatch.StartNew();
             ProxyStatusText = StringTable.jvh();
             await StopVpnCoreAsync(false);
-            AppSessionLog.Instance.Info(StringTable.jit(), $"{StringTable.jvi()}{ss.ElapsedMilliseconds}{StringTable.jsu()}");
+            AppSessionLog.Instance.Info(StringTable.jit(), $"{StringTable.jvi()}{stopwatch.ElapsedMilliseconds}{StringTable.jsu()}");
 
             if (ConnectionState == ConnectionState.Connected && TgWsProxyEnabled)
             {
-                // The benchmark runs under the semaphore; its failure is logged and kept as the
-                // hint, not thrown, so the status refresh still runs.
+                // The bridge starts under the semaphore; its failure is logged and kept as the
+                // Telegram error detail, not thrown, so the status refresh still runs.
                 await moduleSemaphore.WaitAsync();
                 try
                 {
@@ -55,8 +55,8 @@ public partial class MainViewModel : ObservableObject
             return;
         }
 
-        // The same semaphore guards the bridge restart and the benchmark, so proxy start or stop
-        // never overlaps a bridge change.
+        // The same semaphore guards the DPI engine and the bridge, so proxy start or stop never
+        // overlaps a change of either.
         await moduleSemaphore.WaitAsync();
         try
         {
@@ -81,10 +81,10 @@ public partial class MainViewModel : ObservableObject
                 }
 
                 AppSessionLog.Instance.Info(StringTable.jit(), StringTable.jvk());
-                var ss = $"{StringTable.jvl()}{SelectedProxy.Name}{StringTable.gtu()}";
-                proxyStartStatus = ss;
-                ProxyStatusText = ss;
-                StatusText = ss;
+                var startText = $"{StringTable.jvl()}{SelectedProxy.Name}{StringTable.gtu()}";
+                proxyStartStatus = startText;
+                ProxyStatusText = startText;
+                StatusText = startText;
 
                 var (_, mode) = await StartVpnWithProgressAsync(SelectedProxy.Uri, CreateProgressReporter(null), CancellationToken.None);
                 proxyStartStatus = null;

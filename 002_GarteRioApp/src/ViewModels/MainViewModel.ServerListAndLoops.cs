@@ -195,8 +195,7 @@ public partial class MainViewModel : ObservableObject
 
     private async Task RestartDpiEngineAsync()
     {
-        // Switching the mode off and then on again applies it afresh; ConfigureAwait(true) keeps
-        // both steps and the code after them on the calling context.
+        // Stopping the engine and starting it again applies the current profile and settings afresh.
         await HandleConnectAsync(false);
         await HandleConnectAsync(true);
     }

@@ -458,7 +458,7 @@ public partial class MainViewModel : ObservableObject
         if (value == VpnMode.SystemProxy && ProxyEnabled)
             _ = StartDpiBypassAsync(true);
         RefreshStatusTexts();
-        // While connected with the proxy on, a mode change calls StopTelegramProxyAsync(true).
+        // While connected with the proxy on, a mode change calls ConnectProxyAsync(true).
         if (ConnectionState == ConnectionState.Connected && ProxyEnabled)
             _ = ConnectProxyAsync(true);
         OnPropertyChanged(StringTable.hjg());

@@ -577,8 +577,8 @@ public partial class MainViewModel : ObservableObject
     partial void OnAutostartEnabledChanged(bool value) => ApplyAutostartEnabled(value);
     partial void OnAutoSelectBestProfileChanged(bool value) => ApplyAutoSelectBestProfile(value);
     partial void OnDpiGameFilterEnabledChanged(bool value) => ApplyDpiGameFilterEnabled(value);
-    // IsBusy gates connect, disconnect, tests, benchmark and the DPI header action; the handler
-    // that refreshes them is the one named RefreshBusyDependents.
+    // IsBusy gates connect, disconnect, tests, benchmark and the DPI header action;
+    // RefreshBusyDependents refreshes them.
     partial void OnIsBusyChanged(bool value)
     {
         RefreshBusyDependents(value);
