@@ -22,9 +22,9 @@ public partial class MainViewModel
     [RelayCommand]
     private async Task ManageServiceLinksAsync()
     {
-        var body = new ServiceLinksViewModel(appSettingsStore);
-        await body.LoadAsync();
-        ServiceLinksShellVm = body;
+        var serviceLinks = new ServiceLinksViewModel(appSettingsStore);
+        await serviceLinks.LoadAsync();
+        ServiceLinksShellVm = serviceLinks;
         OpenShell(AppShellView.ServiceLinks);
         // This waits until the service links panel closes, then reloads settings, so the test that
         // starts next uses any links edited there.

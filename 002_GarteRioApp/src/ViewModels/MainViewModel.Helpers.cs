@@ -14,10 +14,10 @@ public partial class MainViewModel
     private static readonly TimeSpan halfHourInterval = TimeSpan.FromMinutes(30);
 
     /// <summary>
-    /// Maps each service key to the rule keys it needs; keys compare ordinally, so case must match
-    /// exactly and duplicate keys throw when the type initializes.
+    /// Maps a property name to the properties computed from it; keys compare ordinally, so case
+    /// must match exactly and duplicate keys throw when the type initializes.
     /// </summary>
-    private static readonly Dictionary<string, string[]> serviceRuleMap = new(StringComparer.Ordinal)
+    private static readonly Dictionary<string, string[]> dependentPropertyMap = new(StringComparer.Ordinal)
     {
         [StringTable.gqi()] =
         [
@@ -56,9 +56,10 @@ public partial class MainViewModel
     };
 
     /// <summary>
-    /// Keys switched on when no saved choice exists; ordinal comparison like the rule map.
+    /// Property names whose change re-raises the expert-page properties; ordinal comparison like
+    /// the map above.
     /// </summary>
-    private static readonly HashSet<string> defaultEnabledKeys = new(StringComparer.Ordinal)
+    private static readonly HashSet<string> expertPageTriggers = new(StringComparer.Ordinal)
     {
         StringTable.gsc(), StringTable.gqi(), StringTable.gqj(), StringTable.gql(),
         StringTable.gph(), StringTable.gpi(), StringTable.gpj(), StringTable.gpf(),
@@ -212,7 +213,7 @@ public partial class MainViewModel
         // The probe may finish on a worker thread, so change notifications are marshalled back
         // through WpfUi.Invoke.
         await telegramBridge.ProbeUpstreamsAsync(GetProxyAddress(), CancellationToken.None);
-        WpfUi.Invoke(new Action(NotifyProxyPropertiesChanged));
+        WpfUi.Invoke(NotifyProxyPropertiesChanged);
     }
 
     private void NotifyProxyPropertiesChanged()

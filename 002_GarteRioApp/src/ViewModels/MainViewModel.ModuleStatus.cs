@@ -503,9 +503,9 @@ public partial class MainViewModel : ObservableObject
         if (ConnectionState == ConnectionState.Connecting)
             return "○ Подключение...";
 
-        var connectedWithErrors = CollectErrorDetails();
-        if (connectedWithErrors.Count > 0)
-            return string.Join(" · ", connectedWithErrors);
+        var errorDetails = CollectErrorDetails();
+        if (errorDetails.Count > 0)
+            return string.Join(" · ", errorDetails);
 
         if (ConnectionState == ConnectionState.Connected)
         {

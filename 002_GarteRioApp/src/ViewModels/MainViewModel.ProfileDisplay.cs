@@ -456,7 +456,6 @@ namespace GarteRio.App.ViewModels
             refreshVpnPingsCts?.Cancel();
             refreshVpnPingsCts?.Dispose();
             refreshVpnPingsCts = new CancellationTokenSource();
-            CancellationToken cancellationToken = refreshVpnPingsCts.Token;
             _ = LoadPingsAsync();
         }
 

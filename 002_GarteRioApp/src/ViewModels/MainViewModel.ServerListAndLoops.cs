@@ -241,7 +241,7 @@ public partial class MainViewModel : ObservableObject
             while (await timer.WaitForNextTickAsync(cancellationToken))
             {
                 if (IsAppUpdateCheckDue(twelveHourInterval))
-                    await await Application.Current.Dispatcher.InvokeAsync(new Func<Task>(CheckAppUpdateSilentlyAsync), DispatcherPriority.Background);
+                    await await Application.Current.Dispatcher.InvokeAsync(CheckAppUpdateSilentlyAsync, DispatcherPriority.Background);
             }
         }
         catch (OperationCanceledException)

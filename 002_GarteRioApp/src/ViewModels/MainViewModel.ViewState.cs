@@ -609,17 +609,17 @@ public partial class MainViewModel : ObservableObject
         }
 
         var name = e.PropertyName;
-        // Each property named in serviceRuleMap raises change events for its dependents. These go
+        // Each property named in dependentPropertyMap raises change events for its dependents. These go
         // through base.OnPropertyChanged, so the dependents do not re-enter this override's tab
         // and rule checks.
-        if (name != null && serviceRuleMap.TryGetValue(name, out var dependents))
+        if (name != null && dependentPropertyMap.TryGetValue(name, out var dependents))
         {
             foreach (var dependent in dependents)
                 base.OnPropertyChanged(new PropertyChangedEventArgs(dependent));
         }
 
         var changed = e.PropertyName;
-        if (changed != null && defaultEnabledKeys.Contains(changed))
+        if (changed != null && expertPageTriggers.Contains(changed))
             NotifyExpertPageProperties();
     }
 
