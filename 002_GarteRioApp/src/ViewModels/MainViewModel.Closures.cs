@@ -166,7 +166,7 @@ public partial class MainViewModel : ObservableObject
 
 		/// <summary>
 		/// Each Connect method returns null when its feature is off or succeeded. Otherwise it
-		/// returns a prefixed explanation and also stores the explanation in its cached field.
+		/// returns a prefixed explanation and also stores the explanation in its error-detail field.
 		/// </summary>
 		internal async Task<string?> ConnectTelegramAsync()
 		{

@@ -164,8 +164,7 @@ public partial class MainViewModel : ObservableObject {
             IsBusy = true;
             StatusText = StringTable.jzy();
             IProgress<string> progress = new Progress<string>(ReportTestStatus);
-            // The returned text is kept for later display rather than shown now, since the finally
-            // block overwrites the status line.
+            // The returned folder becomes the DPI runtime root.
             dpiRuntimeRoot = await dpiEngine.EnsureReadyAsync(progress, CancellationToken.None);
             EngineVersion = ReadInstalledEngineVersion() ?? StringTable.jxq();
             settings.InstalledEngineTag = EngineVersion;
