@@ -60,7 +60,7 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Backed by isDpiRunning. Writing that field directly skips OnDpiBypassStateChanged and
+    /// Backed by isDpiRunning. Writing that field directly skips OnDpiRunningChanged and
     /// leaves the view stale.
     /// </summary>
     public bool IsDpiRunning
@@ -77,7 +77,7 @@ public partial class MainViewModel : ObservableObject
                 isDpiRunning = value;
                 // The handler runs only on a real transition. Setting the same value twice calls
                 // it once.
-                OnDpiBypassStateChanged(value);
+                OnDpiRunningChanged(value);
                 OnPropertyChanged(nameof(IsDpiRunning));
             }
         }
@@ -137,7 +137,7 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Backed by isTgRunning. Each change runs OnTgWsStateChanged before the view is told.
+    /// Backed by isTgRunning. Each change runs OnTgRunningChanged before the view is told.
     /// </summary>
     public bool IsTgRunning
     {
@@ -148,7 +148,7 @@ public partial class MainViewModel : ObservableObject
             {
                 OnPropertyChanging(nameof(IsTgRunning));
                 isTgRunning = value;
-                OnTgWsStateChanged(value);
+                OnTgRunningChanged(value);
                 OnPropertyChanged(nameof(IsTgRunning));
             }
         }

@@ -571,7 +571,7 @@ public partial class MainViewModel : ObservableObject
         SelectDpiProfile(value);
     }
 
-    private void OnDpiBypassStateChanged(bool value)
+    private void OnDpiRunningChanged(bool value)
     {
         NotifySimpleProperties();
         OnPropertyChanged(StringTable.hbp());
@@ -591,7 +591,7 @@ public partial class MainViewModel : ObservableObject
         UpdateTray();
     }
 
-    private void OnTgWsStateChanged(bool value)
+    private void OnTgRunningChanged(bool value)
     {
         OnPropertyChanged(StringTable.hbt());
         OnPropertyChanged(StringTable.hbu());

@@ -12,9 +12,9 @@ namespace GarteRio.App.ViewModels;
 
 public partial class MainViewModel : ObservableObject
 {
-    private bool CanCheckSupportUpdates() => !IsBusy;
+    private bool CanShowSupport() => !IsBusy;
 
-    [RelayCommand(CanExecute = nameof(CanCheckSupportUpdates))]
+    [RelayCommand(CanExecute = nameof(CanShowSupport))]
     private async Task ShowSupportAsync()
     {
         try
