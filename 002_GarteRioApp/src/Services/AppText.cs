@@ -39,7 +39,7 @@ public static class AppText
         // in SubscriptionCuration.Tier, which compares it with the lower-cased link value).
         ["SubscriptionTierTwoSecurity"] = "xtls",
         ["err_grpc_transport"] = "Транспорт gRPC не поддерживается. Выберите другой сервер.",
-        // The name of a server with a blank title; ResolveProfileName (MainViewModel.3.cs) gives a
+        // The name of a server with a blank title; ResolveProfileName (MainViewModel.ViewState.cs) gives a
         // link that is not a URI the same name.
         ["profile_default_name"] = "Сервер",
         ["AccessRights"] = "Недостаточно прав для копирования wintun.dll. Запустите GarteRio от имени администратора.",

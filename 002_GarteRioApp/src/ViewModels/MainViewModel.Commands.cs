@@ -22,9 +22,9 @@ public partial class MainViewModel
     [RelayCommand]
     private async Task ManageServiceLinksAsync()
     {
-        var body = new ServiceLinksViewModel(appSettingsStore);
-        await body.LoadAsync();
-        ServiceLinksShellVm = body;
+        var serviceLinks = new ServiceLinksViewModel(appSettingsStore);
+        await serviceLinks.LoadAsync();
+        ServiceLinksShellVm = serviceLinks;
         OpenShell(AppShellView.ServiceLinks);
         // This waits until the service links panel closes, then reloads settings, so the test that
         // starts next uses any links edited there.
@@ -39,7 +39,7 @@ public partial class MainViewModel
 
         if (!IsAccountLinked)
         {
-            await RefreshAccountInternalAsync();
+            await RestoreAccountSessionAsync();
             // Linking is checked again after the refresh, because a refresh can link the account;
             // the panel opens only if it did.
             if (!IsAccountLinked)
@@ -49,7 +49,7 @@ public partial class MainViewModel
         // The account is refreshed without its flag before the panel opens, and again with it
         // after the panel closes.
         await ReloadAccountAsync(false, default);
-        await LoadAccountAsync(default);
+        await LoadSupportUnreadAndNoticesAsync(default);
         LoadAccountFields();
         await LoadMobileVpnSubscriptionAsync(default);
 
@@ -94,7 +94,7 @@ public partial class MainViewModel
 
         if (!IsAccountLinked)
         {
-            await RefreshAccountInternalAsync();
+            await RestoreAccountSessionAsync();
             return;
         }
 
@@ -164,8 +164,8 @@ public partial class MainViewModel
         }
 
         var isTcp = profile.TransportTag.Equals(StringTable.iws(), StringComparison.OrdinalIgnoreCase);
-        var ms = await TcpPingService.PingDisplayAsync(profile.Host, profile.Port, serverSpeaksTcp: isTcp);
+        var pingDisplay = await TcpPingService.PingDisplayAsync(profile.Host, profile.Port, serverSpeaksTcp: isTcp);
 
-        await InvokeOnUiThreadAsync(new PingDisplayUpdater { Profile = profile, displayText = ms }.SetText);
+        await InvokeOnUiThreadAsync(new PingDisplayUpdater { Profile = profile, displayText = pingDisplay }.SetText);
     }
 }

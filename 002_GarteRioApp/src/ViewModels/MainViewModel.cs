@@ -75,7 +75,7 @@ public partial class MainViewModel : ObservableObject
         var forwarder = new ProgressForwarder();
         forwarder.ViewModel = this;
         forwarder.Progress = progress;
-        return new Progress<string>(forwarder.Report2);
+        return new Progress<string>(forwarder.ForwardReport);
     }
 
     public AppToastController Toast => toastController;
@@ -320,13 +320,13 @@ public partial class MainViewModel : ObservableObject
     private readonly ZapretConfigBenchmark zapretBenchmark = new();
     private readonly AppUpdateService appUpdater = new();
     private AppSettings settings = new();
-    private string pendingStatusText = StringTable.guh();
+    private string dpiRuntimeRoot = StringTable.guh();
     /// <summary>
-    /// Each semaphore has a count of one, which serializes start and stop of its own module so
-    /// overlapping toggles cannot interleave.
+    /// moduleSemaphore serializes start and stop of the DPI, VPN and Telegram cores so overlapping
+    /// toggles cannot interleave; benchmarkSemaphore lets one DPI benchmark run at a time.
     /// </summary>
-    private readonly SemaphoreSlim dpiSemaphore = new(1, 1);
-    private readonly SemaphoreSlim vpnSemaphore = new(1, 1);
+    private readonly SemaphoreSlim moduleSemaphore = new(1, 1);
+    private readonly SemaphoreSlim benchmarkSemaphore = new(1, 1);
 
     [ObservableProperty]
     private string dpiUpdateHintText = StringTable.gxi();
@@ -364,75 +364,54 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty]
     private string vpnServerText = StringTable.guh();
 
-    [ObservableProperty]
-    private string vpnFilterPlaceholder = StringTable.gxj();
+    private string dpiStatusText = StringTable.gxj();
 
-    [ObservableProperty]
-    private string vpnCountryPlaceholder = StringTable.gxj();
+    private string proxyStatusText = StringTable.gxj();
 
-    [ObservableProperty]
-    private string vpnLoadingText = StringTable.gxj();
+    private string telegramStatusText = StringTable.gxj();
 
-    [ObservableProperty]
-    private string vpnUpdateText = StringTable.gws();
+    private string telegramEngineVersion = StringTable.gws();
 
-    [ObservableProperty]
-    private bool vpnRefreshEnabled = true;
+    private bool autoUpdateDpiComponents = true;
 
-    [ObservableProperty]
-    private bool showProxyTiles = true;
+    private bool autostartDpiEnabled = true;
 
-    [ObservableProperty]
-    private bool showTelegramTiles = true;
+    private bool minimizeToTrayOnClose = true;
 
-    [ObservableProperty]
-    private string proxyHintText = StringTable.guh();
+    private string dpiUpdateHint = StringTable.guh();
 
-    [ObservableProperty]
-    private string telegramHintText = StringTable.guh();
+    private string dpiUpdateCheckStatusText = StringTable.guh();
 
-    [ObservableProperty]
-    private string accountSubtitle = StringTable.gxk();
+    private string accountStatusText = StringTable.gxk();
 
-    [ObservableProperty]
-    private string onboardingTitle = StringTable.gxl();
+    private string payBasicLabel = StringTable.gxl();
 
-    [ObservableProperty]
-    private string onboardingText = StringTable.gxm();
+    private string payPremiumLabel = StringTable.gxm();
 
-    private string proxyStatusText = StringTable.guh();
+    private string accountEmail = StringTable.guh();
 
-    private string telegramStatusText = StringTable.gws();
+    private string accountTariffName = StringTable.gws();
 
-    [ObservableProperty]
-    private string serviceTitleText = StringTable.gxn();
+    private string subscriptionPaidUntilText = StringTable.gxn();
 
-    [ObservableProperty]
-    private string serviceStatusText = StringTable.guh();
+    private string subscriptionShortText = StringTable.guh();
 
-    [ObservableProperty]
-    private string serviceFooterText = StringTable.gxo();
+    private string subscriptionStatusText = StringTable.gxo();
 
-    [ObservableProperty]
-    private string rankTitleText = StringTable.gws();
+    private string appVersion = StringTable.gws();
 
-    [ObservableProperty]
-    private string rankStatusText = StringTable.guh();
+    private string appUpdateHint = StringTable.guh();
 
-    [ObservableProperty]
-    private string rankHintText = StringTable.guh();
+    private string latestAppVersion = StringTable.guh();
 
-    [ObservableProperty]
-    private string rankFooterText = StringTable.guh();
+    private string vpnSearchText = StringTable.guh();
 
-    [ObservableProperty]
-    private string defaultRegionLabel = StringTable.gxp();
+    private string vpnCountryFilter = StringTable.gxp();
 
-    [ObservableProperty]
-    private string defaultRegionText = StringTable.gws();
+    private string vpnLastUpdateText = StringTable.gws();
 
-    private readonly SemaphoreSlim telegramSemaphore = new(1, 1);
-    private readonly SemaphoreSlim operationSemaphore = new(1, 1);
+    private readonly SemaphoreSlim accountReloadSemaphore = new(1, 1);
+    private readonly SemaphoreSlim vpnRefreshSemaphore = new(1, 1);
     private readonly CollectionViewSource proxyProfilesView = new();
     private readonly AppToastController toastController = new();
     /// <summary>
@@ -443,10 +422,9 @@ public partial class MainViewModel : ObservableObject
     private readonly ObservableCollection<ServiceCheckItem> serviceCheckItems = new();
     private readonly ObservableCollection<ZapretConfigRankItem> profileRankItems = new();
     private readonly ObservableCollection<ProxyProfileItem> proxyProfileItems = new();
-    private DateTime lastUpdateUtc = DateTime.MinValue;
+    private DateTime lastVpnRefreshUtc = DateTime.MinValue;
 
-    [ObservableProperty]
-    private string sessionHeader = StringTable.gxq();
+    private string expertPage = StringTable.gxq();
 
     /// <summary>
     /// Built once per instance from the static error catalog, grouped by area.
@@ -464,12 +442,11 @@ public partial class MainViewModel : ObservableObject
         new OnboardingPage(StringTable.gye(), StringTable.gyf(), (SymbolRegular)62945, StringTable.gyg()) { IsPhone = true }
     };
 
-    [ObservableProperty]
-    private string accountEmailText = StringTable.guh();
+    private string simpleServerCountry = StringTable.guh();
 
     private readonly ObservableCollection<SimpleCountryItem> countryItems = new();
-    private readonly ObservableCollection<string> extraItems = new();
-    private readonly ObservableCollection<string> logLines = new();
+    private readonly ObservableCollection<string> vpnAppItems = new();
+    private readonly ObservableCollection<string> runningAppChoices = new();
 
     // Account session, confirmation and session-log plumbing.
     private AlsatroMeDto? accountProfile;
@@ -480,63 +457,64 @@ public partial class MainViewModel : ObservableObject
     private Action? exitForElevationRequested;
 
     // Loops: auth polling, proxy subscription refresh, VPN pings, pending payment poll.
-    private CancellationTokenSource? proxyCancellation;
+    private CancellationTokenSource? authPollingCts;
     private CancellationTokenSource? proxySubscriptionCts;
     private CancellationTokenSource? refreshVpnPingsCts;
     private CancellationTokenSource? dnsCancellation;
     private CancellationTokenSource? appUpdateLoopCts;
 
-    // Re-entrancy guards and small state (see the field notes in shared/gaps/mainvm.md).
+    // Re-entrancy guards and small state.
     private bool elevationPending;
     private bool enforceEntitlements;
     private bool isServiceAvailable;
-    private bool isDpiRunning;
-    private bool isAccountLoaded;
-    private bool isSyncing;
-    private bool isClosing;
+    private bool suppressToggleHandlers;
+    private bool syncingDpiSelection;
+    private bool syncingProxySelection;
+    private bool accelWantedBesideVpn;
     private bool appUpdateBannerDismissed;
     private bool appUpdateToastShown;
-    private string? cachedEmail;
-    private string? cachedEmailPassword;
-    private string? cachedCabinetHint;
-    private string? cachedNickname;
-    private string? apiBaseUrl;
-    private string? cachedMobileVpnUrl;
-    private IAsyncRelayCommand? refreshAccountCommand;
-    private IAsyncRelayCommand? saveAccountCommand;
-    private IAsyncRelayCommand? loginCommand;
-    private IAsyncRelayCommand? logoutCommand;
-    private IAsyncRelayCommand? linkDeviceCommand;
+    private string? dpiErrorDetail;
+    private string? vpnErrorDetail;
+    private string? telegramErrorDetail;
+    private string? proxyStartStatus;
+    private string? appUpdateDownloadUrl;
+    private string? lastFoundAppVersion;
+    private IAsyncRelayCommand? openAccountCabinetCommand;
+    private IAsyncRelayCommand? saveNicknameCommand;
+    private IAsyncRelayCommand? requestPasswordResetCommand;
+    private IAsyncRelayCommand? changeEmailCommand;
+    private IAsyncRelayCommand? resendEmailVerificationCommand;
 
-    // Backing fields of the hand-written properties in MainViewModel.5.cs and .6.cs.
+    // Backing fields of the hand-written properties in MainViewModel.ObservableProperties.cs and
+    // MainViewModel.ShellAndChangeHandlers.cs.
     private bool proxyEnabled;
-    private bool isPingRunning;
-    private bool isFavorite;
-    private bool isSupportOpen;
-    private bool isLinkDeviceOpen;
+    private bool isDpiRunning;
+    private bool isProxyRunning;
+    private bool isTgRunning;
+    private bool startMinimizedToTray;
     private DpiUpdateStatus dpiUpdateStatus;
     private bool isDpiUpdateCheckActive;
-    private double downloadProgress;
-    private bool isPaymentPending;
-    private bool isOfferVisible;
-    private bool isNewsVisible;
-    private bool isDnsEnabled;
-    private bool isTunnelActive;
+    private double dpiUpdateCheckProgress;
+    private bool isAccountLinked;
+    private bool showAccountSection;
+    private bool hasPendingPayment;
+    private bool showPayBasic;
+    private bool showPayPremium;
     private bool isRouteBusy;
     private bool isTelemetryOn;
     private bool isLogsVisible;
     private bool isSettingsOpen;
     private bool isSimpleMode;
     private bool isAboutOpen;
-    private bool isSaveBusy;
-    private bool isRestartPending;
+    private bool appUpdateAvailable;
+    private bool isAppUpdateBusy;
     private AppUpdateStatusKind appUpdateStatus;
     private double appUpdateProgress;
-    private bool isAppUpdating;
-    private bool isCheckBusy;
-    private bool isPublicIpShown;
-    private bool isViewReady;
-    private int activeTabIndex;
+    private bool showAppUpdateBanner;
+    private bool isAppSettingsOverlayOpen;
+    private bool isAccountDropdownOpen;
+    private bool isOnboardingOpen;
+    private int onboardingStep;
     private AppShellView shellView;
     private SupportViewModel? supportVm;
     private ServiceLinksViewModel? serviceLinksVm;
@@ -544,12 +522,12 @@ public partial class MainViewModel : ObservableObject
     private LoginViewModel? loginVm;
     private LinkDeviceViewModel? linkDeviceVm;
     private TelegramConnectionInfo? telegramInfo;
-    private bool isTelegramConnected;
-    private bool isLoginBusy;
+    private bool telegramSetupProxyRunning;
+    private bool isExpertMode;
     private SimpleMode simpleMode;
-    private bool isSimpleModeChanging;
+    private bool isSimpleServerPickerOpen;
 
-    // Observable state. The change handlers named here live in MainViewModel.6.cs.
+    // Observable state. The change handlers named here live in MainViewModel.ShellAndChangeHandlers.cs.
     [ObservableProperty] private ConnectionState connectionState;
     [ObservableProperty] private bool dpiBypassEnabled;
     [ObservableProperty] private bool tgWsProxyEnabled;
@@ -599,32 +577,32 @@ public partial class MainViewModel : ObservableObject
     partial void OnAutostartEnabledChanged(bool value) => ApplyAutostartEnabled(value);
     partial void OnAutoSelectBestProfileChanged(bool value) => ApplyAutoSelectBestProfile(value);
     partial void OnDpiGameFilterEnabledChanged(bool value) => ApplyDpiGameFilterEnabled(value);
-    // IsBusy gates connect, disconnect, tests, benchmark and the DPI header action; the handler
-    // that refreshes them is the one named OnProxyEnabledChanged.
+    // IsBusy gates connect, disconnect, tests, benchmark and the DPI header action;
+    // RefreshBusyDependents refreshes them.
     partial void OnIsBusyChanged(bool value)
     {
-        OnProxyEnabledChanged(value);
+        RefreshBusyDependents(value);
         CloseShellCommand.NotifyCanExecuteChanged();
     }
 
-    partial void OnIsDpiToggleBusyChanged(bool value) => OnServerPickerStateChanged(value);
-    partial void OnIsVpnToggleBusyChanged(bool value) => OnSimpleRoutingChanged(value);
-    partial void OnIsTgToggleBusyChanged(bool value) => OnAutoUpdateChanged(value);
+    partial void OnIsDpiToggleBusyChanged(bool value) => OnDpiToggleBusy(value);
+    partial void OnIsVpnToggleBusyChanged(bool value) => OnVpnToggleBusy(value);
+    partial void OnIsTgToggleBusyChanged(bool value) => OnTgToggleBusy(value);
     partial void OnIsVpnServersLoadingChanged(bool value) => OnVpnRefreshStateChanged(value);
     partial void OnStatusTextChanged(string value) => NotifyStatusTextChanged(value);
     partial void OnProxyHintChanged(string value) => OnVpnHintChanged(value);
     partial void OnSelectedTestModeChanged(ServiceTestMode value) => OnServiceTestModeChanged(value);
     partial void OnSelectedProxyChanged(ProxyProfileItem? value) => OnSelectedProxyProfileChanged(value);
     partial void OnSelectedDpiProfileChanged(ZapretConfigRankItem? value) => OnSelectedZapretConfigChanged(value);
-    partial void OnAccountMobileVpnUrlChanged(string value) => NotifyTextChanged(value);
-    partial void OnAccountMobileVpnQrChanged(BitmapImage? value) => OnSimpleModeImageChanged(value!);
+    partial void OnAccountMobileVpnUrlChanged(string value) => NotifyMobileVpnUrlChanged(value);
+    partial void OnAccountMobileVpnQrChanged(BitmapImage? value) => NotifyMobileVpnQrChanged(value!);
     partial void OnIsDpiBenchmarkActiveChanged(bool value) => RunDpiBenchmarkCommand.NotifyCanExecuteChanged();
 
     public ObservableCollection<OnboardingPage> OnboardingPages => onboardingPages;
     public IReadOnlyList<HelpGroup> HelpGroups => helpGroups;
     public ObservableCollection<SimpleCountryItem> SimpleCountries => countryItems;
-    public ObservableCollection<string> VpnApps => extraItems;
-    public ObservableCollection<string> RunningAppChoices => logLines;
+    public ObservableCollection<string> VpnApps => vpnAppItems;
+    public ObservableCollection<string> RunningAppChoices => runningAppChoices;
 
     private static string GetErrorArea(ErrorEntry entry) => entry.Area;
 
@@ -647,7 +625,7 @@ public partial class MainViewModel : ObservableObject
         // removes without rebinding.
         proxyProfilesView.Source = ProxyProfiles;
         var view = proxyProfilesView.View;
-        view.Filter = IsProxyProfileItem;
+        view.Filter = MatchesVpnFilter;
         ReloadSessionLog();
         // The onboarding opens on its first step, so that page is marked current from the start.
         OnOnboardingPageChanged(OnboardingStep);
@@ -660,7 +638,7 @@ public partial class MainViewModel : ObservableObject
     /// A profile is shown when its country matches the country filter (the "all" option passes
     /// every country) and its name holds the search text.
     /// </summary>
-    private bool IsProxyProfileItem(object item) =>
+    private bool MatchesVpnFilter(object item) =>
         item is ProxyProfileItem profile
         && (VpnCountryFilter is null || VpnCountryFilter == StringTable.gxp()
             || string.Equals(GetProfileCountry(profile), VpnCountryFilter, StringComparison.OrdinalIgnoreCase))
@@ -732,7 +710,7 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     private void DismissToast() => Toast.Dismiss();
 
-    private void RefreshAccountWithToken(DpiUpdateStatus status, string? hint)
+    private void SetDpiUpdateState(DpiUpdateStatus status, string? hint)
     {
         DpiUpdateStatus = status;
         DpiUpdateHint = hint;
@@ -740,7 +718,7 @@ public partial class MainViewModel : ObservableObject
 
     private void ShowToastWithDpiState(string message, AppToastKind kind, DpiUpdateStatus status, string? hint)
     {
-        RefreshAccountWithToken(status, hint);
+        SetDpiUpdateState(status, hint);
         // A duration of 0 is passed to the toast controller.
         Toast.Show(message, kind, 0);
     }
@@ -844,17 +822,17 @@ public partial class MainViewModel : ObservableObject
             return;
         }
 
-        proxyCancellation = new CancellationTokenSource();
-        // Fire-and-forget; the token in proxyCancellation is the only way to stop the loop.
-        _ = RunAccountRefreshLoopAsync(proxyCancellation.Token);
+        authPollingCts = new CancellationTokenSource();
+        // Fire-and-forget; the token in authPollingCts is the only way to stop the loop.
+        _ = RunAccountRefreshLoopAsync(authPollingCts.Token);
     }
 
     private void StopAuthPolling()
     {
         // Cancel runs before Dispose so a running loop observes cancellation; the field is then
         // cleared so a repeat call does nothing.
-        proxyCancellation?.Cancel();
-        proxyCancellation?.Dispose();
-        proxyCancellation = null;
+        authPollingCts?.Cancel();
+        authPollingCts?.Dispose();
+        authPollingCts = null;
     }
 }

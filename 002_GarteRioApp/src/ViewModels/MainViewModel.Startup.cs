@@ -28,7 +28,7 @@ public partial class MainViewModel : ObservableObject
         }
         catch (AlsatroApiException)
         {
-            if (!await CheckEmailVerifiedAsync(alsatro, ct))
+            if (!await RefreshSessionAsync(alsatro, ct))
                 throw new InvalidOperationException(StringTable.jvo());
         }
 
@@ -54,13 +54,13 @@ public partial class MainViewModel : ObservableObject
         WindowsSystemProxyService.RestoreOnStartup();
         // The tunnel follows the saved ProxyEnabled value here, before the ProxyEnabled property
         // is assigned below.
-        await RunBackgroundTaskAsync(settings.ProxyEnabled);
+        await StopVpnCoreAsync(settings.ProxyEnabled);
 
         // Boot-mirror: повторно зеркалим системный прокси в окружение процесса (HTTP_PROXY и т. п.).
         EnvironmentProxyService.StartSystemProxyMirror();
 
         AutostartEnabled = settings.AutostartEnabled;
-        ApplyEnvironmentSettings();
+        RestoreInterfaceModes();
         OnPropertyChanged(StringTable.hic());
         OnPropertyChanged(StringTable.hid());
         ReloadVpnApps();
@@ -76,8 +76,8 @@ public partial class MainViewModel : ObservableObject
         DpiGameFilterEnabled = settings.DpiGameFilterEnabled;
 
         // The flag is raised while the saved toggles are assigned, so code that checks
-        // isDpiRunning sees a restore in progress. The finally lowers it even if a setter throws.
-        isDpiRunning = true;
+        // suppressToggleHandlers sees a restore in progress. The finally lowers it even if a setter throws.
+        suppressToggleHandlers = true;
         try
         {
             DpiBypassEnabled = settings.DpiBypassEnabled;
@@ -88,7 +88,7 @@ public partial class MainViewModel : ObservableObject
         }
         finally
         {
-            isDpiRunning = false;
+            suppressToggleHandlers = false;
         }
 
         // Миграция: однократно переводим пользователя на режим системного прокси.
@@ -110,7 +110,7 @@ public partial class MainViewModel : ObservableObject
         ShowAccountSection = true;
 
         AppVersion = appUpdater.GetCurrentVersion();
-        await RefreshAccountInternalAsync();
+        await RestoreAccountSessionAsync();
         StartAuthPolling();
         // This call is not awaited, so the update check runs alongside the rest of startup.
         _ = RunDeferredStartupChecksAsync();
@@ -153,7 +153,7 @@ public partial class MainViewModel : ObservableObject
 
         // A check runs only when no update is known yet or the base URL is empty. If it still
         // finds none, nothing is saved.
-        if (!AppUpdateAvailable || string.IsNullOrWhiteSpace(apiBaseUrl))
+        if (!AppUpdateAvailable || string.IsNullOrWhiteSpace(appUpdateDownloadUrl))
         {
             await PerformAppUpdateCheckAsync(false);
             if (!AppUpdateAvailable)
@@ -173,7 +173,7 @@ public partial class MainViewModel : ObservableObject
     /// Restores the stored account session. Without one the entitlement gates close at once; with
     /// one the profile is fetched, which applies the gates from the account.
     /// </summary>
-    private async Task RefreshAccountInternalAsync()
+    private async Task RestoreAccountSessionAsync()
     {
         authSession = await alsatroAuthStore.LoadAsync();
         IsAccountLinked = authSession != null;
@@ -191,11 +191,11 @@ public partial class MainViewModel : ObservableObject
     /// (the elevated relaunch saves them too). The backing fields are written so nothing is saved
     /// back; the caller raises the mode notifications.
     /// </summary>
-    private void ApplyEnvironmentSettings()
+    private void RestoreInterfaceModes()
     {
-        isLoginBusy = settings.UiExpertMode;
+        isExpertMode = settings.UiExpertMode;
         simpleMode = settings.SimpleMode;
-        accountEmailText = settings.SimpleServerCountry;
+        simpleServerCountry = settings.SimpleServerCountry;
         OnPropertyChanged(nameof(SimpleServerCountry));
         NotifySimpleProperties();
     }

@@ -12,9 +12,9 @@ namespace GarteRio.App.ViewModels;
 
 public partial class MainViewModel : ObservableObject
 {
-    private bool CanCheckSupportUpdates() => !IsBusy;
+    private bool CanShowSupport() => !IsBusy;
 
-    [RelayCommand(CanExecute = nameof(CanCheckSupportUpdates))]
+    [RelayCommand(CanExecute = nameof(CanShowSupport))]
     private async Task ShowSupportAsync()
     {
         try
@@ -26,7 +26,7 @@ public partial class MainViewModel : ObservableObject
                         "MainVm_SupportSignInTitle",
                         "Сначала подключите аккаунт в настройках"),
                     AppToastKind.Warning);
-                await RefreshAccountInternalAsync();
+                await RestoreAccountSessionAsync();
                 // Checked again after restoring the stored session, because the account may have
                 // been linked elsewhere.
                 if (!IsAccountLinked || authSession is null)
@@ -54,7 +54,7 @@ public partial class MainViewModel : ObservableObject
     {
         if (IsSimpleAccelOn)
         {
-            isClosing = false;
+            accelWantedBesideVpn = false;
             if (!IsDpiRunning)
                 return;
 
@@ -74,7 +74,7 @@ public partial class MainViewModel : ObservableObject
             return;
         }
 
-        isClosing = true;
+        accelWantedBesideVpn = true;
         if (IsConnected)
         {
             // While connected, a running proxy with the default VPN mode leaves the state
@@ -116,7 +116,7 @@ public partial class MainViewModel : ObservableObject
         {
             // With the close flag set and the bypass engine stopped, switching off starts bypass
             // in place of the proxy rather than disconnecting.
-            if (isClosing && !IsDpiRunning)
+            if (accelWantedBesideVpn && !IsDpiRunning)
             {
                 DpiBypassEnabled = true;
                 if (ProxyEnabled)
@@ -144,12 +144,12 @@ public partial class MainViewModel : ObservableObject
         if (IsConnected)
         {
             // Keeps the close flag set when bypass is already running alongside the new proxy.
-            isClosing |= IsDpiRunning;
+            accelWantedBesideVpn |= IsDpiRunning;
             ProxyEnabled = true;
             return;
         }
 
-        isClosing = false;
+        accelWantedBesideVpn = false;
         DpiBypassEnabled = false;
         ProxyEnabled = true;
         if (ConnectCommand.CanExecute(null))
@@ -186,16 +186,16 @@ public partial class MainViewModel : ObservableObject
         // All three stops start before any is awaited, so they run concurrently. The logged time
         // covers the slowest of them.
         var dpiStop = dpiEngine.StopAsync();
-        var tunnelStop = RunBackgroundTaskAsync(false);
+        var tunnelStop = StopVpnCoreAsync(false);
         var telegramStop = telegramBridge.StopAsync();
-        await Task.WhenAll(dpiStop, tunnelStop, telegramStop).ConfigureAwait(true);
+        await Task.WhenAll(dpiStop, tunnelStop, telegramStop);
         ClearErrorDetails();
         AppSessionLog.Instance.Info(
             StringTable.StopAllLogArea(),
             $"{StringTable.StopAllDonePrefix()}{stopwatch.ElapsedMilliseconds}{StringTable.MillisecondsSuffix()}");
     }
 
-    private async Task CheckProxyAndRestartAsync(ProxyProfileItem profile)
+    private async Task ActivateProfileAndRestartAsync(ProxyProfileItem profile)
     {
         // The proxy is restarted only when the check passes and a proxy connection is currently
         // live.

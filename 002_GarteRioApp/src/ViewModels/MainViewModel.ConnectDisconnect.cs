@@ -69,7 +69,7 @@ public partial class MainViewModel
         // proxy tunnel can rely on it.
         if (ProxyEnabled && VpnMode == VpnMode.SystemProxy)
         {
-            await StartDpiBypassAsync(false).ConfigureAwait(true);
+            await StartDpiBypassAsync(false);
         }
 
         StatusText = StringTable.Connecting();
@@ -106,18 +106,18 @@ public partial class MainViewModel
 
             if (ProxyEnabled)
             {
-                var zapretError = await diagnostics.ConnectProxyAsync();
-                if (zapretError is not null)
+                var vpnError = await diagnostics.ConnectProxyAsync();
+                if (vpnError is not null)
                 {
-                    errors.Add(zapretError);
+                    errors.Add(vpnError);
                 }
             }
             else
             {
-                var tgStandaloneError = await diagnostics.ConnectProxyAsync();
-                if (tgStandaloneError is not null)
+                var vpnStopError = await diagnostics.ConnectProxyAsync();
+                if (vpnStopError is not null)
                 {
-                    errors.Add(tgStandaloneError);
+                    errors.Add(vpnStopError);
                 }
             }
 
@@ -139,7 +139,7 @@ public partial class MainViewModel
             // current state and the joined error message is written last.
             if (!anyRunning)
             {
-                await StopAllAsync().ConfigureAwait(true);
+                await StopAllAsync();
                 ConnectionState = ConnectionState.Error;
                 RefreshStatusTexts();
                 // Shows every collected error in the status line, but only the first one in the
@@ -161,7 +161,7 @@ public partial class MainViewModel
 
             if (ProxyEnabled)
             {
-                RunBackgroundWork();
+                StartProxyDiagnostics();
             }
 
             // The setup dialog is shown only when the bridge really came up and the user has not
@@ -175,7 +175,7 @@ public partial class MainViewModel
         catch (Exception ex)
         {
             AppSessionLog.Instance.Exception(StringTable.SessionLogSource(), ex);
-            await StopAllAsync().ConfigureAwait(true);
+            await StopAllAsync();
             ConnectionState = ConnectionState.Error;
             StatusText = ExplainError(ex);
             Toast.Show(StatusText, GarteRio.App.Models.AppToastKind.Error);
@@ -219,16 +219,16 @@ public partial class MainViewModel
             var client = CreateApiClient();
             // The server logout runs before the local disconnect and shell close; if it throws,
             // the catch keeps the user signed in and connected.
-            await SyncAccountWithLogAsync(client, token => client.LogoutAsync(token), CancellationToken.None).ConfigureAwait(true);
+            await SyncAccountWithLogAsync(client, token => client.LogoutAsync(token), CancellationToken.None);
             // Tears down active protections only when connected; the check is repeated inside
             // DisconnectSafeAsync.
             if (ConnectionState == ConnectionState.Connected)
             {
-                await DisconnectSafeAsync().ConfigureAwait(true);
+                await DisconnectSafeAsync();
             }
 
             CloseShell();
-            await Services.AppNavigator.LogoutAsync().ConfigureAwait(true);
+            await Services.AppNavigator.LogoutAsync();
             Toast.Show(StringTable.CrmLogoutCompleted(), GarteRio.App.Models.AppToastKind.Info);
         }
         catch (Exception ex)
@@ -253,12 +253,12 @@ public partial class MainViewModel
 
         IsDpiToggleBusy = true;
         // Set for the duration of the stop and always reset in finally.
-        isDpiRunning = true;
+        suppressToggleHandlers = true;
         try
         {
             if (dpiEngine.IsRunning())
             {
-                await dpiEngine.StopAsync().ConfigureAwait(true);
+                await dpiEngine.StopAsync();
             }
 
             if (DpiBypassEnabled)
@@ -270,7 +270,7 @@ public partial class MainViewModel
             // stopped state.
             settings.DpiBypassEnabled = false;
             _ = appSettingsStore.SaveAsync(settings);
-            cachedEmail = null;
+            dpiErrorDetail = null;
             if (showHint)
             {
                 ProxyHint = StringTable.DpiStoppedHint();
@@ -278,7 +278,7 @@ public partial class MainViewModel
         }
         finally
         {
-            isDpiRunning = false;
+            suppressToggleHandlers = false;
             IsDpiToggleBusy = false;
             RefreshStatusTexts();
             NotifyStatusChanged();
@@ -311,7 +311,7 @@ public partial class MainViewModel
         }
 
         IsVpnToggleBusy = true;
-        isDpiRunning = true;
+        suppressToggleHandlers = true;
         try
         {
             if (ProxyEnabled)
@@ -322,8 +322,8 @@ public partial class MainViewModel
             settings.ProxyEnabled = false;
             _ = appSettingsStore.SaveAsync(settings);
             // The toggle and saved setting are cleared before the tunnel is torn down.
-            await RunBackgroundTaskAsync(false).ConfigureAwait(true);
-            cachedEmailPassword = null;
+            await StopVpnCoreAsync(false);
+            vpnErrorDetail = null;
             if (showHint)
             {
                 ProxyHint = StringTable.ProxyStoppedHint();
@@ -331,7 +331,7 @@ public partial class MainViewModel
         }
         finally
         {
-            isDpiRunning = false;
+            suppressToggleHandlers = false;
             IsVpnToggleBusy = false;
             RefreshStatusTexts();
             NotifyStatusChanged();
@@ -348,7 +348,7 @@ public partial class MainViewModel
         RefreshStatusTexts();
         try
         {
-            await StopAllAsync().ConfigureAwait(true);
+            await StopAllAsync();
         }
         finally
         {

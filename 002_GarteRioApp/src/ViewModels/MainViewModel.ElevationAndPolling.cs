@@ -59,26 +59,26 @@ public partial class MainViewModel : ObservableObject {
 
         // Unforced refreshes are throttled to one per two minutes. The timestamp is stamped before
         // the gate check, so a call turned away by the gate still resets the window.
-        if (!force && DateTime.UtcNow - lastUpdateUtc < TimeSpan.FromMinutes(2))
+        if (!force && DateTime.UtcNow - lastVpnRefreshUtc < TimeSpan.FromMinutes(2))
         {
             return;
         }
 
-        lastUpdateUtc = DateTime.UtcNow;
+        lastVpnRefreshUtc = DateTime.UtcNow;
         // A zero timeout makes this a non-blocking try-lock: a refresh already running causes this
         // call to return instead of queueing behind it.
-        if (!await operationSemaphore.WaitAsync(0))
+        if (!await vpnRefreshSemaphore.WaitAsync(0))
         {
             return;
         }
 
         try
         {
-            await ToggleProxyAsync(interactive, CancellationToken.None);
+            await ImportAccountServersAsync(interactive, CancellationToken.None);
         }
         finally
         {
-            operationSemaphore.Release();
+            vpnRefreshSemaphore.Release();
         }
     }
 
@@ -164,9 +164,8 @@ public partial class MainViewModel : ObservableObject {
             IsBusy = true;
             StatusText = StringTable.jzy();
             IProgress<string> progress = new Progress<string>(ReportTestStatus);
-            // The returned text is kept for later display rather than shown now, since the finally
-            // block overwrites the status line.
-            pendingStatusText = await dpiEngine.EnsureReadyAsync(progress, CancellationToken.None);
+            // The returned folder becomes the DPI runtime root.
+            dpiRuntimeRoot = await dpiEngine.EnsureReadyAsync(progress, CancellationToken.None);
             EngineVersion = ReadInstalledEngineVersion() ?? StringTable.jxq();
             settings.InstalledEngineTag = EngineVersion;
             await appSettingsStore.SaveAsync(settings, default);

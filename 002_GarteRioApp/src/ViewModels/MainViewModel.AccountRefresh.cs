@@ -33,7 +33,7 @@ public partial class MainViewModel : ObservableObject
                     // With auto-update on, the engine is made ready unconditionally and its return
                     // value becomes the runtime path used by the environment and game filter steps
                     // below.
-                    pendingStatusText = await dpiEngine.EnsureReadyAsync(progress, CancellationToken.None);
+                    dpiRuntimeRoot = await dpiEngine.EnsureReadyAsync(progress, CancellationToken.None);
                     DpiUpdateHint = StringTable.DpiComponentsUpdated();
                 }
                 else
@@ -42,23 +42,23 @@ public partial class MainViewModel : ObservableObject
                     settings.LastDpiUpdateCheckUtc = check.CheckedUtc;
                     if (check.UpdateAvailable)
                     {
-                        RefreshAccountWithToken(DpiUpdateStatus.UpdateAvailable, check.Summary);
+                        SetDpiUpdateState(DpiUpdateStatus.UpdateAvailable, check.Summary);
                     }
                     else if (!string.IsNullOrEmpty(check.InstalledTag))
                     {
-                        RefreshAccountWithToken(DpiUpdateStatus.UpToDate, check.Summary);
+                        SetDpiUpdateState(DpiUpdateStatus.UpToDate, check.Summary);
                     }
 
                     // Existing profiles are reused as they are; only an empty or missing runtime
                     // forces a download even though auto-update is off.
                     if (hasProfiles)
                     {
-                        pendingStatusText = runtimeRoot;
+                        dpiRuntimeRoot = runtimeRoot;
                     }
                     else
                     {
                         progress.Report(StringTable.StatusCheckingUpdates());
-                        pendingStatusText = await dpiEngine.EnsureReadyAsync(progress, CancellationToken.None);
+                        dpiRuntimeRoot = await dpiEngine.EnsureReadyAsync(progress, CancellationToken.None);
                     }
                 }
 
@@ -68,13 +68,13 @@ public partial class MainViewModel : ObservableObject
                 settings.InstalledEngineTag = EngineVersion;
                 await appSettingsStore.SaveAsync(settings, default);
                 InitializeRuntimeRoot();
-                DpiEnvironmentPreparer.EnsureReady(pendingStatusText);
-                DpiGameFilterService.Apply(pendingStatusText, DpiGameFilterEnabled);
+                DpiEnvironmentPreparer.EnsureReady(dpiRuntimeRoot);
+                DpiGameFilterService.Apply(dpiRuntimeRoot, DpiGameFilterEnabled);
                 // Only fills in an up-to-date status when neither update branch set one and a real
                 // version is known.
                 if (DpiUpdateStatus == DpiUpdateStatus.Unknown && !string.IsNullOrWhiteSpace(EngineVersion) && EngineVersion != StringTable.SettingsNotInstalled())
                 {
-                    RefreshAccountWithToken(DpiUpdateStatus.UpToDate, StringTable.SettingsVersionLabelPrefix() + EngineVersion);
+                    SetDpiUpdateState(DpiUpdateStatus.UpToDate, StringTable.SettingsVersionLabelPrefix() + EngineVersion);
                 }
 
                 // The connectivity check runs only once a benchmark has happened but left no best
@@ -124,7 +124,7 @@ public partial class MainViewModel : ObservableObject
         _ = HandleProxyToggleAsync();
     }
 
-    private async Task LoadAccountAsync(CancellationToken cancellationToken)
+    private async Task LoadSupportUnreadAndNoticesAsync(CancellationToken cancellationToken)
     {
         SupportRequestContext context = new SupportRequestContext();
         context.CancelToken = cancellationToken;
@@ -141,7 +141,7 @@ public partial class MainViewModel : ObservableObject
             // The unread count is fetched before the account sync; a failure in either is only
             // logged and leaves the previous count.
             SupportUnreadCount = await SyncAccountWithLogAsync<int>(context.SupportApiClient, context.FetchSupportUnreadCount, context.CancelToken);
-            await SyncAccountAsync(context.SupportApiClient, context.CancelToken);
+            await ShowMandatoryNotificationsAsync(context.SupportApiClient, context.CancelToken);
         }
         catch (Exception ex)
         {
@@ -158,7 +158,7 @@ public partial class MainViewModel : ObservableObject
 
         // Zero timeout: a reload already in progress makes this call return at once instead of
         // queueing a second one.
-        if (!await telegramSemaphore.WaitAsync(0, cancellationToken))
+        if (!await accountReloadSemaphore.WaitAsync(0, cancellationToken))
         {
             return;
         }
@@ -194,7 +194,7 @@ public partial class MainViewModel : ObservableObject
                 await LoadPingsAsync();
                 RestartSubscriptionRefresh();
                 // Not awaited, so the unread count may update after this method returns.
-                _ = LoadAccountAsync(cancellationToken);
+                _ = LoadSupportUnreadAndNoticesAsync(cancellationToken);
                 string tariff = NormalizeTariff(accountProfile.Tariff);
                 bool vpnEntitlement = accountProfile.Entitlements.Vpn;
                 if (IsStatusChanged(previousTariff, tariff, previousVpn, vpnEntitlement))
@@ -226,13 +226,13 @@ public partial class MainViewModel : ObservableObject
         {
             // Released only on paths that acquired it, since the early return for a busy semaphore
             // happens before the try.
-            telegramSemaphore.Release();
+            accountReloadSemaphore.Release();
         }
     }
 
     private async Task LoadPingsAsync()
     {
-        ProfileSwitchGate switchGate = new ProfileSwitchGate();
+        ProfileSwitchGate pingGate = new ProfileSwitchGate();
         var profiles = ProxyProfiles.ToList();
         if (profiles.Count == 0)
         {
@@ -243,18 +243,18 @@ public partial class MainViewModel : ObservableObject
         // them to three at a time, so 10 profiles give 6 parallel then 4 in batches of at most 3.
         var firstProfiles = profiles.Take(6).ToList();
         await Task.WhenAll(firstProfiles.Select(MeasureProxyPingAsync));
-        switchGate.Gate = new SemaphoreSlim(3);
+        pingGate.Gate = new SemaphoreSlim(3);
         try
         {
-            await Task.WhenAll(profiles.Skip(6).Select(switchGate.ApplyProfileAsync));
+            await Task.WhenAll(profiles.Skip(6).Select(pingGate.MeasurePingAsync));
         }
         finally
         {
-            switchGate.Gate?.Dispose();
+            pingGate.Gate?.Dispose();
         }
     }
 
-    private async Task<bool> ToggleProxyAsync(bool reportErrors, CancellationToken cancellationToken)
+    private async Task<bool> ImportAccountServersAsync(bool reportErrors, CancellationToken cancellationToken)
     {
         if (authSession == null || !HasVpnEntitlement())
         {
@@ -316,10 +316,10 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Forwards to ToggleProxyAsync, with forceFlag passed as its reportErrors argument.
+    /// Forwards to ImportAccountServersAsync, with forceFlag passed as its reportErrors argument.
     /// </summary>
     private async Task<bool> ApplyTariffAsync(bool forceFlag, CancellationToken cancellationToken)
     {
-        return await ToggleProxyAsync(forceFlag, cancellationToken);
+        return await ImportAccountServersAsync(forceFlag, cancellationToken);
     }
 }

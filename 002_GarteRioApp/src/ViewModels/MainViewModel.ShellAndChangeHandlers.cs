@@ -182,30 +182,30 @@ public partial class MainViewModel : ObservableObject
 
     public bool TelegramSetupProxyRunning
     {
-        get => isTelegramConnected;
+        get => telegramSetupProxyRunning;
         set
         {
-            if (isTelegramConnected == value)
+            if (telegramSetupProxyRunning == value)
                 return;
             OnPropertyChanging();
-            isTelegramConnected = value;
+            telegramSetupProxyRunning = value;
             OnPropertyChanged();
         }
     }
 
     /// <summary>
-    /// Backed by the field isLoginBusy, so that field and this mode always hold the same value. A
+    /// Backed by the field isExpertMode, so that field and this mode always hold the same value. A
     /// change is saved at once and may close the settings page, so set it only from user intent.
     /// </summary>
     public bool IsExpertMode
     {
-        get => isLoginBusy;
+        get => isExpertMode;
         set
         {
-            if (isLoginBusy == value)
+            if (isExpertMode == value)
                 return;
             OnPropertyChanging();
-            isLoginBusy = value;
+            isExpertMode = value;
             ApplyUiExpertMode(value);
             OnPropertyChanged();
         }
@@ -252,18 +252,18 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Backed by the field accountEmailText. A null country is stored and saved as null, like any
+    /// Backed by the field simpleServerCountry. A null country is stored and saved as null, like any
     /// other value.
     /// </summary>
     public string? SimpleServerCountry
     {
-        get => accountEmailText;
+        get => simpleServerCountry;
         set
         {
-            if (EqualityComparer<string?>.Default.Equals(accountEmailText, value))
+            if (EqualityComparer<string?>.Default.Equals(simpleServerCountry, value))
                 return;
             OnPropertyChanging();
-            accountEmailText = value;
+            simpleServerCountry = value;
             ApplySimpleServerCountry(value);
             OnPropertyChanged();
         }
@@ -277,28 +277,28 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Backed by the field isSimpleModeChanging. Plain state with no persistence, closed by
+    /// Backed by the field isSimpleServerPickerOpen. Plain state with no persistence, closed by
     /// ApplySimpleMode on every mode change.
     /// </summary>
     public bool IsSimpleServerPickerOpen
     {
-        get => isSimpleModeChanging;
+        get => isSimpleServerPickerOpen;
         set
         {
-            if (isSimpleModeChanging == value)
+            if (isSimpleServerPickerOpen == value)
                 return;
             OnPropertyChanging();
-            isSimpleModeChanging = value;
+            isSimpleServerPickerOpen = value;
             OnPropertyChanged();
         }
     }
 
-    private void NotifyTextChanged(string value)
+    private void NotifyMobileVpnUrlChanged(string value)
     {
         OnPropertyChanged(StringTable.gwd());
     }
 
-    private void OnSimpleModeImageChanged(BitmapImage value)
+    private void NotifyMobileVpnQrChanged(BitmapImage value)
     {
         OnPropertyChanged(StringTable.hiy());
         OnPropertyChanged(StringTable.gwd());
@@ -343,7 +343,7 @@ public partial class MainViewModel : ObservableObject
     /// benchmark and DPI header commands are refreshed here as well as connect, disconnect and
     /// tests.
     /// </summary>
-    private void OnProxyEnabledChanged(bool value)
+    private void RefreshBusyDependents(bool value)
     {
         NotifySimpleProperties();
         OnPropertyChanged(StringTable.hdo());
@@ -358,28 +358,28 @@ public partial class MainViewModel : ObservableObject
         DpiHeaderActionCommand.NotifyCanExecuteChanged();
     }
 
-    private void OnServerPickerStateChanged(bool value)
+    private void OnDpiToggleBusy(bool value)
     {
         NotifyStateChanged();
     }
 
-    private void OnSimpleRoutingChanged(bool value)
+    private void OnVpnToggleBusy(bool value)
     {
         NotifyStateChanged();
     }
 
-    private void OnAutoUpdateChanged(bool value)
+    private void OnTgToggleBusy(bool value)
     {
         NotifyStateChanged();
     }
 
     /// <summary>
-    /// Ignored while isServiceAvailable or isDpiRunning is set, or when CanEnableVpnProxy refuses.
+    /// Ignored while isServiceAvailable or suppressToggleHandlers is set, or when CanEnableVpnProxy refuses.
     /// In those cases nothing is saved and no side effect runs.
     /// </summary>
     private void ApplyProxyEnabled(bool value)
     {
-        if (isServiceAvailable || isDpiRunning)
+        if (isServiceAvailable || suppressToggleHandlers)
             return;
         if (!CanEnableVpnProxy(value))
             return;
@@ -404,7 +404,7 @@ public partial class MainViewModel : ObservableObject
         }
         RefreshStatusTexts();
         NotifyStatusChanged();
-        _ = ApplyTelegramAsync(value);
+        _ = ToggleVpnProxyAsync(value);
     }
 
     /// <summary>
@@ -413,7 +413,7 @@ public partial class MainViewModel : ObservableObject
     /// </summary>
     private void ApplyDpiBypassEnabled(bool value)
     {
-        if (isServiceAvailable || isDpiRunning)
+        if (isServiceAvailable || suppressToggleHandlers)
             return;
         if (!CanEnableDpiBypass(value))
             return;
@@ -434,7 +434,7 @@ public partial class MainViewModel : ObservableObject
     /// </summary>
     private void ApplyTgWsProxyEnabled(bool value)
     {
-        if (isServiceAvailable || isDpiRunning)
+        if (isServiceAvailable || suppressToggleHandlers)
             return;
         if (!CanEnableTelegramProxy(value))
             return;
@@ -458,7 +458,7 @@ public partial class MainViewModel : ObservableObject
         if (value == VpnMode.SystemProxy && ProxyEnabled)
             _ = StartDpiBypassAsync(true);
         RefreshStatusTexts();
-        // While connected with the proxy on, a mode change calls StopTelegramProxyAsync(true).
+        // While connected with the proxy on, a mode change calls ConnectProxyAsync(true).
         if (ConnectionState == ConnectionState.Connected && ProxyEnabled)
             _ = ConnectProxyAsync(true);
         OnPropertyChanged(StringTable.hjg());
@@ -509,12 +509,12 @@ public partial class MainViewModel : ObservableObject
     {
         settings.DpiGameFilterEnabled = value;
         _ = appSettingsStore.SaveAsync(settings);
-        // pendingStatusText is treated as a directory path here. The filter is applied only when
+        // dpiRuntimeRoot is treated as a directory path here. The filter is applied only when
         // that directory exists, so an empty or missing path just saves the setting.
-        if (!string.IsNullOrEmpty(pendingStatusText) && Directory.Exists(pendingStatusText))
-            DpiGameFilterService.Apply(pendingStatusText, value);
+        if (!string.IsNullOrEmpty(dpiRuntimeRoot) && Directory.Exists(dpiRuntimeRoot))
+            DpiGameFilterService.Apply(dpiRuntimeRoot, value);
         if (ConnectionState == ConnectionState.Connected && DpiBypassEnabled)
-            _ = ReapplyVpnModeAsync();
+            _ = RestartDpiEngineAsync();
     }
 
     /// <summary>
@@ -550,28 +550,28 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Skipped while isSyncing, so programmatic selection during a sync triggers no benchmark. A
+    /// Skipped while syncingProxySelection, so programmatic selection during a sync triggers no benchmark. A
     /// null selection does nothing.
     /// </summary>
     private void OnSelectedProxyProfileChanged(ProxyProfileItem? value)
     {
-        if (isSyncing || value is null)
+        if (syncingProxySelection || value is null)
             return;
         RefreshStatusTexts();
-        _ = CheckProxyAndRestartAsync(value);
+        _ = ActivateProfileAndRestartAsync(value);
     }
 
     /// <summary>
-    /// Skipped while isAccountLoaded is set or when the selection is null.
+    /// Skipped while syncingDpiSelection is set or when the selection is null.
     /// </summary>
     private void OnSelectedZapretConfigChanged(ZapretConfigRankItem? value)
     {
-        if (isAccountLoaded || value is null)
+        if (syncingDpiSelection || value is null)
             return;
         SelectDpiProfile(value);
     }
 
-    private void OnDpiBypassStateChanged(bool value)
+    private void OnDpiRunningChanged(bool value)
     {
         NotifySimpleProperties();
         OnPropertyChanged(StringTable.hbp());
@@ -581,7 +581,7 @@ public partial class MainViewModel : ObservableObject
         UpdateTray();
     }
 
-    private void OnDpiFilterStateChanged(bool value)
+    private void OnProxyRunningChanged(bool value)
     {
         NotifySimpleProperties();
         OnPropertyChanged(StringTable.hbr());
@@ -591,7 +591,7 @@ public partial class MainViewModel : ObservableObject
         UpdateTray();
     }
 
-    private void OnTgWsStateChanged(bool value)
+    private void OnTgRunningChanged(bool value)
     {
         OnPropertyChanged(StringTable.hbt());
         OnPropertyChanged(StringTable.hbu());
@@ -635,7 +635,7 @@ public partial class MainViewModel : ObservableObject
         _ = appSettingsStore.SaveAsync(settings);
     }
 
-    private void OnStatusLabelChanged(string value)
+    private void OnDpiUpdateHintChanged(string value)
     {
         OnPropertyChanged(StringTable.hju());
         OnPropertyChanged(StringTable.hjv());
@@ -660,7 +660,7 @@ public partial class MainViewModel : ObservableObject
         DpiHeaderActionCommand.NotifyCanExecuteChanged();
     }
 
-    private void OnDpiSettingsChanged(bool value)
+    private void OnAccountLinkedChanged(bool value)
     {
         NotifyTariffPropertiesChanged();
     }
@@ -672,7 +672,7 @@ public partial class MainViewModel : ObservableObject
         OnPropertyChanged(StringTable.hdq());
     }
 
-    private void OnAppUpdateAvailabilityChanged(bool value)
+    private void OnAppUpdateBusyChanged(bool value)
     {
         OnPropertyChanged(StringTable.hkc());
         CheckAppUpdateCommand.NotifyCanExecuteChanged();
@@ -704,7 +704,7 @@ public partial class MainViewModel : ObservableObject
     /// including an empty name, gives 0. Only the first name also triggers a non-forced account
     /// refresh.
     /// </summary>
-    private void OnMainTabNameChanged(string value)
+    private void OnExpertPageChanged(string value)
     {
         MainTabIndex = value == StringTable.gyr() ? 1 : value == StringTable.hdw() ? 2 : 0;
         OnPropertyChanged(StringTable.hkf());
@@ -738,17 +738,17 @@ public partial class MainViewModel : ObservableObject
     /// The command is created lazily and cached, so bindings always receive the same instance.
     /// </summary>
     public IAsyncRelayCommand OpenAccountCabinetCommand =>
-        refreshAccountCommand ??= new AsyncRelayCommand(OpenAccountCabinetAsync);
+        openAccountCabinetCommand ??= new AsyncRelayCommand(OpenAccountCabinetAsync);
 
     public IAsyncRelayCommand SaveNicknameCommand =>
-        saveAccountCommand ??= new AsyncRelayCommand(SaveNicknameAsync);
+        saveNicknameCommand ??= new AsyncRelayCommand(SaveNicknameAsync);
 
     public IAsyncRelayCommand RequestPasswordResetCommand =>
-        loginCommand ??= new AsyncRelayCommand(SendPasswordResetAsync);
+        requestPasswordResetCommand ??= new AsyncRelayCommand(SendPasswordResetAsync);
 
     public IAsyncRelayCommand ChangeEmailCommand =>
-        logoutCommand ??= new AsyncRelayCommand(ChangeAccountEmailAsync);
+        changeEmailCommand ??= new AsyncRelayCommand(ChangeAccountEmailAsync);
 
     public IAsyncRelayCommand ResendEmailVerificationCommand =>
-        linkDeviceCommand ??= new AsyncRelayCommand(ResendVerificationAsync);
+        resendEmailVerificationCommand ??= new AsyncRelayCommand(ResendVerificationAsync);
 }

@@ -58,11 +58,11 @@ public partial class MainViewModel : ObservableObject
         // The first active profile wins; with no active profile the first row is taken, and with
         // an empty list the selection becomes null.
         var pick = ProxyProfiles.FirstOrDefault(p => p.IsActive) ?? ProxyProfiles.FirstOrDefault();
-        // isSyncing stays set while SelectedProxy is assigned, so handlers that check the flag can
+        // syncingProxySelection stays set while SelectedProxy is assigned, so handlers that check the flag can
         // tell this is a programmatic sync and not a user pick.
-        isSyncing = true;
+        syncingProxySelection = true;
         SelectedProxy = pick;
-        isSyncing = false;
+        syncingProxySelection = false;
         OnPropertyChanged(L.Prop_ControlActionLabel());
         OnPropertyChanged(L.Prop_ControlKeyActionLabel());
         OnPropertyChanged(L.Prop_SelectedProxyDetails());
@@ -142,9 +142,9 @@ public partial class MainViewModel : ObservableObject
             // Without forceRefresh, a configured subscription URL is returned early only when its
             // host is not a supported subscription host; otherwise the account-based lookup below
             // is used.
-            var configuredSession = settings.ProxySubscriptionUrls.FirstOrDefault(VlessSubscriptionService.IsSubscriptionUrl)?.Trim();
-            if (!string.IsNullOrWhiteSpace(configuredSession) && !IsSupportedSubscriptionHost(configuredSession))
-                return configuredSession;
+            var configuredUrl = settings.ProxySubscriptionUrls.FirstOrDefault(VlessSubscriptionService.IsSubscriptionUrl)?.Trim();
+            if (!string.IsNullOrWhiteSpace(configuredUrl) && !IsSupportedSubscriptionHost(configuredUrl))
+                return configuredUrl;
         }
 
         if (VlessSubscriptionService.IsSubscriptionUrl(accountProfile?.VlessSubscriptionUrl))
@@ -193,12 +193,11 @@ public partial class MainViewModel : ObservableObject
     private static Task<string?> ResolveSubscriptionUrlAsync(string url) =>
         Task.FromResult(VlessSubscriptionService.NormalizeSubscriptionUrl(url));
 
-    private async Task ReapplyVpnModeAsync()
+    private async Task RestartDpiEngineAsync()
     {
-        // Switching the mode off and then on again applies it afresh; ConfigureAwait(true) keeps
-        // both steps and the code after them on the calling context.
-        await HandleConnectAsync(false).ConfigureAwait(true);
-        await HandleConnectAsync(true).ConfigureAwait(true);
+        // Stopping the engine and starting it again applies the current profile and settings afresh.
+        await HandleConnectAsync(false);
+        await HandleConnectAsync(true);
     }
 
     private async Task ResumeConnectAfterRelaunchAsync()
@@ -242,7 +241,7 @@ public partial class MainViewModel : ObservableObject
             while (await timer.WaitForNextTickAsync(cancellationToken))
             {
                 if (IsAppUpdateCheckDue(twelveHourInterval))
-                    await await Application.Current.Dispatcher.InvokeAsync(new Func<Task>(RefreshAllAsync), DispatcherPriority.Background);
+                    await await Application.Current.Dispatcher.InvokeAsync(CheckAppUpdateSilentlyAsync, DispatcherPriority.Background);
             }
         }
         catch (OperationCanceledException)

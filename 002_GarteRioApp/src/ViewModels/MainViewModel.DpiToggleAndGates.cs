@@ -16,23 +16,23 @@ namespace GarteRio.App.ViewModels;
 
 public partial class MainViewModel : ObservableObject
 {
-    private async Task HandleConnectAsync(bool forceCheck)
+    private async Task HandleConnectAsync(bool switchOn)
     {
         if (ConnectionState != ConnectionState.Connected)
             return;
 
         // Serializes engine start and stop; the finally block releases it on every path, including
         // the early returns.
-        await dpiSemaphore.WaitAsync().ConfigureAwait(true);
+        await moduleSemaphore.WaitAsync();
         try
         {
-            // A false forceCheck means stop: the engine is stopped and any stored error text is
+            // A false switchOn means stop: the engine is stopped and any stored error text is
             // cleared.
-            if (!forceCheck)
+            if (!switchOn)
             {
                 AppSessionLog.Instance.Info(StringTable.hbv(), StringTable.jvd());
-                await dpiEngine.StopAsync().ConfigureAwait(true);
-                cachedEmail = null;
+                await dpiEngine.StopAsync();
+                dpiErrorDetail = null;
                 return;
             }
 
@@ -44,61 +44,61 @@ public partial class MainViewModel : ObservableObject
             try
             {
                 AppSessionLog.Instance.Info(StringTable.hbv(), StringTable.jvb());
-                pendingStatusText = await dpiEngine.EnsureReadyAsync(null, CancellationToken.None).ConfigureAwait(true);
+                dpiRuntimeRoot = await dpiEngine.EnsureReadyAsync(null, CancellationToken.None);
                 InitializeRuntimeRoot();
-                DpiEnvironmentPreparer.EnsureReady(pendingStatusText);
-                DpiGameFilterService.Apply(pendingStatusText, DpiGameFilterEnabled);
+                DpiEnvironmentPreparer.EnsureReady(dpiRuntimeRoot);
+                DpiGameFilterService.Apply(dpiRuntimeRoot, DpiGameFilterEnabled);
 
                 string? profilePath = GetEffectiveDpiProfile();
                 if (string.IsNullOrEmpty(profilePath))
                     throw new InvalidOperationException(StringTable.jvc());
 
-                await dpiEngine.PrepareLaunchAsync(CancellationToken.None).ConfigureAwait(true);
+                await dpiEngine.PrepareLaunchAsync(CancellationToken.None);
 
                 // One 90-second budget covers both the profile start and the wait for the running
                 // state, so a slow start leaves less time for the wait.
                 using var startCts = new CancellationTokenSource(TimeSpan.FromSeconds(90));
-                await dpiEngine.StartProfileAsync(pendingStatusText, profilePath, startCts.Token).ConfigureAwait(true);
-                await dpiEngine.WaitUntilRunningAsync(startCts.Token).ConfigureAwait(true);
-                cachedEmail = null;
+                await dpiEngine.StartProfileAsync(dpiRuntimeRoot, profilePath, startCts.Token);
+                await dpiEngine.WaitUntilRunningAsync(startCts.Token);
+                dpiErrorDetail = null;
             }
             catch (Exception ex)
             {
-                // Failures are not rethrown. The explained text is kept in cachedEmail and shown
+                // Failures are not rethrown. The explained text is kept in dpiErrorDetail and shown
                 // through RefreshStatusTexts.
-                cachedEmail = ExplainError(ex);
-                AppSessionLog.Instance.Error(StringTable.hbv(), cachedEmail);
+                dpiErrorDetail = ExplainError(ex);
+                AppSessionLog.Instance.Error(StringTable.hbv(), dpiErrorDetail);
             }
         }
         finally
         {
-            dpiSemaphore.Release();
+            moduleSemaphore.Release();
             // Runs after Release so the status refresh does not happen while the lock is held.
             RefreshStatusTexts();
         }
     }
 
-    private async Task HandleDpiToggleAsync(bool elevated)
+    private async Task HandleDpiToggleAsync(bool switchOn)
     {
         if (ConnectionState != ConnectionState.Connected || IsDpiToggleBusy)
             return;
 
         // A successful elevation ends the toggle here, and the toggle itself is not run.
-        if (elevated && await EnsureAdminRightsAsync())
+        if (switchOn && await EnsureAdminRightsAsync())
             return;
 
-        if (elevated && IsElevationBlocked)
+        if (switchOn && IsElevationBlocked)
         {
             Toast.Show(StringTable.jve(), AppToastKind.Warning);
             return;
         }
 
         // Stops a second toggle at the busy check until this one finishes. The finally block
-        // clears it even when StartVpnAsync throws.
+        // clears it even when HandleConnectAsync throws.
         IsDpiToggleBusy = true;
         try
         {
-            await HandleConnectAsync(elevated).ConfigureAwait(true);
+            await HandleConnectAsync(switchOn);
         }
         finally
         {
@@ -111,8 +111,8 @@ public partial class MainViewModel : ObservableObject
         // DPI bypass is stopped before the VPN mode is applied, but only when turning VPN on from
         // Off.
         if (vpnEnabled && VpnMode == VpnMode.Tun)
-            await StopDpiBypassAsync(ConnectionState == ConnectionState.Connected).ConfigureAwait(true);
-        await HandleConnectAsync(vpnEnabled).ConfigureAwait(true);
+            await StopDpiBypassAsync(ConnectionState == ConnectionState.Connected);
+        await HandleConnectAsync(vpnEnabled);
     }
 
     private async Task HandleProxyToggleAsync()

@@ -14,10 +14,10 @@ public partial class MainViewModel
     private static readonly TimeSpan halfHourInterval = TimeSpan.FromMinutes(30);
 
     /// <summary>
-    /// Maps each service key to the rule keys it needs; keys compare ordinally, so case must match
-    /// exactly and duplicate keys throw when the type initializes.
+    /// Maps a property name to the properties computed from it; keys compare ordinally, so case
+    /// must match exactly and duplicate keys throw when the type initializes.
     /// </summary>
-    private static readonly Dictionary<string, string[]> serviceRuleMap = new(StringComparer.Ordinal)
+    private static readonly Dictionary<string, string[]> dependentPropertyMap = new(StringComparer.Ordinal)
     {
         [StringTable.gqi()] =
         [
@@ -56,9 +56,10 @@ public partial class MainViewModel
     };
 
     /// <summary>
-    /// Keys switched on when no saved choice exists; ordinal comparison like the rule map.
+    /// Property names whose change re-raises the expert-page properties; ordinal comparison like
+    /// the map above.
     /// </summary>
-    private static readonly HashSet<string> defaultEnabledKeys = new(StringComparer.Ordinal)
+    private static readonly HashSet<string> expertPageTriggers = new(StringComparer.Ordinal)
     {
         StringTable.gsc(), StringTable.gqi(), StringTable.gqj(), StringTable.gql(),
         StringTable.gph(), StringTable.gpi(), StringTable.gpj(), StringTable.gpf(),
@@ -96,7 +97,7 @@ public partial class MainViewModel
         EnvironmentReport.WriteSessionHeader(mode, filterMode + appsSuffix, settings.InterfaceSkin);
     }
 
-    private Task RefreshAllAsync() => PerformAppUpdateCheckAsync(true);
+    private Task CheckAppUpdateSilentlyAsync() => PerformAppUpdateCheckAsync(true);
 
     private void OpenUpdateShell()
     {
@@ -113,14 +114,14 @@ public partial class MainViewModel
         TestProgress = text;
     }
 
-    private async Task RunDiagnosticsAsync2()
+    private async Task RunProxyDiagnosticsAsync()
     {
         // Waits a fixed 1.5 seconds before diagnostics, giving the proxy time to settle after a
         // state change.
         await Task.Delay(1500);
-        // 10808 is passed as the local proxy port; keep it in step with the port the proxy listens
+        // LocalProxyPort is passed as the local proxy port; keep it in step with the port the proxy listens
         // on.
-        await ProxyDiagnosticsService.RunFullAsync(ProxyEnabled, vpnProxy.IsRunning, 10808, vpnProxy.LogFilePath, default);
+        await ProxyDiagnosticsService.RunFullAsync(ProxyEnabled, vpnProxy.IsRunning, LocalProxyPort, vpnProxy.LogFilePath, default);
     }
 
     internal static string GetModuleIndicatorText(ModuleIndicatorState state) => state switch
@@ -212,7 +213,7 @@ public partial class MainViewModel
         // The probe may finish on a worker thread, so change notifications are marshalled back
         // through WpfUi.Invoke.
         await telegramBridge.ProbeUpstreamsAsync(GetProxyAddress(), CancellationToken.None);
-        WpfUi.Invoke(new Action(NotifyProxyPropertiesChanged));
+        WpfUi.Invoke(NotifyProxyPropertiesChanged);
     }
 
     private void NotifyProxyPropertiesChanged()

@@ -12,35 +12,35 @@ namespace GarteRio.App.ViewModels;
 
 public partial class MainViewModel : ObservableObject
 {
-    private async Task ConnectProxyAsync(bool force)
+    private async Task ConnectProxyAsync(bool switchOn)
     {
-        // Without force this path only turns the tunnel off and, if still connected with the
-        // bridge on, reruns the benchmark, then returns early.
-        if (!force)
+        // Switching off only turns the tunnel off and, if still connected with the bridge on,
+        // restarts the Telegram bridge, then returns early.
+        if (!switchOn)
         {
-            var ss = Stopwatch.StartNew();
+            var stopwatch = Stopwatch.StartNew();
             ProxyStatusText = StringTable.jvh();
-            await RunBackgroundTaskAsync(false);
-            AppSessionLog.Instance.Info(StringTable.jit(), $"{StringTable.jvi()}{ss.ElapsedMilliseconds}{StringTable.jsu()}");
+            await StopVpnCoreAsync(false);
+            AppSessionLog.Instance.Info(StringTable.jit(), $"{StringTable.jvi()}{stopwatch.ElapsedMilliseconds}{StringTable.jsu()}");
 
             if (ConnectionState == ConnectionState.Connected && TgWsProxyEnabled)
             {
-                // The benchmark runs under the semaphore; its failure is logged and kept as the
-                // hint, not thrown, so the status refresh still runs.
-                await dpiSemaphore.WaitAsync();
+                // The bridge starts under the semaphore; its failure is logged and kept as the
+                // Telegram error detail, not thrown, so the status refresh still runs.
+                await moduleSemaphore.WaitAsync();
                 try
                 {
                     await StartTelegramBridgeAsync(new Progress<string>(_ => { }), CancellationToken.None);
-                    cachedCabinetHint = null;
+                    telegramErrorDetail = null;
                 }
                 catch (Exception ex)
                 {
-                    cachedCabinetHint = ExplainError(ex);
-                    AppSessionLog.Instance.Error(StringTable.hbx(), cachedCabinetHint);
+                    telegramErrorDetail = ExplainError(ex);
+                    AppSessionLog.Instance.Error(StringTable.hbx(), telegramErrorDetail);
                 }
                 finally
                 {
-                    dpiSemaphore.Release();
+                    moduleSemaphore.Release();
                 }
             }
 
@@ -55,9 +55,9 @@ public partial class MainViewModel : ObservableObject
             return;
         }
 
-        // The same semaphore guards the bridge restart and the benchmark, so proxy start or stop
-        // never overlaps a bridge change.
-        await dpiSemaphore.WaitAsync();
+        // The same semaphore guards the DPI engine and the bridge, so proxy start or stop never
+        // overlaps a change of either.
+        await moduleSemaphore.WaitAsync();
         try
         {
             if (VpnMode == VpnMode.SystemProxy)
@@ -81,22 +81,22 @@ public partial class MainViewModel : ObservableObject
                 }
 
                 AppSessionLog.Instance.Info(StringTable.jit(), StringTable.jvk());
-                var ss = $"{StringTable.jvl()}{SelectedProxy.Name}{StringTable.gtu()}";
-                cachedNickname = ss;
-                ProxyStatusText = ss;
-                StatusText = ss;
+                var startText = $"{StringTable.jvl()}{SelectedProxy.Name}{StringTable.gtu()}";
+                proxyStartStatus = startText;
+                ProxyStatusText = startText;
+                StatusText = startText;
 
                 var (_, mode) = await StartVpnWithProgressAsync(SelectedProxy.Uri, CreateProgressReporter(null), CancellationToken.None);
-                cachedNickname = null;
-                cachedEmailPassword = null;
+                proxyStartStatus = null;
+                vpnErrorDetail = null;
 
                 // The local mixed proxy is only registered when the start reports system-proxy
                 // mode; routed mode needs no system proxy.
                 if (mode == VpnMode.SystemProxy)
                 {
-                    // Port 10808 is fixed here and must match the port the started proxy listens
+                    // LocalProxyPort is fixed here and must match the port the started proxy listens
                     // on.
-                    WindowsSystemProxyService.EnableMixedProxy(StringTable.hay(), 10808);
+                    WindowsSystemProxyService.EnableMixedProxy(StringTable.hay(), LocalProxyPort);
                 }
 
                 if (TgWsProxyEnabled)
@@ -104,32 +104,32 @@ public partial class MainViewModel : ObservableObject
                     try
                     {
                         await StartTelegramBridgeAsync(new Progress<string>(_ => { }), CancellationToken.None);
-                        cachedCabinetHint = null;
+                        telegramErrorDetail = null;
                     }
                     catch (Exception ex)
                     {
-                        cachedCabinetHint = ExplainError(ex);
-                        AppSessionLog.Instance.Error(StringTable.hbx(), cachedCabinetHint);
+                        telegramErrorDetail = ExplainError(ex);
+                        AppSessionLog.Instance.Error(StringTable.hbx(), telegramErrorDetail);
                     }
                 }
             }
             catch (Exception ex)
             {
-                // On failure the error text is kept in cachedEmailPassword and shown as the hint,
+                // On failure the error text is kept in vpnErrorDetail and shown as the hint,
                 // so the status refresh can show why the connect failed.
-                cachedNickname = null;
-                cachedEmailPassword = ExplainError(ex);
-                ProxyHint = cachedEmailPassword;
-                AppSessionLog.Instance.Error(StringTable.jit(), cachedEmailPassword);
-                Toast.Show(StringTable.ily() + cachedEmailPassword, AppToastKind.Error);
+                proxyStartStatus = null;
+                vpnErrorDetail = ExplainError(ex);
+                ProxyHint = vpnErrorDetail;
+                AppSessionLog.Instance.Error(StringTable.jit(), vpnErrorDetail);
+                Toast.Show(StringTable.ily() + vpnErrorDetail, AppToastKind.Error);
             }
         }
         finally
         {
             // The release and status refresh run on every path, including the early throw for a
             // missing profile, so the semaphore is never left held.
-            cachedNickname = null;
-            dpiSemaphore.Release();
+            proxyStartStatus = null;
+            moduleSemaphore.Release();
             RefreshStatusTexts();
         }
     }
@@ -138,7 +138,7 @@ public partial class MainViewModel : ObservableObject
     /// The busy flag drops repeated toggles while one is running; enabling needs a live connection,
     /// disabling does not.
     /// </summary>
-    private async Task ApplyTelegramAsync(bool enable)
+    private async Task ToggleVpnProxyAsync(bool enable)
     {
         if (IsVpnToggleBusy)
             return;
@@ -148,7 +148,7 @@ public partial class MainViewModel : ObservableObject
         IsVpnToggleBusy = true;
         try
         {
-            await ConnectProxyAsync(enable).ConfigureAwait(true);
+            await ConnectProxyAsync(enable);
         }
         finally
         {
@@ -156,15 +156,15 @@ public partial class MainViewModel : ObservableObject
         }
     }
 
-    private async Task RestartTelegramBridgeAsync(bool startProxy)
+    private async Task RestartTelegramBridgeAsync(bool startBridge)
     {
         if (ConnectionState != ConnectionState.Connected)
             return;
 
-        await dpiSemaphore.WaitAsync();
+        await moduleSemaphore.WaitAsync();
         try
         {
-            if (startProxy)
+            if (startBridge)
             {
                 // A bridge that is already running is left as it is; the finally block still
                 // releases the semaphore.
@@ -175,24 +175,24 @@ public partial class MainViewModel : ObservableObject
                 {
                     AppSessionLog.Instance.Info(StringTable.hbx(), StringTable.jvm());
                     await StartTelegramBridgeAsync(new Progress<string>(_ => { }), CancellationToken.None);
-                    cachedCabinetHint = null;
+                    telegramErrorDetail = null;
                 }
                 catch (Exception ex)
                 {
-                    cachedCabinetHint = ExplainError(ex);
-                    AppSessionLog.Instance.Error(StringTable.hbx(), cachedCabinetHint);
+                    telegramErrorDetail = ExplainError(ex);
+                    AppSessionLog.Instance.Error(StringTable.hbx(), telegramErrorDetail);
                 }
             }
             else
             {
                 AppSessionLog.Instance.Info(StringTable.hbx(), StringTable.jvn());
                 await telegramBridge.StopAsync();
-                cachedCabinetHint = null;
+                telegramErrorDetail = null;
             }
         }
         finally
         {
-            dpiSemaphore.Release();
+            moduleSemaphore.Release();
             RefreshStatusTexts();
         }
     }
@@ -208,7 +208,7 @@ public partial class MainViewModel : ObservableObject
         IsTgToggleBusy = true;
         try
         {
-            await RestartTelegramBridgeAsync(enable).ConfigureAwait(true);
+            await RestartTelegramBridgeAsync(enable);
         }
         finally
         {
